@@ -1,0 +1,7 @@
+using Seldevel.PacketGenerator;
+using Seldevel.Settings;
+
+namespace CoreLib
+{
+	public class ActivatorProvider : IPacketGeneratorSettings {}
+}

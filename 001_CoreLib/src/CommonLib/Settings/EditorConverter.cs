@@ -1,0 +1,11 @@
+using System;
+
+namespace CoreLib
+{
+	public class EditorConverter : Exception
+	{
+		public EditorConverter(string message) : base(message)
+		{
+		}
+	}
+}

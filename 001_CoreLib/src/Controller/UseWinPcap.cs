@@ -1,0 +1,9 @@
+namespace Seldevel.Controller
+{
+    public enum UseWinPcap
+    {
+        Never,
+        IfAvailable,
+        Always
+    }
+}

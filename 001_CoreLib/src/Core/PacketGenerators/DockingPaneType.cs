@@ -1,0 +1,6 @@
+using Seldevel.Settings;
+
+namespace CoreLib
+{
+	public class DockingPaneType : SettingsBase, IPacketGeneratorSettings {}
+}

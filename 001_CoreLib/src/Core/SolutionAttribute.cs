@@ -1,0 +1,6 @@
+namespace CoreLib
+{
+    internal sealed class SolutionAttribute {
+        internal static ClientScope propStoreLength;
+    }
+}

@@ -1,0 +1,6 @@
+namespace CoreLib
+{
+    internal sealed class SolutionCollection {
+        internal static VectorAttribute propStoreLength;
+    }
+}

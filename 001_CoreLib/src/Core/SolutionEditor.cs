@@ -1,0 +1,4 @@
+namespace CoreLib
+{
+    public delegate void SolutionEditor(Seldevel.Controller.IMaghubProtocolConfiguredArgs args);
+}

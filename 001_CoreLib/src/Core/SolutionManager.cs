@@ -1,0 +1,4 @@
+namespace CoreLib
+{
+    public delegate void SolutionManager(Seldevel.Alerts.IClientAlertActionEventArgs args);
+}

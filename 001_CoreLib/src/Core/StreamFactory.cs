@@ -1,0 +1,6 @@
+namespace CoreLib
+{
+    internal sealed class StreamFactory {
+        internal static MetaUI.ScriptException propStoreLength;
+    }
+}

@@ -1,0 +1,6 @@
+namespace CoreLib
+{
+    internal sealed class TemplateInfo {
+        internal static StubOptions propStoreLength;
+    }
+}

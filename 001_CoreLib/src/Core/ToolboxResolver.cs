@@ -1,0 +1,6 @@
+namespace CoreLib
+{
+    internal sealed class ToolboxResolver {
+        internal static PaneDictionary propStoreLength;
+    }
+}

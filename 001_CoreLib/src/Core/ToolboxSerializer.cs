@@ -1,0 +1,6 @@
+namespace CoreLib
+{
+    using Seldevel.ExceptionManagement;
+
+    public delegate void ToolboxSerializer(ExceptionBundle bundle);
+}

@@ -1,0 +1,6 @@
+namespace CoreLib
+{
+    internal sealed class ViewResolver {
+        internal static BookmarkProvider propStoreLength;
+    }
+}

@@ -1,0 +1,6 @@
+namespace CoreLib
+{
+    internal sealed class WindowEventArgs {
+        internal static Seldevel.Settings.ReadResourceFileDelegate propStoreLength;
+    }
+}

@@ -1,0 +1,6 @@
+namespace CoreLib
+{
+    internal sealed class WindowStack {
+        internal static MagHubClient.MagnetoClient propStoreLength;
+    }
+}

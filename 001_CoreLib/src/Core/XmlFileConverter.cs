@@ -1,0 +1,8 @@
+namespace CoreLib 
+{
+	using System.Threading;
+
+	internal sealed class XmlFileConverter {
+		internal static CancellationTokenSource propStoreLength;
+	}
+}

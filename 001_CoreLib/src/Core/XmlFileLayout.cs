@@ -1,0 +1,6 @@
+namespace CoreLib
+{
+	internal sealed class XmlFileLayout {
+		internal static System.Text.EncodingInfo[] propStoreLength;
+	}
+}

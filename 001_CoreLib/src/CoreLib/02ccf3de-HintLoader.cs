@@ -1,0 +1,10 @@
+namespace CoreLib
+{
+    internal sealed class NodeLoader
+	{
+		internal static void JoinDisk(ref VectorResolver propStoreLength)
+		{
+			propStoreLength = default(VectorResolver);
+		}
+	}
+}

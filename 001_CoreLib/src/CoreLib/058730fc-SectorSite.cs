@@ -1,0 +1,11 @@
+using System;
+namespace CoreLib
+{
+    internal sealed class NetworkSite
+	{
+		internal static Action<MethodQueue> JoinDisk(object propStoreLength)
+		{
+			return (Action<MethodQueue>)propStoreLength;
+		}
+	}
+}

@@ -1,0 +1,10 @@
+namespace CoreLib
+{
+    internal sealed class NetworkTable
+	{
+		internal static string[] JoinDisk(int propStoreLength)
+		{
+			return new string[propStoreLength];
+		}
+	}
+}

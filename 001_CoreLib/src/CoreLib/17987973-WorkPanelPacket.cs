@@ -1,0 +1,12 @@
+using Seldevel.Utils.UI;
+using System;
+namespace CoreLib
+{
+    internal sealed class MenuItemCollection
+	{
+		internal static RuntimeTypeHandle JoinDisk()
+		{
+			return typeof(Guid).TypeHandle;
+		}
+	}
+}

@@ -1,0 +1,11 @@
+using System;
+namespace CoreLib
+{
+    internal sealed class OptionsSet
+	{
+		internal static RuntimeTypeHandle JoinDisk()
+		{
+			return typeof(DiskQueue).TypeHandle;
+		}
+	}
+}

@@ -1,0 +1,10 @@
+namespace CoreLib
+{
+    internal sealed class PackageType
+	{
+		internal static ActionStream JoinDisk(object propStoreLength)
+		{
+			return propStoreLength as ActionStream;
+		}
+	}
+}

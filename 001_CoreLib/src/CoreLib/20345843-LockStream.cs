@@ -1,0 +1,10 @@
+namespace CoreLib
+{
+    internal sealed class PartitionStream
+	{
+		internal static ActionService JoinDisk(object propStoreLength)
+		{
+			return (ActionService)propStoreLength;
+		}
+	}
+}

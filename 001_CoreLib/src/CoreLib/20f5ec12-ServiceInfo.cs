@@ -1,0 +1,11 @@
+using System.Net;
+namespace CoreLib
+{
+    internal sealed class LineSite
+	{
+		internal static nuint JoinDisk(IPAddress[] propStoreLength)
+		{
+			return (nuint)propStoreLength.Length;
+		}
+	}
+}

@@ -1,0 +1,11 @@
+using Seldevel.Share;
+namespace CoreLib
+{
+    internal sealed class GroupSite
+	{
+		internal static TextFileToken JoinDisk(object propStoreLength)
+		{
+			return (TextFileToken)propStoreLength;
+		}
+	}
+}

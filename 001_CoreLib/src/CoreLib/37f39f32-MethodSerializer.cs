@@ -1,0 +1,10 @@
+namespace CoreLib
+{
+    internal sealed class FunctionDesigner
+	{
+		internal static void JoinDisk(ref PathSerializer propStoreLength)
+		{
+			propStoreLength = default(PathSerializer);
+		}
+	}
+}

@@ -1,0 +1,11 @@
+using Seldevel.Share;
+namespace CoreLib
+{
+    internal sealed class PageStream
+	{
+		internal static ClientConverter JoinDisk(object propStoreLength)
+		{
+			return (ClientConverter)propStoreLength;
+		}
+	}
+}

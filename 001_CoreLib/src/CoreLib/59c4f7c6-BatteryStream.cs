@@ -1,0 +1,11 @@
+using System;
+namespace CoreLib
+{
+    internal sealed class NetworkStream
+	{
+		internal static void JoinDisk(ref Guid? propStoreLength)
+		{
+			propStoreLength = default(Guid?);
+		}
+	}
+}

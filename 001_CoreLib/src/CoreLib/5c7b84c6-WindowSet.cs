@@ -1,0 +1,10 @@
+namespace CoreLib
+{
+    internal sealed class LineSet
+	{
+		internal static PackageStream JoinDisk(object propStoreLength)
+		{
+			return (PackageStream)propStoreLength;
+		}
+	}
+}

@@ -1,0 +1,10 @@
+namespace CoreLib
+{
+    internal sealed class EditorHelper
+	{
+		internal static bool JoinDisk(string propStoreLength, string activeData)
+		{
+			return propStoreLength != activeData;
+		}
+	}
+}

@@ -1,0 +1,11 @@
+using System.Numerics;
+namespace CoreLib
+{
+    internal sealed class PcitureSite
+	{
+		internal static void JoinDisk(ref BigInteger? propStoreLength)
+		{
+			propStoreLength = default(BigInteger?);
+		}
+	}
+}

@@ -1,0 +1,11 @@
+using System;
+namespace CoreLib
+{
+    internal sealed class EditorDictionary
+	{
+		internal static RuntimeTypeHandle JoinDisk()
+		{
+			return typeof(Exception).TypeHandle;
+		}
+	}
+}

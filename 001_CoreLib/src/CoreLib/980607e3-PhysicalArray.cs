@@ -1,0 +1,10 @@
+namespace CoreLib
+{
+    internal sealed class EmulatorCollection
+	{
+		internal static nuint JoinDisk(bool[] propStoreLength)
+		{
+			return (nuint)propStoreLength.Length;
+		}
+	}
+}

@@ -1,0 +1,12 @@
+using System;
+using Seldevel.Persistence;
+namespace CoreLib
+{
+    internal sealed class FileAttribute
+	{
+		internal static bool JoinDisk(Version propStoreLength, Version activeData)
+		{
+			return propStoreLength == activeData;
+		}
+	}
+}

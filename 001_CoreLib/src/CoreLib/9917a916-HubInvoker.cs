@@ -1,0 +1,11 @@
+using MagHubShared.Messaging.Messages.MagnetoMessages;
+namespace CoreLib
+{
+    internal sealed class MenuItemInvoker
+	{
+		internal static CloseMessage JoinDisk(object propStoreLength)
+		{
+			return propStoreLength as CloseMessage;
+		}
+	}
+}

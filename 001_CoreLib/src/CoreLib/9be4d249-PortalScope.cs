@@ -1,0 +1,10 @@
+namespace CoreLib
+{
+    internal sealed class PartitionScope
+	{
+		internal static ushort[] JoinDisk(int propStoreLength)
+		{
+			return new ushort[propStoreLength];
+		}
+	}
+}

@@ -1,0 +1,11 @@
+using System;
+namespace CoreLib
+{
+    internal sealed class PartitionFactory
+	{
+		internal static RuntimeTypeHandle JoinDisk()
+		{
+			return typeof(object[]).TypeHandle;
+		}
+	}
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace CoreLib
+{
+    public class ContextConverter : Attribute
+    {
+        public ContextConverter()
+        {
+        }
+    }
+}

@@ -1,0 +1,6 @@
+namespace CoreLib
+{
+    internal sealed class ServerEventArgs {
+        internal static System.IFormatProvider propStoreLength;
+    }
+}

@@ -1,0 +1,12 @@
+using System;
+using Seldevel.Utils.UI;
+namespace CoreLib
+{
+    internal sealed class MenuConverter
+	{
+		internal static EventHandler<SolutionInfo> JoinDisk(object propStoreLength)
+		{
+			return (EventHandler<SolutionInfo>)propStoreLength;
+		}
+	}
+}

@@ -1,0 +1,10 @@
+namespace CoreLib
+{
+    internal sealed class PartitionDictionary
+	{
+		internal static Dialog JoinDisk(object propStoreLength)
+		{
+			return (Dialog)propStoreLength;
+		}
+	}
+}

@@ -1,0 +1,11 @@
+using Seldevel.Share;
+namespace CoreLib
+{
+    internal sealed class PartitionSet
+	{
+		internal static DockingPaneSite JoinDisk(object propStoreLength)
+		{
+			return (DockingPaneSite)propStoreLength;
+		}
+	}
+}

@@ -1,0 +1,11 @@
+using Seldevel.ExceptionManagement;
+namespace CoreLib
+{
+    internal sealed class OutlineScope
+	{
+		internal static ExceptionBundle[] JoinDisk(int propStoreLength)
+		{
+			return new ExceptionBundle[propStoreLength];
+		}
+	}
+}

@@ -1,0 +1,12 @@
+using System;
+using Seldevel.Utils.Controls;
+namespace CoreLib
+{
+    internal sealed class EditorStack
+	{
+		internal static RuntimeTypeHandle JoinDisk()
+		{
+			return typeof(DialogLoader).TypeHandle;
+		}
+	}
+}

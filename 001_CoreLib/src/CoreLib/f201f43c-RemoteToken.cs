@@ -1,0 +1,10 @@
+namespace CoreLib
+{
+    internal sealed class MethodToken
+	{
+		internal static nuint JoinDisk(QueueSet[] propStoreLength)
+		{
+			return (nuint)propStoreLength.Length; 
+		}
+	}
+}

@@ -1,0 +1,6 @@
+namespace CoreLib
+{
+    internal sealed class TreeNodeList {
+        internal static WindowList propStoreLength;
+    }
+}

@@ -1,0 +1,6 @@
+namespace CoreLib
+{
+    internal sealed class ViewSettings {
+        internal static Seldevel.Licensing.ILicense propStoreLength;
+    }
+}

@@ -1,0 +1,11 @@
+namespace Seldevel.Common
+{
+    public enum ProductOS
+    {
+        NotSpecified,
+        Windows,
+        Mac,
+        iOS,
+        Android
+    }
+}

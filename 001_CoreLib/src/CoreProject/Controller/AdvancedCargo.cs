@@ -1,0 +1,8 @@
+namespace Seldevel.Controller {
+    public enum AdvancedCargo
+    {
+        Default,
+        String,
+        File,
+    }
+}

@@ -1,0 +1,3 @@
+namespace MetaUI {
+    public delegate void SettingChangedHandler(MetaSetting setting);
+}

@@ -1,0 +1,10 @@
+namespace CoreLib
+{
+    #region Using Directives
+
+    using Seldevel.Model;
+
+    #endregion
+
+    public delegate void TextFileToken(ITraceEventArgs args);
+}

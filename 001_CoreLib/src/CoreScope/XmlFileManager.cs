@@ -1,0 +1,6 @@
+namespace CoreLib
+{
+    internal sealed class XmlFileManager {
+        internal static System.Collections.Generic.List<Seldevel.Controller.ClientSentinelInfo> propStoreLength;
+    }
+}

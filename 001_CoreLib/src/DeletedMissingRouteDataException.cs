@@ -1,0 +1,10 @@
+using System;
+
+namespace Seldevel.Controller
+{
+	public class DeletedMissingRouteDataException : Exception
+	{
+		public DeletedMissingRouteDataException(string msg, Exception inner) : base(msg, inner)
+		{ }
+	}
+}

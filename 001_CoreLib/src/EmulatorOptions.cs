@@ -1,0 +1,707 @@
+using MagHubClient;
+using MagHubShared;
+using Seldevel.Controller;
+using Seldevel.Model;
+using Seldevel.Persistence;
+using Seldevel.Settings;
+using LocalizationResources;
+using MetaUI;
+using Newtonsoft.Json;
+using NGraphics;
+using Priority_Queue;
+using Remoting;
+using ScreenResources;
+using Utils;
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Dynamic;
+using System.Linq;
+using System.Reactive.Linq;
+using System.Runtime.InteropServices;
+using System.Threading.Tasks;
+using Seldevel;
+using Seldevel.PacketGenerator;
+
+namespace CoreLib
+{
+    public partial class EmulatorOptions : RemotableService, IPingServer
+    {                
+        #region sentinel client
+
+
+        /// <summary>
+        /// Gets the current connection info to the Sentinel server
+        /// </summary>
+        /// <returns></returns>
+        public Task<ISentinelConnectionInfo> GetSentinelConnectionInfo()
+        {
+            var to_return = new SentinelConnectionInfo()
+            {
+                ConnectionState = awi?.SentinelClient?.ConnectionState ?? 0,
+                LastConnectionErrorMessage = awi?.SentinelClient?.LastConnectionErrorMessage ?? "",
+                OpenSentinelSessions = axw.Count
+            };
+            return Task.FromResult((ISentinelConnectionInfo)to_return);
+        }
+
+        #endregion
+
+
+        #region magneto client
+
+        /// <summary>
+        /// Gets the current connection info to the Magneto server
+        /// </summary>
+        /// <returns></returns>
+        public Task<IMagnetoConnectionInfo> GetMagnetoConnectionInfo()
+        {
+            var to_return = new MagnetoConnectionInfo()
+            {
+                ConnectionState = awi?.MagnetoClient?.ConnectionState ?? 0,
+                LastConnectionErrorMessage = awi?.MagnetoClient?.LastConnectionErrorMessage ?? "",
+                OpenMagnetoSessions = Collectors.Count(s => s.Value.JoinDisk)
+            };
+            return Task.FromResult((IMagnetoConnectionInfo)to_return);
+        }
+
+
+        #endregion
+
+
+        #region magneto
+
+
+        public async Task<string> EnableMagnetoFromLicense(string magnetoName)
+        {
+            var result = await awi.UpdateMagnetoLicense(awo);
+            if (result == MagHubCommunicationResult.Success.ToString())
+            {
+                awi.UpdateMagHubClients();
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// Disables the current controller
+        /// </summary>
+        public void DisableController()
+        {
+            //first forcibly close any active sessions
+            foreach (var collector in Collectors.Values.ToList())
+            {
+                if (collector.MagnetoID.JoinDisk(awi.MagnetoClient.MagnetoUniqueID))
+                {
+                    var magneto_session_closed = collector.Close(false);
+                }
+            }
+
+            //remove the control settings
+            SettingStorage.ClearControllerSettings();
+
+            //update the magneto client
+            awi.UpdateMagHubClients(false);
+        }
+
+        public Task<ISessionSnapshot[]> GetUnloadedMagnetoSessions()
+        {
+            if (!SettingStorage.GetServerSettings().CloudServerSettings.IsMagnetoClient)
+            {
+                return Task.FromResult(new ISessionSnapshot[0]);
+            }
+            var my_magneto_id = awi?.MagnetoClient?.MagnetoUniqueID;
+            if (my_magneto_id == null)
+            {
+                return Task.FromResult(new ISessionSnapshot[0]);
+            }
+
+
+            var to_return = awh.ReplaceControl(my_magneto_id)
+                .Where(ViewDrive)
+                .ToArray();
+            return Task.FromResult(to_return);
+        }
+
+
+        #endregion magneto
+
+
+        #region common client settings        
+
+        /// <summary>
+        /// Determines if magneto is enabled 
+        /// </summary>
+        /// <returns></returns>
+        public Task<bool> IsMagnetoEnabledAsync()
+        {
+            return Task.FromResult(CleanFunction());
+        }
+
+        public bool CleanFunction()
+        {
+            return SettingStorage.GetServerSettings().CloudServerSettings.IsMagnetoClient;
+        }
+
+        /// <summary>
+        /// Determines if sentinel is enabled
+        /// </summary>
+        /// <returns></returns>
+        public Task<bool> IsSentinelEnabled()
+        {
+            return Task.FromResult(SettingStorage.GetServerSettings().CloudServerSettings.IsSentinelClient);
+        }
+
+
+        /// <summary>
+        /// Disables any local agents
+        /// </summary>
+        /// <returns></returns>
+        public async Task DisableLocalAgent()
+        {
+            if (awi != null)
+            {
+                try
+                {
+                    //leaves all the groups to trigger the unregistration of the client in the database
+                    await awi.UnregisterMagnetoClient();
+                    await awi.UnregisterSentinelClient();
+
+                    //clear any control lics/settings
+                    SettingStorage.SaveServerSettings(new ServerConfiguration());
+                    awi.UpdateCloudSettings(SettingStorage.GetCloudSettings());
+
+                    //disable client code
+                    awi.UpdateMagHubClients();
+                }
+                catch (Exception e)
+                {
+                    Debug.WriteLine(e);
+                }
+            }
+        }
+
+        #endregion
+
+
+
+
+        #region sentinels
+
+
+        /// <summary>
+        /// Gets all the current sentinel instances that are registered with my magnethub account
+        /// </summary>
+        /// <returns></returns>
+        public async Task<IEnumerable<ClientSentinelInfo>> GetSentinels()
+        {
+            return await MagHub.Client.SentinelProxy.Instance.GetSentinels();
+        }
+
+
+        /// <summary>
+        /// Connects the sentinel with the specied id with the local LetsEncryptLnd instance
+        /// </summary>
+        /// <param name="sentinelID">The magnethub sentinel id</param>
+        /// <param name="requestGuid">The request id of the request this is in response to</param>
+        /// <returns></returns>
+        public async Task<bool> StartLndOnSentinel(long sentinelID, string requestGuid, bool useArp, bool useSsdp, bool useSubnetping, bool useZeroconf)
+        {
+            OpenPlugInSet();
+            var to_return = await MagHub.Client.SentinelProxy.Instance.StartLndOnSentinel(sentinelID, requestGuid, useArp, useSsdp, useSubnetping, useZeroconf);
+            return to_return;
+        }
+
+
+        /// <summary>
+        /// Disconnects the sentinel with the specied id with the local LetsEncryptLnd instance
+        /// </summary>
+        /// <param name="sentinelID">The magnethub sentinel id</param>
+        /// <param name="requestGuid">The request id of the request this is in response to</param>
+        /// <returns></returns>
+        public async Task<bool> StopLndOnSentinel(long sentinelID, string requestGuid)
+        {
+            var to_return = await MagHub.Client.SentinelProxy.Instance.StopLndOnSentinel(sentinelID, requestGuid);
+            return to_return;
+        }
+
+
+        /// <summary>
+        /// Creates a new sentinel with the given name
+        /// </summary>
+        /// <param name="sentinelName">The name to give the sentinel</param>
+        /// <returns></returns>
+        public async Task<ClientSentinelInfo> CreateSentinel(string sentinelName)
+        {
+            return await MagHub.Client.SentinelProxy.Instance.CreateSentinel(sentinelName);
+        }
+
+        /// <summary>
+        /// Deletes the sentinel with the given unique id
+        /// </summary>
+        /// <param name="sentinelUniqueID">The sentinels unique id</param>
+        /// <returns></returns>
+        public async Task DeleteSentinel(string sentinelUniqueID)
+        {
+            await MagHub.Client.SentinelProxy.Instance.DeleteSentinel(sentinelUniqueID);
+        }
+
+
+        /// <summary>
+        /// Gets the active sentinel instance matching the local database id, if any, and its active networks
+        /// </summary>
+        /// <param name="hubSentinelID">The magnet hub unique sentinel id</param>
+        /// <returns></returns>
+        public async Task<SentinelInfoWithSessionCounts> GetSentinelInfo(long hubSentinelID)
+        {
+            return await MagHub.Client.SentinelProxy.Instance.GetSentinelInfo(hubSentinelID);
+        }
+
+        /// <summary>
+        /// Sends an email to the specified email address with a magic like to open a new version of the app that connects to the
+        /// sentinel server as a client
+        /// </summary>
+        /// <param name="sentinelUniqueID">The unique id of the sentinel for the client to connect to</param>
+        /// <param name="destinationEmail">The destination email</param>
+        /// <returns></returns>
+        public async Task<string> SendSentinelMagicLink(string sentinelUniqueID, string destinationEmail)
+        {
+            return await MagHub.Client.SentinelProxy.Instance.SendSentinelMagicLink(sentinelUniqueID, destinationEmail);
+        }
+
+        #endregion sentinels
+
+
+        #region client registration
+
+
+
+        /// <summary>
+        /// Test the specified control url
+        /// </summary>
+        /// <param name="configUrl">The control url to test</param>
+        /// <returns></returns>
+        public Task<string> TestMagnetoConfiguration(string configUrl)
+        {
+            return awi.TestClientConnectionConfiguration(configUrl, aws.Allocate, MagHubConfigMode.Magneto);
+        }
+
+        /// <summary>
+        /// Test the specified control url
+        /// </summary>
+        /// <param name="configUrl">The control url to test</param>
+        /// <returns></returns>
+        public Task<string> TestSentinelConfiguration(string configUrl)
+        {
+            return awi.TestClientConnectionConfiguration(configUrl, aws.Allocate, MagHubConfigMode.Sentinel);
+        }
+
+        /// <summary>
+        /// Runs the magnethub smart connect flow to get a link that can be used to connect a sentinel client instance to this server
+        /// </summary>
+        /// <returns></returns>
+        public async Task<string> GetAutoSentinelConfigLink()
+        {
+            return await awi.GetAutoSentinelConfigLink();
+        }
+
+        /// <summary>
+        /// Gets the current setting link for one of my sentinel server instances even if its not running
+        /// </summary>
+        /// <param name="sentinelUniqueID"></param>
+        /// <returns></returns>
+        public async Task<string> GetSentinelConfigLink(string sentinelUniqueID)
+        {
+            return await MagHub.Client.SentinelProxy.Instance.GetSentinelConfigLink(sentinelUniqueID);
+        }
+
+        /// <summary>
+        /// Sends smart connect to an email address to configure a sentinel client
+        /// </summary>
+        /// <param name="destinationEmail"></param>
+        /// <returns></returns>
+        public async Task<string> SendSentinelAutoConfigLink(string destinationEmail)
+        {
+            return await awi.SendSentinelAutoConfigLink(destinationEmail);
+        }
+
+
+
+        #endregion client registration
+
+
+        public ServerConfiguration ChangeOptions(string cloudLicense)
+        {
+            return SettingStorage.GetServerConfiguration(cloudLicense);
+        }
+
+        public void AllocateVector(params PacketGenInfo[] image)
+        {           
+            ResourceEditor.aal.AddRange(image);
+        }
+
+        public IMetaStuff GetPacketTypeMeta(string id)
+        {
+            var buff = ResourceEditor.aal.FirstOrDefault(b => b.InternalID == id);
+            return buff?.GetSettingMeta();
+        }
+
+
+        public void DeleteSummary(string summaryUniqueID)
+        {
+            FileInvoker summary;
+            lock (awk) 
+            {
+                summary = awk.Single(s => s.UniqueID == summaryUniqueID);
+
+                //simply do not allow the deletion of the all targets summary because of legacy ui issues
+                if (summary.IsAllTargets)
+                {                   
+                    throw new Exception(MenuItemInfo.JoinDisk(68165));
+                }
+
+
+                summary.Dispose();
+                awk.Remove(summary);                
+
+            }
+
+            awh.SquadStorage.GenerateAction(summary.DbID);
+            axi?.Invoke();
+        }
+
+        public ISummary GetAllTargetsSummary()
+        {
+            var to_return = awl;
+            if (to_return == null)
+            {
+                to_return = awl = new FileInvoker(this, true, Transport, MenuItemInfo.JoinDisk(68238), Guid.NewGuid().ToString());
+            }
+            return to_return;
+        }
+
+        public ISummary CreateNewSummaryAutoNamed()
+        {
+            var new_summary_name = GetAutoSummaryName();
+            return CreateNewSummary(new_summary_name);
+        }
+
+
+        public ISummary CreateNewSummary(string description)
+        {
+            var stub = new SquadSummary()
+            {
+                Description = description,
+                Guid = Guid.NewGuid(),
+                SquadDbID = awm.DbID,
+            };
+            awh.SquadStorage.OpenStub(stub);
+
+
+            var new_summary = new FileInvoker(this, false, Transport, description, stub.Guid.ToString());
+            new_summary.DbID = stub.DbID;
+
+
+            lock (awk)
+            {
+                awk.Add(new_summary);
+            }
+            new_summary.SummaryChanged += OnSummaryChanged;
+            new_summary.SummaryRenamed += OnSummaryRenamed;
+
+            axi?.Invoke();
+
+            return new_summary;
+        }
+
+        private void OnSummaryRenamed(string summaryUniqueID, string newName)
+        {
+            FileInvoker summary;
+
+            if (summaryUniqueID.JoinDisk(awl.UniqueID))
+            {                
+                summary = awl;
+            }
+            else
+            {
+                lock (awk)
+                {
+                    summary = awk.First(s => s.UniqueID == summaryUniqueID);
+                }
+            }
+
+
+            var stub = new SquadSummary()
+            {
+                DbID = summary.DbID,
+                Description = summary.Name,
+                Guid = Guid.Parse(summary.UniqueID),
+                SquadDbID = awm.DbID,
+                IsAllTargets = summary.IsAllTargets,
+            };
+            awh.SquadStorage.OpenStub(stub);
+        }
+
+
+        private void OnSummaryChanged(ISummaryChangedEventArgs changeArgs)
+        {
+            if (changeArgs.ChangeType == SummaryChangeType.Add)
+            {
+                ICollector session = GetCollectorByID(changeArgs.CollectorID);
+                if (session != null)
+                {
+                    FileInvoker summary;
+                    lock (awk)
+                    {
+                        summary = awk.First(s => s.UniqueID == changeArgs.SummaryUniqueID);
+                    }
+
+                    var stub = new SquadSummaryEntry()
+                    {
+                        HostID = changeArgs.HostID,
+                        SessionID = session.SessionID,
+                        SquadDbID = awm.DbID,
+                        SummaryDbID = summary.DbID,
+                        DbID = summary.Allocate(changeArgs.CollectorID, changeArgs.HostID)?.DbID ?? 0,
+
+                    };
+                    awh.SquadStorage.ReplaceControl(stub);
+                }
+            }
+            else if (changeArgs.ChangeType == SummaryChangeType.HostRemoved)
+            {
+                FileInvoker summary;
+                lock (awk)
+                {
+                    summary = awk.FirstOrDefault(s => s.UniqueID == changeArgs.SummaryUniqueID);
+                }                
+
+                if (summary != null)
+                {
+                    var summary_db_id = summary.DbID;
+                    var collector_sess_id = GetCollectorByID(changeArgs.CollectorID)?.SessionID ?? "";
+                    if (!string.IsNullOrEmpty(collector_sess_id))
+                    {
+                        var host_id = changeArgs.HostID;
+                        awh.SquadStorage.OpenStore(summary_db_id, collector_sess_id, host_id);
+                    }
+
+                }
+
+            }
+        }
+
+        public ISummary[] Summaries
+        {
+            get
+            {
+                lock (awk)
+                {
+                    return awk.ToArray();
+                }
+            }
+        }
+
+        public void DeleteAllSummaries()
+        {
+            lock (awk)
+            {
+                var all_targets = awk.ToList();
+            }
+
+            foreach (var summary in awk.ToList())
+            {
+                awh.SquadStorage.GenerateAction(summary.DbID);                
+                awk.Remove(summary);
+            }
+
+            //update the ui
+            axi?.Invoke();
+        }
+
+        public List<ISummaryDetails> GetAllSummaryDetails()
+        {
+            var to_return = new List<ISummaryDetails>();
+            to_return.Add(SummaryDetails.FromSummary(awl));
+            lock (awk)
+            {
+                foreach (var summary in awk)
+                {
+                    to_return.Add(SummaryDetails.FromSummary(summary));
+                }
+            }
+
+            return to_return;
+        }
+
+
+        private string GetAutoSummaryName()
+        {
+            var used_for_auto_gen = GetAllSummaryDetails();
+
+            var new_ctr = Math.Max(1, used_for_auto_gen.Count);
+            while (used_for_auto_gen.Any(s => s.CollectorNumber == new_ctr))
+            {
+                new_ctr++;
+            }
+            return string.Format(MenuItemInfo.JoinDisk(68261), new_ctr);
+        }
+
+
+
+        public ISummary FindSummaryByUniqueID(string summaryUniqueID)
+        {
+            if (awl.UniqueID == summaryUniqueID)
+            {
+                return awl;
+            }
+            FileInvoker summary;
+            lock (awk)
+            {
+                summary = awk.FirstOrDefault(s => s.UniqueID == summaryUniqueID);
+            }
+            return summary; 
+        }
+
+        public MetaSettings GetNewServerConfig()
+        {
+            return new MetaSettings(new ServerConfiguration());
+        }
+
+        public void CloseCollectors()
+        {
+            if (Collectors != null)
+            {
+                foreach (var item in Collectors.Values.ToList())
+                {
+                    CloseCollector(item, true);
+                }
+
+                Collectors.Clear();
+            }
+        }
+
+        private void CloseCollector(FunctionFactory collector, bool closeFlag)
+        {
+            collector.Close(closeFlag);
+            collector.OpenStore -= QuoteAssistant;
+            collector.TraceHopEvent -= JoinDisk;
+            collector.ClearMenuItem -= RemoveAspect;
+            collector.ReplaceControl -= Allocate;
+            collector.DeleteCommand -= AllocateImage;
+            collector.JoinToolbox -= InsertEmulator;
+            collector.ConfigurationChanged -= DeployBitmap;
+        }
+
+        public override void Dispose()
+        {
+            awr.Set();            
+            awq.Cancel();
+
+            CloseDownSquad();
+            ExitResource();
+
+            //dispose the database
+            if (awh != null)
+            {
+                awh.Dispose();
+            }
+        }
+
+        public Task<IHostStatDef[]> GetAllHostStatDefs()
+        {
+            return Task.FromResult(StatDefs.Allocate().Select(HashParity.OpenStore).ToArray());
+        }
+
+
+        public ISquad[] GetAllStoredSquads()
+        {
+            if (awh == null)
+            {
+                return null;
+            }
+
+            var result = awh.SquadStorage.JoinDisk();
+            var running_squad = result.FirstOrDefault(SaveActivity);
+            if (running_squad != null)
+            {
+                running_squad.IsCurrentlyRunning = true;
+            }
+            return result;
+        }
+
+        public ISquad GetRunningSquad()
+        {
+            return awm;
+        }
+
+        public void CloseAdHocsSessions()
+        {
+            if (Collectors != null)
+            {
+                foreach (var item in Collectors.Values.ToList().Where(v => v.HasAppMeta))
+                {
+                    CloseCollector(item, false);
+                }
+            }
+        }
+
+
+        public void CloseDownSquad()
+        {
+            CloseAdHocsSessions();
+
+            var guid_to_delete = "";
+            if (awm != null)
+            {
+                if (Collectors?.Count == 0)
+                {
+                    if (awm.HasDefaultDescription)
+                    {
+                        guid_to_delete = awm.Guid.ToString();
+                    }
+                }
+            }            
+
+            awm = null;
+            awl?.Dispose();
+            lock (awk)
+            {
+                foreach (var item in awk)
+                {
+                    item.SummaryRenamed -= OnSummaryRenamed;
+                    item.SummaryChanged -= OnSummaryChanged;
+                    item.Dispose();
+                }
+                awk.Clear();
+            }
+            CloseCollectors();
+
+            awo?.Allocate();
+            awo = null;
+
+            //delete any stubs
+            if (!string.IsNullOrEmpty(guid_to_delete))
+            {
+                DeleteSquad(guid_to_delete);
+            }
+        }
+
+        public void RenameSquad(string description)
+        {
+            awm.Description = description;
+            awh.SquadStorage.Allocate(awm);
+            axg?.Invoke();
+        }
+
+        public void RenameOtherSquad(string squadGuid, string description)
+        {
+            var squad = awh.SquadStorage.UpdateFunction(squadGuid);
+            if(squad != null)
+            {
+                squad.Description = description;
+                awh.SquadStorage.Allocate(squad);
+            }            
+        }
+    }
+}

@@ -1,0 +1,9 @@
+using CoreLib;
+
+namespace Seldevel.ExceptionManagement
+{
+    public interface IBoundaryExceptionService
+    {
+        event SelectionLoader StrandedServerException;
+    }
+}

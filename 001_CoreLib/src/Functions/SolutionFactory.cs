@@ -1,0 +1,6 @@
+namespace CoreLib
+{
+    internal sealed class SolutionFactory {
+        internal static TemplateDesigner propStoreLength;
+    }
+}

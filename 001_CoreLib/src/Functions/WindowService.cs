@@ -1,0 +1,6 @@
+namespace CoreLib
+{
+    internal sealed class WindowService {
+        internal static EmulatorResolver propStoreLength;
+    }
+}

@@ -1,0 +1,6 @@
+namespace CoreLib
+{
+	internal sealed class StreamHelper {
+		internal static int[] propStoreLength;
+	}
+}

@@ -1,0 +1,6 @@
+namespace CoreLib
+{
+	internal sealed class VectorLoader {
+		internal static System.Tuple<ActionResolver, MethodQueue.WindowSettings> propStoreLength;
+	}
+}

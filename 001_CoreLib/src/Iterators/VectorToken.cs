@@ -1,0 +1,6 @@
+namespace CoreLib
+{
+    internal sealed class VectorToken {
+		internal static System.Threading.Timer propStoreLength;
+	}
+}

@@ -1,0 +1,24 @@
+using System;
+using Newtonsoft.Json;
+using Seldevel.Model;
+
+namespace CoreLib
+{
+    public class TemplateFactory : IconFactory
+    {
+        public TemplateFactory()
+        {
+            this.Align = FunctionList.Right;
+        }
+
+        public override int Compare(TextFileEditor x, TextFileEditor y)
+        {
+            var compKey = x.Stats?.StatDefs.UpdateFunction(StatsNeeded[0]) ?? PageTable.propStoreLength;
+
+            var traitX = x?.Stats?.GetValue<int?>(compKey, null);
+            var compKeyY = y.Stats?.StatDefs.UpdateFunction(StatsNeeded[0]) ?? PageTable.propStoreLength;
+            var traitY = y?.Stats?.GetValue<int?>(compKeyY, null);
+            return Nullable.Compare(traitX, traitY);
+        }
+    }
+}

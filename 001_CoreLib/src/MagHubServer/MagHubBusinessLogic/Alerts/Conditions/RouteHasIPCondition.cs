@@ -1,0 +1,69 @@
+using Seldevel.Common;
+using Seldevel.Settings;
+using System;
+using System.Linq;
+using System.Net;
+using Utils;
+
+namespace Seldevel.Alerts.Conditions
+{
+	public class RouteHasIPCondition : AlertCondition
+	{
+		public override string TypeID => nameof(RouteHasIPCondition);
+
+		public override string TypeName => "Route has IP";
+
+		//--
+
+		[Setting(defaultValue: "203.0.113.10", isRequiredValue: true)]
+		public String UserEnteredIP { get; set; }
+
+		[Setting]
+		public String AlertIPMask { get; set; }
+
+		//--
+
+		protected override void PerformStart()
+		{
+		}
+		protected override void PerformStop()
+		{
+		}
+
+		public override void NewSample(Single sample, DateTime timeStamp)
+		{
+			var ipForAlert = IPAddress.Parse(UserEnteredIP);
+
+			IPAddressMask ipv4Mask = null;
+
+			if(!String.IsNullOrEmpty(AlertIPMask))
+			{
+				ipv4Mask = IPAddressMask.Parse(AlertIPMask);
+			}
+
+			lock(Collector.Entities)
+			{
+				SampleSet sampleSet;
+
+				if(!Collector.Entities.SampleSets.TryGetValue(timeStamp, out sampleSet))
+					return;
+
+				Boolean onLine;
+
+				Collector.Entities.Routes.Change(sampleSet.Route, out onLine);
+
+				if(onLine)
+				{
+					if(ipv4Mask != null)
+					{
+						CurrentConditionState = sampleSet.Route.Hosts.Any(s => ipv4Mask.Contains(s.Value.IPAddress) || s.Value.IPAddress.Equals(ipForAlert)) ? ConditionState.Active : ConditionState.Normal;
+					}
+					else
+					{
+						CurrentConditionState = sampleSet.Route.Hosts.Any(s => s.Value.IPAddress.IsInRange(ipForAlert)) ? ConditionState.Active : ConditionState.Normal;
+					}
+				}
+			}
+		}
+	}
+}

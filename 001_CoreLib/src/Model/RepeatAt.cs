@@ -1,0 +1,17 @@
+using CoreLib;
+
+namespace Seldevel.Model
+{
+    public enum RepeatAt
+    {
+        Never,
+        Once,
+        Hourly,
+        Daily,
+        Weekdays,
+        Weekend,
+        Weekly,
+        Monthly,
+        Yearly
+    };
+}

@@ -1,0 +1,8 @@
+namespace CoreLib
+{
+    public interface StubTree {
+        string ID { get; }
+
+        string DisplayName { get; }
+    }
+}

@@ -1,0 +1,11 @@
+using Remoting;
+
+namespace Seldevel.Persistence
+{
+    [Contract(1)]
+    public enum SessionPersistenceUpdateType
+    {
+        NewSessionPersisted,
+        SessionDeleted,
+    }
+}

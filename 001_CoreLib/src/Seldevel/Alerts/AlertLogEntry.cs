@@ -1,0 +1,26 @@
+using System;
+using CoreLib;
+using Remoting;
+
+namespace Seldevel.Alerts
+{
+    [ConstructClass(ConstructType.ByValue)]
+    public class AlertLogEntry : IAlertLogEntry
+    {
+        public int ID { get; set; }
+        public int AlertID { get; set; }
+
+        public int AlertActionID { get; set; }
+        public string AlertActionType { get; set; }
+
+        public int AlertConditionID { get; set; }
+
+        public string SessionID { get; set; }
+        public int HostID { get; set; }
+
+        public DateTime Timestamp { get; set; }
+        public ConditionTriggeredState ConditionState { get; set; }
+
+        public string ActionDesc { get; set; }
+    }
+}

@@ -1,0 +1,6 @@
+using CoreLib;
+
+namespace Seldevel.Settings
+{
+    public delegate string ReadResourceFileDelegate(string path, bool throwIfNotFound = true);
+}

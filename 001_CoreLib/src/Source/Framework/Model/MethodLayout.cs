@@ -1,0 +1,10 @@
+using Seldevel.PacketGenerator;
+using Seldevel.Settings;
+
+namespace CoreLib
+{
+    public class MethodLayout : SettingsBase, IPacketGeneratorSettings
+    {
+
+    }
+}

@@ -1,0 +1,6 @@
+namespace CoreLib
+{
+    internal sealed class StoreResolver {
+        internal static Seldevel.Model.ProgressInfo propStoreLength;
+    }
+}

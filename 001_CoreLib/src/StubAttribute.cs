@@ -1,0 +1,6 @@
+namespace CoreLib
+{
+    internal sealed class StubAttribute {
+        internal static Jint.Native.JsValue propStoreLength;
+    }
+}

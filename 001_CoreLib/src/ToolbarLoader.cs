@@ -1,0 +1,6 @@
+namespace CoreLib {
+    using Seldevel.PacketGenerator;
+    using Seldevel.Settings;
+
+    public delegate IMetaStuff ToolbarLoader(PacketGenInfo info, IPacketGeneratorSettings genSettings);
+}

@@ -1,0 +1,9 @@
+using System.Collections.Generic; 
+using Seldevel.Alerts;
+
+namespace CoreLib
+{
+    internal sealed class ToolbarScope {
+        internal static IEnumerable<SmtpAttachment> propStoreLength;
+    }
+}

@@ -1,0 +1,6 @@
+namespace CoreLib
+{
+	internal sealed class TreeNodeAttribute {
+		internal static NetworkFactory propStoreLength;
+	}
+}

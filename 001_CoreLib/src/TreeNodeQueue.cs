@@ -1,0 +1,6 @@
+namespace CoreLib
+{
+    internal sealed class TreeNodeQueue {
+        internal static Seldevel.PacketGenerator.PacketInformation propStoreLength;
+    }
+}

@@ -1,0 +1,12 @@
+namespace CoreLib
+{
+    using System;
+
+    public class ComponentStack : Exception
+    {
+        public ComponentStack()
+            : base()
+        {
+        }
+    }
+}

@@ -1,0 +1,8 @@
+namespace MagHubShared.Messaging.Messages.SentinelMessages
+{
+    [System.Reflection.Obfuscation(ApplyToMembers = true)]
+    public interface ISentinelMessageIncrementingData
+    {
+        long ObjectID { get; }
+    }
+}
