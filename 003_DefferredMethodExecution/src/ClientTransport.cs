@@ -8,6 +8,7 @@ namespace Remoting
         Connected,
         GracefullyDisconnected,
         ForcefullyDisconnected,
+        Disconnected = GracefullyDisconnected,
     }
 
     /// <summary>

@@ -37,3 +37,21 @@ namespace Remoting
 
     }
 }
+
+namespace Remoting
+{
+    /// <summary>A client as the server sees it.</summary>
+    public class ClientInfo
+    {
+        static int _lastID;
+
+        public int ID { get; }
+        public System.Net.EndPoint EndPoint { get; set; }
+        public int NegotiatedAPI { get; set; }
+
+        public ClientInfo()
+        {
+            ID = System.Threading.Interlocked.Increment(ref _lastID);
+        }
+    }
+}

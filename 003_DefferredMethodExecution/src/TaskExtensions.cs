@@ -23,4 +23,22 @@ namespace Remoting
             return getResult(task);
         }
     }
+
+    public static class GuidExtensions
+    {
+        const string Digits = "0123456789ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz";
+
+        /// <summary>The GUID's 128 bits written in base 62.</summary>
+        public static string ToBase62(this Guid guid)
+        {
+            var value = new System.Numerics.BigInteger(guid.ToByteArray(), isUnsigned: true);
+            var text = new System.Text.StringBuilder();
+            do
+            {
+                text.Insert(0, Digits[(int)(value % 62)]);
+                value /= 62;
+            } while (value > 0);
+            return text.ToString();
+        }
+    }
 }

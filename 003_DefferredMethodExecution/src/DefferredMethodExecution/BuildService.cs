@@ -298,6 +298,15 @@ namespace Remoting
             return memberName;
         }
 
+        public delegate TResult RefFunc<T, TResult>(ref T item);
+
+        /// <summary>The name of the method that <paramref name="member"/> picks from this object, e.g. <c>(ref Proxy x) => x.GetStatus</c>.</summary>
+        public string GetMemberName<T>(RefFunc<T, Delegate> member)
+        {
+            T self = (T)(object)this;
+            return member(ref self).Method.Name;
+        }
+
         public virtual void Dispose()
         {
             if(!IsDisposed)

@@ -24,4 +24,10 @@ namespace Remoting
             UnknownTypeName = typeName;
         }
     }
+
+    /// <summary>The service refused this client (handshake) or cannot be reached.</summary>
+    public class RemotingAccessException : Exception
+    {
+        public RemotingAccessException(string message) : base(message) { }
+    }
 }
