@@ -151,13 +151,13 @@ namespace CoreLib
             {
                 if (propStoreLength.ID == 0)
                 {
-		            var cmdNew = @"INSERT INTO AlertActions(`Name`, `ConfigData`, `ActionType`)
-					VALUES(@Name, @ConfigData, @ActionType)";
+		            var cmdNew = @"INSERT INTO AlertActions(`Name`, `ConfigData`, `ActionType`, `StateTrigger`)
+					VALUES(@Name, @ConfigData, @ActionType, @StateTrigger)";
                     aspect.CommandText = cmdNew;
                 }
                 else
                 {
-		            var proceedVersionUpdate = @"UPDATE AlertActions SET `Name` = @Name, `ConfigData` = @ConfigData, `ActionType` = @ActionType WHERE `ID` = @ID";
+		            var proceedVersionUpdate = @"UPDATE AlertActions SET `Name` = @Name, `ConfigData` = @ConfigData, `ActionType` = @ActionType, `StateTrigger` = @StateTrigger WHERE `ID` = @ID";
                     aspect.CommandText = proceedVersionUpdate;
                     aspect.Parameters.AddWithValue("@ID", propStoreLength.ID);
                 }

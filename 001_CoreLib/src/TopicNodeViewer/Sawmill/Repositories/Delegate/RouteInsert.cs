@@ -14,12 +14,12 @@ namespace Seldevel.Persistence
         public SqliteParameter PopularityParam { get; set; }
         public SqliteParameter RouteIDParam { get; set; }
 
-        protected override string JoinDisk => "INSERT INTO Routes (StartPageScopeSampleSetHostCountID, StartSampleTimeEnd, EndSampleTimeEnd) SELECT PageScopeSampleSetHostCountID AS StartPageScopeSampleSetHostCountID, @SessionDbID, @HostDbID FROM Hosts WHERE ID=@SessionDbID; UPDATE HostCount SET UpdateNumber = @UpdateNumber; SELECT RouteID = last_insert_rowid()";
+        protected override string JoinDisk => "INSERT INTO Routes (Session, Popularity, RouteID) VALUES (@Session, @Popularity, @RouteID)";
 
         protected override void RemoveAspect()
         {
-            SessionParam = this.Allocate("@StartDate", DbType.Int32);
-            PopularityParam = this.Allocate("@EndDate", DbType.Int32);
+            SessionParam = this.Allocate("@Session", DbType.Int32);
+            PopularityParam = this.Allocate("@Popularity", DbType.Int32);
             RouteIDParam = this.Allocate("@RouteID", DbType.Int64);
         }
     }

@@ -15,7 +15,7 @@ namespace CoreLib
         public SqliteParameter SessionDbIDParam { get; set; }
         public SqliteParameter HostDbIDParam { get; set; }
 
-        protected override string JoinDisk => "SELECT SqliteTables.name, SqliteColumns.cid, SqliteColumns.name, SqliteColumns.type, SqliteColumns.pk FROM SqliteTables LEFT JOIN SqliteColumns ON SqliteTables.name=SqliteColumns.tbl_name WHERE SqliteTables.type = 'table' AND SqliteTables.tbl_name NOT LIKE 'sqlite_%';BEGIN TRANSACTION; CREATE TABLE Test3 (ID number NOT NULL, SessionDbID number NOT NULL, HostDbID number NOT NULL)";
+        protected override string JoinDisk => "SELECT LatencyAverage, LatencyMinimum, LatencyMaximum, SentCount, LostCount, HostDbID, Jitter, HasStartStop, HasNonParticipating, Timestamp FROM IPMetrics WHERE SessionDbID = @SessionDbID AND HostDbID = @HostDbID AND Timestamp >= @StartDate AND Timestamp <= @EndDate ORDER BY Timestamp";
 
         protected override void RemoveAspect()
         {

@@ -13,12 +13,12 @@ namespace CoreLib
 
         public SqliteParameter RouteIDParam { get; set; }
 
-        protected override string JoinDisk => "INSERT INTO HostHop (EventTime, HostHopID, FromRouteHostID, ToRouteHostID, EventTypeID, Hops, Latency) VALUES(datetime('now'), @HostHopID, @FromRouteHostID, @ToRouteHostID, @EventTypeID, @Hops, @Latency)";
+        protected override string JoinDisk => "UPDATE Routes SET RouteID = @RouteID WHERE ID = @ID";
 
         protected override void RemoveAspect()
         {
-            IDParam = this.Allocate("@RouteID", DbType.Int32);
-            RouteIDParam = this.Allocate("@RouteHostID", DbType.Int32);
+            IDParam = this.Allocate("@ID", DbType.Int32);
+            RouteIDParam = this.Allocate("@RouteID", DbType.Int32);
         }
     }
 }

@@ -14,14 +14,13 @@ namespace CoreLib
         public SqliteParameter HostParam { get; set; }
         public SqliteParameter HopParam { get; set; }
 
-        protected override string JoinDisk => @"SELECT ID, TotalVisitedCount, LastVisitedDate, FromHost, ToHost, Hops, Latency FROM Routes
-WHERE ID = @RouteID";
+        protected override string JoinDisk => "INSERT INTO RouteHosts (Route, Host, Hop) VALUES (@Route, @Host, @Hop)";
 
         protected override void RemoveAspect()
         {
-            RouteParam = this.Allocate("@RouteID", DbType.Int32);
-            HostParam = this.Allocate("@RouteHostID", DbType.Int32);
-            HopParam = this.Allocate("@RouteHopID", DbType.Int32);
+            RouteParam = this.Allocate("@Route", DbType.Int32);
+            HostParam = this.Allocate("@Host", DbType.Int32);
+            HopParam = this.Allocate("@Hop", DbType.Int32);
         }
     }
 }

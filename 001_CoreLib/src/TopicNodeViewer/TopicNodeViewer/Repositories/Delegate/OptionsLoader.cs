@@ -18,15 +18,15 @@ namespace CoreLib
 
         public SqliteParameter UpdateNumber { get; set;  }
 
-        protected override string JoinDisk => "INSERT INTO Hosts (RouteHostID, IP, DNS, HostDescription) VALUES(@RouteHostID, @IP, @DNS, @HostDescription); UPDATE HostCount SET HostCount.UpdateNumber = @UpdateNumber";
+        protected override string JoinDisk => "UPDATE Hosts SET IP = @IP, DNS = @DNS, Description = @Description, HostID = @HostID, UpdateNumber = @UpdateNumber WHERE ID = @ID";
 
         protected override void RemoveAspect()
         {
-            IDParam = this.Allocate("@RouteID", DbType.Int32);
+            IDParam = this.Allocate("@ID", DbType.Int32);
             IPParam = this.Allocate("@IP", DbType.String);
             DNSParam = this.Allocate("@DNS", DbType.String);
-            DescriptionParam = this.Allocate("@HostDescription", DbType.String);
-            HostIDParam = this.Allocate("@RouteHostID", DbType.Int32);
+            DescriptionParam = this.Allocate("@Description", DbType.String);
+            HostIDParam = this.Allocate("@HostID", DbType.Int32);
             UpdateNumber = this.Allocate("@UpdateNumber", DbType.Int64);
         }
     }

@@ -13,11 +13,11 @@ namespace CoreLib
 
         public SqliteParameter LastHubSampleSetIDParam { get; set; }
 
-        protected override string JoinDisk => "INSERT INTO Routes (RouteID, LastHubSampleSetID) VALUES (@RouteID, @LastHubSampleSetID)";
+        protected override string JoinDisk => "UPDATE Sessions SET LastHubSampleSetID = @LastHubSampleSetID WHERE ID = @ID";
 
         protected override void RemoveAspect()
         {
-            IDParam = this.Allocate("@RouteID", DbType.Int64);
+            IDParam = this.Allocate("@ID", DbType.Int64);
             LastHubSampleSetIDParam = this.Allocate("@LastHubSampleSetID", DbType.Int64);
         }
     }

@@ -12,12 +12,6 @@ namespace CoreLib
 
         public SqliteParameter RouteIDParam { get; set; }
 
-        protected override string JoinDisk => @"SELECT Routes.ID, Routes.TotalVisitedCount, Routes.LastVisitedDate, FromHost.DNS AS FromHostDNS, ToHost.DNS AS ToHostDNS, Routes.Hops, Routes.Latency,
-
-                FROM Routes
-                INNER JOIN Hosts AS FromHost ON Routes.FromHost = FromHost.Id
-                INNER Hosts AS ToHost on Routes.ToHost = ToHost.Id
-
-                WHERE Routes.ID = @RouteID";
+        protected override string JoinDisk => "SELECT ID, Popularity, RouteID FROM Routes WHERE Session = @Session AND RouteID = @RouteID";
     }
 }

@@ -13,12 +13,12 @@ namespace CoreLib
 
         public SqliteParameter PopularityParam { get; set; }
 
-        protected override string JoinDisk => "UPDATE Hosts SET TotalVisitedCount = TotalVisitedCount + 1, LastVisitedDate = datetime('now') WHERE ID = @ID";
+        protected override string JoinDisk => "UPDATE Routes SET Popularity = @Popularity WHERE ID = @ID";
 
         protected override void RemoveAspect()
         {
             IDParam = this.Allocate("@ID", DbType.Int32);
-            PopularityParam = this.Allocate("@Status", DbType.Int32);
+            PopularityParam = this.Allocate("@Popularity", DbType.Int32);
         }
     }
 }
