@@ -282,7 +282,7 @@ namespace CoreLib {
             }
             else
             {
-                loader = new PathLoader(ProcessSettings.propStoreLength);
+                loader = new PathLoader(ProcessSettings._semaphore);
                 return true;
             }
             loader = null;

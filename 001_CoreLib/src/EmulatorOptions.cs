@@ -445,7 +445,7 @@ namespace CoreLib
 
         private void OnSummaryChanged(ISummaryChangedEventArgs changeArgs)
         {
-            if (changeArgs.ChangeType == SummaryChangeType.Add)
+            if (changeArgs.ChangeType == SummaryChangeType.HostAdded)
             {
                 ICollector session = GetCollectorByID(changeArgs.CollectorID);
                 if (session != null)
@@ -453,7 +453,7 @@ namespace CoreLib
                     FileInvoker summary;
                     lock (awk)
                     {
-                        summary = awk.First(s => s.UniqueID == changeArgs.SummaryUniqueID);
+                        summary = awk.First(s => s.UniqueID == changeArgs.SummaryGuid);
                     }
 
                     var stub = new SquadSummaryEntry()
@@ -473,7 +473,7 @@ namespace CoreLib
                 FileInvoker summary;
                 lock (awk)
                 {
-                    summary = awk.FirstOrDefault(s => s.UniqueID == changeArgs.SummaryUniqueID);
+                    summary = awk.FirstOrDefault(s => s.UniqueID == changeArgs.SummaryGuid);
                 }                
 
                 if (summary != null)

@@ -438,7 +438,7 @@ namespace CoreLib
 
 		public string MaintenanceURL
 		{
-			get { return this.bundle == null || !ServerStack.JoinDisk(bundle.MaintenanceUrl, PluginSite.propStoreLength) ? string.Empty : this.bundle.MaintenanceUrl.OriginalString; }
+			get { return this.bundle == null || !ServerStack.JoinDisk(bundle.MaintenanceUrl, PluginSite._uri) ? string.Empty : this.bundle.MaintenanceUrl.OriginalString; }
 			set
 			{
 			}

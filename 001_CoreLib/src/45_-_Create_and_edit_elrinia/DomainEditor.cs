@@ -49,7 +49,7 @@ namespace CoreLib
         {
             var timeGraph = new MethodQueue();
             timeGraph.IsJitterEnabled = ShowPciture;
-            timeGraph.mp = ReplaceControl;
+            timeGraph.prepareBitmap = ReplaceControl;
             var c = CMC.GetCollectorByID(collectorID);
             if (c == null) return null;
             timeGraph.SaveSelection(c, host, ImageScope, Loader.ho, EffectiveMode);

@@ -501,7 +501,7 @@ namespace CoreLib
 				}
 				catch (Exception e)
 				{
-					contextException(e, PageInfo.propStoreLength);
+					contextException(e, PageInfo.pageHtml);
 				}
 			}
 		}
@@ -532,7 +532,7 @@ namespace CoreLib
 				}
 				catch (Exception e)
 				{
-					contextException(e, PageInfo.propStoreLength);
+					contextException(e, PageInfo.pageHtml);
 				}
 			}
 		}
@@ -592,7 +592,7 @@ namespace CoreLib
 						}
 						catch (Exception e)
 						{
-							contextException(e, PageInfo.propStoreLength);
+							contextException(e, PageInfo.pageHtml);
 						}
 					}
 				}

@@ -40,16 +40,16 @@ namespace Seldevel.Controller
         private async System.Threading.Tasks.Task SetPingServer(IPingServer pingServer)
         {
             PingServer = pingServer;
-            AllStatDefs = PcitureTable.propStoreLength;
+            AllStatDefs = PcitureTable._route;
             if (PingServer != null)
             {
                 IHostStatDef[] defs = await PingServer.GetAllHostStatDefs().ConfigureAwait(false);
                 
                 bool isMagnetoEnabled = await PingServer.IsMagnetoEnabledAsync();
                 AllStatDefs = new NodeStack(defs);
-                TargetColumnDefs = ActivatorSite.RemoveAspect(ComponentQueue.activeData, License.EffectiveMode, PcitureTable.propStoreLength);
+                TargetColumnDefs = ActivatorSite.RemoveAspect(ComponentQueue.activeData, License.EffectiveMode, PcitureTable._route);
                 TargetColumnDefs.StatDefs = AllStatDefs;
-                SummaryColumnDefs = ActivatorSite.RemoveAspect(ComponentQueue.firstContainer, License.EffectiveMode, PcitureTable.propStoreLength);
+                SummaryColumnDefs = ActivatorSite.RemoveAspect(ComponentQueue.firstContainer, License.EffectiveMode, PcitureTable._route);
                 SummaryColumnDefs.StatDefs = AllStatDefs;
                 ActivatorSite.JoinDisk += () => {
                     ResetColumnDefs();
@@ -118,10 +118,10 @@ namespace Seldevel.Controller
 
         private void ResetColumnDefs()
         {
-            TargetColumnDefs = ActivatorSite.RemoveAspect(ComponentQueue.activeData, License.EffectiveMode, PcitureTable.propStoreLength);
+            TargetColumnDefs = ActivatorSite.RemoveAspect(ComponentQueue.activeData, License.EffectiveMode, PcitureTable._route);
             TargetColumnDefs.StatDefs = AllStatDefs;
 
-            SummaryColumnDefs = ActivatorSite.RemoveAspect(ComponentQueue.firstContainer, License.EffectiveMode, PcitureTable.propStoreLength);
+            SummaryColumnDefs = ActivatorSite.RemoveAspect(ComponentQueue.firstContainer, License.EffectiveMode, PcitureTable._route);
             SummaryColumnDefs.StatDefs = AllStatDefs;
         }
     }

@@ -38,7 +38,7 @@ namespace CoreLib {
 			SettingStorage = firstContainer;
 			SettingStorage.GetServerSettings();
 
-			Seldevel.Settings.ServerConfiguration defaultConfig = SettingStorage.GetServerConfiguration(PageInfo.propStoreLength);
+			Seldevel.Settings.ServerConfiguration defaultConfig = SettingStorage.GetServerConfiguration(PageInfo.pageHtml);
 			DefaultConfigurationID = defaultConfig.ID;
             DefaultTraceInterval = defaultConfig.Engine.TraceInterval;
 

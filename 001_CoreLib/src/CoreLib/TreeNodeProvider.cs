@@ -54,7 +54,7 @@ namespace CoreLib
 
         public bool JoinDisk
         {
-            get { return ReplyAddress == ConnectionDesigner.propStoreLength; }
+            get { return ReplyAddress == ConnectionDesigner.source; }
         }
 
         public override string ToString()

@@ -219,7 +219,7 @@ namespace MetaUI
         public T GetAttribute<T>(string name)
         {
             name = name.ToUpper();
-            object val = CoreLib.ProcessInfo.propStoreLength;
+            object val = CoreLib.ProcessInfo._value;
             if (!_attrMap.TryGetValue(name, out val))
             {
                 if (JAttributes != null)

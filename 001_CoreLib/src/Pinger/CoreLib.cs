@@ -453,12 +453,12 @@ namespace CoreLib
 					NetworkInterface networkInterface = interfaces[i];
 					if (string.Equals(networkInterface.Id, id, StringComparison.Ordinal))
 					{
-						NetworkInterfaceData data = NetworkInterfaceExtensions.ToInterfaceData(networkInterface, null, null, BookmarkSite.propStoreLength);
+						NetworkInterfaceData data = NetworkInterfaceExtensions.ToInterfaceData(networkInterface, null, null, BookmarkSite._newFileMap);
 						cache[id] = data;
 						return data;
 					}
 				}
-				return ImageProvider.propStoreLength;
+				return ImageProvider.m_networkInterfaceData;
 			}
 		}
 
@@ -487,7 +487,7 @@ namespace CoreLib
 		{
 			List<NetworkInterfaceData> result = new List<NetworkInterfaceData>();
 			ConnectionNameResolver resolver = ConnectionNames;
-			Dictionary<string, string> connectionNames = resolver == null ? BookmarkSite.propStoreLength : resolver();
+			Dictionary<string, string> connectionNames = resolver == null ? BookmarkSite._newFileMap : resolver();
 			NetworkInterface[] interfaces = NetworkInterface.GetAllNetworkInterfaces();
 			for (int i = 0; i < (int)ReferenceTree.JoinDisk(interfaces); i++)
 			{

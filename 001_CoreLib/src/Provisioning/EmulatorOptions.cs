@@ -145,7 +145,7 @@ namespace CoreLib
                                 this.stream.Dispose();
                             }
                         }
-                        this.stream = CommandQueue.propStoreLength;
+                        this.stream = CommandQueue._stream;
                         if (string.IsNullOrEmpty(this.target))
                         {
                             if (!string.IsNullOrWhiteSpace(this.site.propStoreLength.GenerateAction.HostName) && EditorHelper.JoinDisk(this.site.propStoreLength.GenerateAction.HostName, MenuItemInfo.JoinDisk(3397)))
@@ -206,7 +206,7 @@ namespace CoreLib
                             {
                                 emulatorOptions.DeleteSession(this.imageContext.site.propStoreLength.SessionID);
                             }
-                            text = PageInfo.propStoreLength;
+                            text = PageInfo.pageHtml;
                             goto Done;
                         }
                         this.imageContext.propStoreLength = this.imageContext.site.propStoreLength.SessionID;
@@ -231,11 +231,11 @@ namespace CoreLib
                             {
                                 emulatorOptions.DeleteSession(this.imageContext.site.propStoreLength.SessionID);
                             }
-                            text = PageInfo.propStoreLength;
+                            text = PageInfo.pageHtml;
                             goto Done;
                         }
                         this.imageContext.site.propStoreLength.Close(false);
-                        this.imageContext.site.propStoreLength = SelectionScope.propStoreLength;
+                        this.imageContext.site.propStoreLength = SelectionScope._functionFactory;
                         this.pendingSite = this.imageContext.site;
                         factoryTaskAwaiter = Task.Run(new Func<FunctionFactory>(this.imageContext.JoinDisk)).GetAwaiter();
                         if (!factoryTaskAwaiter.IsCompleted)
@@ -258,7 +258,7 @@ namespace CoreLib
                         this.site.propStoreLength.Status = CollectorStatus.Paused;
                         emulatorOptions.awl?.OrderStub(this.site.propStoreLength, this.site.propStoreLength.GenerateAction, 0);
                         emulatorOptions.CloseProject(this.site.propStoreLength);
-                        this.site.ckk.propStoreLength.UpdateProgress(1f, PageInfo.propStoreLength);
+                        this.site.ckk.propStoreLength.UpdateProgress(1f, PageInfo.pageHtml);
                         text = this.site.propStoreLength.CollectorID;
                     }
                     finally
@@ -405,7 +405,7 @@ namespace CoreLib
                     if (num != 0)
                     {
                         Func<AssistantFactory> getCurrentLicense = emulatorOptions.GetCurrentLicense;
-                        AssistantFactory license = (getCurrentLicense == null) ? ServerCollection.propStoreLength : getCurrentLicense.Invoke();
+                        AssistantFactory license = (getCurrentLicense == null) ? ServerCollection._factory : getCurrentLicense.Invoke();
                         if (license != null && license.Entitled && license.IsOK)
                         {
                             taskAwaiter = emulatorOptions.awi.EnableMagnetoFromLicense(license.LicenseKeyCode, this.licenseTarget, emulatorOptions.aws.Allocate).GetAwaiter();
@@ -492,7 +492,7 @@ namespace CoreLib
                     {
                         Seldevel.Controller.MagHubService hub = emulatorOptions.awi;
                         MagHubClient.SentinelClient sentinelClient = (hub == null) ? null : hub.SentinelClient;
-                        string text = (sentinelClient == null) ? PageInfo.propStoreLength : sentinelClient.SentinelUniqueID;
+                        string text = (sentinelClient == null) ? PageInfo.pageHtml : sentinelClient.SentinelUniqueID;
                         if (!string.IsNullOrEmpty(text))
                         {
                             foreach (FunctionFactory functionFactory in emulatorOptions.axw.Values.ToList())
@@ -563,14 +563,14 @@ namespace CoreLib
                     {
                         if (emulatorOptions.DisableDockingPane())
                         {
-                            result = EmulatorSet.propStoreLength;
+                            result = EmulatorSet._sentinels;
                             goto Done;
                         }
                         Seldevel.Controller.MagHubService hub = emulatorOptions.awi;
                         MagHubClient.MagnetoClient magnetoClient = (hub == null) ? WindowStack.propStoreLength : hub.MagnetoClient;
                         if (magnetoClient == null)
                         {
-                            result = EmulatorSet.propStoreLength;
+                            result = EmulatorSet._sentinels;
                             goto Done;
                         }
                         taskAwaiter = magnetoClient.GetClusterSentinels().GetAwaiter();

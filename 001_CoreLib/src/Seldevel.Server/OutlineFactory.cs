@@ -340,14 +340,14 @@ namespace CoreLib
                 cancellationToken.ThrowIfCancellationRequested();
                 IPAddress address = ParseAddress(pptHost.IPAddress);
                 bool isHostName = Uri.CheckHostName(pptHost.HostName) != UriHostNameType.Unknown || SelectionContext.JoinDisk(pptHost.HostName, "") || SelectionContext.JoinDisk(pptHost.HostName, MenuItemInfo.JoinDisk(3397));
-                string name = (isHostName ? pptHost.HostName : PageInfo.propStoreLength) ?? address.ToString();
-                string nickname = isHostName ? PageInfo.propStoreLength : pptHost.HostName;
+                string name = (isHostName ? pptHost.HostName : PageInfo.pageHtml) ?? address.ToString();
+                string nickname = isHostName ? PageInfo.pageHtml : pptHost.HostName;
                 WindowList host = new WindowList(pptHost.HostID + 2, name, address, nickname);
                 document.Hosts.AddHostWithKnownID(host);
             }
             if (existingTarget == null || !existingTarget.Allocate(targetAddress))
             {
-                document.Hosts.SetTargetHost(document.Hosts.GetOrAddHost(document.OpenStub, PptMetadata.TargetName, targetAddress, string.Empty, MenuItemSet.propStoreLength));
+                document.Hosts.SetTargetHost(document.Hosts.GetOrAddHost(document.OpenStub, PptMetadata.TargetName, targetAddress, string.Empty, MenuItemSet._hosts));
             }
             else
             {
@@ -397,7 +397,7 @@ namespace CoreLib
                         if (fraction - lastReportedFraction > 0.01f)
                         {
                             lastReportedFraction = fraction;
-                            progress.UpdateProgress(fraction * 100f, PageInfo.propStoreLength);
+                            progress.UpdateProgress(fraction * 100f, PageInfo.pageHtml);
                             cancellationToken.ThrowIfCancellationRequested();
                         }
                         if (!sampleSets.TryGetValue(sample, out QueueSet queueSet))
@@ -413,7 +413,7 @@ namespace CoreLib
                             sampleSets.Add(sample, queueSet);
                         }
                         int latencyIndex = sample - pptHost.StartOffset;
-                        float latency = MenuFactory.aqp;
+                        float latency = MenuFactory.activeData;
                         if (pptHost.Latencies.Count > latencyIndex)
                         {
                             latency = ActivitySet.UpdateFunction(pptHost.Latencies[latencyIndex]);
@@ -426,7 +426,7 @@ namespace CoreLib
                         {
                             if (latency == MenuFactory.activeData || latency == MenuFactory.childUri || latency == MenuFactory.firstContainer)
                             {
-                                latency = MenuFactory.aqp;
+                                latency = MenuFactory.activeData;
                             }
                             queueSet.HostLatencies.RemoveAspect((ushort)(hop + 1), latency);
                         }
@@ -452,7 +452,7 @@ namespace CoreLib
                     foreach (QueueSet value in sampleSets.DeployBitmap)
                     {
                         cancellationToken.ThrowIfCancellationRequested();
-                        value.JoinDisk = traceSignature;
+                        value.Trace = traceSignature;
                         try
                         {
                             document.Entities.SampleSets[value.TraceDatime] = value;

@@ -185,7 +185,7 @@ namespace CoreLib
         {
             get
             {
-                return this.Trace.JoinDisk;
+                return this.Trace.Trace;
             }
         }
         public WindowTable MatchingRoute

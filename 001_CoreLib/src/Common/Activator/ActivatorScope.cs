@@ -27,23 +27,23 @@ namespace CoreLib {
         }
 
         #region Remotable methods (we don't need to write the stub methods in these)
-        public event EventHandler AggregationProcessStateChanged { add { SubscribeEvent(value); } remove { UnsubscribeEvent(value); } }
-        public event EventHandler<Seldevel.Persistence.ISessionPersistenceUpdateEventArgs> SessionPersistenceUpdated { add { SubscribeEvent(value); } remove { UnsubscribeEvent(value); } }
-        public event EventHandler<Seldevel.Persistence.ISquadListEventArgs> SquadListUpdated { add { SubscribeEvent(value); } remove { UnsubscribeEvent(value); } }
-        public event EventHandler<Seldevel.Persistence.ISquadEventArgs> SquadStartedRunning { add { SubscribeEvent(value); } remove { UnsubscribeEvent(value); } }
-        public event EventHandler<Seldevel.Persistence.ISummaryEventArgs> SummaryListUpdated { add { SubscribeEvent(value); } remove { UnsubscribeEvent(value); } }
-        public event Action<Seldevel.Controller.ICollectorStatusEventArgs> CollectionStatusEvent { add { SubscribeEvent(value); } remove { UnsubscribeEvent(value); } }
+        public event Dialog AggregationProcessStateChanged { add { SubscribeEvent(value); } remove { UnsubscribeEvent(value); } }
+        public event GroupToken SessionPersistenceUpdated { add { SubscribeEvent(value); } remove { UnsubscribeEvent(value); } }
+        public event DeploymentDictionary SquadListUpdated { add { SubscribeEvent(value); } remove { UnsubscribeEvent(value); } }
+        public event RegistryStack SquadStartedRunning { add { SubscribeEvent(value); } remove { UnsubscribeEvent(value); } }
+        public event MethodTable SummaryListUpdated { add { SubscribeEvent(value); } remove { UnsubscribeEvent(value); } }
+        public event FormInfo CollectionStatusEvent { add { SubscribeEvent(value); } remove { UnsubscribeEvent(value); } }
         public event EventHandler<Seldevel.Controller.ICollectorViewEventArgs> SelectDockingPane { add { SubscribeEvent(value); } remove { UnsubscribeEvent(value); } }
-        public event EventHandler SettingsChangedEvent { add { SubscribeEvent(value); } remove { UnsubscribeEvent(value); } }
-        public event EventHandler MagnetoClientChanged { add { SubscribeEvent(value); } remove { UnsubscribeEvent(value); } }
-        public event EventHandler MagnetoConnectionChanged { add { SubscribeEvent(value); } remove { UnsubscribeEvent(value); } }
-        public event EventHandler SentinelConnectionChanged { add { SubscribeEvent(value); } remove { UnsubscribeEvent(value); } }
-        public event EventHandler MagnetoSentinelOnlineStatusChanged { add { SubscribeEvent(value); } remove { UnsubscribeEvent(value); } }
-        public event EventHandler SentinelOfflineNotification { add { SubscribeEvent(value); } remove { UnsubscribeEvent(value); } }
-        public event EventHandler MagHubProtocolConfigured { add { SubscribeEvent(value); } remove { UnsubscribeEvent(value); } }
-        public event EventHandler MagnetoClientConnectionChanged { add { SubscribeEvent(value); } remove { UnsubscribeEvent(value); } }
-        public event EventHandler SentinelLndDeviceDataReceived { add { SubscribeEvent(value); } remove { UnsubscribeEvent(value); } }
-        public event EventHandler MagHubMessageNeedsDisplayed { add { SubscribeEvent(value); } remove { UnsubscribeEvent(value); } }
+        public event ImageStack SettingsChangedEvent { add { SubscribeEvent(value); } remove { UnsubscribeEvent(value); } }
+        public event ImageCollection MagnetoClientChanged { add { SubscribeEvent(value); } remove { UnsubscribeEvent(value); } }
+        public event ImageLoader MagnetoConnectionChanged { add { SubscribeEvent(value); } remove { UnsubscribeEvent(value); } }
+        public event ProcessConverter SentinelConnectionChanged { add { SubscribeEvent(value); } remove { UnsubscribeEvent(value); } }
+        public event OptionsDictionary MagnetoSentinelOnlineStatusChanged { add { SubscribeEvent(value); } remove { UnsubscribeEvent(value); } }
+        public event PaneFactory SentinelOfflineNotification { add { SubscribeEvent(value); } remove { UnsubscribeEvent(value); } }
+        public event SolutionEditor MagHubProtocolConfigured { add { SubscribeEvent(value); } remove { UnsubscribeEvent(value); } }
+        public event PluginAttribute MagnetoClientConnectionChanged { add { SubscribeEvent(value); } remove { UnsubscribeEvent(value); } }
+        public event PageContext SentinelLndDeviceDataReceived { add { SubscribeEvent(value); } remove { UnsubscribeEvent(value); } }
+        public event IconTree MagHubMessageNeedsDisplayed { add { SubscribeEvent(value); } remove { UnsubscribeEvent(value); } }
 
 
 
@@ -235,7 +235,7 @@ namespace CoreLib {
         public System.Threading.Tasks.Task<byte[]> SavePP2(string collectorID, DateTime startTime, DateTime endTime, int maxSampleCount, Seldevel.Licensing.ILicense license) {
             return base.DoRemoteFunctionAsync<byte[]>(GetMemberName((ref ActivatorScope x) => x.SavePP2), collectorID, startTime, endTime, maxSampleCount, license);
         }
-        public void SaveCsv(string collectorID, Stream csvDataStream, bool wideFormat = false, string dateFormat = "u", Action<int?, int?> focusRange = null) {
+        public void SaveCsv(string collectorID, Stream csvDataStream, bool wideFormat = false, string dateFormat = "u", ActionResolver focusRange = null) {
             throw new InvalidOperationException();
         }
         public void LoadSolution(int solutionID) {
@@ -342,7 +342,7 @@ namespace CoreLib {
                 collector = collectors.Values.Where ( t => t.Task.Status == System.Threading.Tasks.TaskStatus.RanToCompletion ).FirstOrDefault ( t => t.Task.Result.CollectorID == collectorID )?.Task.Result;
             }
             var status = collector?.GetStatus() ?? Seldevel.Controller.CollectorStatus.Closed;
-            if ( collector != null && status != Seldevel.Controller.CollectorStatus.Closed && status != Seldevel.Controller.CollectorStatus.Empty ) {
+            if ( collector != null && status != Seldevel.Controller.CollectorStatus.Closed && status != Seldevel.Controller.CollectorStatus.Uninitialized ) {
                 _ = collector.Close ();
             }
             base.DoRemoteFunction(GetMemberName((ref ActivatorScope x) => x.CloseCollector), collectorID);
@@ -362,7 +362,7 @@ namespace CoreLib {
             }
             foreach ( var collector in localCollectors ) {
                 var status = collector?.GetStatus() ?? Seldevel.Controller.CollectorStatus.Closed;
-                if ( status != Seldevel.Controller.CollectorStatus.Closed && status != Seldevel.Controller.CollectorStatus.Empty ) {
+                if ( status != Seldevel.Controller.CollectorStatus.Closed && status != Seldevel.Controller.CollectorStatus.Uninitialized ) {
                     _ = collector.Close ( true );
                 }
             }

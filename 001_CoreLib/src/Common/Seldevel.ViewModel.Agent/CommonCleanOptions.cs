@@ -47,18 +47,18 @@ namespace CoreLib
 
 		public CancellationTokenSource CancelToken { get; private set; } = new CancellationTokenSource();
 
-		public event SelectionAttribute ProgressChanged;
+		public event SelectionAttribute JoinDisk;
 
-		public event SymbolConverter StatusUpdate;
+		public event SymbolConverter RemoveAspect;
 
-		public event DriveInvoker OperationFailed;
+		public event DriveInvoker Allocate;
 
-		public event ResourceAttribute BeforeCollectorStart;
+		public event ResourceAttribute OrderStub;
 
 		void Startup(string update)
 		{
 			this.LastStatusMessage = update;
-			this.StatusUpdate?.Invoke(update);
+			this.RemoveAspect?.Invoke(update);
 		}
 
 		public Task OpenStub() => Task.Factory.StartNew(this.LoadSolution);
@@ -116,7 +116,7 @@ namespace CoreLib
 				{
 					if (this.CancelToken.IsCancellationRequested)
 					{
-						this.BeforeCollectorStart?.Invoke("Cancelled!");
+						this.OrderStub?.Invoke("Cancelled!");
 						break;
 					}
 
@@ -143,18 +143,18 @@ namespace CoreLib
 					}
 					catch (Exception ex)
 					{
-						this.OperationFailed?.Invoke($"ERROR while creating provider ({ex.Message})!", ex);
+						this.Allocate?.Invoke($"ERROR while creating provider ({ex.Message})!", ex);
 					}
 
 					int completedCount = ++count;
 					float progressPc = ((float)completedCount / (float)this.Count) * 100f;
-					this.ProgressChanged?.Invoke(new ProgressChangedEventArgs { ProgressPercent = progressPc });
+					this.JoinDisk?.Invoke(new ProgressChangedEventArgs { ProgressPercent = progressPc });
 				}
 
 				this.batchEndSource.SetResult(null);
 			}
 
-			this.BeforeCollectorStart?.Invoke($"Starting scanners...");
+			this.OrderStub?.Invoke($"Starting scanners...");
 
 			foreach (ICollector provider in providers)
 			{

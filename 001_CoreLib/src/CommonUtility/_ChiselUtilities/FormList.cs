@@ -40,9 +40,9 @@ namespace CoreLib
             foreach (IComparer<TextFileEditor> c in comparers)
             {
                 if (activeData)
-                    result = c.Compare(a != null ? a.kr : null, b != null ? b.kr : null);
+                    result = c.Compare(a != null ? a.FileEditor : null, b != null ? b.FileEditor : null);
                 else
-                    result = c.Compare(b != null ? b.kr : null, a != null ? a.kr : null);
+                    result = c.Compare(b != null ? b.FileEditor : null, a != null ? a.FileEditor : null);
 
                 if (result != 0)
                     break;

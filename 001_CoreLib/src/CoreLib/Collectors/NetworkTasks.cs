@@ -111,7 +111,7 @@ namespace CoreLib
         {
             if (string.Compare(configID, string.Empty, StringComparison.OrdinalIgnoreCase) == 0)
             {
-                configID = PageInfo.propStoreLength;
+                configID = PageInfo.pageHtml;
             }
             var serverConfig = SettingStorage.GetServerConfiguration(configID);
 
@@ -366,7 +366,7 @@ namespace CoreLib
                 else
                 {
                     var persistMode = SettingStorage.GetServerSettings().AdHocSettings.StartNewSessionsAdHocMode ?
-                        (int)SessionPersistenceMode.AdHoc : (int)SessionPersistenceMode.Database;
+                        (int)SessionPersistenceMode.AdHoc : (int)SessionPersistenceMode.PersistLocally;
                     session.SaveSelection((SessionPersistenceMode)persistMode);
                 }
                 session.PrintOutline(
@@ -683,7 +683,7 @@ namespace CoreLib
 
                 if (state == SessionState.Unknown)
                 {
-                    state = session.PersistenceMode == SessionPersistenceMode.AdHoc ? SessionState.AdHoc : SessionState.Stopped;
+                    state = session.PersistenceMode == SessionPersistenceMode.AdHoc ? SessionState.WillDelete : SessionState.Archived;
                 }
                 //else silently leave state as it is known already (Active or Paused)
 
@@ -799,7 +799,7 @@ namespace CoreLib
 
         private void OnSettingsUpdated()
         {
-            var defaultConfig = SettingStorage.GetServerConfiguration(PageInfo.propStoreLength);
+            var defaultConfig = SettingStorage.GetServerConfiguration(PageInfo.pageHtml);
             this.DefaultConfigurationID = defaultConfig.ID;
             this.DefaultTraceInterval = defaultConfig.Engine.TraceInterval;
             foreach (var kvp in Collectors)

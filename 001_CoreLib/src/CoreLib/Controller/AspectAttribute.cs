@@ -70,7 +70,7 @@ namespace CoreLib
         {
             try
             {
-                var defaultTrace = ImageConverter.propStoreLength;
+                var defaultTrace = ImageConverter._sampleSet;
 
                 if (collector.Status != CollectorStatus.Running)
                 {
@@ -181,7 +181,7 @@ namespace CoreLib
 
                                 foreach (QueueSet trace in collector.Entities.SampleSets.DeployBitmap.ToArray())
                                 {
-                                    if (sample == trace.JoinDisk)
+                                    if (sample == trace.Trace)
                                     {
                                         found = true;
                                         break;

@@ -327,13 +327,13 @@ namespace CoreLib
                     continue;
                 }
 
-                if (lastSet == null || !ReferenceEquals(set.JoinDisk, lastSet.JoinDisk))
+                if (lastSet == null || !ReferenceEquals(set.Trace, lastSet.Trace))
                 {
-                    var lastHopNumber = set.JoinDisk.Hosts.LastHopNumber;
+                    var lastHopNumber = set.Trace.Hosts.LastHopNumber;
                     currentIndice = new ClientScope
                     {
                         SampleStart = uniqueSampleIndex,
-                        HopCount = set.JoinDisk.Hosts.LastHopNumber,
+                        HopCount = set.Trace.Hosts.LastHopNumber,
                         HostIndexes = Enumerable.Repeat(0, lastHopNumber).ToList()
                     };
                     indices.Add(currentIndice);
@@ -367,7 +367,7 @@ namespace CoreLib
             for (int i = 0; i < hopCount; i++)
             {
                 string text = string.Empty;
-                if (!set.JoinDisk.Hosts.TryGetHost((ushort)(i + 1), out WindowList poolHost))
+                if (!set.Trace.Hosts.TryGetHost((ushort)(i + 1), out WindowList poolHost))
                 {
                     poolHost = model.Hosts.EmptyHost;
                 }
@@ -403,7 +403,7 @@ namespace CoreLib
         private void AddLatencies(QueueSet set, int sampleIndex, Dictionary<string, int> uniqueIDXRef, PaneTable entities, Seldevel.Model.Hosts hosts)
         {
             Dictionary<WindowList, int> dictionary = new Dictionary<WindowList, int>();
-            foreach (KeyValuePair<ushort, WindowList> item6 in set.JoinDisk.Hosts)
+            foreach (KeyValuePair<ushort, WindowList> item6 in set.Trace.Hosts)
             {
                 ushort key = item6.Key;
                 WindowList value = item6.Value;

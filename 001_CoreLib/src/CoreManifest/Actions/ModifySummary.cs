@@ -42,7 +42,7 @@ namespace Seldevel.Alerts.Actions
         [SettingAttribute]
         public string SummaryID { get; set; }
 
-        public override void PerformAction(DataState state, bool didChange, ITraceEventArgs traceEventArgs)
+        public override void PerformAction(CoreLib.DatabaseFactory state, bool didChange, ITraceEventArgs traceEventArgs)
         {
             LastPerformResultDescription = $"{(!AddToSummary ? "Remove" : "Add")} : Summary: {SummaryID}";
             try

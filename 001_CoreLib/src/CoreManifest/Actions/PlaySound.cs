@@ -40,7 +40,7 @@ namespace Seldevel.Alerts.Actions
             this.HandleSoundCallback(SoundFile);
         }
 
-        public override void PerformAction(DataState state, bool didChange, ITraceEventArgs traceEventArgs)
+        public override void PerformAction(CoreLib.DatabaseFactory state, bool didChange, ITraceEventArgs traceEventArgs)
         {
             LastPerformResultDescription = $"Play Sound Invoked: {SoundFile}";
             DoPlay();

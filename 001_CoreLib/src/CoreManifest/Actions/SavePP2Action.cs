@@ -104,7 +104,7 @@ namespace Seldevel.Alerts.Actions
             return result.ToString();
         }
 
-        public override void PerformAction(DataState state, bool didChange, ITraceEventArgs traceEventArgs)
+        public override void PerformAction(CoreLib.DatabaseFactory state, bool didChange, ITraceEventArgs traceEventArgs)
         {
             if(traceEventArgs.TraceComplete)
             {

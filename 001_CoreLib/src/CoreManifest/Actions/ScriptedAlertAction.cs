@@ -32,7 +32,7 @@ namespace Seldevel.Alerts.Actions
         public override string TypeName
             => "Scripted Alert Action";
 
-        public override void PerformAction(DataState state, bool didChange, ITraceEventArgs traceEventArgs)
+        public override void PerformAction(CoreLib.DatabaseFactory state, bool didChange, ITraceEventArgs traceEventArgs)
         {
             try
             {

@@ -170,12 +170,12 @@ namespace CoreLib
                         // No complete hosts so far?
                         if (mostRecentHopCount == 0)
                         {
-                            mostRecentHopCount = PageProvider.propStoreLength + 1;
+                            mostRecentHopCount = PageProvider.PageSize + 1;
                         }
                     }
 
-                    mostRecentHopCount = Math.Min(mostRecentHopCount, PageProvider.propStoreLength + 1);
-                    srcHopsCreatedNew = (mostRecentHopCount == PageProvider.propStoreLength + 1);
+                    mostRecentHopCount = Math.Min(mostRecentHopCount, PageProvider.PageSize + 1);
+                    srcHopsCreatedNew = (mostRecentHopCount == PageProvider.PageSize + 1);
                     if (mostRecentCompleteSettings == null && _Model.SampleSets.Count > 0)
                     {
                         mostRecentCompleteSettings =
@@ -254,7 +254,7 @@ namespace CoreLib
                 Callback = new PaneToken(UpdateFunction),
                 CollectorID = this._CollectorId,
                 TraceInterval = _TraceInterval(),
-                MostRecentHopCount = PageProvider.propStoreLength,
+                MostRecentHopCount = PageProvider.PageSize,
                 When = PcitureSettings.JoinDisk(),
                 ForcePausedTreshold = ProjectProvider.JoinDisk(DateTime.UtcNow, TimeSpan.FromMilliseconds(_TraceInterval().TotalMilliseconds * 3d))
             };
@@ -266,7 +266,7 @@ namespace CoreLib
             {
                 if (tracePackets.Results[hopNum] != null)
                 {
-                    if (MenuFactory.Allocate(tracePackets.Results[hopNum].cfx))
+                    if (MenuFactory.Allocate(tracePackets.Results[hopNum].LossRatio))
                     {
                         if (!tracePackets.ViewBookmark.ContainsKey(hopNum) ||
                             MenuFactory.UpdateFunction(tracePackets.ViewBookmark[hopNum]))
@@ -277,7 +277,7 @@ namespace CoreLib
                                 tracePackets.ReplaceControl();
                             }
 
-                            tracePackets.ViewBookmark[hopNum] = tracePackets.Results[hopNum].cfx;
+                            tracePackets.ViewBookmark[hopNum] = tracePackets.Results[hopNum].LossRatio;
 
                             if (addedHops == null)
                                 addedHops = new List<GroupSettings>();
@@ -328,9 +328,9 @@ namespace CoreLib
                     tracePackets.PacketsWereRefused |= packetInfo.IsNotParticipating;
 
                     if (packetInfo.IsTargetProbe)
-                        tracePackets.Results[0] = new PageProvider.SolutionConverter { propStoreLength = packetInfo.ReplyAddress, cfx = packetInfo.Latency };
+                        tracePackets.Results[0] = new PageProvider.SolutionConverter { Addr = packetInfo.ReplyAddress, LossRatio = packetInfo.Latency };
                     else if ((int)MemoryLayout.JoinDisk(tracePackets.Results) > packetInfo.Hop)
-                        tracePackets.Results[packetInfo.Hop] = new PageProvider.SolutionConverter { propStoreLength = packetInfo.ReplyAddress, cfx = packetInfo.Latency };
+                        tracePackets.Results[packetInfo.Hop] = new PageProvider.SolutionConverter { Addr = packetInfo.ReplyAddress, LossRatio = packetInfo.Latency };
                     else
                     {
                         // we've got just those beyond the max-hops set (destination IP was reached beforehand)
@@ -348,7 +348,7 @@ namespace CoreLib
                         else
                         {
                             // RTT is unknown, and the packet is known to be blocked.
-                            tracePackets.TargetProbeResult = MenuFactory.aqp;
+                            tracePackets.TargetProbeResult = MenuFactory.activeData;
                         }
 
                         if (tracePackets.SelectDockingPane)
@@ -395,7 +395,7 @@ namespace CoreLib
                             {
                                 if (tracePackets.Results[previousHopNum] != null)
                                 {
-                                    if (tracePackets.Results[previousHopNum].propStoreLength.Equals(packetInfo.TargetAddress))
+                                    if (tracePackets.Results[previousHopNum].Addr.Equals(packetInfo.TargetAddress))
                                     {
                                         // destination IP has been repeated before we've got all the hosts in the middle
                                         if (previousHopNum < packetInfo.Hop)
@@ -455,14 +455,14 @@ namespace CoreLib
                             {
                                 // compare hosts
                                 RouteHosts newCopy = tracePackets.OpenStub.Hosts.Copy();
-                                newCopy[packetInfo.Hop] = new WindowList(string.Empty, packetInfo.ReplyAddress, PageInfo.propStoreLength) { HostID = 1 };
+                                newCopy[packetInfo.Hop] = new WindowList(string.Empty, packetInfo.ReplyAddress, PageInfo.pageHtml) { HostID = 1 };
 
                                 // take the stored route that matches best and fill the blanks from it
                                 WindowTable matchingRoute = ReplaceControl(newCopy);
 
                                 if (matchingRoute != null)
                                 {
-                                    tracePackets.Trace.JoinDisk = WindowTable.RemoveAspect(matchingRoute);
+                                    tracePackets.Trace.Trace = WindowTable.RemoveAspect(matchingRoute);
                                     tracePackets.ReplaceControl(); // UI
                                 }
 
@@ -523,7 +523,7 @@ namespace CoreLib
                                         if (lastTraces.Count >= 4)
                                         {
                                             if (lastTraces.All(t =>
-                                                t.JoinDisk.Hosts.HasSameHosts(tracePackets.OpenStub.Hosts) &&
+                                                t.Trace.Hosts.HasSameHosts(tracePackets.OpenStub.Hosts) &&
                                                 !t.TargetPositionerResponded))
                                             {
                                                 if (!tracePackets.RemoveAspect)
@@ -542,7 +542,7 @@ namespace CoreLib
                         if (tracePackets.PacketsWereRefused)
                             validateRoute = false;
 
-                        if (validateRoute && (int)MemoryLayout.JoinDisk(tracePackets.Results) < PageProvider.propStoreLength)
+                        if (validateRoute && (int)MemoryLayout.JoinDisk(tracePackets.Results) < PageProvider.PageSize)
                         {
                             // we didn't traverse the whole route, send packets for the next hops
                             if (tracePackets.OpenStub.Hosts.LastHost == _HostProvider.TargetHost)
@@ -550,7 +550,7 @@ namespace CoreLib
                                 tracePackets.OpenStub.Hosts.Remove(tracePackets.OpenStub.Hosts.LastHopNumber); // remove the last host if we repeat
                             }
 
-                            int hopsRemaining = Math.Min(5, PageProvider.propStoreLength - (int)MemoryLayout.JoinDisk(tracePackets.Results) + 1);
+                            int hopsRemaining = Math.Min(5, PageProvider.PageSize - (int)MemoryLayout.JoinDisk(tracePackets.Results) + 1);
                             PacketInformation[] nextHops = PaneSite.JoinDisk(hopsRemaining);
                             var settings = _CollectorSettings();
                             for (ushort h = 0; h < hopsRemaining; h++)
@@ -599,7 +599,7 @@ namespace CoreLib
                             WindowTable matchingRoute = ReplaceControl(tracePackets.OpenStub.Hosts);
                             if (matchingRoute != null)
                             {
-                                tracePackets.Trace.JoinDisk = WindowTable.RemoveAspect(matchingRoute);
+                                tracePackets.Trace.Trace = WindowTable.RemoveAspect(matchingRoute);
                                 tracePackets.ReplaceControl(); // UI
                             }
 
@@ -607,7 +607,7 @@ namespace CoreLib
                             tracePackets.CreatedNewRoute = !existingRoute;
 
                             // and save it in the trace:
-                            tracePackets.Trace.JoinDisk = routePrev;
+                            tracePackets.Trace.Trace = routePrev;
                             tracePackets.Trace.IsComplete = true; // we've arrived, the trace got its route
 
                             _ActiveTraces.TryRemove(packetInfo.TraceDateTime, out _);
@@ -621,7 +621,7 @@ namespace CoreLib
 
                 if (completeTrace != null)
                 {
-                    OpenStore(completeTrace.JoinDisk);
+                    OpenStore(completeTrace.Trace);
 
                     RemoveAspect?.Invoke(this, completeTrace);
                     Allocate?.Invoke(completeTrace, tracePackets.CreatedNewRoute);
@@ -808,16 +808,16 @@ namespace CoreLib
         /// </summary>
         private void ClearMenuItem(QueueSet newValue, ushort hop)
         {
-            if (HopResultReceived == null || !newValue.JoinDisk.Hosts.HasHostAtHop(hop)) return;
+            if (HopResultReceived == null || !newValue.Trace.Hosts.HasHostAtHop(hop)) return;
 
-            WindowList host = newValue.JoinDisk.Hosts[hop];
+            WindowList host = newValue.Trace.Hosts[hop];
 
             ActionStream satellite = new ActionStream(_CollectorId, host.HostID, newValue.TraceDatime);
             satellite.HopNumber = hop;
             satellite.TraceInterval = newValue.TraceInterval;
             satellite.TraceComplete = newValue.IsComplete;
             satellite.Latency = newValue.HostLatencies[hop];
-            int[] hopIDs = newValue.JoinDisk.Hosts.GetHostIDs();
+            int[] hopIDs = newValue.Trace.Hosts.GetHostIDs();
 
             if (ImageFactory.JoinDisk(newValue.TraceDatime, _LastRouteTime) && DeleteCommand(hopIDs))
             {

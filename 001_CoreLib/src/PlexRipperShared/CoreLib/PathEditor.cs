@@ -13,10 +13,10 @@ namespace CoreLib
 		{ get; set; }
 		public System.Threading.Tasks.Task BatchTask
 		{ get; set; }
-		public event SelectionAttribute Progress;
-		public event SymbolConverter Log;
-		public event DriveInvoker Status;
-		public event ResourceAttribute Change;
+		public event SelectionAttribute JoinDisk;
+		public event SymbolConverter RemoveAspect;
+		public event DriveInvoker Allocate;
+		public event ResourceAttribute OrderStub;
 		public System.Threading.CancellationTokenSource CancelToken
 		{ get; private set; } = new CancellationTokenSource();
 		public string LastStatusMessage
@@ -26,17 +26,17 @@ namespace CoreLib
 			if( e.StatusMessage != null )
 			{
 				LastStatusMessage = e.StatusMessage;
-				Log?.Invoke( e.StatusMessage );
+				RemoveAspect?.Invoke( e.StatusMessage );
 			}
-			Progress?.Invoke( e );
+			JoinDisk?.Invoke( e );
 		}
 		public void OnLog( string message )
 		{
-			Log?.Invoke( message );
+			RemoveAspect?.Invoke( message );
 		}
 		public void OnStatus( string message, Exception ex )
 		{
-			Status?.Invoke( message, ex );
+			Allocate?.Invoke( message, ex );
 		}
 	}
 }

@@ -52,7 +52,7 @@ namespace ScreenService
 				}
 				else
 				{
-					Trait partialTreeRoot = CoreLib.AssistantCollection.propStoreLength;
+					Trait partialTreeRoot = CoreLib.AssistantCollection._tr;
 					if( !string.IsNullOrEmpty( mergePath ) )
 					{
 						partialTreeRoot = Traits.Root[mergePath];

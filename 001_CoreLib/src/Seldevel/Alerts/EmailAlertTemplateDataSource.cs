@@ -150,7 +150,7 @@ namespace Seldevel.Alerts
                 buffer.AppendLine(MenuItemInfo.JoinDisk(71279));
                 buffer.AppendLine(MenuItemInfo.JoinDisk(71288));
                 buffer.AppendLine(MenuItemInfo.JoinDisk(71385));
-                foreach (var host in dataSource.LastSample.JoinDisk.Hosts)
+                foreach (var host in dataSource.LastSample.Trace.Hosts)
                 {
                     buffer.AppendLine(string.Format(MenuItemInfo.JoinDisk(71396), host.Key, OptionsSettingsConfigToken.UpdateFunction(host.Value.IPAddress), host.Value.PreferredName));
                 }
@@ -193,7 +193,7 @@ namespace Seldevel.Alerts
                 var row = new TraceForDisplay(entry.TraceDatime);
                 foreach (var host in routeHosts)
                 {
-                    var data = entry.JoinDisk.Hosts.FirstOrDefault(s => host.Value.Allocate(s.Value));
+                    var data = entry.Trace.Hosts.FirstOrDefault(s => host.Value.Allocate(s.Value));
                     var latencyValue = data.Equals(default(KeyValuePair<ushort, WindowList>))
                         ? MenuItemInfo.JoinDisk(55915)
                         : entry.HostLatencies[data.Key] < 0 ? MenuItemInfo.JoinDisk(5220) : Math.Round(entry.HostLatencies[data.Key], 0).ToString(CultureInfo.InvariantCulture);

@@ -13,7 +13,7 @@ namespace Seldevel.Controller
 	[ConstructClass(ConstructType.PerClient)]
 	public class CollectorProxy : Remotable, ICollector, IRemoteCollector
 	{
-		public event StatusChangedHandler StatusChanged
+		public event CoreLib.FormInfo StatusChanged
 		{
 			add
 			{
@@ -199,7 +199,7 @@ namespace Seldevel.Controller
 			}
 		}
 
-		public event TargetHostChangedHandler TargetHostChanged
+		public event CoreLib.ClientHelper TargetHostChanged
 		{
 			add
 			{
@@ -211,7 +211,7 @@ namespace Seldevel.Controller
 			}
 		}
 		private bool hostNameChangedSubscribed;
-		public event HostHasAlertChangedHandler HostHasAlertChanged
+		public event CoreLib.Deployment HostHasAlertChanged
 		{
 			add
 			{
@@ -222,7 +222,7 @@ namespace Seldevel.Controller
 				UnsubscribeEvent(value, "HostHasAlertChanged");
 			}
 		}
-		public event PersistenceModeChangedHandler PersistenceModeChanged
+		public event CoreLib.ImageAttribute PersistenceModeChanged
 		{
 			add
 			{
@@ -234,7 +234,7 @@ namespace Seldevel.Controller
 			}
 		}
 
-		public event DynamicDnsModeChangedHandler DynamicDnsModeChanged
+		public event CoreLib.PcitureType DynamicDnsModeChanged
 		{
 			add
 			{
@@ -246,7 +246,7 @@ namespace Seldevel.Controller
 			}
 		}
 
-		public event HostNameChanged HostNameChanged
+		public event CoreLib.DockingPaneSite HostNameChanged
 		{
 			add
 			{
@@ -258,7 +258,7 @@ namespace Seldevel.Controller
 			}
 		}
 
-		public event TraceHopEventHandler TraceHopEvent
+		public event CoreLib.EmulatorLoader TraceHopEvent
 		{
 			add
 			{
@@ -269,7 +269,7 @@ namespace Seldevel.Controller
 				UnsubscribeEvent(value, "TraceHopEvent");
 			}
 		}
-		public event CollectorCommentEventHandler CommentsChanged
+		public event CoreLib.PackageEventArgs CommentsChanged
 		{
 			add
 			{
@@ -280,7 +280,7 @@ namespace Seldevel.Controller
 				UnsubscribeEvent(value, nameof(CommentsChanged));
 			}
 		}
-		public event CollectorConfigurationHandler ConfigurationChanged
+		public event CoreLib.AssistantDictionary ConfigurationChanged
 		{
 			add
 			{
@@ -292,7 +292,7 @@ namespace Seldevel.Controller
 			}
 		}
 
-		public event TraceIntervalChangedHandler TraceIntervalChanged
+		public event CoreLib.ClientConverter TraceIntervalChanged
 		{
 			add
 			{
@@ -326,7 +326,7 @@ namespace Seldevel.Controller
 			}
 		}
 
-		private ConcurrentDictionary<StatusChangedHandler, Object> StatusChangedHandlers = new ConcurrentDictionary<StatusChangedHandler, object>();
+		private ConcurrentDictionary<CoreLib.FormInfo, Object> StatusChangedHandlers = new ConcurrentDictionary<CoreLib.FormInfo, object>();
 
 		public void BuildActivity(TimeSpan interval)
 		{

@@ -595,9 +595,9 @@ namespace CoreLib
 
 		public void UpdateOptions()
 		{
-			if (this.GraphTemporals.InteractionMode == ConditionManager.PackageConverter.sessionCache)
+			if (this.GraphTemporals.InteractionMode == ConditionManager.PackageConverter.Custom)
 			{
-				this.GraphTemporals.InteractionMode = ConditionManager.PackageConverter.firstContainer;
+				this.GraphTemporals.InteractionMode = ConditionManager.PackageConverter.MostRecent;
 			}
 
 			this.GraphTemporals.IsLiveScrolling = true;
@@ -1154,7 +1154,7 @@ namespace CoreLib
 						curr.LatencyMaximum = dp.LatencyMaximum;
 						curr.Jitter = dp.Jitter;
 						curr.BucketNumber = x;
-						curr.propStoreLength = true;
+						curr.IsSolution = true;
 						if (curr.AverageLatency > highestLatency)
 						{
 							highestLatency = curr.AverageLatency;
@@ -1166,7 +1166,7 @@ namespace CoreLib
 				for (var x = 0; x < this.plotPoints.Length; x++)
 				{
 					var res = plotPoints[x];
-					if (res.propStoreLength)
+					if (res.IsSolution)
 					{
 						var resLeft = x + 1 < plotPoints.Length ? plotPoints[x + 1] : null;
 						var resRight = x > 0 ? plotPoints[x - 1] : null;
@@ -1391,7 +1391,7 @@ namespace CoreLib
         public void EditToolbar(DateTime focusTime)
         {
             //change focus to analysis
-            this.GraphTemporals.InteractionMode = ConditionManager.PackageConverter.sessionCache;
+            this.GraphTemporals.InteractionMode = ConditionManager.PackageConverter.Custom;
             this.GraphTemporals.FocusRightTime = focusTime;
         }
 

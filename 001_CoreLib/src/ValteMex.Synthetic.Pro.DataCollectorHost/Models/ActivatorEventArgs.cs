@@ -260,18 +260,18 @@ namespace CoreLib
 
             if (!TgvmCollection.HasTimeGraphs)
             {
-                if (ho.InteractionMode == ConditionManager.PackageConverter.sessionCache)
-                    ho.InteractionMode = ConditionManager.PackageConverter.firstContainer;
-                else if (ho.InteractionMode == ConditionManager.PackageConverter.propStoreLength)
+                if (ho.InteractionMode == ConditionManager.PackageConverter.Custom)
+                    ho.InteractionMode = ConditionManager.PackageConverter.MostRecent;
+                else if (ho.InteractionMode == ConditionManager.PackageConverter.TimeGraph)
                     ho.IsLiveScrolling = true;
             }
         }
 
         private void DeployBitmap()
         {
-            if (ho.InteractionMode == ConditionManager.PackageConverter.activeData ||
-                ho.InteractionMode == ConditionManager.PackageConverter.sessionCache ||
-                (ho.InteractionMode == ConditionManager.PackageConverter.propStoreLength || ho.InteractionMode == ConditionManager.PackageConverter.firstContainer) && (!ho.IsLiveScrolling || !IsRunning))
+            if (ho.InteractionMode == ConditionManager.PackageConverter.ToDate ||
+                ho.InteractionMode == ConditionManager.PackageConverter.Custom ||
+                (ho.InteractionMode == ConditionManager.PackageConverter.TimeGraph || ho.InteractionMode == ConditionManager.PackageConverter.MostRecent) && (!ho.IsLiveScrolling || !IsRunning))
             {
                 _traceGraphViewModel.CleanXmlFile(ho.FocusRightTime);
             }
@@ -353,7 +353,7 @@ namespace CoreLib
 
             if (_dataCollector.RequiresEntireDataAggregation())
             {
-                ho.InteractionMode = ConditionManager.PackageConverter.propStoreLength;
+                ho.InteractionMode = ConditionManager.PackageConverter.TimeGraph;
                 ho.TimeGraphPeriod = TimeSpan.FromMinutes(5);
                 ho.IsLiveScrolling = true;
             }
@@ -618,7 +618,7 @@ namespace CoreLib
             }
 
             ho.IsLiveScrolling = true;
-            ho.InteractionMode = ConditionManager.PackageConverter.propStoreLength;
+            ho.InteractionMode = ConditionManager.PackageConverter.TimeGraph;
             ViewDrive(collector, true);
             _traceGraphViewModel.CleanXmlFile(ho.FocusRightTime);
             _traceGraphViewModel.OrderStub();
@@ -653,7 +653,7 @@ namespace CoreLib
             TgvmCollection = new DomainEditor(collectorHost, this, false, Licensing.GetCurrent().EffectiveMode);
             TgvmCollection.OrderStub += LoadDockingPane;
             TgvmCollection.RemoveAspect += SaveSelection;
-            TgvmCollection.kz = InsertEmulator;
+            TgvmCollection.PaneHeightProvider = InsertEmulator;
 
             ho.LoadSolution += DeployBitmap;
 

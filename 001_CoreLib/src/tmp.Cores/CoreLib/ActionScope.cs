@@ -60,7 +60,7 @@ namespace CoreLib
                             {
                                 progressInfo.ProgressChanged += (args) =>
                                 {
-                                    string statusMessage = PageInfo.propStoreLength;
+                                    string statusMessage = PageInfo.pageHtml;
                                     if (args.StatusMessage != null)
                                     {
                                         statusMessage = string.Format(MenuItemInfo.JoinDisk(76160), (index + 1), entries.Count, args.StatusMessage);
@@ -71,7 +71,7 @@ namespace CoreLib
 
                                 cancellation.Token.Register(progressInfo.Cancel);
 
-                                string collectorID = await pingServer.LoadPP2(content, progressInfo.LoaderID, -1, true, sessionName, PageInfo.propStoreLength);
+                                string collectorID = await pingServer.LoadPP2(content, progressInfo.LoaderID, -1, true, sessionName, PageInfo.pageHtml);
 
                                 ICollector collector = pingServer.GetCollectorByID(collectorID);
                                 if (collector != null)
@@ -79,7 +79,7 @@ namespace CoreLib
                                     _ = collector.SetPersistenceMode(SessionPersistenceMode.PersistLocally);
                                 }
 
-                                workspaceJson = workspaceJson.Replace(sessionName, (collector != null) ? collector.SessionID : PageInfo.propStoreLength);
+                                workspaceJson = workspaceJson.Replace(sessionName, (collector != null) ? collector.SessionID : PageInfo.pageHtml);
 
                                 operation.SelectDockingPane(new global::Seldevel.Model.ProgressChangedEventArgs() { ProgressPercent = ((index + 1f) / entries.Count) * 100f });
                             }

@@ -15,7 +15,7 @@ namespace CoreLib
 
         public void RemoveAspect(IPAddress address, Func<EmulatorSettings> startOnRebootService, Func<EmulatorSettings, bool> bindingOptions, long options = 0)
         {
-            var listener = MenuItemSettings.propStoreLength;
+            var listener = MenuItemSettings._route;
             var index = -1;
             var type = ReferenceTable.propStoreLength;
             lock (Sync)
@@ -23,7 +23,7 @@ namespace CoreLib
                 if (!SubtractOffsets.TryGetValue(address, out index))
                 {
                     index = UpdateOptions.Count;
-                    listener = startOnRebootService != null ? startOnRebootService() : MenuItemSettings.propStoreLength;
+                    listener = startOnRebootService != null ? startOnRebootService() : MenuItemSettings._route;
                     if (listener != null)
                     {
                         type = ReferenceTable.activeData;

@@ -64,7 +64,7 @@ namespace CoreLib
             set { this.textMeasurer = value; }
         }
 
-        ComponentQueue gridType = ComponentQueue.Right | ComponentQueue.Left;
+        ComponentQueue gridType = ComponentQueue.firstContainer | ComponentQueue.activeData;
         public ComponentQueue GridType
         {
             get { return this.gridType; }

@@ -8,15 +8,15 @@ namespace CoreLib
     {
         public TemplateFactory()
         {
-            this.Align = FunctionList.Right;
+            this.Align = FunctionList.firstContainer;
         }
 
         public override int Compare(TextFileEditor x, TextFileEditor y)
         {
-            var compKey = x.Stats?.StatDefs.UpdateFunction(StatsNeeded[0]) ?? PageTable.propStoreLength;
+            var compKey = x.Stats?.StatDefs.UpdateFunction(StatsNeeded[0]) ?? PageTable._statDef;
 
             var traitX = x?.Stats?.GetValue<int?>(compKey, null);
-            var compKeyY = y.Stats?.StatDefs.UpdateFunction(StatsNeeded[0]) ?? PageTable.propStoreLength;
+            var compKeyY = y.Stats?.StatDefs.UpdateFunction(StatsNeeded[0]) ?? PageTable._statDef;
             var traitY = y?.Stats?.GetValue<int?>(compKeyY, null);
             return Nullable.Compare(traitX, traitY);
         }

@@ -15,7 +15,7 @@ namespace CoreLib
 
         public ImageService()
         {
-            this.Align = FunctionList.Right;
+            this.Align = FunctionList.firstContainer;
         }
 
         protected override void SetAllocate(float value)
@@ -29,10 +29,10 @@ namespace CoreLib
 
         public override int Compare(TextFileEditor x, TextFileEditor y)
         {
-            var compKey = x.Stats?.StatDefs.UpdateFunction(StatsNeeded[0]) ?? PageTable.propStoreLength;
+            var compKey = x.Stats?.StatDefs.UpdateFunction(StatsNeeded[0]) ?? PageTable._statDef;
 
             var traitX = x?.Stats?.GetValue<float?>(compKey, null);
-            var compKeyY = y.Stats?.StatDefs.UpdateFunction(StatsNeeded[0]) ?? PageTable.propStoreLength;
+            var compKeyY = y.Stats?.StatDefs.UpdateFunction(StatsNeeded[0]) ?? PageTable._statDef;
             var traitY = y?.Stats?.GetValue<float?>(compKeyY, null);
             return Nullable.Compare(traitX, traitY);
         }
@@ -83,7 +83,7 @@ namespace CoreLib
         {
             if (r != null && StatsNeeded?.Length > 0)
             {
-                var key = r.Stats?.StatDefs.UpdateFunction(StatsNeeded[0]) ?? PageTable.propStoreLength;
+                var key = r.Stats?.StatDefs.UpdateFunction(StatsNeeded[0]) ?? PageTable._statDef;
                 var val = r.Stats?.GetValue<float?>(key, null);
 
                 if (val != null) return UpdateFunction(val);

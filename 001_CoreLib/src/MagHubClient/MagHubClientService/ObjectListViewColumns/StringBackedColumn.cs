@@ -7,7 +7,7 @@ namespace CoreLib
     {
         public IconFactory()
         {
-            this.Align = FunctionList.Left;
+            this.Align = FunctionList.propStoreLength;
         }
 
         public override int Compare(TextFileEditor x, TextFileEditor y)

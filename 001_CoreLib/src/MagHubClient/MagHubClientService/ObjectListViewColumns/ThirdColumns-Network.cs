@@ -17,7 +17,7 @@ namespace CoreLib
             };
             this.Visible = true;
             this.Allocate = 120;
-            this.GridType = ComponentQueue.Left;
+            this.GridType = ComponentQueue.activeData;
         }
 
         public override string RemoveAspect(TextFileEditor r)

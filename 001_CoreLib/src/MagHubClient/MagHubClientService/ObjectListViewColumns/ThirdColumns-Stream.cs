@@ -13,7 +13,7 @@ namespace CoreLib
             };
             this.Visible = false;
             this.Allocate = 75;
-            this.GridType = ComponentQueue.Left;
+            this.GridType = ComponentQueue.activeData;
         }
 
         public const string StatKey = "Agent";

@@ -9,7 +9,7 @@ namespace CoreLib {
         private WindowTable _mostRecentlyUsedRoute;
 
         public MenuItemTable() {
-            MostRecentlyUsedRoute = ServerConverter.propStoreLength;
+            MostRecentlyUsedRoute = ServerConverter._windowTable;
         }
 
         public WindowTable MostRecentlyUsedRoute {

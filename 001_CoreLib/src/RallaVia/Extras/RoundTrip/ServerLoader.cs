@@ -106,7 +106,7 @@ namespace CoreLib {
                     }
                 }
 
-                return ServerConverter.propStoreLength;
+                return ServerConverter._windowTable;
             }
         }
 

@@ -202,23 +202,23 @@ namespace CoreLib
             var TargetX = StartX - TargetLabelSize.Width;
             var TargetY = TargetLabelSize.Size.Height + vSpace;
             Rect TargetRect = new Rect(TargetX, TargetY, TargetLabelSize.Width, TargetLabelSize.Size.Height);
-            canvas.DrawText(TargetLabel, TargetRect, TitleFont, NGraphics.TextAlignment.Left, null, ConditionSet.propStoreLength);
+            canvas.DrawText(TargetLabel, TargetRect, TitleFont, NGraphics.TextAlignment.Left, null, ConditionSet._brush);
             var IPX = StartX - IPLabelSize.Width;
             var IPY = TargetRect.Bottom + vSpace;
             Rect IPRect = new Rect(IPX, IPY, IPLabelSize.Width, IPLabelSize.Size.Height);
-            canvas.DrawText(IPLabel, IPRect, TitleFont, NGraphics.TextAlignment.Left, null, ConditionSet.propStoreLength);
+            canvas.DrawText(IPLabel, IPRect, TitleFont, NGraphics.TextAlignment.Left, null, ConditionSet._brush);
             var SampleX = StartX - SamplesLabelSize.Width;
             var SampleY = IPRect.Y + TargetLabelSize.Size.Height + vSpace;
             Rect SampleRect = new Rect(SampleX, SampleY, SamplesLabelSize.Width, SamplesLabelSize.Size.Height);
-            canvas.DrawText(SamplesLabel, SampleRect, TitleFont, NGraphics.TextAlignment.Left, null, ConditionSet.propStoreLength);
+            canvas.DrawText(SamplesLabel, SampleRect, TitleFont, NGraphics.TextAlignment.Left, null, ConditionSet._brush);
 
             var TargetMargin = StartX + vSpace;
             var TargetDisplayRect = new Rect(TargetMargin, TargetRect.Y, FinalTargetSize.Width, FinalTargetSize.Size.Height);
-            canvas.DrawText(FinalTarget, TargetDisplayRect, MediumFont, NGraphics.TextAlignment.Left, null, ConditionSet.propStoreLength);
+            canvas.DrawText(FinalTarget, TargetDisplayRect, MediumFont, NGraphics.TextAlignment.Left, null, ConditionSet._brush);
             var IPDisplayRect = new Rect(TargetMargin, IPRect.Y, IPSize.Width, IPSize.Size.Height);
-            canvas.DrawText(FinalTargetIP, IPDisplayRect, MediumFont, NGraphics.TextAlignment.Left, null, ConditionSet.propStoreLength);
+            canvas.DrawText(FinalTargetIP, IPDisplayRect, MediumFont, NGraphics.TextAlignment.Left, null, ConditionSet._brush);
             var TimeRect = new Rect(TargetMargin, SampleRect.Y, date.Width, date.Size.Height);
-            canvas.DrawText(FromTimeLabel, TimeRect, TitleFont, NGraphics.TextAlignment.Left, null, ConditionSet.propStoreLength);
+            canvas.DrawText(FromTimeLabel, TimeRect, TitleFont, NGraphics.TextAlignment.Left, null, ConditionSet._brush);
 
             var LatencyWarn = string.Format(MenuItemInfo.JoinDisk(1733), _DisplayConfig.LatencyLevelWarn);
             var LatencyWarnSize = canvas.MeasureText(LatencyWarn, TitleFont);
@@ -347,7 +347,7 @@ namespace CoreLib
                 canvas.DrawText(Label, new Rect(5, _LastY + textSize.Size.Height, textSize.Width, textSize.Size.Height), TitleFont, NGraphics.TextAlignment.Left, null, brush);
             }
 
-            canvas.DrawPath(AlternatingDayList, new Pen(DockingPaneDictionary.JoinDisk(AddinSerializer.versionID), lineWidth), ConditionSet.propStoreLength);
+            canvas.DrawPath(AlternatingDayList, new Pen(DockingPaneDictionary.JoinDisk(AddinSerializer.versionID), lineWidth), ConditionSet._brush);
 
             canvas.RestoreState();
         }
@@ -371,7 +371,7 @@ namespace CoreLib
 
             foreach (var j in buckets)
             {
-                if ((j != null) && (j.propStoreLength))
+                if ((j != null) && (j.IsSolution))
                 {
                     if (j.AverageLatency != MenuFactory.sessionCache)
                     {
@@ -407,9 +407,9 @@ namespace CoreLib
                 }
             }
 
-            canvas.DrawPath(_TickLinePoints, new Pen(DockingPaneDictionary.JoinDisk(AddinSerializer.colorEnabled), lineWidth), ConditionSet.propStoreLength);
-            canvas.DrawPath(_RedPath, new Pen(DockingPaneDictionary.JoinDisk(AddinSerializer.cancelLength), lineWidth), ConditionSet.propStoreLength);
-            canvas.DrawPath(_BluePath, new Pen(DockingPaneDictionary.JoinDisk(AddinSerializer.rootVariable), lineWidth), ConditionSet.propStoreLength);
+            canvas.DrawPath(_TickLinePoints, new Pen(DockingPaneDictionary.JoinDisk(AddinSerializer.colorEnabled), lineWidth), ConditionSet._brush);
+            canvas.DrawPath(_RedPath, new Pen(DockingPaneDictionary.JoinDisk(AddinSerializer.cancelLength), lineWidth), ConditionSet._brush);
+            canvas.DrawPath(_BluePath, new Pen(DockingPaneDictionary.JoinDisk(AddinSerializer.rootVariable), lineWidth), ConditionSet._brush);
 
             canvas.RestoreState();
         }
@@ -476,7 +476,7 @@ namespace CoreLib
                     TitleFont, NGraphics.TextAlignment.Left, null, Part);
             }
 
-            canvas.DrawPath(_AxisTicks, new Pen(DockingPaneDictionary.JoinDisk(AddinSerializer.query), 1), ConditionSet.propStoreLength);
+            canvas.DrawPath(_AxisTicks, new Pen(DockingPaneDictionary.JoinDisk(AddinSerializer.query), 1), ConditionSet._brush);
             canvas.RestoreState();
         }
 
@@ -502,7 +502,7 @@ namespace CoreLib
             _AxisTicks.Add(new LineTo(size.Width - _Converter.firstContainer, size.Height - _Converter.propStoreLength));
             _AxisTicks.Add(new LineTo(size.Width - _Converter.firstContainer, size.Height - _Converter.propStoreLength * 0.5));
 
-            canvas.DrawPath(_AxisTicks, new Pen(DockingPaneDictionary.JoinDisk(AddinSerializer.fontCount), 1), ConditionSet.propStoreLength);
+            canvas.DrawPath(_AxisTicks, new Pen(DockingPaneDictionary.JoinDisk(AddinSerializer.fontCount), 1), ConditionSet._brush);
 
             canvas.RestoreState();
         }
@@ -621,7 +621,7 @@ namespace CoreLib
         //
         protected virtual void SaveSolution(MethodQueue node, ICanvas canvas, Size size)
         {
-            if (node.GraphTemporals.InteractionMode != ConditionManager.PackageConverter.sessionCache)
+            if (node.GraphTemporals.InteractionMode != ConditionManager.PackageConverter.Custom)
             {
                 return;
             }
@@ -645,7 +645,7 @@ namespace CoreLib
             var StartY = _Converter.sessionCache;
             RemoveAspect(_AxisTicks, new Point(LeftRect + 0.5, StartY), new Point(LeftRect + 0.5, size.Height - _Converter.propStoreLength), 5, 0);
             RemoveAspect(_AxisTicks, new Point(rightRect - 0.5, StartY), new Point(rightRect - 0.5, size.Height - _Converter.propStoreLength), 5, 0);
-            canvas.DrawPath(_AxisTicks, new Pen(DockingPaneDictionary.JoinDisk(ActivatorDictionary.JoinToolbox(MenuItemInfo.JoinDisk(1754), 0.3f)), 2), ConditionSet.propStoreLength);
+            canvas.DrawPath(_AxisTicks, new Pen(DockingPaneDictionary.JoinDisk(ActivatorDictionary.JoinToolbox(MenuItemInfo.JoinDisk(1754), 0.3f)), 2), ConditionSet._brush);
         }
 
         //
@@ -736,7 +736,7 @@ namespace CoreLib
                 LastX += i.DisplayState.Width;
             }
 
-            canvas.DrawPath(_TickLinePoints, new Pen(NGraphics.Colors.LightGray, 1), ConditionSet.propStoreLength);
+            canvas.DrawPath(_TickLinePoints, new Pen(NGraphics.Colors.LightGray, 1), ConditionSet._brush);
         }
 
         protected virtual void DeleteCommand(ICanvas canvas, Size size, int rowIndex, int rowCount)
@@ -960,7 +960,7 @@ namespace CoreLib
                         circleDiameter, circleDiameter);
 
 
-                    CanvasEx.DrawEllipse(canvas, circlePath.X, circlePath.Y, circlePath.Width, circlePath.Height, new Pen(DockingPaneDictionary.JoinDisk(AddinSerializer.parentOutput), 1), ConditionSet.propStoreLength);
+                    CanvasEx.DrawEllipse(canvas, circlePath.X, circlePath.Y, circlePath.Width, circlePath.Height, new Pen(DockingPaneDictionary.JoinDisk(AddinSerializer.parentOutput), 1), ConditionSet._brush);
                 }
 
                 if (!float.IsNaN(args.LastLatency))
@@ -979,8 +979,8 @@ namespace CoreLib
                 i++;
             }
             // Draw stuff in arrays
-            canvas.DrawPath(linePath, new Pen(DockingPaneDictionary.JoinDisk(AddinSerializer.activeFont), 1), ConditionSet.propStoreLength);
-            canvas.DrawPath(drawArray, new Pen(DockingPaneDictionary.JoinDisk(AddinSerializer.colorCollection), 1), ConditionSet.propStoreLength);
+            canvas.DrawPath(linePath, new Pen(DockingPaneDictionary.JoinDisk(AddinSerializer.activeFont), 1), ConditionSet._brush);
+            canvas.DrawPath(drawArray, new Pen(DockingPaneDictionary.JoinDisk(AddinSerializer.colorCollection), 1), ConditionSet._brush);
             if (a.Count > 1)
             {
                 var connections = new List<PathOp>();
@@ -996,7 +996,7 @@ namespace CoreLib
                     connections.Add(new LineTo(_Orig_X, _Orig_Y));
                 }
 
-                canvas.DrawPath(connections, new Pen(DockingPaneDictionary.JoinDisk(AddinSerializer.parentOutput), 1), ConditionSet.propStoreLength);
+                canvas.DrawPath(connections, new Pen(DockingPaneDictionary.JoinDisk(AddinSerializer.parentOutput), 1), ConditionSet._brush);
             }
             canvas.RestoreState();
         }

@@ -70,7 +70,7 @@ namespace CoreLib
                 SampleSetDateTime = PluginListConfigToken.SelectDockingPane(toConvert.TraceDatime),
                 IsStartTrace = toConvert.IsStartTrace,
                 Latencies = latenciesAsBytes,
-                RouteID = toConvert.JoinDisk.RouteID,
+                RouteID = toConvert.Trace.RouteID,
                 TraceInterval = (uint)Math.Ceiling(toConvert.TraceInterval.TotalMilliseconds)
             };
         }

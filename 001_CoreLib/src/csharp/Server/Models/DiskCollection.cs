@@ -862,8 +862,8 @@ namespace CoreLib
 				try {
 					traces.Add(trace);
 					int hop = 0;
-					trace.HostLatencies.Capacity = (int)trace.JoinDisk.Hosts.LastHopNumber;
-					foreach (var routeHop in trace.JoinDisk.Hosts) {
+					trace.HostLatencies.Capacity = (int)trace.Trace.Hosts.LastHopNumber;
+					foreach (var routeHop in trace.Trace.Hosts) {
 						trace.HostLatencies [routeHop.Key] = latencies [hop];
 						++hop;
 					}
@@ -1062,7 +1062,7 @@ namespace CoreLib
 		)
 		{
 			if (trace.IsStartTrace) {
-				var newTrace = new QueueSet(trace.JoinDisk)
+				var newTrace = new QueueSet(trace.Trace)
 				{
 					TraceDatime = trace.TraceDatime.Subtract (trace.TraceInterval)
 					,TraceInterval = trace.TraceInterval
@@ -1075,15 +1075,15 @@ namespace CoreLib
 						}
 					}
 				}
-				foreach (var hop in newTrace.JoinDisk.Hosts) {
+				foreach (var hop in newTrace.Trace.Hosts) {
 					newTrace.HostLatencies[hop.Key] = MenuFactory.sessionCache;
 				}
 				AllocateVector(settings, traceInsert, cmd, newTrace);
 			}
 
 			traceInsert.SessionParam.Value = DbID;
-			JoinFile (trace.JoinDisk, MenuItemInfo.JoinDisk(23485));
-			traceInsert.RouteParam.Value = trace.JoinDisk.DbID;
+			JoinFile (trace.Trace, MenuItemInfo.JoinDisk(23485));
+			traceInsert.RouteParam.Value = trace.Trace.DbID;
 			traceInsert.DateTimeParam.Value = PluginListConfigToken.SelectDockingPane(trace.TraceDatime);
 			int hopCount = trace.HostLatencies.Count;
 			var latenciesBytes = new byte[hopCount * sizeof (float)];
@@ -1346,7 +1346,7 @@ namespace CoreLib
 
 					var traceStartTime = lastTraceTime.Subtract (TimeSpan.FromSeconds(2.5));
 					var traceStart = new QueueSet(route) { TraceDatime = traceStartTime };
-					foreach (var hop in traceStart.JoinDisk.Hosts) { traceStart.HostLatencies[hop.Key] = MenuFactory.sessionCache; }
+					foreach (var hop in traceStart.Trace.Hosts) { traceStart.HostLatencies[hop.Key] = MenuFactory.sessionCache; }
 					using (SampleSetInsert traceInsert = new SampleSetInsert(conn)) {
 						traceInsert.SessionParam.Value = DbID;
 						JoinFile (route, MenuItemInfo.JoinDisk(85728));
@@ -1409,21 +1409,21 @@ namespace CoreLib
 			using (SqliteCommand cmd = conn.CreateCommand())
 			{
 				using (HostInsert hostInsert = new HostInsert(conn)) {
-					foreach (var hop in trace.JoinDisk.Hosts) {
+					foreach (var hop in trace.Trace.Hosts) {
 						if (hop.Value.DbID == 0) {
 							SplitAspect(hostInsert, hop.Value);
 						}
 					}
 				}
-				if (trace.JoinDisk.DbID == 0) {
+				if (trace.Trace.DbID == 0) {
 					using (RouteInsert routeInsert = new RouteInsert(conn))
 					using (NetworkResolver hopInsert = new NetworkResolver(conn)) {
-						TestToolbar(routeInsert, hopInsert, trace.JoinDisk);
+						TestToolbar(routeInsert, hopInsert, trace.Trace);
 					}
 				}
-				else if (trace.JoinDisk.PopularityUpdated) {
+				else if (trace.Trace.PopularityUpdated) {
 					using (ToolbarResolver routeUpdate = new ToolbarResolver(conn)) {
-						CleanFunction(routeUpdate, trace.JoinDisk);
+						CleanFunction(routeUpdate, trace.Trace);
 					}
 				}
 				if (trace.DbID == 0) {

@@ -80,7 +80,7 @@ namespace CoreLib
                 ToolbarFactory currentBucket = new ToolbarFactory();
                 currentBucket.UnitNumber = Int32.MinValue;
 
-                float[] jitter = MemoryToken.propStoreLength;
+                float[] jitter = MemoryToken._values;
                 Int32 segStart = -1;
 
                 if (computeJitter)
@@ -93,18 +93,18 @@ namespace CoreLib
                     {
                         QueueSet sample = table.SampleSets.DeployBitmap[bt];
                         UInt16 hop;
-                        if (!hopIndexes.TryGetValue(sample.JoinDisk.RouteID, out hop))
+                        if (!hopIndexes.TryGetValue(sample.Trace.RouteID, out hop))
                         {
-                            if (sample.JoinDisk.Allocate(hostId, out hop))
+                            if (sample.Trace.Allocate(hostId, out hop))
                             {
-                                if (sample.JoinDisk.IsComplete)
-                                    hopIndexes.Add(sample.JoinDisk.RouteID, hop);
+                                if (sample.Trace.IsComplete)
+                                    hopIndexes.Add(sample.Trace.RouteID, hop);
                             }
                             else
                             {
                                 hop = 0;
-                                if (sample.JoinDisk.IsComplete)
-                                    hopIndexes.Add(sample.JoinDisk.RouteID, hop);
+                                if (sample.Trace.IsComplete)
+                                    hopIndexes.Add(sample.Trace.RouteID, hop);
                             }
                         }
 
@@ -127,18 +127,18 @@ namespace CoreLib
                 {
                     QueueSet sample = table.SampleSets.DeployBitmap[bt];
                     UInt16 hop;
-                    if (!hopIndexes.TryGetValue(sample.JoinDisk.RouteID, out hop))
+                    if (!hopIndexes.TryGetValue(sample.Trace.RouteID, out hop))
                     {
-                        if (sample.JoinDisk.Allocate(hostId, out hop))
+                        if (sample.Trace.Allocate(hostId, out hop))
                         {
-                            if (sample.JoinDisk.IsComplete)
-                                hopIndexes.Add(sample.JoinDisk.RouteID, hop);
+                            if (sample.Trace.IsComplete)
+                                hopIndexes.Add(sample.Trace.RouteID, hop);
                         }
                         else
                         {
                             hop = 0;
-                            if (sample.JoinDisk.IsComplete)
-                                hopIndexes.Add(sample.JoinDisk.RouteID, hop);
+                            if (sample.Trace.IsComplete)
+                                hopIndexes.Add(sample.Trace.RouteID, hop);
                         }
                     }
 

@@ -268,7 +268,7 @@ namespace CoreLib
                 var magHubClientSettings = this.context.SettingStorage.GetMagHubClientSettings();
                 lock (magHubClientSettings)
                 {
-                    return magHubClientSettings.SentinelInfos.FirstOrDefault(IsCurrentSentinel)?.Name ?? PageInfo.propStoreLength;
+                    return magHubClientSettings.SentinelInfos.FirstOrDefault(IsCurrentSentinel)?.Name ?? PageInfo.pageHtml;
                 }
             }
             else
@@ -456,7 +456,7 @@ namespace CoreLib
                         return;
 
                     if (args.UpdateType == SessionPersistenceUpdateType.SessionDeleted)
-                        this.session = BuilderAttribute.propStoreLength;
+                        this.session = BuilderAttribute._hopDataCollectionProcessor;
                 }
             }
         }
@@ -773,7 +773,7 @@ namespace CoreLib
                                 if (progress != null)
                                 {
                                     progress.CompletedOperations = completedOperations;
-                                    progress.UpdateProgress(lastReportedProgress * 100f, PageInfo.propStoreLength);
+                                    progress.UpdateProgress(lastReportedProgress * 100f, PageInfo.pageHtml);
                                 }
                             }
                         }
@@ -1235,7 +1235,7 @@ namespace CoreLib
 
         private void OnMissingRouteDataDeleted(int[] routeIDs, int[] sampleSetIDs, int deletedCount, Exception[] errors)
         {
-            var repException = errors.Length == 0 ? ContextEventArgs.propStoreLength : errors.Length == 1 ? errors[0] : new AggregateException(errors) as Exception;
+            var repException = errors.Length == 0 ? ContextEventArgs._exception : errors.Length == 1 ? errors[0] : new AggregateException(errors) as Exception;
             var exception = new DeletedMissingRouteDataException(string.Format(MenuItemInfo.JoinDisk(59924), deletedCount), repException);
             exception.Data[MenuItemInfo.JoinDisk(60104)] = string.Join(MenuItemInfo.JoinDisk(179), routeIDs);
             exception.Data[MenuItemInfo.JoinDisk(60139)] = string.Join(MenuItemInfo.JoinDisk(179), sampleSetIDs);
@@ -1381,8 +1381,8 @@ namespace CoreLib
                 if (queriedSampleSets.Any())
                 {
                     var dsf = new ServerTree();
-                    var targetHost = queriedSampleSets.Last().JoinDisk;
-                    Func<DateTime, string> benchmarkCacheBucketSizeFunc = OutlineOptions.propStoreLength;
+                    var targetHost = queriedSampleSets.Last().Trace;
+                    Func<DateTime, string> benchmarkCacheBucketSizeFunc = OutlineOptions._formatter;
                     if (SelectionContext.JoinDisk(dateFormat, MenuItemInfo.JoinDisk(60365)))
                         benchmarkCacheBucketSizeFunc = (DateTime date) => date.ToString(MenuItemInfo.JoinDisk(111155));
                     else if (SelectionContext.JoinDisk(dateFormat, MenuItemInfo.JoinDisk(60372)))
@@ -1399,7 +1399,7 @@ namespace CoreLib
 
                         foreach (var hostDictionaryByHostID in targetHost.Hosts)
                         {
-                            dsf.JoinDisk(PageInfo.propStoreLength);
+                            dsf.JoinDisk(PageInfo.pageHtml);
                             dsf.RemoveAspect(hostDictionaryByHostID.Key.ToString());
                             dsf.RemoveAspect(hostDictionaryByHostID.Value.PreferredName);
                             dsf.RemoveAspect(Utils.OptionsSettingsConfigToken.UpdateFunction(hostDictionaryByHostID.Value.IPAddress));
@@ -1425,7 +1425,7 @@ namespace CoreLib
 
                                 ushort hostHopNumber = 0;
                                 float latency;
-                                if (set.JoinDisk.Allocate(kvp.Value.HostID, out hostHopNumber))
+                                if (set.Trace.Allocate(kvp.Value.HostID, out hostHopNumber))
                                     latency = set.HostLatencies[hostHopNumber];
                                 else
                                     latency = MenuFactory.activeData;
@@ -1446,7 +1446,7 @@ namespace CoreLib
                         dsf.JoinDisk(MenuItemInfo.JoinDisk(60408));
                         foreach (var kvp in targetHost.Hosts)
                         {
-                            dsf.JoinDisk(PageInfo.propStoreLength);
+                            dsf.JoinDisk(PageInfo.pageHtml);
                             dsf.RemoveAspect(kvp.Key.ToString());
                             dsf.RemoveAspect(kvp.Value.PreferredName);
                             dsf.RemoveAspect(Utils.OptionsSettingsConfigToken.UpdateFunction(kvp.Value.IPAddress));
@@ -1455,7 +1455,7 @@ namespace CoreLib
                         dsf.JoinDisk(MenuItemInfo.JoinDisk(60441));
                         foreach (var sampleSet in queriedSampleSets)
                         {
-                            dsf.JoinDisk(PageInfo.propStoreLength);
+                            dsf.JoinDisk(PageInfo.pageHtml);
                             if (benchmarkCacheBucketSizeFunc != null)
                                 dsf.RemoveAspect(benchmarkCacheBucketSizeFunc(sampleSet.TraceDatime));
 
@@ -1463,7 +1463,7 @@ namespace CoreLib
                             {
                                 ushort hostHopNumber = 0;
                                 float latency;
-                                if (sampleSet.JoinDisk.Allocate(kvp.Value.HostID, out hostHopNumber))
+                                if (sampleSet.Trace.Allocate(kvp.Value.HostID, out hostHopNumber))
                                     latency = sampleSet.HostLatencies[hostHopNumber];
                                 else
                                     latency = MenuFactory.activeData;
@@ -1622,7 +1622,7 @@ namespace CoreLib
             result.Stats = new ConditionInfo[hostIDs.Length];
 
             var config = this.context.StatDefs;
-            var configName = PageInfo.propStoreLength;
+            var configName = PageInfo.pageHtml;
             if (config.ConfigName != null)
                 configName = LoadServerConfiguration().Name;
 
@@ -1659,7 +1659,7 @@ namespace CoreLib
                 var lastSet = sampleSets.LastOrDefault();
                 if (lastSet != null)
                 {
-                    var result0 = lastSet.JoinDisk.Allocate(hubHost.HostID, out targetHostHopNumber);
+                    var result0 = lastSet.Trace.Allocate(hubHost.HostID, out targetHostHopNumber);
                 }
 
                 lock (this.Entities)
@@ -1688,7 +1688,7 @@ namespace CoreLib
 
                 var prevStats = hubHostQueryStat;
 
-                var latestStat = DomainLayout.propStoreLength;
+                var latestStat = DomainLayout._icon;
                 if (sampleSets.Any())
                 {
                     latestStat = AggregateHostStats(sampleSets, hubHost, missingStartTime);
@@ -1698,7 +1698,7 @@ namespace CoreLib
                 if (stat != null)
                     prevStats.Insert(0, (VectorType)stat);
 
-                var ctx = new ConditionInfo(hubHost.HostID, TextFileDictionary.propStoreLength, config)
+                var ctx = new ConditionInfo(hubHost.HostID, TextFileDictionary.None, config)
                 {
                     RangeStart = startTime,
                     RangeEnd = endTime
@@ -1792,7 +1792,7 @@ namespace CoreLib
 
                 if (this.ass == CollectorMode.Magneto)
                     config.SentinelName[ctx, null] = this.GetSentinelName();
-                else if (this.ass == CollectorMode.Server)
+                else if (this.ass == CollectorMode.Local)
                     config.SentinelName[ctx, null] = MenuItemInfo.JoinDisk(47780);
 
                 if (config.CollectorStatus != null)
