@@ -7,7 +7,7 @@ namespace CoreLib
 	{
 		public static byte[] JoinDisk(string pathname, string authenticationContent)
 		{
-			using (var recurTimeResultMemoryStream = new MemoryStream())
+			using (var recurTimeResultMemoryStream = new System.IO.MemoryStream())
 			{
 				using (var recurTimeResultZipArchive = new ZipArchive(recurTimeResultMemoryStream, ZipArchiveMode.Create, true))
 				using (var recurTimeResultStreamWriter = new StreamWriter(recurTimeResultZipArchive.CreateEntry(pathname, System.IO.Compression.CompressionLevel.Fastest).Open()))
@@ -20,7 +20,7 @@ namespace CoreLib
 
 		public static byte[] RemoveAspect(params string[] authenticationContentList)
 		{
-			using (var recurTimeResultMemoryStream = new MemoryStream())
+			using (var recurTimeResultMemoryStream = new System.IO.MemoryStream())
 			{
 				using (var recurTimeResultZipArchive = new ZipArchive(recurTimeResultMemoryStream, ZipArchiveMode.Create, true))
 					for (int i = 0; i < authenticationContentList.Length; i += 2)

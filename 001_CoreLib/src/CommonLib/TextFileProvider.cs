@@ -37,7 +37,7 @@ namespace CoreLib
 
 		public static void Allocate(this ZipFile zipFile, string entryName, byte[] content)
 		{
-			using(var stream = new MemoryStream(content))
+			using(var stream = new System.IO.MemoryStream(content))
 			{
 				zipFile.BeginUpdate();
 				zipFile.Add(new StreamDataSource {Stream = stream}, entryName);

@@ -1,4 +1,3 @@
-using Seldevel.Utils.UI;
 using System;
 namespace CoreLib
 {

@@ -1,5 +1,4 @@
 using System;
-using Seldevel.Utils.UI;
 namespace CoreLib
 {
     internal sealed class MenuConverter

@@ -1,5 +1,4 @@
 using System;
-using Seldevel.Utils.Controls;
 namespace CoreLib
 {
     internal sealed class EditorStack

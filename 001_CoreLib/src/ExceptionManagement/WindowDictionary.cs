@@ -44,7 +44,7 @@ namespace CoreLib
         {
             try
             {
-                using (MemoryStream memoryStream = new MemoryStream())
+                using (System.IO.MemoryStream memoryStream = new System.IO.MemoryStream())
                 {
                     List<Action> cleanupActions = new List<Action>();
 
@@ -177,7 +177,7 @@ namespace CoreLib
             }
         }
 
-        FileStream OpenFile(string path, bool exclusive = false)
+        System.IO.FileStream OpenFile(string path, bool exclusive = false)
         {
             DateTime utcNow = DateTime.UtcNow;
             Exception lastError = new Exception();

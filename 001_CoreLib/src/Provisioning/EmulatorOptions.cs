@@ -55,7 +55,7 @@ namespace CoreLib
 
             public int loadOptions;
 
-            private MemoryStream stream;
+            private System.IO.MemoryStream stream;
 
             public string target;
 
@@ -113,7 +113,7 @@ namespace CoreLib
                                 this.site.ckk = this.progressScope;
                                 this.site.propStoreLength = emulatorOptions.UnregisterNetwork(CollectorMode.Local, this.sourceName, 0L, null, null, 0L);
                                 int length = (int)AddinHelper.JoinDisk(this.data);
-                                this.stream = new MemoryStream(this.data, 0, length);
+                                this.stream = new System.IO.MemoryStream(this.data, 0, length);
                                 break;
                         }
                         try
@@ -265,7 +265,7 @@ namespace CoreLib
                     {
                         if (num < 0)
                         {
-                            FormContextConfigToken.RemoveAspect(Task.Run(new Func<Task>(this.progressScope.JoinDisk)), new Action<Exception>(emulatorOptions.axb.Invoke));
+                            FormContextConfigToken.Allocate(Task.Run(new Func<Task>(this.progressScope.JoinDisk)), new Action<Exception>(emulatorOptions.axb.Invoke));
                         }
                     }
                 }

@@ -12,7 +12,7 @@ using Utils;
 using Seldevel.Controller;
 using Seldevel.Model;
 using Seldevel.ViewModel;
-using AngleSharp.Dom.Html;
+using AngleSharp.Html.Dom;
 
 namespace CoreLib
 {

@@ -249,7 +249,7 @@ namespace CoreLib
 
 	internal sealed class ControlToken
 	{
-		internal static AngleSharp.Dom.Html.IHtmlTextAreaElement _textArea;
+		internal static AngleSharp.Html.Dom.IHtmlTextAreaElement _textArea;
 	}
 
 	internal sealed class DatabaseEventArgs

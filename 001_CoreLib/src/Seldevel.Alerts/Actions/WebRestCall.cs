@@ -249,7 +249,7 @@ namespace Seldevel.Alerts.Actions {
 
 		public StringContent BodyAsXML(string body) {
 			var xmlDocument = new XmlDocument() { XmlResolver = null };
-			xmlDocument.Load(new MemoryStream(Encoding.UTF8.GetBytes(body)));
+			xmlDocument.Load(new System.IO.MemoryStream(Encoding.UTF8.GetBytes(body)));
 			var xmlDoc = xmlDocument.CreateNavigator();
 
 			foreach (XPathNavigator node in xmlDoc.Select(MenuItemInfo.JoinDisk(75260)))

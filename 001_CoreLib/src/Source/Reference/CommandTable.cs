@@ -78,7 +78,7 @@ namespace CoreLib
                     var name = split[0];
                     var args = split[1];
 
-                    var process = new Process()
+                    var process = new System.Diagnostics.Process()
                     {
                         StartInfo = new ProcessStartInfo()
                         {

@@ -35,11 +35,11 @@ namespace Seldevel.Alerts.Conditions
 
 		public override void NewSample(Single sample, DateTime timeStamp)
 		{
-			IPAddressMask ipv4Mask = null;
+			NetworkLayoutConfigToken ipv4Mask = null;
 
 			if(!String.IsNullOrEmpty(RouteMask))
 			{
-				ipv4Mask = IPAddressMask.Parse(RouteMask);
+				ipv4Mask = NetworkLayoutConfigToken.OpenStub(RouteMask);
 			}
 
 			lock(Collector.Entities)
@@ -68,7 +68,7 @@ namespace Seldevel.Alerts.Conditions
 								if(ipv4Mask != null)
 								{
 									//a changed route hop that IS part of our route mask doesn't generate an alert here
-									CurrentConditionState = ipv4Mask.Contains(kvp.Value.IPAddress) ? ConditionState.Normal : ConditionState.Active;
+									CurrentConditionState = ipv4Mask.Allocate(kvp.Value.IPAddress) ? ConditionState.Normal : ConditionState.Active;
 
 									if(CurrentConditionState == ConditionState.Active)
 									{

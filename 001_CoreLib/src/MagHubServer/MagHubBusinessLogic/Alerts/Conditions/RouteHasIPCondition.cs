@@ -34,11 +34,11 @@ namespace Seldevel.Alerts.Conditions
 		{
 			var ipForAlert = IPAddress.Parse(UserEnteredIP);
 
-			IPAddressMask ipv4Mask = null;
+			NetworkLayoutConfigToken ipv4Mask = null;
 
 			if(!String.IsNullOrEmpty(AlertIPMask))
 			{
-				ipv4Mask = IPAddressMask.Parse(AlertIPMask);
+				ipv4Mask = NetworkLayoutConfigToken.OpenStub(AlertIPMask);
 			}
 
 			lock(Collector.Entities)
@@ -56,11 +56,11 @@ namespace Seldevel.Alerts.Conditions
 				{
 					if(ipv4Mask != null)
 					{
-						CurrentConditionState = sampleSet.Route.Hosts.Any(s => ipv4Mask.Contains(s.Value.IPAddress) || s.Value.IPAddress.Equals(ipForAlert)) ? ConditionState.Active : ConditionState.Normal;
+						CurrentConditionState = sampleSet.Route.Hosts.Any(s => ipv4Mask.Allocate(s.Value.IPAddress) || s.Value.IPAddress.Equals(ipForAlert)) ? ConditionState.Active : ConditionState.Normal;
 					}
 					else
 					{
-						CurrentConditionState = sampleSet.Route.Hosts.Any(s => s.Value.IPAddress.IsInRange(ipForAlert)) ? ConditionState.Active : ConditionState.Normal;
+						CurrentConditionState = sampleSet.Route.Hosts.Any(s => OptionsSettingsConfigToken.SelectDockingPane(s.Value.IPAddress, ipForAlert)) ? ConditionState.Active : ConditionState.Normal;
 					}
 				}
 			}
