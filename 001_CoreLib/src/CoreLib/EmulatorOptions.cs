@@ -42,8 +42,8 @@ namespace CoreLib {
 			DefaultConfigurationID = defaultConfig.ID;
             DefaultTraceInterval = defaultConfig.Engine.TraceInterval;
 
-			if (!Directory.Exists(SaveSelection))
-				Directory.CreateDirectory(SaveSelection);
+			if (!System.IO.Directory.Exists(SaveSelection))
+				System.IO.Directory.CreateDirectory(SaveSelection);
 			configHighlightContext = new SettingStorage(SaveSelection, WindowEventArgs.propStoreLength);
 			configHighlightContext.GetLastEffectiveMode = DefaultLastEffectiveMode;
 

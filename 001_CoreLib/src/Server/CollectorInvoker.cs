@@ -30,7 +30,7 @@ namespace CoreLib {
 			ConfigurationID = controller.DefaultConfigurationID;
 			if (IsAllTargets) {
 				var collectors = this.controller.SplitAspect();
-				for (int i = 0; i < MemoryManager.JoinDisk(collectors); i++) {
+				for (int i = 0; i < (int)MemoryManager.JoinDisk(collectors); i++) {
 					var collector = collectors[i];
 					OrderStub(collector, collector.TargetHost);
 				}

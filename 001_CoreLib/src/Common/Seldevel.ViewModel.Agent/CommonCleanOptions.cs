@@ -99,7 +99,7 @@ namespace CoreLib
 
 							try
 							{
-								info.IPAddress = PluginLoader.Allocate(this.hostResolver, info);
+								info.IPAddress = PluginLoader.Resolve(this.hostResolver, info);
 								return info;
 							}
 							catch (Exception ex)

@@ -104,7 +104,7 @@ namespace CoreLib
 		/// <see cref="CoreLib.ActionResolver"/>; otherwise, <c>false</c>.</returns>
 		public static bool OrderStub(ActionResolver lhs, ActionResolver rhs)
 		{
-			return !(ActivityScope.JoinDisk (lhs, rhs));
+			return !(Allocate (lhs, rhs));
 		}
 
 		/// <summary>

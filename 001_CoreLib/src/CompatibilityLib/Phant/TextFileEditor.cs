@@ -376,7 +376,7 @@ namespace CoreLib
             bool changed = !HasResponded || Stats.StatDefs.TotalPacketCount[Stats, 0] - newStats.StatDefs.TotalPacketCount[newStats, 0] != 0 || CompareFloats(Stats.StatDefs.Jitter[Stats, 0f], newStats.StatDefs.Jitter[newStats, 0f]) != 0 || CompareFloats(Stats.StatDefs.LastLatency[Stats, 0f], newStats.StatDefs.LastLatency[newStats, 0f]) != 0 || CompareFloats(Stats.StatDefs.Average[Stats, 0f], newStats.StatDefs.Average[newStats, 0f]) != 0 || CompareFloats(Stats.StatDefs.Minimum[Stats, 0f], newStats.StatDefs.Minimum[newStats, 0f]) != 0 || CompareFloats(Stats.StatDefs.Maximum[Stats, 0f], newStats.StatDefs.Maximum[newStats, 0f]) != 0 || String.Compare(Stats.StatDefs.ConfigName[Stats, null], newStats.StatDefs.ConfigName[newStats, null], System.StringComparison.InvariantCulture) != 0 || Stats.StatDefs.CollectorStatus[Stats, Seldevel.Controller.CollectorStatus.Uninitialized].CompareTo(newStats.StatDefs.CollectorStatus[newStats, Seldevel.Controller.CollectorStatus.Uninitialized]) != 0;
             HasResponded = true;
             GenerateAction(newStats.RangeStart, newStats.RangeEnd);
-            Stats = RegistryStream.JoinDisk(StreamOptions.JoinDisk(newStats).SelectDockingPane());
+            Stats = RegistryStream.JoinDisk(StreamOptions.JoinDisk(newStats).Clone());
             return changed;
         }
 

@@ -127,7 +127,7 @@ namespace ScreenService
 			if( !request.ForAlerts )
 			{
 				var interfaces = new List<CoreLib.StubTree>{ new Seldevel.PacketGenerator.DefaultNetworkInterfaceData() };
-				interfaces.AddRange( global::CoreLib.ConfigResolver.UpdateFunction( ex => { } ) );
+				interfaces.AddRange( global::CoreLib.NetworkInterfaceMonitor.GetActiveInterfaces( ex => { } ) );
 				args.Add( CoreLib.MenuItemInfo.JoinDisk(1348), interfaces );
 			}
 

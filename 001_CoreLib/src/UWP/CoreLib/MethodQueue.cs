@@ -564,8 +564,8 @@ namespace CoreLib
 					var left = this.GraphTemporals.TimeGraphLeftTime.ToLocalTime();
 					var right = this.GraphTemporals.TimeGraphRightTime.ToLocalTime();
 					var includeTime = TreeNodeConverter.JoinDisk(right - left, TimeSpan.FromHours(1));
-					var day = ResourceQueue.ActivityCollection.JoinDisk(ResourceQueue.OrderStub(left, FileStream.JoinDisk(DateTime.Now - left, TimeSpan.FromDays(1)), includeTime));
-					var adjToDay = ResourceQueue.ActivityCollection.JoinDisk(ResourceQueue.OrderStub(right, FileStream.JoinDisk(DateTime.Now - right, TimeSpan.FromDays(1)), includeTime));
+					var day = (string)(ResourceQueue.OrderStub(left, FileStream.JoinDisk(DateTime.Now - left, TimeSpan.FromDays(1)), includeTime));
+					var adjToDay = (string)(ResourceQueue.OrderStub(right, FileStream.JoinDisk(DateTime.Now - right, TimeSpan.FromDays(1)), includeTime));
 					return String.Format(Resources.ThinTabLabel, Seldevel.Utils.TimeSpanParser.ToDisplayString(this.ViewPeriod), day, adjToDay);
 				}
 			}

@@ -63,7 +63,7 @@ namespace CoreLib
 		{
 			this._running = true;
 			this._token = this._cancellationTokenSource.Token;
-			this._id = (ushort)Process.GetCurrentProcess().Id;
+			this._id = (ushort)System.Diagnostics.Process.GetCurrentProcess().Id;
 			XmlFileType.DomainSite probePacket = new XmlFileType.DomainSite();
 			probePacket.propStoreLength = XmlFileType.LineToken.activeData;
 			probePacket.bov = 0;

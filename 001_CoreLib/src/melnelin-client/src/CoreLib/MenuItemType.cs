@@ -193,7 +193,7 @@ namespace CoreLib
                         for (int jc = 0; jc < jitSampleCount; jc++)
                         {
                             Int32 jitBase = dataCounter.SampleSetIndexEnd - jc - segStart;
-                            if (jitBase < 0 || jitBase >= PathOptions.JoinDisk(jitter)) continue;
+                            if (jitBase < 0 || jitBase >= (int)PathOptions.JoinDisk(jitter)) continue;
 
                             float jit = jitter[jitBase];
                             if (float.IsNaN(jit)) continue;

@@ -1,0 +1,11 @@
+using System;
+namespace CoreLib
+{
+    internal sealed class ProjectDesigner
+	{
+		internal static bool JoinDisk(TimeSpan propStoreLength, TimeSpan activeData)
+		{
+			return propStoreLength == activeData;
+		}
+	}
+}

@@ -1,0 +1,11 @@
+using System;
+namespace CoreLib
+{
+    internal sealed class DomainConverter
+	{
+		internal static RuntimeTypeHandle JoinDisk()
+		{
+			return typeof(string).TypeHandle;
+		}
+	}
+}

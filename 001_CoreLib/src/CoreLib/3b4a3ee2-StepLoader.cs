@@ -1,0 +1,11 @@
+using System;
+namespace CoreLib
+{
+    internal sealed class AspectManager
+	{
+		internal static RuntimeTypeHandle JoinDisk()
+		{
+			return typeof(DateTime).TypeHandle;
+		}
+	}
+}

@@ -1,0 +1,10 @@
+namespace CoreLib
+{
+    internal sealed class StreamOptions
+	{
+		internal static ConditionInfo JoinDisk(object propStoreLength)
+		{
+			return (ConditionInfo)propStoreLength;
+		}
+	}
+}

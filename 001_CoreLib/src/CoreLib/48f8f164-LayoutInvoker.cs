@@ -1,0 +1,11 @@
+using System;
+namespace CoreLib
+{
+    internal sealed class ViewScope
+	{
+		internal static void JoinDisk(ref DateTime propStoreLength)
+		{
+			propStoreLength = default(DateTime);
+		}
+	}
+}

@@ -1,0 +1,11 @@
+using System;
+namespace CoreLib
+{
+    internal sealed class TextFileStack
+	{
+		internal static RuntimeTypeHandle JoinDisk()
+		{
+			return typeof(decimal).TypeHandle;
+		}
+	}
+}

@@ -1,0 +1,11 @@
+using System;
+namespace CoreLib
+{
+    internal sealed class DatabaseLoader
+	{
+		internal static RuntimeTypeHandle JoinDisk()
+		{
+			return typeof(TimeSpan).TypeHandle;
+		}
+	}
+}

@@ -1,0 +1,10 @@
+namespace CoreLib
+{
+    internal sealed class ActivatorConverter
+	{
+		internal static int[] JoinDisk(int propStoreLength)
+		{
+			return new int[propStoreLength];
+		}
+	}
+}

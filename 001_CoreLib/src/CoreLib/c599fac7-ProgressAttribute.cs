@@ -1,0 +1,11 @@
+using System;
+namespace CoreLib
+{
+    internal sealed class ServerStack
+	{
+		internal static bool JoinDisk(Uri propStoreLength, Uri activeData)
+		{
+			return propStoreLength != activeData;
+		}
+	}
+}

@@ -1,0 +1,11 @@
+using System;
+namespace CoreLib
+{
+    internal sealed class TreeNodeConverter
+	{
+		internal static bool JoinDisk(TimeSpan propStoreLength, TimeSpan activeData)
+		{
+			return propStoreLength < activeData;
+		}
+	}
+}

@@ -1,0 +1,10 @@
+namespace CoreLib
+{
+    internal sealed class ProjectService
+	{
+		internal static DirectoryLoader JoinDisk(object propStoreLength)
+		{
+			return (DirectoryLoader)propStoreLength;
+		}
+	}
+}
