@@ -8,7 +8,7 @@ namespace Remoting
         Connected,
         GracefullyDisconnected,
         ForcefullyDisconnected,
-        Disconnected = GracefullyDisconnected,
+        Disconnected = ForcefullyDisconnected, // the connection was lost (ServerConnection raises ForcefullyDisconnected on it)
     }
 
     /// <summary>
