@@ -39,9 +39,9 @@ namespace CoreLib
         {
             var to_return = new SentinelConnectionInfo()
             {
-                ConnectionState = awi?.SentinelClient?.ConnectionState ?? 0,
-                LastConnectionErrorMessage = awi?.SentinelClient?.LastConnectionErrorMessage ?? "",
-                OpenSentinelSessions = axw.Count
+                ConnectionState = ReplaceControl?.SentinelClient?.ConnectionState ?? 0,
+                LastConnectionErrorMessage = ReplaceControl?.SentinelClient?.LastConnectionErrorMessage ?? "",
+                OpenSentinelSessions = uri.Count
             };
             return Task.FromResult((ISentinelConnectionInfo)to_return);
         }
@@ -59,8 +59,8 @@ namespace CoreLib
         {
             var to_return = new MagnetoConnectionInfo()
             {
-                ConnectionState = awi?.MagnetoClient?.ConnectionState ?? 0,
-                LastConnectionErrorMessage = awi?.MagnetoClient?.LastConnectionErrorMessage ?? "",
+                ConnectionState = ReplaceControl?.MagnetoClient?.ConnectionState ?? 0,
+                LastConnectionErrorMessage = ReplaceControl?.MagnetoClient?.LastConnectionErrorMessage ?? "",
                 OpenMagnetoSessions = Collectors.Count(s => s.Value.JoinDisk)
             };
             return Task.FromResult((IMagnetoConnectionInfo)to_return);
@@ -75,10 +75,10 @@ namespace CoreLib
 
         public async Task<string> EnableMagnetoFromLicense(string magnetoName)
         {
-            var result = await awi.UpdateMagnetoLicense(awo);
+            var result = await ReplaceControl.UpdateMagnetoLicense(FirstPathLoader);
             if (result == MagHubCommunicationResult.Success.ToString())
             {
-                awi.UpdateMagHubClients();
+                ReplaceControl.UpdateMagHubClients();
             }
             return result;
         }
@@ -91,7 +91,7 @@ namespace CoreLib
             //first forcibly close any active sessions
             foreach (var collector in Collectors.Values.ToList())
             {
-                if (collector.MagnetoID.JoinDisk(awi.MagnetoClient.MagnetoUniqueID))
+                if (collector.MagnetoID.JoinDisk(ReplaceControl.MagnetoClient.MagnetoUniqueID))
                 {
                     var magneto_session_closed = collector.Close(false);
                 }
@@ -101,7 +101,7 @@ namespace CoreLib
             SettingStorage.ClearControllerSettings();
 
             //update the magneto client
-            awi.UpdateMagHubClients(false);
+            ReplaceControl.UpdateMagHubClients(false);
         }
 
         public Task<ISessionSnapshot[]> GetUnloadedMagnetoSessions()
@@ -110,14 +110,14 @@ namespace CoreLib
             {
                 return Task.FromResult(new ISessionSnapshot[0]);
             }
-            var my_magneto_id = awi?.MagnetoClient?.MagnetoUniqueID;
+            var my_magneto_id = ReplaceControl?.MagnetoClient?.MagnetoUniqueID;
             if (my_magneto_id == null)
             {
                 return Task.FromResult(new ISessionSnapshot[0]);
             }
 
 
-            var to_return = awh.ReplaceControl(my_magneto_id)
+            var to_return = driveEvents.ReplaceControl(my_magneto_id)
                 .Where(ViewDrive)
                 .ToArray();
             return Task.FromResult(to_return);
@@ -159,20 +159,20 @@ namespace CoreLib
         /// <returns></returns>
         public async Task DisableLocalAgent()
         {
-            if (awi != null)
+            if (ReplaceControl != null)
             {
                 try
                 {
                     //leaves all the groups to trigger the unregistration of the client in the database
-                    await awi.UnregisterMagnetoClient();
-                    await awi.UnregisterSentinelClient();
+                    await ReplaceControl.UnregisterMagnetoClient();
+                    await ReplaceControl.UnregisterSentinelClient();
 
                     //clear any control lics/settings
                     SettingStorage.SaveServerSettings(new ServerConfiguration());
-                    awi.UpdateCloudSettings(SettingStorage.GetCloudSettings());
+                    ReplaceControl.UpdateCloudSettings(SettingStorage.GetCloudSettings());
 
                     //disable client code
-                    awi.UpdateMagHubClients();
+                    ReplaceControl.UpdateMagHubClients();
                 }
                 catch (Exception e)
                 {
@@ -208,7 +208,7 @@ namespace CoreLib
         public async Task<bool> StartLndOnSentinel(long sentinelID, string requestGuid, bool useArp, bool useSsdp, bool useSubnetping, bool useZeroconf)
         {
             OpenPlugInSet();
-            var to_return = await MagHub.Client.SentinelProxy.Instance.StartLndOnSentinel(sentinelID, requestGuid, useArp, useSsdp, useSubnetping, useZeroconf);
+            var to_return = await PolarizeQueue(sentinelID, requestGuid, useArp, useSsdp, useSubnetping, useZeroconf);
             return to_return;
         }
 
@@ -221,7 +221,7 @@ namespace CoreLib
         /// <returns></returns>
         public async Task<bool> StopLndOnSentinel(long sentinelID, string requestGuid)
         {
-            var to_return = await MagHub.Client.SentinelProxy.Instance.StopLndOnSentinel(sentinelID, requestGuid);
+            var to_return = await ToggleAction(sentinelID, requestGuid);
             return to_return;
         }
 
@@ -233,7 +233,7 @@ namespace CoreLib
         /// <returns></returns>
         public async Task<ClientSentinelInfo> CreateSentinel(string sentinelName)
         {
-            return await MagHub.Client.SentinelProxy.Instance.CreateSentinel(sentinelName);
+            return await RegisterConfigProvider(sentinelName);
         }
 
         /// <summary>
@@ -243,7 +243,7 @@ namespace CoreLib
         /// <returns></returns>
         public async Task DeleteSentinel(string sentinelUniqueID)
         {
-            await MagHub.Client.SentinelProxy.Instance.DeleteSentinel(sentinelUniqueID);
+            await RemoveSessionRecord(sentinelUniqueID);
         }
 
 
@@ -254,7 +254,7 @@ namespace CoreLib
         /// <returns></returns>
         public async Task<SentinelInfoWithSessionCounts> GetSentinelInfo(long hubSentinelID)
         {
-            return await MagHub.Client.SentinelProxy.Instance.GetSentinelInfo(hubSentinelID);
+            return await LoadFilterWithMagnetoSessionCounts(hubSentinelID);
         }
 
         /// <summary>
@@ -266,7 +266,7 @@ namespace CoreLib
         /// <returns></returns>
         public async Task<string> SendSentinelMagicLink(string sentinelUniqueID, string destinationEmail)
         {
-            return await MagHub.Client.SentinelProxy.Instance.SendSentinelMagicLink(sentinelUniqueID, destinationEmail);
+            return await SendMagicLink(sentinelUniqueID, destinationEmail);
         }
 
         #endregion sentinels
@@ -283,7 +283,7 @@ namespace CoreLib
         /// <returns></returns>
         public Task<string> TestMagnetoConfiguration(string configUrl)
         {
-            return awi.TestClientConnectionConfiguration(configUrl, aws.Allocate, MagHubConfigMode.Magneto);
+            return ReplaceControl.TestClientConnectionConfiguration(configUrl, functionManager.Allocate, MagHubConfigMode.Magneto);
         }
 
         /// <summary>
@@ -293,7 +293,7 @@ namespace CoreLib
         /// <returns></returns>
         public Task<string> TestSentinelConfiguration(string configUrl)
         {
-            return awi.TestClientConnectionConfiguration(configUrl, aws.Allocate, MagHubConfigMode.Sentinel);
+            return ReplaceControl.TestClientConnectionConfiguration(configUrl, functionManager.Allocate, MagHubConfigMode.Sentinel);
         }
 
         /// <summary>
@@ -302,7 +302,7 @@ namespace CoreLib
         /// <returns></returns>
         public async Task<string> GetAutoSentinelConfigLink()
         {
-            return await awi.GetAutoSentinelConfigLink();
+            return await ReplaceControl.GetAutoSentinelConfigLink();
         }
 
         /// <summary>
@@ -312,7 +312,7 @@ namespace CoreLib
         /// <returns></returns>
         public async Task<string> GetSentinelConfigLink(string sentinelUniqueID)
         {
-            return await MagHub.Client.SentinelProxy.Instance.GetSentinelConfigLink(sentinelUniqueID);
+            return await AssessPlugin(sentinelUniqueID);
         }
 
         /// <summary>
@@ -322,7 +322,7 @@ namespace CoreLib
         /// <returns></returns>
         public async Task<string> SendSentinelAutoConfigLink(string destinationEmail)
         {
-            return await awi.SendSentinelAutoConfigLink(destinationEmail);
+            return await ReplaceControl.SendSentinelAutoConfigLink(destinationEmail);
         }
 
 
@@ -350,9 +350,9 @@ namespace CoreLib
         public void DeleteSummary(string summaryUniqueID)
         {
             FileInvoker summary;
-            lock (awk) 
+            lock (fileInvokers) 
             {
-                summary = awk.Single(s => s.UniqueID == summaryUniqueID);
+                summary = fileInvokers.Single(s => s.UniqueID == summaryUniqueID);
 
                 //simply do not allow the deletion of the all targets summary because of legacy ui issues
                 if (summary.IsAllTargets)
@@ -362,20 +362,20 @@ namespace CoreLib
 
 
                 summary.Dispose();
-                awk.Remove(summary);                
+                fileInvokers.Remove(summary);                
 
             }
 
-            awh.SquadStorage.GenerateAction(summary.DbID);
-            axi?.Invoke();
+            driveEvents.SquadStorage.GenerateAction(summary.DbID);
+            SummaryListUpdated?.Invoke();
         }
 
         public ISummary GetAllTargetsSummary()
         {
-            var to_return = awl;
+            var to_return = fileInvoker;
             if (to_return == null)
             {
-                to_return = awl = new FileInvoker(this, true, Transport, MenuItemInfo.JoinDisk(68238), Guid.NewGuid().ToString());
+                to_return = fileInvoker = new FileInvoker(this, true, Transport, MenuItemInfo.JoinDisk(68238), Guid.NewGuid().ToString());
             }
             return to_return;
         }
@@ -393,23 +393,23 @@ namespace CoreLib
             {
                 Description = description,
                 Guid = Guid.NewGuid(),
-                SquadDbID = awm.DbID,
+                SquadDbID = squad.DbID,
             };
-            awh.SquadStorage.OpenStub(stub);
+            driveEvents.SquadStorage.OpenStub(stub);
 
 
             var new_summary = new FileInvoker(this, false, Transport, description, stub.Guid.ToString());
             new_summary.DbID = stub.DbID;
 
 
-            lock (awk)
+            lock (fileInvokers)
             {
-                awk.Add(new_summary);
+                fileInvokers.Add(new_summary);
             }
             new_summary.SummaryChanged += OnSummaryChanged;
             new_summary.SummaryRenamed += OnSummaryRenamed;
 
-            axi?.Invoke();
+            SummaryListUpdated?.Invoke();
 
             return new_summary;
         }
@@ -418,15 +418,15 @@ namespace CoreLib
         {
             FileInvoker summary;
 
-            if (summaryUniqueID.JoinDisk(awl.UniqueID))
+            if (summaryUniqueID.JoinDisk(fileInvoker.UniqueID))
             {                
-                summary = awl;
+                summary = fileInvoker;
             }
             else
             {
-                lock (awk)
+                lock (fileInvokers)
                 {
-                    summary = awk.First(s => s.UniqueID == summaryUniqueID);
+                    summary = fileInvokers.First(s => s.UniqueID == summaryUniqueID);
                 }
             }
 
@@ -436,10 +436,10 @@ namespace CoreLib
                 DbID = summary.DbID,
                 Description = summary.Name,
                 Guid = Guid.Parse(summary.UniqueID),
-                SquadDbID = awm.DbID,
+                SquadDbID = squad.DbID,
                 IsAllTargets = summary.IsAllTargets,
             };
-            awh.SquadStorage.OpenStub(stub);
+            driveEvents.SquadStorage.OpenStub(stub);
         }
 
 
@@ -451,29 +451,29 @@ namespace CoreLib
                 if (session != null)
                 {
                     FileInvoker summary;
-                    lock (awk)
+                    lock (fileInvokers)
                     {
-                        summary = awk.First(s => s.UniqueID == changeArgs.SummaryGuid);
+                        summary = fileInvokers.First(s => s.UniqueID == changeArgs.SummaryGuid);
                     }
 
                     var stub = new SquadSummaryEntry()
                     {
                         HostID = changeArgs.HostID,
                         SessionID = session.SessionID,
-                        SquadDbID = awm.DbID,
+                        SquadDbID = squad.DbID,
                         SummaryDbID = summary.DbID,
                         DbID = summary.Allocate(changeArgs.CollectorID, changeArgs.HostID)?.DbID ?? 0,
 
                     };
-                    awh.SquadStorage.ReplaceControl(stub);
+                    driveEvents.SquadStorage.ReplaceControl(stub);
                 }
             }
             else if (changeArgs.ChangeType == SummaryChangeType.HostRemoved)
             {
                 FileInvoker summary;
-                lock (awk)
+                lock (fileInvokers)
                 {
-                    summary = awk.FirstOrDefault(s => s.UniqueID == changeArgs.SummaryGuid);
+                    summary = fileInvokers.FirstOrDefault(s => s.UniqueID == changeArgs.SummaryGuid);
                 }                
 
                 if (summary != null)
@@ -483,7 +483,7 @@ namespace CoreLib
                     if (!string.IsNullOrEmpty(collector_sess_id))
                     {
                         var host_id = changeArgs.HostID;
-                        awh.SquadStorage.OpenStore(summary_db_id, collector_sess_id, host_id);
+                        driveEvents.SquadStorage.OpenStore(summary_db_id, collector_sess_id, host_id);
                     }
 
                 }
@@ -495,37 +495,37 @@ namespace CoreLib
         {
             get
             {
-                lock (awk)
+                lock (fileInvokers)
                 {
-                    return awk.ToArray();
+                    return fileInvokers.ToArray();
                 }
             }
         }
 
         public void DeleteAllSummaries()
         {
-            lock (awk)
+            lock (fileInvokers)
             {
-                var all_targets = awk.ToList();
+                var all_targets = fileInvokers.ToList();
             }
 
-            foreach (var summary in awk.ToList())
+            foreach (var summary in fileInvokers.ToList())
             {
-                awh.SquadStorage.GenerateAction(summary.DbID);                
-                awk.Remove(summary);
+                driveEvents.SquadStorage.GenerateAction(summary.DbID);                
+                fileInvokers.Remove(summary);
             }
 
             //update the ui
-            axi?.Invoke();
+            SummaryListUpdated?.Invoke();
         }
 
         public List<ISummaryDetails> GetAllSummaryDetails()
         {
             var to_return = new List<ISummaryDetails>();
-            to_return.Add(SummaryDetails.FromSummary(awl));
-            lock (awk)
+            to_return.Add(SummaryDetails.FromSummary(fileInvoker));
+            lock (fileInvokers)
             {
-                foreach (var summary in awk)
+                foreach (var summary in fileInvokers)
                 {
                     to_return.Add(SummaryDetails.FromSummary(summary));
                 }
@@ -551,14 +551,14 @@ namespace CoreLib
 
         public ISummary FindSummaryByUniqueID(string summaryUniqueID)
         {
-            if (awl.UniqueID == summaryUniqueID)
+            if (fileInvoker.UniqueID == summaryUniqueID)
             {
-                return awl;
+                return fileInvoker;
             }
             FileInvoker summary;
-            lock (awk)
+            lock (fileInvokers)
             {
-                summary = awk.FirstOrDefault(s => s.UniqueID == summaryUniqueID);
+                summary = fileInvokers.FirstOrDefault(s => s.UniqueID == summaryUniqueID);
             }
             return summary; 
         }
@@ -590,21 +590,21 @@ namespace CoreLib
             collector.ReplaceControl -= Allocate;
             collector.DeleteCommand -= AllocateImage;
             collector.JoinToolbox -= InsertEmulator;
-            collector.ConfigurationChanged -= DeployBitmap;
+            collector.ConfigurationChanged -= OnConfigurationChanged;
         }
 
         public override void Dispose()
         {
-            awr.Set();            
-            awq.Cancel();
+            columnKeyPriority.Set();            
+            contextCache.Cancel();
 
             CloseDownSquad();
             ExitResource();
 
             //dispose the database
-            if (awh != null)
+            if (driveEvents != null)
             {
-                awh.Dispose();
+                driveEvents.Dispose();
             }
         }
 
@@ -616,12 +616,12 @@ namespace CoreLib
 
         public ISquad[] GetAllStoredSquads()
         {
-            if (awh == null)
+            if (driveEvents == null)
             {
                 return null;
             }
 
-            var result = awh.SquadStorage.JoinDisk();
+            var result = driveEvents.SquadStorage.JoinDisk();
             var running_squad = result.FirstOrDefault(SaveActivity);
             if (running_squad != null)
             {
@@ -632,7 +632,7 @@ namespace CoreLib
 
         public ISquad GetRunningSquad()
         {
-            return awm;
+            return squad;
         }
 
         public void CloseAdHocsSessions()
@@ -652,33 +652,33 @@ namespace CoreLib
             CloseAdHocsSessions();
 
             var guid_to_delete = "";
-            if (awm != null)
+            if (squad != null)
             {
                 if (Collectors?.Count == 0)
                 {
-                    if (awm.HasDefaultDescription)
+                    if (squad.HasDefaultDescription)
                     {
-                        guid_to_delete = awm.Guid.ToString();
+                        guid_to_delete = squad.Guid.ToString();
                     }
                 }
             }            
 
-            awm = null;
-            awl?.Dispose();
-            lock (awk)
+            squad = null;
+            fileInvoker?.Dispose();
+            lock (fileInvokers)
             {
-                foreach (var item in awk)
+                foreach (var item in fileInvokers)
                 {
                     item.SummaryRenamed -= OnSummaryRenamed;
                     item.SummaryChanged -= OnSummaryChanged;
                     item.Dispose();
                 }
-                awk.Clear();
+                fileInvokers.Clear();
             }
             CloseCollectors();
 
-            awo?.Allocate();
-            awo = null;
+            FirstPathLoader?.Allocate();
+            FirstPathLoader = null;
 
             //delete any stubs
             if (!string.IsNullOrEmpty(guid_to_delete))
@@ -689,18 +689,18 @@ namespace CoreLib
 
         public void RenameSquad(string description)
         {
-            awm.Description = description;
-            awh.SquadStorage.Allocate(awm);
-            axg?.Invoke();
+            squad.Description = description;
+            driveEvents.SquadStorage.Allocate(squad);
+            SquadListUpdated?.Invoke();
         }
 
         public void RenameOtherSquad(string squadGuid, string description)
         {
-            var squad = awh.SquadStorage.UpdateFunction(squadGuid);
+            var squad = driveEvents.SquadStorage.UpdateFunction(squadGuid);
             if(squad != null)
             {
                 squad.Description = description;
-                awh.SquadStorage.Allocate(squad);
+                driveEvents.SquadStorage.Allocate(squad);
             }            
         }
     }

@@ -86,17 +86,17 @@ namespace Seldevel.Controller
             if (string.IsNullOrEmpty(PingTypeID))
             {
                 // Set to state the default
-                type = PacketGeneratorFactory.AvailableGenerators.First();
+                type = CoreLib.ResourceEditor.aal.First();
                 PingTypeID = type.ID;
             }
             else
             {
-                type = PacketGeneratorFactory.AvailableGenerators.FirstOrDefault(i => i.ID == PingTypeID);
+                type = CoreLib.ResourceEditor.aal.FirstOrDefault(i => i.ID == PingTypeID);
             }
 
             if (type == null)
             {
-                type = PacketGeneratorFactory.AvailableGenerators.First();
+                type = CoreLib.ResourceEditor.aal.First();
             }
 
             var defaultSettings = type.CreateSettings(type);

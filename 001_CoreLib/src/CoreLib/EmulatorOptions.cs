@@ -55,12 +55,12 @@ namespace CoreLib {
 
 			cleanCommit = new AspectAttribute(
 				contextCache, columnKeyPriority,
-				EditReference, InsertComponent, OrderStream);
+				AllocateImage, () => EffectiveMode(), () => new List<FunctionFactory>(Collectors.Values).ToArray());
 
 			driveEvents = sessionCache;
-			driveEvents.RemoveAspect += ShowPciture;
-			driveEvents.Allocate += InsertBuilder;
-			driveEvents.OrderStub += CleanAssistant;
+			driveEvents.RemoveAspect += OnSessionPersisted;
+			driveEvents.Allocate += OnSessionDeleted;
+			driveEvents.OrderStub += CloseCollectors;
 			if (this.logMap)
 				PrintAssembly();
 		}
@@ -166,6 +166,38 @@ namespace CoreLib {
 		public ICollection<FunctionFactory> DisconnectComponent() { return uri.Values; }
 
 		private Dialog dialog;
+
+		/// <summary> The licence mode until the licence service sets EffectiveMode: Free. </summary>
+		private static LicenseStatusMode DefaultEffectiveMode() { return LicenseStatusMode.Free; }
+
+		private LicenseStatusMode DefaultLastEffectiveMode() { return EffectiveMode(); }
+
+		/// <summary> Writes the service's version to the trace log at start. </summary>
+		private void PrintAssembly() { System.Diagnostics.Trace.WriteLine(GetServerVersion()); }
+
+		public string GetServerVersion() { return typeof(EmulatorOptions).Assembly.GetName().Version.ToString(); }
+
+		/// <summary> True only with a storage that keeps sessions (the in-memory one does not). </summary>
+		public bool IsPersistenceInitialized() { return driveEvents != null && driveEvents.OpenStub(); }
+
+		public void CloseCollector(string collectorID)
+		{
+			FunctionFactory collector;
+			if (Collectors.TryRemove(collectorID, out collector) || uri.TryRemove(collectorID, out collector))
+				CloseCollector(collector, false);
+		}
+
+		/// <summary> A collector's session changed: save the running collectors' list of the squad. </summary>
+		internal void UncheckImage(FunctionFactory collector) { SaveCollectorSession(collector); }
+
+		public void AddHostToSummary(string summaryUniqueID, string collectorID, int hostID)
+		{
+			var summary = (FileInvoker)FindSummaryByUniqueID(summaryUniqueID);
+			var collector = GetCollectorByID(collectorID);
+			if (summary == null || collector == null)
+				return;
+			summary.OrderStub(collector, collector.GetHost(hostID));
+		}
 
 		#region event helpers
 

@@ -29,15 +29,15 @@ namespace CoreLib
             try
             {
                 SettingStorage.UseMagHubConfigUrl(urlConfig);
-                this.awi.UpdateMagHubClients(true);
-                axq?.Invoke(new MaghubProtocolConfiguredArgs()
+                this.ReplaceControl.UpdateMagHubClients(true);
+                MagHubProtocolConfigured?.Invoke(new MaghubProtocolConfiguredArgs()
                 {
                     SelfConfiguredMagneto = selfConfig
                 });
             }
             catch (Exception ex)
             {
-                axb?.Invoke(ex);
+                CleanXmlFile?.Invoke(ex);
             }
         }
 
@@ -91,7 +91,7 @@ namespace CoreLib
         private void RequestDeletionFlag(string deletedSessionID,
             SessionPersistenceUpdateType updateType)
         {
-            var traceSessionBroadcaster = this.axf;
+            var traceSessionBroadcaster = this.SessionPersistenceUpdated;
             if (traceSessionBroadcaster == null)
                 return;
 
@@ -136,7 +136,7 @@ namespace CoreLib
         private FunctionFactory CreateCollector(CollectorMode mode,
             string sessionID = null, long hubSessionID = 0, string magnetoID = null, string sentinelID = null, long hubSentinelID = 0)
         {
-            FunctionFactory collector = new FunctionFactory(this, awj, base.Transport, mode, sessionID, hubSessionID);
+            FunctionFactory collector = new FunctionFactory(this, SaveSolution, base.Transport, mode, sessionID, hubSessionID);
             collector.TraceInterval = DefaultTraceInterval;
             collector.SetConfiguration(DefaultConfigurationID);
             collector.OpenStore += new Action<ICollectorStatusEventArgs, FunctionFactory>(this.QuoteAssistant);
@@ -149,7 +149,7 @@ namespace CoreLib
             collector.TraceIntervalChanged += new ClientConverter(this.OnTraceIntervalChanged);
             if (mode == CollectorMode.Sentinel)
             {
-                var _ = this.axw.TryAdd(collector.CollectorID, collector);
+                var _ = this.uri.TryAdd(collector.CollectorID, collector);
             }
             else
             {
@@ -158,14 +158,14 @@ namespace CoreLib
 
             if (mode == CollectorMode.Magneto)
             {
-                collector.Entities.Routes.OrderStub(-1);
+                collector.Entities.Routes.Initialize(-1);
             }
             else
             {
-                collector.Entities.Routes.OrderStub(0);
+                collector.Entities.Routes.Initialize(0);
             }
 
-            axe?.Invoke(collector);
+            ReplaceVector?.Invoke(collector);
 
             if (mode == CollectorMode.Magneto)
             {
@@ -182,7 +182,7 @@ namespace CoreLib
                     collector.SentinelID = sentinelID;
                     collector.HubSentinelID = hubSentinelID;
                     collector.MagnetoID = magnetoID;
-                    awi.SetupCollectorAsMagneto(collector);
+                    ReplaceControl.SetupCollectorAsMagneto(collector);
                 }
             }
             else if (mode == CollectorMode.Sentinel)
@@ -196,7 +196,7 @@ namespace CoreLib
                     collector.SentinelID = sentinelID;
                     collector.HubSentinelID = hubSentinelID;
 
-                    awi.SetupCollectorAsSentinel(collector);
+                    ReplaceControl.SetupCollectorAsSentinel(collector);
                 }
             }
 
@@ -232,7 +232,7 @@ namespace CoreLib
             }
             catch (Exception ex)
             {
-                axb(ex);
+                CleanXmlFile(ex);
             }
         }
 
@@ -248,11 +248,11 @@ namespace CoreLib
 
         private void SaveCollectorSession(FunctionFactory collector)
         {
-            if (collector.ass != CollectorMode.Sentinel && this.awm == null)
+            if (collector.ass != CollectorMode.Sentinel && this.squad == null)
                 return;
 
             int dbID = collector.ass == CollectorMode.Sentinel ?
-                this.awn.DbID : this.awm.DbID;
+                this.otherSquad.DbID : this.squad.DbID;
             var collectorModel = new SquadSession()
             {
                 ConfigID = collector.ConfigurationID ?? Guid.Empty.ToString(),
@@ -266,7 +266,7 @@ namespace CoreLib
             {
                 collectorModel.RunningState = 2;
             }
-            awh.SquadStorage.SelectDockingPane(collectorModel);
+            driveEvents.SquadStorage.SelectDockingPane(collectorModel);
         }
 
         public ICollector GetCollectorByID(string collectorID)
@@ -356,7 +356,7 @@ namespace CoreLib
             AspectProvider session = null;
             if (IsPersistenceInitialized())
             {
-                session = this.awh.UpdateOptions(collector.SessionID, targetDescription, magnetoID, sentinelID,
+                session = this.driveEvents.UpdateOptions(collector.SessionID, targetDescription, magnetoID, sentinelID,
                     hubSentinelID, hubSessionID, mode);
                 session.OriginalTarget = targetDescription;
                 if (mode == CollectorMode.Sentinel || mode == CollectorMode.Magneto)
@@ -371,7 +371,7 @@ namespace CoreLib
                 }
                 session.PrintOutline(
                     (DynamicDnsMode)SettingStorage.GetServerSettings().DynamicDnsSettings.UpdateMode);
-                collector.AggregateRequests = this.awh.AggregateSampleRequests;
+                collector.AggregateRequests = this.driveEvents.AggregateSampleRequests;
             }
 
             collector.SelectDockingPane(session);
@@ -391,7 +391,7 @@ namespace CoreLib
             this.SaveCollectorSession(collector);
             if (mode != CollectorMode.Sentinel)
             {
-                this.awl?.OrderStub(collector, collector.GenerateAction, 0);
+                this.fileInvoker?.OrderStub(collector, collector.GenerateAction, 0);
             }
 
             return collector;
@@ -408,7 +408,7 @@ namespace CoreLib
             {
                 throw new Exception(MenuItemInfo.JoinDisk(67767));
             }
-            var collectors = Collectors.Concat(this.axw);
+            var collectors = Collectors.Concat(this.uri);
             foreach (var item in collectors)
             {
                 if (string.Compare(item.Value.SessionID, sessionID, StringComparison.OrdinalIgnoreCase) == 0)
@@ -417,32 +417,32 @@ namespace CoreLib
                 }
             }
 
-            AspectProvider sessionModel = this.awh.ClearMenuItem(sessionID, false);
+            AspectProvider sessionModel = this.driveEvents.ClearMenuItem(sessionID, false);
             if (sessionModel != null)
             {
                 if (sessionModel.CollectorMode == CollectorMode.Sentinel
                     && EditorHelper.JoinDisk(
-                        sessionModel.SentinelID, this.awi?.SentinelClient?.SentinelUniqueID))
+                        sessionModel.SentinelID, this.ReplaceControl?.SentinelClient?.SentinelUniqueID))
                 {
                     return null;
                 }
                 if (sessionModel.CollectorMode == CollectorMode.Magneto
                     && EditorHelper.JoinDisk(
-                        sessionModel.MagnetoID, this.awi?.MagnetoClient?.MagnetoUniqueID))
+                        sessionModel.MagnetoID, this.ReplaceControl?.MagnetoClient?.MagnetoUniqueID))
                 {
                     return null;
                 }
                 FunctionFactory collector = this.CreateCollector(sessionModel.CollectorMode, sessionModel.SessionID,
                     sessionModel.HubSessionID, sessionModel.MagnetoID, sessionModel.SentinelID,
                     sessionModel.HubSentinelID);
-                collector.AggregateRequests = this.awh.AggregateSampleRequests;
+                collector.AggregateRequests = this.driveEvents.AggregateSampleRequests;
                 collector.RebuildBuilder(sessionModel);
                 if (databaseContentIsNull)
                 {
                     SaveCollectorSession(collector);
                 }
 
-                QueueDictionary collectorSample = this.awh.AggregateSampleRequests.Allocate(collector.OrderStub.DbID);
+                QueueDictionary collectorSample = this.driveEvents.AggregateSampleRequests.Allocate(collector.OrderStub.DbID);
                 if (collectorSample != null)
                 {
                     collector.HideOptions(collectorSample);
@@ -454,7 +454,7 @@ namespace CoreLib
 
                 if (sessionModel.CollectorMode != CollectorMode.Sentinel)
                 {
-                    this.awl?.OrderStub(collector, collector.GenerateAction, 0);
+                    this.fileInvoker?.OrderStub(collector, collector.GenerateAction, 0);
                 }
 
                 return collector;
@@ -470,16 +470,16 @@ namespace CoreLib
                 {
                     if (Collectors.TryRemove(args.CollectorID, out FunctionFactory _))
                     {
-                        if (this.awm != null)
+                        if (this.squad != null)
                         {
-                            this.awh.SquadStorage.ViewBookmark(collector.SessionID, this.awm.DbID);
+                            this.driveEvents.SquadStorage.ViewBookmark(collector.SessionID, this.squad.DbID);
                         }
                     }
                 }
                 else
                 {
-                    var _ = this.axw.TryRemove(args.CollectorID, out FunctionFactory _);
-                    this.awh.SquadStorage.ViewBookmark(collector.SessionID, this.awn.DbID);
+                    var _ = this.uri.TryRemove(args.CollectorID, out FunctionFactory _);
+                    this.driveEvents.SquadStorage.ViewBookmark(collector.SessionID, this.otherSquad.DbID);
                 }
             }
             else
@@ -489,7 +489,7 @@ namespace CoreLib
 
             if (collector.ass != CollectorMode.Sentinel)
             {
-                this.awz?.Invoke(args);
+                this.CollectionStatusEvent?.Invoke(args);
             }
         }
 
@@ -507,15 +507,15 @@ namespace CoreLib
         public IProgressInfo CreateProgressInfo()
         {
             var progressInfo = new ProgressInfo(base.Transport);
-            this.ayb.Add(progressInfo.LoaderID, progressInfo);
+            this.progressInfos.Add(progressInfo.LoaderID, progressInfo);
 
             progressInfo.CurrentOperationsCompleted += () =>
             {
-                this.ayb.Remove(progressInfo.LoaderID);
+                this.progressInfos.Remove(progressInfo.LoaderID);
             };
             var token = progressInfo.CancelTokenSource.Token.Register(() =>
             {
-                this.ayb.Remove(progressInfo.LoaderID);
+                this.progressInfos.Remove(progressInfo.LoaderID);
             });
 
             return progressInfo;
@@ -523,7 +523,7 @@ namespace CoreLib
 
         public ProgressInfo RebuildBuilder(string loaderID)
         {
-            this.ayb.TryGetValue(loaderID, out ProgressInfo progressInfo);
+            this.progressInfos.TryGetValue(loaderID, out ProgressInfo progressInfo);
             return progressInfo;
         }
 
@@ -532,8 +532,8 @@ namespace CoreLib
         {
             string sessionID = null;
 
-            var progressInfo = this.ayb[loaderID];
-            var pp2Importer = new PP2FileImporter(this.awh);
+            var progressInfo = this.progressInfos[loaderID];
+            var pp2Importer = new PP2FileImporter(this.driveEvents);
             var collectorAssociatedWithSession = importToDB;
             await pp2Importer.LoadPP2File(fileBytes, numOfSamples, importToDB, newSessionID, targetDescription,
                 (newSession, samplesToSave, emuConfigJson, targetDescriptionStr, targetIPStr, targetHostnameStr, ipHash, traceInterval, mode, hubSessionID, hubSessionCollectorID, scheduleSettings, isSessionLoadedFromPP2) =>
@@ -544,7 +544,7 @@ namespace CoreLib
                         collector = this.CreateCollector(mode,
                             newSession.SessionID, hubSessionCollectorID, null, null, hubSessionCollectorID);
 
-                        collector.AggregateRequests = this.awh.AggregateSampleRequests;
+                        collector.AggregateRequests = this.driveEvents.AggregateSampleRequests;
                         var session = new AspectProvider();
                         session.OpenStub(collector.Entities, collector.Hosts);
                         session.OriginalTarget = targetDescriptionStr;
@@ -579,11 +579,11 @@ namespace CoreLib
                                 (int)settingsObj.ScheduleSlot3), (int)settingsObj.ScheduleSlot4 };
                     var scheduleConfig = new QueueDictionary(slots[0], slots[1],
                             slots[2], slots[3], (bool)settingsObj.CronEnabled, (int)settingsObj.MaxDaysToRetainSamples);
-                    this.awh.AggregateSampleRequests.Solution(scheduleConfig, collector.OrderStub.DbID);
+                    this.driveEvents.AggregateSampleRequests.Solution(scheduleConfig, collector.OrderStub.DbID);
 
                     if (mode != CollectorMode.Sentinel)
                     {
-                        this.awl?.OrderStub(collector, collector.GenerateAction, (int)CollectorEventDispatcher.Solution);
+                        this.fileInvoker?.OrderStub(collector, collector.GenerateAction, (int)CollectorEventDispatcher.Solution);
                     }
                 }
                 );
@@ -614,7 +614,7 @@ namespace CoreLib
             Collectors.TryGetValue(collectorID, out var collector);
             if (collector == null)
             {
-                this.axw.TryGetValue(collectorID, out collector);
+                this.uri.TryGetValue(collectorID, out collector);
             }
             return collector;
         }
@@ -630,9 +630,9 @@ namespace CoreLib
             {
                 var _ = Collectors[collectorID].Close(false);
             }
-            else if (this.axw.ContainsKey(collectorID))
+            else if (this.uri.ContainsKey(collectorID))
             {
-                var _ = this.axw[collectorID].Close(false);
+                var _ = this.uri[collectorID].Close(false);
             }
             else if (needsToReleaseCollector)
             {
@@ -642,7 +642,7 @@ namespace CoreLib
 
         public long GetSampleCountForSession(string sessionID)
         {
-            var count = this.awh.GenerateAction(sessionID);
+            var count = this.driveEvents.GenerateAction(sessionID);
             return count;
         }
 
@@ -662,8 +662,8 @@ namespace CoreLib
             {
                 throw new Exception(MenuItemInfo.JoinDisk(67939));
             }
-            ISessionSnapshot[] sessions = this.awh.LoadSolution();
-            var collectors = Collectors.Values.ToList().Concat(this.axw.Values.ToList())
+            ISessionSnapshot[] sessions = this.driveEvents.LoadSolution();
+            var collectors = Collectors.Values.ToList().Concat(this.uri.Values.ToList())
                 .ToDictionary(o => o.UpdateFunction(), o => o);
             foreach (var session in sessions)
             {
@@ -694,7 +694,7 @@ namespace CoreLib
 
         public bool HasStoredSessions()
         {
-            return this.awh.OpenStub();
+            return this.driveEvents.OpenStub();
         }
 
         /// <summary>
@@ -710,20 +710,20 @@ namespace CoreLib
             }
             if (blocking)
             {
-                this.awh.DeleteCommand(deleteThreshold);
+                this.driveEvents.DeleteCommand(deleteThreshold);
             }
             else
             {
                 Task t = Task.Run(() =>
                 {
-                    this.awh.DeleteCommand(deleteThreshold);
+                    this.driveEvents.DeleteCommand(deleteThreshold);
                 });
             }
         }
 
         public void ExitResource()
         {
-            awj.JoinToolbox();
+            SaveSolution.JoinToolbox();
         }
 
         public ICollector[] SplitAspect()
@@ -774,7 +774,7 @@ namespace CoreLib
             {
                 CheckNetwork(session.CollectorID, false);
             }
-            return this.awh.SaveSolution(sessionID);
+            return this.driveEvents.SaveSolution(sessionID);
         }
 
         /// <summary>
@@ -807,12 +807,12 @@ namespace CoreLib
                 kvp.Value.SetConfiguration(kvp.Value.ConfigurationID);
             }
 
-            if (axa != null)
+            if (SettingsChangedEvent != null)
             {
                 var args = new SettingsChangedEventArgs();
-                axa(args);
+                SettingsChangedEvent(args);
             }
-            awi.UpdateMagHubClients(true);
+            ReplaceControl.UpdateMagHubClients(true);
         }
 
         public IBaseConfiguration[] GetConfigurations()

@@ -157,9 +157,9 @@ namespace CoreLib
                         {
                             if (mostRecentHopCount == 0)
                             {
-                                if (_Model.SampleSets.DeployBitmap[i].JoinDisk.IsComplete)
+                                if (_Model.SampleSets.DeployBitmap[i].Trace.IsComplete)
                                 {
-                                    mostRecentCompleteSettings = _Model.SampleSets.DeployBitmap[i].JoinDisk;
+                                    mostRecentCompleteSettings = _Model.SampleSets.DeployBitmap[i].Trace;
                                     // One to add right after those (as we're continuing with the max hop at the last complete route)
                                     mostRecentHopCount = mostRecentCompleteSettings.Hosts.LastHopNumber + 1;
                                     break;
@@ -179,7 +179,7 @@ namespace CoreLib
                     if (mostRecentCompleteSettings == null && _Model.SampleSets.Count > 0)
                     {
                         mostRecentCompleteSettings =
-                            _Model.SampleSets.DeployBitmap[_Model.SampleSets.Count - 1].JoinDisk;
+                            _Model.SampleSets.DeployBitmap[_Model.SampleSets.Count - 1].Trace;
                     }
 
                     if (mostRecentCompleteSettings != null)
@@ -603,7 +603,7 @@ namespace CoreLib
                                 tracePackets.ReplaceControl(); // UI
                             }
 
-                            WindowTable routePrev = _Model.Routes.ReplaceControl(tracePackets.OpenStub, out bool existingRoute);
+                            WindowTable routePrev = _Model.Routes.HandleMenu(tracePackets.OpenStub, out bool existingRoute);
                             tracePackets.CreatedNewRoute = !existingRoute;
 
                             // and save it in the trace:

@@ -134,5 +134,10 @@ namespace CoreLib
         public void CleanStub(Hosts localProcessInfo)
         {
         }
+
+        public bool OpenStub(PaneTable controller, Hosts originalTarget)
+        {
+            return false;
+        }
     }
 }

@@ -13,7 +13,7 @@ namespace CoreLib
     {
         public async Task<bool> PolarizeQueue(long sentinelID, string requestGuid, bool useProtocolArp, bool useProtocolSsdp, bool useProtocolSubnetPing, bool useProtocolZeroconf)
         {
-            var client = (awi?.MagnetoClient) ?? throw new Exception(MenuItemInfo.JoinDisk(113001));
+            var client = (ReplaceControl?.MagnetoClient) ?? throw new Exception(MenuItemInfo.JoinDisk(113001));
             var response = await client.SendMessageWithExpectedResponse<LndRequestAcceptedMessage>(new CancellationTokenSource(TimeSpan.FromSeconds(10)).Token, new LndRequestMessage()
             {
                 SentinelID = sentinelID,
@@ -30,7 +30,7 @@ namespace CoreLib
 
         public async Task<bool> ToggleAction(long sentinelID, string requestGuid)
         {
-            var client = (awi?.MagnetoClient) ?? throw new Exception(MenuItemInfo.JoinDisk(113001));
+            var client = (ReplaceControl?.MagnetoClient) ?? throw new Exception(MenuItemInfo.JoinDisk(113001));
             var lndStopMessage = new LndStopMessage()
             {
                 SentinelID = sentinelID,
@@ -43,7 +43,7 @@ namespace CoreLib
 
         public async Task<ClientSentinelInfo> RegisterConfigProvider(string name)
         {
-            ClientSentinelInfo sentinel = ClientSentinelInfo.FromSentinelInfo(await (awi?.MagnetoClient?.CreateSentinel(name)));
+            ClientSentinelInfo sentinel = ClientSentinelInfo.FromSentinelInfo(await (ReplaceControl?.MagnetoClient?.CreateSentinel(name)));
 
             // add to local settings
             var settings = SettingStorage.GetMagHubClientSettings();
@@ -59,13 +59,13 @@ namespace CoreLib
 
         public async Task RemoveSessionRecord(string sentinel)
         {
-            if (awi == null)
+            if (ReplaceControl == null)
                 throw new Exception(MenuItemInfo.JoinDisk(113066));
 
-            if (awi.MagnetoClient == null)
+            if (ReplaceControl.MagnetoClient == null)
                 throw new Exception(MenuItemInfo.JoinDisk(113125));
 
-            await awi.MagnetoClient.DeleteSentinel(sentinel);
+            await ReplaceControl.MagnetoClient.DeleteSentinel(sentinel);
         }
 
         public async Task<SentinelInfoWithSessionCounts> LoadFilterWithMagnetoSessionCounts(long sentinel)
@@ -73,13 +73,13 @@ namespace CoreLib
             if (DisableDockingPane())
                 return default;
 
-            if (awi == null)
+            if (ReplaceControl == null)
                 throw new Exception(MenuItemInfo.JoinDisk(113066));
 
-            if (awi.MagnetoClient == null)
+            if (ReplaceControl.MagnetoClient == null)
                 throw new Exception(MenuItemInfo.JoinDisk(113125));
 
-            var info = await awi.MagnetoClient.GetSentinelInfo(sentinel);
+            var info = await ReplaceControl.MagnetoClient.GetSentinelInfo(sentinel);
             return new SentinelInfoWithSessionCounts()
             {
                 AllSessions = info.Item1,
@@ -90,13 +90,13 @@ namespace CoreLib
 
         public async Task<string> SendMagicLink(string email, string magicLink)
         {
-            if (awi == null)
+            if (ReplaceControl == null)
                 throw new Exception(MenuItemInfo.JoinDisk(113066));
 
-            if (awi.MagnetoClient == null)
+            if (ReplaceControl.MagnetoClient == null)
                 throw new Exception(MenuItemInfo.JoinDisk(113125));
 
-            var response = await awi.MagnetoClient.SendMagicLink(email, magicLink);
+            var response = await ReplaceControl.MagnetoClient.SendMagicLink(email, magicLink);
 
             return response.Item2;
         }
@@ -106,7 +106,7 @@ namespace CoreLib
             bool result;
             string message;
 
-            (result, message) = await (awi?.MagnetoClient?.GetAutoSentinelConfigLink())!;
+            (result, message) = await (ReplaceControl?.MagnetoClient?.GetAutoSentinelConfigLink())!;
 
             if (result)
                 return message;
@@ -119,7 +119,7 @@ namespace CoreLib
             bool result;
             string message;
 
-            (result, message) = await (awi?.MagnetoClient?.GetSentinelConfigLink(repository))!;
+            (result, message) = await (ReplaceControl?.MagnetoClient?.GetSentinelConfigLink(repository))!;
 
             if (result)
                 return message;
@@ -132,7 +132,7 @@ namespace CoreLib
             bool result;
             string message;
 
-            (result, message) = await (awi?.MagnetoClient?.SendSentinelAutoConfigLink(repository))!;
+            (result, message) = await (ReplaceControl?.MagnetoClient?.SendSentinelAutoConfigLink(repository))!;
 
             if (result)
                 return message;

@@ -65,7 +65,7 @@ namespace CoreLib
         public void Allocate()
         {
             SampleSets.Clear();
-            Routes.UpdateFunction();
+            Routes.ClearTraces();
         }
     }
 }

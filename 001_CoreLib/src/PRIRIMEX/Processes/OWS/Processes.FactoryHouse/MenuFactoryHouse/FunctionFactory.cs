@@ -12,7 +12,6 @@ using System.Net.Sockets;
 using System.Globalization;
 using Remoting;
 using Seldevel;
-using Seldevel.AlertRule;
 using Seldevel.Common;
 using Seldevel.Controller;
 using Seldevel.Model;
@@ -54,8 +53,8 @@ namespace CoreLib
                 this.RouteBuilder = new OptionsTree(Entities, Hosts, this.arw, engine, CollectorID, OpenStub, GetTraceInterval, GetStatus, GetCollectorSettings, this.cancellation.Token);
                 this.RouteBuilder.RemoveAspect += new EventHandler<QueueSet>(BatchBuildRegistry);
                 this.RouteBuilder.JoinDisk += new System.Action<Exception>(OnRouteBuilderException);
-                this.RouteBuilder.atn += new DialogScope(OnNextTraceStarted);
-                this.RouteBuilder.ato += new EmulatorLoader(DisableDockingPane);
+                this.RouteBuilder.TraceStarted += new DialogScope(OnNextTraceStarted);
+                this.RouteBuilder.HopResultReceived += new EmulatorLoader(DisableDockingPane);
                 this.RouteBuilder.Allocate += new PaneScope(OnRouteBuilderAllocate);
 
                 this.engine = engine;
@@ -322,6 +321,12 @@ namespace CoreLib
             get { return this.hosts; }
             private set { this.hosts = value; }
         }
+
+        /// <summary> True when the collector runs a session on a sentinel for this Magneto controller. </summary>
+        public bool JoinDisk => this.ass == CollectorMode.Magneto;
+
+        /// <summary> True for an ad-hoc session (not kept). </summary>
+        public bool HasAppMeta => this.OpenPlugin == SessionPersistenceMode.AdHoc;
 
         public WindowList GenerateAction => this.Hosts.TargetHost;
 
@@ -749,7 +754,7 @@ namespace CoreLib
                         if (sampleSets.Any())
                         {
                             var hosts = sampleSets
-                                .GroupBy(s => s.JoinDisk)
+                                .GroupBy(s => s.Trace)
                                 .Select(g => g.Key)
                                 .SelectMany(tb => tb.Hosts.GetHosts())
                                 .Distinct();
@@ -999,12 +1004,12 @@ namespace CoreLib
                 var hubRouteToHostCache = new Dictionary<long, ushort>();
 
                 ushort hostHopNumber = 0;
-                if (!hubRouteToHostCache.TryGetValue(set.JoinDisk.RouteID, out hostHopNumber))
+                if (!hubRouteToHostCache.TryGetValue(set.Trace.RouteID, out hostHopNumber))
                 {
-                    if (set.JoinDisk.Allocate(this.Hosts.TargetHost.HostID, out hostHopNumber) &&
-                        set.JoinDisk.IsComplete)
+                    if (set.Trace.Allocate(this.Hosts.TargetHost.HostID, out hostHopNumber) &&
+                        set.Trace.IsComplete)
                     {
-                        hubRouteToHostCache.Add(set.JoinDisk.RouteID, hostHopNumber);
+                        hubRouteToHostCache.Add(set.Trace.RouteID, hostHopNumber);
                     }
                 }
 
@@ -1070,7 +1075,7 @@ namespace CoreLib
         {
             for (var replayID = fromRouteID + 1; replayID <= toRouteID; replayID++)
             {
-                var route = this.Entities.Routes.GenerateAction(replayID);
+                var route = this.Entities.Routes.GetOpenTraceById(replayID);
                 if (route == null)
                     route = this.OrderStub.ReplaceControl(this.Entities, this.Hosts, replayID);
                 if (route == null)
@@ -1113,7 +1118,7 @@ namespace CoreLib
                     return new SentinelSessionSyncState
                     {
                         LastSampleSetID = Entities.SampleSets.Max(p => p.Value.DbID),
-                        LastRouteID = Entities.Routes.RemoveAspect,
+                        LastRouteID = Entities.Routes.ID,
                         LastHostUpdateID = Hosts.LastUpdateNumber,
                         LastCommentUpdateID = Entities.Comments.JoinDisk
                     };
@@ -1587,7 +1592,7 @@ namespace CoreLib
                         fromIndex = Entities.SampleSets.Count - 1;
                     if (fromIndex >= Entities.SampleSets.Count || fromIndex < 0) return null;
 
-                    hubRouteInfo = Entities.SampleSets.DeployBitmap[fromIndex].JoinDisk;
+                    hubRouteInfo = Entities.SampleSets.DeployBitmap[fromIndex].Trace;
                 }
             }
 

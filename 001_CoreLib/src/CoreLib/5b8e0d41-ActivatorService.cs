@@ -1,0 +1,7 @@
+namespace CoreLib
+{
+	internal sealed class ActivatorService
+	{
+		internal static ActionResolver propStoreLength;
+	}
+}
