@@ -124,7 +124,7 @@ namespace CoreLib
 			while (!this._token.IsCancellationRequested)
 			{
 				List<ushort> list = new List<ushort>();
-				long num = Stopwatch.GetTimestamp();
+				long num = PcitureSettings.JoinDisk();
 				long num2 = long.MaxValue;
 				foreach (KeyValuePair<ushort, PacketInformation> completion in this._completions)
 				{
@@ -180,7 +180,7 @@ namespace CoreLib
 			AddressFamily addressFamily = remoteAddress.AddressFamily;
 			try
 			{
-				long nowTimestamp = Stopwatch.GetTimestamp();
+				long nowTimestamp = PcitureSettings.JoinDisk();
 				XmlFileType.LineToken icmpType = (XmlFileType.LineToken)receiveBuffer[20];
 				byte code = receiveBuffer[21];
 				short offset;
