@@ -168,7 +168,7 @@ namespace CoreLib
                     await awi.UnregisterSentinelClient();
 
                     //clear any control lics/settings
-                    SettingStorage.SaveServerSettings(new ServerConfiguration());
+                    SettingStorage.ClearAgentSettings(); SettingStorage.ClearControllerSettings();
                     awi.UpdateCloudSettings(SettingStorage.GetCloudSettings());
 
                     //disable client code

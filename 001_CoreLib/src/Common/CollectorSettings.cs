@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using CoreLib;
+using LocalizationResources;
 using MetaUI;
 using Seldevel.Model;
 using Seldevel.PacketGenerator;
@@ -86,17 +87,17 @@ namespace Seldevel.Controller
             if (string.IsNullOrEmpty(PingTypeID))
             {
                 // Set to state the default
-                type = PacketGeneratorFactory.AvailableGenerators.First();
+                type = ResourceEditor.aal.First();
                 PingTypeID = type.ID;
             }
             else
             {
-                type = PacketGeneratorFactory.AvailableGenerators.FirstOrDefault(i => i.ID == PingTypeID);
+                type = ResourceEditor.aal.FirstOrDefault(i => i.ID == PingTypeID);
             }
 
             if (type == null)
             {
-                type = PacketGeneratorFactory.AvailableGenerators.First();
+                type = ResourceEditor.aal.First();
             }
 
             var defaultSettings = type.CreateSettings(type);
@@ -145,7 +146,7 @@ namespace Seldevel.Controller
             switch (AdvCargo)
             {
                 case AdvancedCargo.Default:
-                    return ClientToken.ID;
+                    return ClientToken.JoinDisk(0);
                 default:
                     return Encoding.UTF8.GetBytes(AdvCargoValue);
             }

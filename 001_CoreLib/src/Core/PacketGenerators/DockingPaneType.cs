@@ -1,3 +1,4 @@
+using Seldevel.PacketGenerator;
 using Seldevel.Settings;
 
 namespace CoreLib

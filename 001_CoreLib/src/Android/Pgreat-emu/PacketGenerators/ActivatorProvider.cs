@@ -3,5 +3,5 @@ using Seldevel.Settings;
 
 namespace CoreLib
 {
-	public class ActivatorProvider : IPacketGeneratorSettings {}
+	public class ActivatorProvider : SettingsBase, IPacketGeneratorSettings {}
 }

@@ -1,0 +1,7 @@
+namespace Seldevel.Settings
+{
+    /// <summary> The client's general settings. </summary>
+    public class GeneralSettings : SettingsBase
+    {
+    }
+}
