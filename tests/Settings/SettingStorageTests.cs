@@ -1,0 +1,67 @@
+using System;
+using System.IO;
+using CoreLib;
+using MetaUI;
+using Seldevel.PacketGenerator;
+using Seldevel.Settings;
+using Xunit;
+
+namespace Seldevel.Tests.Settings
+{
+    public class SettingStorageTests : IDisposable
+    {
+        private readonly string _folder = Path.Combine(Path.GetTempPath(), "settings-" + Guid.NewGuid().ToString("N"));
+
+        public SettingStorageTests()
+        {
+            // The engine settings describe the settings of their ping type, taken from the registered generators.
+            if (!ResourceEditor.aal.Exists(g => g.ID == "TestPing"))
+                ResourceEditor.aal.Add(new PacketGenInfo { ID = "TestPing", CreateSettings = info => new IconScope() });
+        }
+
+        public void Dispose()
+        {
+            if (System.IO.Directory.Exists(_folder))
+                System.IO.Directory.Delete(_folder, true);
+        }
+
+        [Fact]
+        public void ANewFolderGetsTheDefaultConfiguration()
+        {
+            var storage = new SettingStorage(_folder);
+
+            var config = storage.GetServerConfiguration(null);
+
+            Assert.Equal("default", config.ID);
+            Assert.Equal(TimeSpan.FromSeconds(2.5), config.Engine.TraceInterval);
+            Assert.Single(storage.GetServerConfigurations());
+            Assert.True(File.Exists(Path.Combine(_folder, SettingStorage.ServerSettingsFileName)));
+        }
+
+        [Fact]
+        public void ASettingSavedThroughMetaSettingsIsThereAfterReload()
+        {
+            var storage = new SettingStorage(_folder);
+            var meta = MetaSettings.Deserialize(storage.GetServerMetaStuff(SettingPaths.ServerSettings).Settings);
+            meta[SettingPaths.ConnectionConfigurations].Children[0][SettingPaths.PingSettings]["MaxHops"].SetValue(20);
+            meta["EmailSettings.SmtpServer"].SetValue("smtp.example.test");
+
+            var newSettings = new ServerSettings();
+            meta.Save(newSettings);
+            storage.SaveServerSettings(newSettings);
+
+            var reloaded = new SettingStorage(_folder);
+            Assert.Equal(20, reloaded.GetServerConfiguration("default").Engine.MaxHops);
+            Assert.Equal("smtp.example.test", reloaded.GetServerSettings().EmailSettings.SmtpServer);
+        }
+
+        [Fact]
+        public void AnUnknownConfigurationOrDescriptionIsRefused()
+        {
+            var storage = new SettingStorage(_folder);
+
+            Assert.Null(storage.GetServerConfiguration("no-such-configuration"));
+            Assert.Null(storage.GetServerMetaStuff("NoSuchSettings"));
+        }
+    }
+}
