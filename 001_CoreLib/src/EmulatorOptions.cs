@@ -168,7 +168,7 @@ namespace CoreLib
                     await ReplaceControl.UnregisterSentinelClient();
 
                     //clear any control lics/settings
-                    SettingStorage.SaveServerSettings(new ServerConfiguration());
+                    SettingStorage.ClearAgentSettings(); SettingStorage.ClearControllerSettings();
                     ReplaceControl.UpdateCloudSettings(SettingStorage.GetCloudSettings());
 
                     //disable client code
