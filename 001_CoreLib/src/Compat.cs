@@ -201,7 +201,7 @@ namespace Seldevel.Common
             }
 
             Remoting.ContractHelper.Init(type,
-                new[]{ typeof(CoreLib.ToolboxSettings).Assembly }
+                new[]{ typeof(MetaUI.MetaSettings).Assembly }
             );
         }
 

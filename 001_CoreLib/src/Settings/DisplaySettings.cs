@@ -1,6 +1,6 @@
 namespace Seldevel.Settings
 {
-    /// <summary> How a client draws the data of one configuration. </summary>
+    /// <summary> How a client draws the data of one configuration; the latency levels are those of the configuration. </summary>
     public class DisplaySettings : SettingsBase
     {
         public DisplaySettings()
@@ -14,5 +14,31 @@ namespace Seldevel.Settings
 
         [MetaUI.MetaSettingIgnore]
         public ClientConfiguration Configuration { get; private set; }
+
+        public int LatencyLevelWarn
+        {
+            get { return Shared.LatencyLevelWarn; }
+        }
+
+        public int LatencyLevelCritical
+        {
+            get { return Shared.LatencyLevelCritical; }
+        }
+
+        /// <summary> Whether graphs show packet loss. </summary>
+        [Setting(true)]
+        public bool GraphPacketLoss { get; set; }
+
+        /// <summary> The packet loss (%) drawn at the full height of a graph. </summary>
+        [Setting(30)]
+        public int LostPacketPc { get; set; }
+
+        [Setting(true)]
+        public bool DrawLineToShowMinMaxRange { get; set; }
+
+        private ISharedSettings Shared
+        {
+            get { return Configuration != null && Configuration.Shared != null ? Configuration.Shared : new SharedConfiguration(); }
+        }
     }
 }

@@ -4,10 +4,8 @@ using System.Linq;
 using MetaUI;
 using Newtonsoft.Json;
 using Seldevel.Controller;
-using Seldevel.JSON;
 using Seldevel.Licensing;
 using Seldevel.Settings;
-using Seldevel.Util;
 
 namespace Seldevel.ViewModel
 {
