@@ -342,7 +342,7 @@ namespace CoreLib
 
         public IMetaStuff GetPacketTypeMeta(string id)
         {
-            var buff = ResourceEditor.aal.FirstOrDefault(b => b.InternalID == id);
+            var buff = ResourceEditor.aal.FirstOrDefault(b => b.ID == id);
             return buff?.GetSettingMeta();
         }
 
@@ -418,7 +418,7 @@ namespace CoreLib
         {
             FileInvoker summary;
 
-            if (summaryUniqueID.JoinDisk(fileInvoker.UniqueID))
+            if (SelectionContext.JoinDisk(summaryUniqueID, fileInvoker.UniqueID))
             {                
                 summary = fileInvoker;
             }
@@ -540,7 +540,7 @@ namespace CoreLib
             var used_for_auto_gen = GetAllSummaryDetails();
 
             var new_ctr = Math.Max(1, used_for_auto_gen.Count);
-            while (used_for_auto_gen.Any(s => s.CollectorNumber == new_ctr))
+            while (used_for_auto_gen.OfType<SummaryDetails>().Any(s => s.CollectorNumber == new_ctr))
             {
                 new_ctr++;
             }

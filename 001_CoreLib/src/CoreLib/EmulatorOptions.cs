@@ -3,7 +3,9 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Seldevel.Licensing;
 using Seldevel.Model;
 using Seldevel.Settings;
@@ -203,6 +205,140 @@ namespace CoreLib {
 
 		private void AllocateImage(Exception propStoreLength) { if (JoinToolbox != null) JoinToolbox(propStoreLength); }
 		private void InsertEmulator(Exception propStoreLength) { if (IncreaseConfig != null) IncreaseConfig(propStoreLength); }
+
+		#endregion
+			#region squads, aggregation and diagnostics
+
+		/// <summary> Aggregate a loaded session that has no aggregates stored yet (see GetCollectorForExistingSession). </summary>
+		private readonly bool awv = true;
+
+		private ProgressInfo aggregationProgress;
+
+		public event Dialog AggregationProcessStateChanged;
+
+		/// <summary> The progress of the running aggregation, or null when none runs. </summary>
+		public IProgressInfo GetAggregationProcessInfo() { return aggregationProgress; }
+
+		/// <summary> Aggregates the stored samples of a loaded session in the background, reporting its progress. </summary>
+		private void FreePlugin(FunctionFactory collector)
+		{
+			Task.Run(() =>
+			{
+				var progress = aggregationProgress = new ProgressInfo(Transport);
+				AggregationProcessStateChanged?.Invoke(new Seldevel.Controller.AggregationProcessState { Started = true });
+				try
+				{
+					collector.UnregisterNetwork(progress);
+				}
+				catch (Exception ex)
+				{
+					CleanXmlFile?.Invoke(ex);
+				}
+				finally
+				{
+					aggregationProgress = null;
+					progress.Dispose();
+					AggregationProcessStateChanged?.Invoke(new Seldevel.Controller.AggregationProcessState { Started = false });
+				}
+			});
+		}
+
+		/// <summary> The database's integrity report; the in-memory storage has no database. </summary>
+		public string[] GetDatabaseIntegrity()
+		{
+			return new string[0];
+		}
+
+		public Seldevel.Controller.ICollectorSessionData[] GetCollectorSessionData()
+		{
+			return Collectors.Values.Select(c => new Seldevel.Controller.CollectorSessionData { CollectorID = c.CollectorID, SessionID = c.SessionID }).ToArray();
+		}
+
+		/// <summary> The running squad among the stored ones. </summary>
+		private bool SaveActivity(Seldevel.Persistence.ISquad stored) { return squad != null && stored.Guid == squad.Guid; }
+
+		/// <summary> A stored session of this Magneto that no collector has loaded. </summary>
+		private bool ViewDrive(Seldevel.Persistence.ISessionSnapshot session) { return EditToolbar(session.SessionID) == null; }
+
+		public Seldevel.Persistence.ISquad StartNewSquad(string description)
+		{
+			CloseDownSquad();
+			squad = new Seldevel.Persistence.Squad { Guid = Guid.NewGuid(), CreatedTimestamp = DateTime.UtcNow, Description = description, IsNewlyCreated = true, IsCurrentlyRunning = true };
+			driveEvents.SquadStorage.Allocate(squad);
+			OpenAllTargetsSummary(null);
+			SquadStartedRunning?.Invoke(squad);
+			SquadListUpdated?.Invoke();
+			return squad;
+		}
+
+		public Seldevel.Controller.OpenSquadResult OpenSquad(string squadGuid)
+		{
+			var stored = driveEvents.SquadStorage.UpdateFunction(squadGuid);
+			if (stored == null)
+				return new Seldevel.Controller.OpenSquadResult { Status = Seldevel.Controller.OpenSquadResultStatus.SquadNotFound };
+			if (squad != null && squad.Guid == stored.Guid)
+				return new Seldevel.Controller.OpenSquadResult { Status = Seldevel.Controller.OpenSquadResultStatus.AlreadyOpen };
+
+			CloseDownSquad();
+			squad = stored;
+			squad.IsCurrentlyRunning = true;
+			foreach (var session in driveEvents.SquadStorage.OrderStub(squad.DbID))
+			{
+				var collector = GetCollectorForExistingSession(session.SessionID, false);
+				if (collector == null)
+					continue;
+				if (session.TraceInterval > 0)
+					collector.SetTraceInterval(TimeSpan.FromMilliseconds(session.TraceInterval));
+				if (session.RunningState == 1)
+					collector.Start();
+				else if (session.RunningState == 2)
+					collector.AdminAppropriation(true);
+			}
+
+			var summaries = driveEvents.SquadStorage.LoadSolution(squad.DbID);
+			OpenAllTargetsSummary(summaries.FirstOrDefault(s => s.IsAllTargets));
+			foreach (var stub in summaries.Where(s => !s.IsAllTargets))
+			{
+				var summary = new FileInvoker(this, false, Transport, stub.Description, stub.Guid.ToString()) { DbID = stub.DbID };
+				foreach (var entry in stub.Entries ?? new List<Seldevel.Persistence.ISquadSummaryEntry>())
+				{
+					var collector = EditToolbar(entry.SessionID);
+					summary.OrderStub(collector, collector?.GetHost(entry.HostID), entry.DbID);
+				}
+				lock (fileInvokers)
+				{
+					fileInvokers.Add(summary);
+				}
+				summary.SummaryChanged += OnSummaryChanged;
+				summary.SummaryRenamed += OnSummaryRenamed;
+			}
+
+			SquadStartedRunning?.Invoke(squad);
+			SquadListUpdated?.Invoke();
+			SummaryListUpdated?.Invoke();
+			return new Seldevel.Controller.OpenSquadResult { Status = Seldevel.Controller.OpenSquadResultStatus.Success };
+		}
+
+		/// <summary> The squad's All Targets summary: the stored one, or a new one kept with the squad. </summary>
+		private void OpenAllTargetsSummary(Seldevel.Persistence.ISquadSummary stored)
+		{
+			if (stored == null)
+			{
+				stored = new Seldevel.Persistence.SquadSummary { Guid = Guid.NewGuid(), Description = MenuItemInfo.JoinDisk(68238), SquadDbID = squad.DbID, IsAllTargets = true };
+				driveEvents.SquadStorage.OpenStub(stored);
+			}
+			fileInvoker = new FileInvoker(this, true, Transport, stored.Description, stored.Guid.ToString()) { DbID = stored.DbID };
+			fileInvoker.SummaryRenamed += OnSummaryRenamed;
+		}
+
+		public void DeleteSquad(string squadGuid)
+		{
+			var stored = driveEvents.SquadStorage.UpdateFunction(squadGuid);
+			if (stored == null || (squad != null && squad.Guid == stored.Guid))
+				return;
+			driveEvents.SquadStorage.RemoveAspect(stored.DbID);
+			SquadListUpdated?.Invoke();
+		}
 
 		#endregion
 	}

@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using Remoting;
 using Seldevel.Controller;
 using Seldevel.Model;
-using Seldevel.Service;
 
 namespace CoreLib {
 

@@ -10,12 +10,9 @@ using Seldevel;
 using Seldevel.ExceptionManagement;
 using Seldevel.Controller;
 using Seldevel.Persistence;
-using Seldevel.Utilities;
-using Seldevel.Diagnostics;
 using Seldevel.Licensing;
 using Seldevel.Model;
 using Seldevel.Settings;
-using Seldevel.Network.MaghubPmpIntegration;
 
 namespace CoreLib
 {

@@ -19,7 +19,6 @@ using Seldevel.Persistence;
 using Seldevel.PacketGenerator;
 using Seldevel.Settings;
 using Seldevel.Settings.Server;
-using Seldevel.SettingsEngine.Client;
 using MagHubShared;
 using MagHubShared.SessionSyncState;
 using MagHubShared.Messaging.Messages;
