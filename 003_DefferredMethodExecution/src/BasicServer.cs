@@ -46,6 +46,7 @@ namespace Remoting
         {
             IPAddress ip = IPAddress.Loopback;
             tcpListener = new TcpListener(ip, port);
+            tcpListener.Start(); // here, so that a port already in use fails the caller's Start
 
             Task.Factory.StartNew(ListenForClients, TaskCreationOptions.LongRunning);
             var _sendingTask = Task.Factory.StartNew(MessageOutboxSender, TaskCreationOptions.LongRunning);
@@ -82,7 +83,6 @@ namespace Remoting
         async Task ListenForClients()
         {
             Thread.CurrentThread.Name = "Remoting/TcpServer/ClientConnectListener";
-            tcpListener.Start();
 
             try {
                 while (!_cancelToken.IsCancellationRequested)
