@@ -1438,5 +1438,9 @@ namespace CoreLib
 		{
 			this.OpenStore();
 		}
+
+		public void Dispose()
+		{
+		}
 	}
 }

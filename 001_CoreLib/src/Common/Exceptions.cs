@@ -1,4 +1,5 @@
 using System;
+using LocalizationResources;
 
 namespace Seldevel.Controller
 {

@@ -1,6 +1,5 @@
 using CoreLib;
 using Newtonsoft.Json;
-using NGraphics;
 using System;
 using System.Security.Cryptography;
 using System.Threading.Tasks;

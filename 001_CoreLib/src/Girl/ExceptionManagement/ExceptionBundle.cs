@@ -1,6 +1,5 @@
 using Girl;
 using Girl.ArchiveIO;
-using Girl.Network;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -277,7 +276,7 @@ namespace Seldevel.ExceptionManagement
 
         public void SetSystemState(SystemStateInfo state)
         {
-            this.SystemState = state.ConvertToList();
+            this.SystemState = state.RemoveAspect();
             this.SystemRunnningProcesses = state.runningProcesses;
         }
         

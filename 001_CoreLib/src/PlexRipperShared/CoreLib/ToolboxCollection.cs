@@ -169,19 +169,19 @@ namespace CoreLib
 		public OutlineInfo( string objName, IClientTransport transport ) : base( objName, transport ) {}
 		public IScreenResponse GetPage( IScreenRequest request )
 		{
-			return base.DoRemoteFunction<IScreenResponse>( base.GetMemberName(m => m.GetPage( default(IScreenRequest) )), new object[] { request } );
+			return base.DoRemoteFunction<IScreenResponse>( base.GetMemberName((ref OutlineInfo x) => x.GetPage), new object[] { request } );
 		}
 		public IScreenResponse DoAction( IScreenRequest request )
 		{
-			return base.DoRemoteFunction<IScreenResponse>( base.GetMemberName(m => m.DoAction( default(IScreenRequest) )), new object[] { request } );
+			return base.DoRemoteFunction<IScreenResponse>( base.GetMemberName((ref OutlineInfo x) => x.DoAction), new object[] { request } );
 		}
 		public byte[] GetBinaryResource( string resourceName )
 		{
-			return base.DoRemoteFunction<byte[]>( base.GetMemberName(m => m.GetBinaryResource( default(string) )), new object[] { resourceName } );
+			return base.DoRemoteFunction<byte[]>( base.GetMemberName((ref OutlineInfo x) => x.GetBinaryResource), new object[] { resourceName } );
 		}
 		public string GetStringResource( string resourceName )
 		{
-			return base.DoRemoteFunction<string>( base.GetMemberName(m => m.GetStringResource( default(string) )), new object[] { resourceName } );
+			return base.DoRemoteFunction<string>( base.GetMemberName((ref OutlineInfo x) => x.GetStringResource), new object[] { resourceName } );
 		}
 	}
 }

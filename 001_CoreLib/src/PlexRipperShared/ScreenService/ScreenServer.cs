@@ -33,7 +33,7 @@ namespace ScreenService
 				{
 					Result.EditableSettings = new MetaSettings( data );
 				}
-				template.propStoreLength.JoinDisk( CoreLib.MenuItemInfo.JoinDisk(1261), Result.EditableSettings );
+				template.propStoreLength.SetValue( CoreLib.MenuItemInfo.JoinDisk(1261), Result.EditableSettings );
 				MetaDataSet = true;
 			}
 
@@ -62,7 +62,7 @@ namespace ScreenService
 					partialTree.Settings = Result.EditableSettings;
 					Traits.MergeTraits( partialTree, partialTreeRoot, false );
 				}
-				var result = template.propStoreLength.JoinDisk( CoreLib.MenuItemInfo.JoinDisk(1143), Traits.Root );
+				var result = template.propStoreLength.SetValue( CoreLib.MenuItemInfo.JoinDisk(1143), Traits.Root );
 			}
 		}
 

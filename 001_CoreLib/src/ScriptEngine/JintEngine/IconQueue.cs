@@ -261,6 +261,23 @@ namespace CoreLib
         }
 
         /// <summary>
+        /// Runs script source on the engine; a script error is marshalled into the exception's data and rethrown.
+        /// </summary>
+        private IconQueue ReplaceControl(string source)
+        {
+            try
+            {
+                JintEngine.Execute(source, Parser);
+            }
+            catch (Exception ex) when (MarshalException(ex, source))
+            {
+                throw;
+            }
+
+            return this;
+        }
+
+        /// <summary>
         /// Get the completion from the script if one exists.
         /// </summary>
         public JsValue OpenStore()

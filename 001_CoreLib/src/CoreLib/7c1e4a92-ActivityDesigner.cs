@@ -1,0 +1,7 @@
+namespace CoreLib
+{
+    internal sealed class ActivityDesigner
+	{
+		internal static MetaUI.MetaSettings propStoreLength;
+	}
+}

@@ -1,0 +1,99 @@
+using System;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
+using CoreLib;
+using Newtonsoft.Json;
+using Remoting;
+using Seldevel.ExceptionManagement;
+using Xunit;
+
+namespace Seldevel.Tests.Exceptions
+{
+    public class ExceptionsTests
+    {
+        static bool serializerRegistered;
+
+        static ExceptionBundle Thrown(string message)
+        {
+            try
+            {
+                throw new InvalidOperationException("outer", new AggregateException(new TimeoutException(message)));
+            }
+            catch (Exception ex)
+            {
+                return new ExceptionBundle(ex);
+            }
+        }
+
+        [Fact]
+        public async Task An_exception_in_the_service_is_logged_and_reaches_a_subscribed_client()
+        {
+            if (!serializerRegistered)
+            {
+                // as Seldevel.Common.RemoteHelper.Init registers it
+                Serializer.RegisterCustomSerializer<ExceptionBundle>(obj => Encoding.UTF8.GetBytes(((ExceptionBundle)obj).ToJson()), (t, b) => JsonConvert.DeserializeObject<ExceptionBundle>(Encoding.UTF8.GetString(b)));
+                serializerRegistered = true;
+            }
+            ContractHelper.Init(ConstructType.Server, new[] { typeof(ExceptionsTests).Assembly });
+            ContractHelper.Init(ConstructType.Client, new[] { typeof(ExceptionsTests).Assembly });
+
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            using var server = new BasicTcpServer(new APIInfo(1, 1), "1.0");
+            server.Start(port);
+            var boundary = new BuilderInvoker(server);
+            var logPath = Path.Combine(Path.GetTempPath(), "seldevel-exceptions-" + Guid.NewGuid().ToString("N") + ".json");
+            using var log = new WindowDictionary(logPath, path => { });
+
+            var client = new BasicTcpClient(new APIInfo(1, 1));
+            for (int attempt = 0; ; attempt++)
+            {
+                try { await client.ConnectAsync(port, 5000); break; }
+                catch (SocketException) when (attempt < 50) { await Task.Delay(100); client = new BasicTcpClient(new APIInfo(1, 1)); }
+            }
+            var notices = new StubStream(client.GetSingletonServiceIDByName(nameof(IBoundaryExceptionService)), client);
+            var received = new TaskCompletionSource<ExceptionBundle>();
+            notices.StrandedServerException += bundle => received.TrySetResult(bundle);
+            await Task.Delay(200);
+
+            var thrown = Thrown("no reply in time");
+            log.RemoveAspect(thrown);
+            boundary.JoinDisk(thrown);
+
+            var notice = await received.Task.WaitAsync(TimeSpan.FromSeconds(5));
+            Assert.True(notice.WasServiceBoundaryException);
+            Assert.Equal(typeof(InvalidOperationException).FullName, notice.ExceptionType);
+            Assert.Equal(new[] { "[System.TimeoutException] no reply in time", "[System.InvalidOperationException] outer" }, notice.ExceptionMessages);
+            var logged = log.LoadSolution(-1).Single();
+            Assert.Equal(thrown.StackTraceHash, logged.StackTraceHash);
+        }
+
+        [Fact]
+        public void A_support_bundle_holds_the_exception_log_and_the_system_state()
+        {
+            var logPath = Path.Combine(Path.GetTempPath(), "seldevel-exceptions-" + Guid.NewGuid().ToString("N") + ".json");
+            using var log = new WindowDictionary(logPath, path => { });
+            log.RemoveAspect(Thrown("first"));
+            var bundle = new ExceptionBundle(new EmptySupportException());
+            bundle.SetSystemState(new SystemStateInfo(null, new MethodOptions(Path.Combine(Path.GetTempPath(), "seldevel-licensing-" + Guid.NewGuid().ToString("N")), null)));
+
+            using (var report = new ZipArchive(new MemoryStream(bundle.ToZip())))
+            {
+                var json = new StreamReader(report.GetEntry("exception_report.json").Open()).ReadToEnd();
+                var state = JsonConvert.DeserializeObject<ExceptionBundle>(json).SystemState;
+                Assert.Contains(state, line => line.StartsWith("VERSION"));
+                Assert.Contains(state, line => line.StartsWith("NOTICES") && line.Contains("Entitled: Free"));
+            }
+
+            using (var logs = new ZipArchive(new MemoryStream(log.Allocate().ZipData)))
+                Assert.Contains("first", new StreamReader(logs.GetEntry(Path.GetFileName(logPath)).Open()).ReadToEnd());
+        }
+    }
+}

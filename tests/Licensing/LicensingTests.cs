@@ -1,0 +1,102 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
+using CoreLib;
+using Newtonsoft.Json;
+using Seldevel.Licensing;
+using Xunit;
+
+namespace Seldevel.Tests.Licensing
+{
+    public class LicensingTests
+    {
+        static string NewDataFolder() => Path.Combine(Path.GetTempPath(), "seldevel-licensing-" + Guid.NewGuid().ToString("N"));
+
+        static int FreePort()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
+        }
+
+        [Fact]
+        public void With_no_key_the_service_reports_Free_and_the_Free_gates_apply()
+        {
+            var service = new MethodOptions(NewDataFolder(), null);
+
+            var license = service.GetCurrent();
+
+            Assert.Equal(EntitlementSource.None, license.Source);
+            Assert.Equal(LicenseStatusMode.Free, license.EffectiveMode);
+            Assert.True(license.IsOK);
+            Assert.True(license.IsFreeMode());
+            // what the alert system (no alerts started), the trace cap and the DNS mode ask
+            Assert.True(ComponentEventArgs.JoinDisk(license));
+            Assert.True(ComponentEventArgs.JoinDisk(license.EffectiveMode));
+        }
+
+        [Fact]
+        public async Task An_entered_key_goes_to_the_license_server_and_is_refused_with_its_message()
+        {
+            using var server = new LicenseServerStandIn.LicenseServerStandIn(FreePort());
+            var service = new MethodOptions(NewDataFolder(), server.Url);
+
+            var license = await service.ValidateLicenseKey("PABCD-EFGH1-23456-JKLMN-PQRST", "Tester", "tester@example.org", null);
+            service.ApplyLicense(license.ID, LicenseStatusMode.Professional);
+
+            Assert.Equal(InvalidReason.InvalidSignature, license.InvalidReason);
+            Assert.Equal(LicenseServerStandIn.LicenseServerStandIn.RefusalMessage, license.MessageForUser);
+            Assert.Equal(LicenseStatusMode.Free, license.EntitledMode);
+            Assert.False(license.Entitled);
+            Assert.True(service.GetCurrent().IsFreeMode());
+        }
+
+        [Fact]
+        public async Task A_key_that_does_not_read_or_is_for_another_product_is_refused_without_the_server()
+        {
+            var service = new MethodOptions(NewDataFolder(), null);
+
+            Assert.False(service.CanApplyLicenseKey("not a key", out _, out var error));
+            Assert.Equal("The license key is not valid; please check it and retry.", error);
+
+            var other = await service.ValidateLicenseKey("XABCD-EFGH1-23456-JKLMN-PQRST", "Tester", null, null);
+            Assert.Equal(InvalidReason.WrongProduct, other.InvalidReason);
+            Assert.Equal(LicenseStatusMode.Free, other.EntitledMode);
+        }
+
+        [Fact]
+        public void A_stored_key_needs_the_license_server_and_stays_Free_when_it_cannot_be_reached()
+        {
+            var folder = NewDataFolder();
+            System.IO.Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "license.json"), JsonConvert.SerializeObject(new { LicenseKey = "SABCD-EFGH1-23456-JKLMN-PQRST", EffectiveMode = "Standard" }));
+
+            var license = new MethodOptions(folder, null).GetCurrent();
+
+            Assert.Equal(EntitlementSource.KeyCode, license.Source);
+            Assert.Equal(InvalidReason.ServerCheckRequired, license.InvalidReason);
+            Assert.True(license.ServerCheckPending);
+            Assert.True(license.IsFreeMode());
+        }
+
+        [Fact]
+        public void An_expired_trial_gives_Free()
+        {
+            var folder = NewDataFolder();
+            System.IO.Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "trial.json"), JsonConvert.SerializeObject(new { InstallDate = DateTime.UtcNow.AddDays(-40), TrialExpiration = DateTime.UtcNow.AddDays(-10), DaysRun = 30 }));
+
+            var license = new MethodOptions(folder, null).GetCurrent();
+
+            Assert.Equal(EntitlementSource.Trial, license.Source);
+            Assert.True(license.TrialExpired);
+            Assert.Equal(InvalidReason.TrialExpired, license.InvalidReason);
+            Assert.Equal(0, license.TrialDaysRemaining);
+            Assert.True(license.IsFreeMode());
+        }
+    }
+}
