@@ -1,0 +1,104 @@
+using System;
+using System.IO;
+using System.Net.Sockets;
+using System.Threading;
+using CoreLib;
+using Remoting;
+using Seldevel.Common;
+using Seldevel.PacketGenerator;
+using Seldevel.Settings;
+
+namespace Seldevel.Server
+{
+    /// <summary>
+    /// The service's start: creates the engine's classes as they join and serves them on a loopback port until stopped.
+    /// Usage: Seldevel.Server [port] [data folder]
+    /// </summary>
+    public static class Program
+    {
+        public const int DefaultPort = 7464;
+
+        public static int Main(string[] args)
+        {
+            int port = args.Length > 0 ? int.Parse(args[0]) : DefaultPort;
+            string dataFolder = Path.GetFullPath(args.Length > 1 ? args[1]
+                : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Seldevel"));
+
+            ServiceHost host;
+            try
+            {
+                host = ServiceHost.Start(port, dataFolder);
+            }
+            catch (SocketException ex) when (ex.SocketErrorCode == SocketError.AddressAlreadyInUse)
+            {
+                Console.Error.WriteLine($"Port {port} is already in use: is the service running already?");
+                return 1;
+            }
+
+            Console.WriteLine($"Seldevel service {host.Server.GetServerVersion()} listening on 127.0.0.1:{port}, data in {dataFolder}");
+            using (var stopped = new ManualResetEventSlim())
+            {
+                Console.CancelKeyPress += (s, e) => { e.Cancel = true; stopped.Set(); };
+                AppDomain.CurrentDomain.ProcessExit += (s, e) => stopped.Set();
+                stopped.Wait();
+            }
+            host.Dispose();
+            return 0;
+        }
+    }
+
+    /// <summary>The running service: the transport, the settings and the server object, wired as the code implies.</summary>
+    public sealed class ServiceHost : IDisposable
+    {
+        public BasicTcpServer Transport { get; private set; }
+        public EmulatorOptions Server { get; private set; }
+
+        public static ServiceHost Start(int port, string dataFolder)
+        {
+            Directory.CreateDirectory(dataFolder);
+            FormFactory.RemoveAspect(new ServerProductInfo(dataFolder));
+            RemoteHelper.Init(ConstructType.Server);
+
+            var host = new ServiceHost();
+            host.Transport = new BasicTcpServer(new APIInfo(1, 1), typeof(EmulatorOptions).Assembly.GetName().Version.ToString());
+            var settings = new SettingStorage(dataFolder);
+            host.Server = new EmulatorOptions(FormFactory.ProductInfo, host.Transport, settings, new ImageSerializer(), null);
+            host.Server.AllocateVector(new PacketGenInfo
+            {
+                ID = AssemblyDesigner.Name,
+                Name = AssemblyDesigner.Name,
+                GenericPacketType = GenericPacketType.ICMP,
+                CreateGenerator = info => new AssemblyDesigner(),
+                CreateSettings = info => new BitmapDesigner(),
+            });
+            host.Server.DnsResolver = new PcitureManager();
+            host.Transport.Start(port);
+            return host;
+        }
+
+        public void Dispose()
+        {
+            Server.CloseCollectors();
+            Transport.Shutdown();
+        }
+    }
+
+    /// <summary>The product information of this service: its data folder and this machine.</summary>
+    public sealed class ServerProductInfo : FunctionManager
+    {
+        private readonly string _dataFolder;
+
+        public ServerProductInfo(string dataFolder)
+        {
+            _dataFolder = dataFolder;
+        }
+
+        public ProductOS ProductOS => ProductOS.NotSpecified;
+        public ActivatorQueue AboutInfo { get; } = new ActivatorQueue("Seldevel", "Seldevel", File.GetLastWriteTimeUtc(typeof(EmulatorOptions).Assembly.Location));
+        public CoreLib.Directory PP2Platform => CoreLib.Directory.propStoreLength;
+        public string AppDataFolder => _dataFolder;
+        public string Allocate => Environment.MachineName;
+        public string JoinDisk => "Seldevel";
+        public string RemoveAspect => typeof(EmulatorOptions).Assembly.GetName().Version.ToString();
+    }
+}
