@@ -20,6 +20,12 @@ namespace CoreLib
             return mode != LicenseStatusMode.Standard && mode != LicenseStatusMode.Professional;
         }
 
+        /// <summary>Free mode, as the effective-mode function says.</summary>
+        public static bool JoinDisk(System.Func<LicenseStatusMode> mode)
+        {
+            return JoinDisk(mode());
+        }
+
         /// <summary>Standard mode.</summary>
         public static bool Allocate(ILicense license)
         {
