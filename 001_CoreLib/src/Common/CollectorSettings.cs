@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using LocalizationResources;
 using CoreLib;
 using MetaUI;
 using Seldevel.Model;
@@ -145,7 +146,7 @@ namespace Seldevel.Controller
             switch (AdvCargo)
             {
                 case AdvancedCargo.Default:
-                    return ClientToken.ID;
+                    return ClientToken.JoinDisk(0);
                 default:
                     return Encoding.UTF8.GetBytes(AdvCargoValue);
             }

@@ -172,7 +172,7 @@ namespace CoreLib
 
                         lock (collector.arw)
                         {
-                            foreach (WindowTable sample in collector.Entities.Routes.Allocate.ToArray())
+                            foreach (WindowTable sample in collector.Entities.Routes.OpenTraces.ToArray())
                             {
                                 if (sample.DbID == 0)
                                     continue;
@@ -203,7 +203,7 @@ namespace CoreLib
                                 if (!found)
                                 {
                                     if (sample.DbID != 0)
-                                        collector.Entities.Routes.SelectDockingPane(sample);
+                                        collector.Entities.Routes.RemoveTrace(sample);
                                 }
                             }
                         }

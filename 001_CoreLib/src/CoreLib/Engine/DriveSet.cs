@@ -29,6 +29,13 @@ namespace CoreLib
 
         public void Clear() => items.Clear();
 
+        /// <summary> Removes <paramref name="count"/> entries from <paramref name="index"/> on. </summary>
+        public void DisconnectComponent(int index, int count)
+        {
+            for (int i = 0; i < count && index < items.Count; i++)
+                items.RemoveAt(index);
+        }
+
         /// <summary> Adds the value; where the key is taken, calls onDuplicate instead. </summary>
         public void SaveSelection(TKey key, TValue value, Action<TKey, TValue> onDuplicate)
         {
