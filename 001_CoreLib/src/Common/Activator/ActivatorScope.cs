@@ -73,7 +73,7 @@ namespace CoreLib {
                     if ( proxy == null )
                         return null;
                     proxy.SubscribeEventFirstCalled ( "Update", new Action<Seldevel.Controller.ICollectorStatusEventArgs>( x => proxy.BuildNode ( x.NewStatus ) ) );
-                    proxy.SubscribeEventFirstCalled ( "Closed", new Action ( () => proxy.TestToolbar () ) );
+                    proxy.SubscribeEventFirstCalled ( "Closed", new Action ( () => proxy.Dispose () ) );
                     t.SetResult ( proxy );
                 } catch ( Exception e ) {
                     t.SetException ( e );

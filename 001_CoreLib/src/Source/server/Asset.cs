@@ -28,10 +28,10 @@ namespace Seldevel.Controller
 			}
 		}
 
-		public static implicit operator CollectorProxy(Collector collector)
+		public static implicit operator CollectorProxy(CoreLib.FunctionFactory collector)
 		{
 			var proxy = new CollectorProxy() { CollectorID = collector.CollectorID };
-			var collectorTargetHost = collector.TargetHost;
+			var collectorTargetHost = collector.GenerateAction;
 			proxy.TargetHostID = collectorTargetHost == null ? 0 : collectorTargetHost.HostID;
 			proxy.SessionID = collector.SessionID;
 			proxy.OriginalTarget = collector.OriginalTarget;
@@ -41,7 +41,7 @@ namespace Seldevel.Controller
 			return proxy;
 		}
 
-		public static implicit operator Collector(CollectorProxy proxy)
+		public static implicit operator CoreLib.FunctionFactory(CollectorProxy proxy)
 		{
 			return null;
 		}
@@ -350,7 +350,7 @@ namespace Seldevel.Controller
 
 		private bool HandleConnectionFailure(Exception exception)
 		{
-			bool ok = CollectorFactory.IsConnectionFailure(exception) || exception is Remoting.ServiceNotFoundException;
+			bool ok = CoreLib.StreamAttribute.JoinDisk(exception) || exception is Remoting.ServiceNotFoundException;
 
 			if (ok)
 			{
@@ -571,6 +571,61 @@ namespace Seldevel.Controller
 		public IHost GetTargetHost()
 		{
 			return base.DoRemoteFunction<IHost>(GetMemberName());
+		}
+
+		public SessionPersistenceMode GetPersistenceMode()
+		{
+			return base.DoRemoteFunction<SessionPersistenceMode>(GetMemberName());
+		}
+
+		public Boolean HostHasAlert(Int32 hostID)
+		{
+			if (this.hostAlerts.TryGetValue(hostID, out bool hasAlert))
+				return hasAlert;
+			return base.DoRemoteFunction<Boolean>(GetMemberName(), hostID);
+		}
+
+		public CollectorStatus GetStatus()
+		{
+			status = base.DoRemoteFunction<CollectorStatus>(GetMemberName());
+			return status.Value;
+		}
+
+		public CollectorStatus Close(Boolean allCollectorsClosing)
+		{
+			this.status = CollectorStatus.Closed;
+			return base.DoRemoteFunction<CollectorStatus>(GetMemberName(), allCollectorsClosing);
+		}
+
+		public CollectorStatus Start()
+		{
+			this.status = CollectorStatus.Running;
+			return base.DoRemoteFunction<CollectorStatus>(GetMemberName());
+		}
+
+		public String GetConfigurationID()
+		{
+			return base.DoRemoteFunction<String>(GetMemberName());
+		}
+
+		public Task<String> GetConfigurationIDAsync()
+		{
+			return base.DoRemoteFunctionAsync<String>(GetMemberName());
+		}
+
+		public TimeSpan GetTraceInterval()
+		{
+			return base.DoRemoteFunction<TimeSpan>(GetMemberName());
+		}
+
+		public IRouteHostStats GetTraceStatsByHostIDs(Int32[] hostIDs, DateTime startDatime, DateTime endDatime, Int32[] StatDefIDs)
+		{
+			return base.DoRemoteFunction<IRouteHostStats>(GetMemberName(), hostIDs, startDatime, endDatime, StatDefIDs);
+		}
+
+		public IDataPointBuckets GetDataPointBuckets(Int32 hostID, DateTime startTime, DateTime endTime, Int64 ticksPerPoint, Boolean includeJitter)
+		{
+			return base.DoRemoteFunction<IDataPointBuckets>(GetMemberName(), hostID, startTime, endTime, ticksPerPoint, includeJitter);
 		}
 	}
 }
