@@ -75,7 +75,8 @@ namespace CoreLib
 
         public async Task<string> EnableMagnetoFromLicense(string magnetoName)
         {
-            var result = await ReplaceControl.UpdateMagnetoLicense(FirstPathLoader);
+            var license = GetCurrentLicense?.Invoke();
+            var result = await ReplaceControl.UpdateMagnetoLicense(license != null && license.Entitled && license.IsOK ? license.LicenseKeyCode : null, magnetoName, functionManager.Allocate);
             if (result == MagHubCommunicationResult.Success.ToString())
             {
                 ReplaceControl.UpdateMagHubClients();
@@ -91,7 +92,7 @@ namespace CoreLib
             //first forcibly close any active sessions
             foreach (var collector in Collectors.Values.ToList())
             {
-                if (collector.MagnetoID.JoinDisk(ReplaceControl.MagnetoClient.MagnetoUniqueID))
+                if (SelectionContext.JoinDisk(collector.MagnetoID, ReplaceControl.MagnetoClient.MagnetoUniqueID))
                 {
                     var magneto_session_closed = collector.Close(false);
                 }
@@ -195,7 +196,18 @@ namespace CoreLib
         /// <returns></returns>
         public async Task<IEnumerable<ClientSentinelInfo>> GetSentinels()
         {
-            return await MagHub.Client.SentinelProxy.Instance.GetSentinels();
+            var client = DisableDockingPane() ? null : ReplaceControl?.MagnetoClient;
+            if (client == null)
+                return new List<ClientSentinelInfo>();
+            var sentinels = (await client.GetClusterSentinels()).Select(ClientSentinelInfo.FromSentinelInfo).OrderBy(s => s.Name).ToList();
+            var settings = SettingStorage.GetMagHubClientSettings();
+            lock (settings)
+            {
+                settings.SentinelInfos.Clear();
+                settings.SentinelInfos.AddRange(sentinels);
+                SettingStorage.SaveMagHubClientSettings(settings);
+            }
+            return sentinels;
         }
 
 
@@ -302,7 +314,7 @@ namespace CoreLib
         /// <returns></returns>
         public async Task<string> GetAutoSentinelConfigLink()
         {
-            return await ReplaceControl.GetAutoSentinelConfigLink();
+            return await AssessPlugin();
         }
 
         /// <summary>
@@ -322,7 +334,7 @@ namespace CoreLib
         /// <returns></returns>
         public async Task<string> SendSentinelAutoConfigLink(string destinationEmail)
         {
-            return await ReplaceControl.SendSentinelAutoConfigLink(destinationEmail);
+            return await ConfigureAutopilot(destinationEmail);
         }
 
 

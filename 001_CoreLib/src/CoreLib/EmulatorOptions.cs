@@ -49,6 +49,8 @@ namespace CoreLib {
 
 			SaveSolution = new ResourceEditor(childUri, activeCancel);
 			SaveSolution.JoinDisk += AllocateImage;
+			ReplaceControl = new Seldevel.Controller.MagHubService(SettingStorage.GetCloudSettings(), () => SettingStorage.SaveServerSettings(SettingStorage.GetServerSettings()), functionManager.Allocate);
+			ReplaceControl.UpdateMagHubClients(false);
 
 			Collectors = new ConcurrentDictionary<string, FunctionFactory>();
 			fileInvokers = new List<FileInvoker>();

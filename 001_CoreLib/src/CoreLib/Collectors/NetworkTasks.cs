@@ -299,8 +299,10 @@ namespace CoreLib
             long sentinelID,
             bool waitForFirstTrace)
         {
+            var client = ReplaceControl?.MagnetoClient ?? throw new Exception(MenuItemInfo.JoinDisk(113001));
+            var sentinel = (await client.GetSentinelInfo(sentinelID)).Item3;
             return this.CreateNewTrace(targetDescription, null, null, configID,
-                traceInterval, null, 0, CollectorMode.Local, null, null, 0, true).CollectorID;
+                traceInterval, null, 0, CollectorMode.Magneto, client.MagnetoUniqueID, sentinel.UniqueID, sentinelID, true).CollectorID;
         }
 
         public string CreateNewTrace(string targetDescription, IPAddress targetIP, string targetHostname,

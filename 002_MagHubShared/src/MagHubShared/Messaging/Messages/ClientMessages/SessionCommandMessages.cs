@@ -6,28 +6,28 @@ namespace MagHubShared.Messaging.Messages.ClientMessages
     // (FunctionFactory's outbox); the hub client sends them on.
 
     [System.Reflection.Obfuscation(ApplyToMembers = true)]
-    public class StartMessage : IMagnetoMessageForSession
+    public class StartMessage : IMagnetoMessageForSession, IMagnetoMessageForSentinel
     {
         public long SentinelID { get; set; }
         public long SessionID { get; set; }
     }
 
     [System.Reflection.Obfuscation(ApplyToMembers = true)]
-    public class PauseMessage : IMagnetoMessageForSession
+    public class PauseMessage : IMagnetoMessageForSession, IMagnetoMessageForSentinel
     {
         public long SentinelID { get; set; }
         public long SessionID { get; set; }
     }
 
     [System.Reflection.Obfuscation(ApplyToMembers = true)]
-    public class CloseMessage : IMagnetoMessageForSession
+    public class CloseMessage : IMagnetoMessageForSession, IMagnetoMessageForSentinel
     {
         public long SentinelID { get; set; }
         public long SessionID { get; set; }
     }
 
     [System.Reflection.Obfuscation(ApplyToMembers = true)]
-    public class SetSettingsMessage : IMagnetoMessageForSession
+    public class SetSettingsMessage : IMagnetoMessageForSession, IMagnetoMessageForSentinel
     {
         public long SentinelID { get; set; }
         public long SessionID { get; set; }
@@ -37,7 +37,7 @@ namespace MagHubShared.Messaging.Messages.ClientMessages
     }
 
     [System.Reflection.Obfuscation(ApplyToMembers = true)]
-    public class TraceIntervalMessage : IMagnetoMessageForSession
+    public class TraceIntervalMessage : IMagnetoMessageForSession, IMagnetoMessageForSentinel
     {
         public long SentinelID { get; set; }
         public long SessionID { get; set; }

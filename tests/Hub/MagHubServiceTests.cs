@@ -1,0 +1,144 @@
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+using MagHubClient;
+using MagHubShared;
+using MagHubShared.Messaging.Messages.MagnetoMessages;
+using MagHubShared.Messaging.Messages.SentinelMessages;
+using Seldevel.Controller;
+using Seldevel.Settings.Server;
+using Xunit;
+
+namespace Seldevel.Tests.Hub
+{
+    public class MagHubServiceTests
+    {
+        private static int nextPort = 41000;
+
+        // Each test talks to its own hub (the stand-in keeps one per address).
+        private static string HubUrl()
+        {
+            return "maghub://127.0.0.1:" + Interlocked.Increment(ref nextPort) + "/?mode=magneto";
+        }
+
+        private static MagHubService Service(string configUrl, out CloudServerSettings settings, string machineID = "machine-1")
+        {
+            settings = new CloudServerSettings { ConfigUrl = configUrl };
+            return new MagHubService(settings, () => { }, machineID);
+        }
+
+        private static async Task<MagHubService> Magneto(string hubUrl)
+        {
+            CloudServerSettings settings;
+            var service = Service(hubUrl, out settings);
+            Assert.Equal("Success", await service.UpdateMagnetoLicense("LICENSE-KEY", "controller", "machine-1"));
+            service.UpdateMagHubClients();
+            Assert.Equal(MagHubClientConnectionState.Connected, service.MagnetoClient.ConnectionState);
+            return service;
+        }
+
+        [Fact]
+        public async Task Magneto_IsRefusedWithoutLicenceOrHubUrl()
+        {
+            CloudServerSettings settings;
+            var unconfigured = Service(null, out settings);
+            Assert.Equal("NotConfigured", await unconfigured.UpdateMagnetoLicense("LICENSE-KEY", "controller", "machine-1"));
+
+            var unlicensed = Service(HubUrl(), out settings);
+            Assert.Equal("NotLicensed", await unlicensed.UpdateMagnetoLicense(null, "controller", "machine-1"));
+            unlicensed.UpdateMagHubClients();
+            Assert.False(settings.IsMagnetoClient);
+            Assert.Null(unlicensed.MagnetoClient);
+        }
+
+        [Fact]
+        public async Task OutsideHubAddress_IsNotCalled()
+        {
+            CloudServerSettings settings;
+            var service = Service("maghub://hub.example.com/?mode=magneto", out settings);
+            Assert.Equal("Unreachable", await service.UpdateMagnetoLicense("LICENSE-KEY", "controller", "machine-1"));
+            Assert.False(settings.IsMagnetoClient);
+            Assert.NotEqual("Success", await service.TestClientConnectionConfiguration("maghub://hub.example.com/?mode=sentinel&id=x&key=y", "machine-1", MagHubConfigMode.Sentinel));
+        }
+
+        [Fact]
+        public async Task Sentinels_AreCreatedListedAndDeleted()
+        {
+            var magneto = await Magneto(HubUrl());
+            var created = await magneto.MagnetoClient.CreateSentinel("branch office");
+
+            var listed = Assert.Single(await magneto.MagnetoClient.GetClusterSentinels());
+            Assert.Equal("branch office", listed.Name);
+            Assert.Equal(created.UniqueID, listed.UniqueID);
+            Assert.False(listed.IsOnline);
+
+            await magneto.MagnetoClient.DeleteSentinel(created.UniqueID);
+            Assert.Empty(await magneto.MagnetoClient.GetClusterSentinels());
+        }
+
+        [Fact]
+        public async Task SentinelConfigLink_ConnectsTheAgent()
+        {
+            var magneto = await Magneto(HubUrl());
+            var created = await magneto.MagnetoClient.CreateSentinel("agent");
+            var (ok, link) = await magneto.MagnetoClient.GetSentinelConfigLink(created.UniqueID);
+            Assert.True(ok);
+            Assert.Equal("Success", await magneto.TestClientConnectionConfiguration(link, "machine-2", MagHubConfigMode.Sentinel));
+            Assert.Equal("InvalidConfiguration", await magneto.TestClientConnectionConfiguration(link, "machine-2", MagHubConfigMode.Magneto));
+
+            CloudServerSettings settings;
+            var sentinel = Service(link, out settings, "machine-2");
+            sentinel.UpdateMagHubClients(true);
+
+            Assert.True(settings.IsSentinelClient);
+            Assert.Equal(MagHubClientConnectionState.Connected, sentinel.SentinelClient.ConnectionState);
+            Assert.Equal(created.ID, sentinel.SentinelClient.SentinelID);
+            Assert.True(Assert.Single(await magneto.MagnetoClient.GetClusterSentinels()).IsOnline);
+
+            await sentinel.UnregisterSentinelClient();
+            Assert.False(Assert.Single(await magneto.MagnetoClient.GetClusterSentinels()).IsOnline);
+        }
+
+        [Fact]
+        public async Task LndRequest_IsAcceptedWithItsGuid_AndDeviceDataComesBack()
+        {
+            var magneto = await Magneto(HubUrl());
+            var created = await magneto.MagnetoClient.CreateSentinel("agent");
+            var (_, link) = await magneto.MagnetoClient.GetSentinelConfigLink(created.UniqueID);
+            CloudServerSettings settings;
+            var sentinel = Service(link, out settings, "machine-2");
+            sentinel.LndRequestReceived += request => sentinel.SentinelClient.PostOutboundMessage(new LndDataMessage
+            {
+                SentinelID = sentinel.SentinelClient.SentinelID,
+                MagnetoUniqueID = request.MagnetoUniqueID,
+                RequestGuid = request.RequestGuid,
+                LndDevices = new[] { new LndDeviceData { IP = "192.0.2.7" } }
+            });
+            sentinel.UpdateMagHubClients(true);
+            var data = new TaskCompletionSource<LndDataMessage>();
+            magneto.LndDataReceived += m => data.TrySetResult(m);
+
+            var guid = Guid.NewGuid().ToString();
+            var accepted = await magneto.MagnetoClient.SendMessageWithExpectedResponse<LndRequestAcceptedMessage>(
+                new CancellationTokenSource(TimeSpan.FromSeconds(10)).Token,
+                new LndRequestMessage { SentinelID = created.ID, MagnetoUniqueID = magneto.MagnetoClient.MagnetoUniqueID, RequestGuid = guid, UseProtocolArp = true },
+                m => m.RequestGuid == guid);
+
+            Assert.Equal(guid, accepted.RequestGuid);
+            var relayed = await data.Task.WaitAsync(TimeSpan.FromSeconds(10));
+            Assert.Equal(guid, relayed.RequestGuid);
+            Assert.Equal("192.0.2.7", Assert.Single(relayed.LndDevices).IP);
+        }
+
+        [Fact]
+        public async Task LndRequest_ToAnOfflineSentinel_IsNotAccepted()
+        {
+            var magneto = await Magneto(HubUrl());
+            var created = await magneto.MagnetoClient.CreateSentinel("agent");
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
+                magneto.MagnetoClient.SendMessageWithExpectedResponse<LndRequestAcceptedMessage>(
+                    new CancellationTokenSource(TimeSpan.FromMilliseconds(300)).Token,
+                    new LndRequestMessage { SentinelID = created.ID, RequestGuid = "g" }, m => true));
+        }
+    }
+}
