@@ -347,7 +347,7 @@ namespace CoreLib
             }
             if (existingTarget == null || !existingTarget.Allocate(targetAddress))
             {
-                document.Hosts.SetTargetHost(document.Hosts.GetOrAddHost(document.OpenStub, PptMetadata.TargetName, targetAddress, string.Empty, MenuItemSet._hosts));
+                document.Hosts.SetTargetHost(document.Hosts.GetOrAddHost(document.OpenStub, PptMetadata.TargetName, targetAddress, string.Empty, null));
             }
             else
             {
@@ -373,7 +373,7 @@ namespace CoreLib
             {
                 ClientScope measurementRoute = PptRoutes[routeIndex];
                 DriveSet<int, QueueSet> sampleSets = new DriveSet<int, QueueSet>();
-                WindowList[] routeHosts = new WindowList[measurementRoute.HostIndexes.Length];
+                RouteHosts routeHosts = new RouteHosts();
                 for (int hop = 0; hop < measurementRoute.HostIndexes.Length; hop++)
                 {
                     int hostIndex = measurementRoute.HostIndexes[hop];
@@ -383,7 +383,7 @@ namespace CoreLib
                     {
                         throw new Exception(string.Format(MenuItemInfo.JoinDisk(45461), ServerInfo.JoinDisk(pptHost.HostName, MenuItemInfo.JoinDisk(269), pptHost.IPAddress), routeIndex));
                     }
-                    routeHosts[hop] = routeHost;
+                    routeHosts[(ushort)(hop + 1)] = routeHost;
                 }
                 WindowTable traceSignature = new WindowTable(routeHosts);
                 for (int hop = 0; hop < measurementRoute.HostIndexes.Length; hop++)
@@ -428,14 +428,14 @@ namespace CoreLib
                             {
                                 latency = MenuFactory.activeData;
                             }
-                            queueSet.HostLatencies.RemoveAspect((ushort)(hop + 1), latency);
+                            queueSet.HostLatencies[(ushort)(hop + 1)] = latency;
                         }
                     }
                 }
                 bool isExistingRoute;
                 if (knownRoutes.ContainsKey(traceSignature.GetHashCode()))
                 {
-                    traceSignature = document.Entities.Routes.ReplaceControl(traceSignature, out isExistingRoute);
+                    traceSignature = document.Entities.Routes.HandleMenu(traceSignature, out isExistingRoute);
                     if (!isExistingRoute)
                     {
                         knownRoutes.Add(traceSignature.GetHashCode(), traceSignature);
@@ -444,7 +444,7 @@ namespace CoreLib
                 else
                 {
                     isExistingRoute = false;
-                    document.Entities.Routes.ViewBookmark(traceSignature);
+                    document.Entities.Routes.LoadHost(traceSignature);
                     knownRoutes.Add(traceSignature.GetHashCode(), traceSignature);
                 }
                 if (isExistingRoute)
@@ -455,7 +455,7 @@ namespace CoreLib
                         value.Trace = traceSignature;
                         try
                         {
-                            document.Entities.SampleSets[value.TraceDatime] = value;
+                            document.Entities.SampleSets.Add(value.TraceDatime, value);
                         }
                         catch (ArgumentException innerException)
                         {
@@ -467,9 +467,9 @@ namespace CoreLib
                 int existingSetCount = document.Entities.SampleSets.ShowPciture(sampleSets.DeployBitmap);
                 if (sampleSetLimit != -1)
                 {
-                    if (sampleSetLimit < document.Entities.SampleSets.Count)
+                    while (sampleSetLimit < document.Entities.SampleSets.Count)
                     {
-                        document.Entities.SampleSets.DisconnectComponent(0, document.Entities.SampleSets.Count - sampleSetLimit);
+                        document.Entities.SampleSets.Remove(document.Entities.SampleSets.UnregisterNetwork[0]);
                     }
                 }
             }

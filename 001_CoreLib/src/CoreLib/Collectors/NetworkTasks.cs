@@ -545,15 +545,13 @@ namespace CoreLib
                             newSession.SessionID, hubSessionCollectorID, null, null, hubSessionCollectorID);
 
                         collector.AggregateRequests = this.driveEvents.AggregateSampleRequests;
-                        var session = new AspectProvider();
+                        var session = new AssemblyStack();
                         session.OpenStub(collector.Entities, collector.Hosts);
                         session.OriginalTarget = targetDescriptionStr;
                         session.SaveSelection(SessionPersistenceMode.PersistLocally);
 
                         collector.SelectDockingPane(session);
                         var statusArgs = PacketAttribute.CreateCollectorSatusEventArg(collector, false);
-                        statusArgs.NewSamples = samplesToSave;
-                        statusArgs.HopChanged = 1;
                         this.QuoteAssistant(statusArgs, collector);
                     }
                     else
@@ -566,7 +564,7 @@ namespace CoreLib
                         collector.Status = CollectorStatus.Paused;
                         if (samplesToSave.Any())
                         {
-                            collector.HideOptions(samplesToSave);
+                            collector.Entities.SampleSets.ShowPciture(samplesToSave);
                         }
                         collector.NetworkCollectionFinished += (isPartialData) =>
                         {
@@ -574,17 +572,13 @@ namespace CoreLib
                         };
                     }
 
-                    var settingsObj = scheduleSettings;
-                    var slots = new int[] { (int)settingsObj.ScheduleSlot1, (int)settingsObj.ScheduleSlot2, (
-                                (int)settingsObj.ScheduleSlot3), (int)settingsObj.ScheduleSlot4 };
-                    var scheduleConfig = new QueueDictionary(slots[0], slots[1],
-                            slots[2], slots[3], (bool)settingsObj.CronEnabled, (int)settingsObj.MaxDaysToRetainSamples);
-                    this.driveEvents.AggregateSampleRequests.Solution(scheduleConfig, collector.OrderStub.DbID);
+                    collector.HideOptions(scheduleSettings);
 
                     if (mode != CollectorMode.Sentinel)
                     {
                         this.fileInvoker?.OrderStub(collector, collector.GenerateAction, (int)CollectorEventDispatcher.Solution);
                     }
+                    return collector;
                 }
                 );
 

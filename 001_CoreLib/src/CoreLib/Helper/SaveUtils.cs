@@ -334,7 +334,7 @@ namespace CoreLib
                     {
                         SampleStart = uniqueSampleIndex,
                         HopCount = set.Trace.Hosts.LastHopNumber,
-                        HostIndexes = Enumerable.Repeat(0, lastHopNumber).ToList()
+                        HostIndexes = Enumerable.Repeat(0, lastHopNumber).ToArray()
                     };
                     indices.Add(currentIndice);
                     AddDevices(model, set, uniqueSampleIndex, uniqueIDXRef, model.Entities, currentIndice, lastHopNumber);

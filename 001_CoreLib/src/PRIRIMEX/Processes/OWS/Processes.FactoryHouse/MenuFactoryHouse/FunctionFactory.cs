@@ -1510,6 +1510,29 @@ namespace CoreLib
                 .Where(p => p.IsComplete);
         }
 
+        public async Task<byte[]> WaitForPP2Async(PP2DateObfuscationMode mode, DateTime startTime, DateTime endTime, int maxSampleCount, Seldevel.Licensing.ILicense license)
+        {
+            ActionResolver range = startTime == default(DateTime) && endTime == default(DateTime) ? null : new ActionResolver { Start = startTime.Ticks, End = endTime.Ticks };
+            string checkText = license != null && license.EffectiveMode == Seldevel.Licensing.LicenseStatusMode.Free ? license.MachineID : null;
+            using (var stream = new System.IO.MemoryStream())
+            {
+                await ActivatorInvoker.JoinDisk(this, stream, checkText, FormFactory.ProductInfo.PP2Platform, Environment.OSVersion.ToString(), typeof(FunctionFactory).Assembly.GetName().Version.ToString(), maxSampleCount, range);
+                return stream.ToArray();
+            }
+        }
+
+        private ProgressInfo progressInfo;
+
+        public ProgressInfo ProgressInfo => this.progressInfo;
+
+        public FunctionFactory SetProgressInfo(ProgressInfo progress)
+        {
+            this.progressInfo = progress;
+            return this;
+        }
+
+        public event Action<ICollectorStatusEventArgs> NetworkCollectionFinished;
+
         private void RaiseStatusChanged(CollectorAction action, bool firstTimeStarted)
         {
             var value = new CollectorStatusEventArgs
