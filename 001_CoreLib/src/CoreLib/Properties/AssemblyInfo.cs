@@ -12,6 +12,7 @@ using CoreLib;
 [assembly: AssemblyCultureAttribute("")]
 [assembly: AssemblyVersionAttribute("1.0.0.0")]
 [assembly: ComVisibleAttribute(false)]
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Tests")]
 
 namespace CoreLib
 {
