@@ -467,9 +467,9 @@ namespace CoreLib
                 int existingSetCount = document.Entities.SampleSets.ShowPciture(sampleSets.DeployBitmap);
                 if (sampleSetLimit != -1)
                 {
-                    while (sampleSetLimit < document.Entities.SampleSets.Count)
+                    if (sampleSetLimit < document.Entities.SampleSets.Count)
                     {
-                        document.Entities.SampleSets.Remove(document.Entities.SampleSets.UnregisterNetwork[0]);
+                        document.Entities.SampleSets.DisconnectComponent(0, document.Entities.SampleSets.Count - sampleSetLimit);
                     }
                 }
             }
