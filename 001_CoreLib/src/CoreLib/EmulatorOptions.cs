@@ -333,6 +333,33 @@ namespace CoreLib {
 			fileInvoker.SummaryRenamed += OnSummaryRenamed;
 		}
 
+		private bool lndDataForwarded;
+
+		/// <summary> Before the first LND request: the device data the sentinels send back goes to the clients. </summary>
+		private void OpenPlugInSet()
+		{
+			if (lndDataForwarded || ReplaceControl == null)
+				return;
+			lndDataForwarded = true;
+			ReplaceControl.LndDataReceived += message =>
+			{
+				foreach (var device in message.LndDevices ?? new MagHubShared.Messaging.Messages.SentinelMessages.LndDeviceData[0])
+				{
+					SentinelLndDeviceDataReceived?.Invoke(new Seldevel.Controller.SentinelLndDeviceDataArgs
+					{
+						SentinelID = message.SentinelID,
+						IP = device.IP,
+						Hostname = device.Hostname,
+						MacAddress = device.MacAddress,
+						MacVendorInfo = device.MacVendorInfo,
+						ResponseLatency = device.ResponseLatency,
+						Descriptions = device.Descriptions,
+						DiscoveryProtocols = device.DiscoveryProtocols,
+					});
+				}
+			};
+		}
+
 		public void DeleteSquad(string squadGuid)
 		{
 			var stored = driveEvents.SquadStorage.UpdateFunction(squadGuid);
