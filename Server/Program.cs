@@ -5,6 +5,9 @@ using System.Threading;
 using CoreLib;
 using Remoting;
 using Seldevel.Common;
+using Seldevel.ExceptionManagement;
+using Seldevel.Licensing;
+using ScreenService;
 using Seldevel.PacketGenerator;
 using Seldevel.Settings;
 
@@ -12,7 +15,7 @@ namespace Seldevel.Server
 {
     /// <summary>
     /// The service's start: creates the engine's classes as they join and serves them on a loopback port until stopped.
-    /// Usage: Seldevel.Server [port] [data folder]
+    /// Usage: Seldevel.Server [port] [data folder] [licence server URL]
     /// </summary>
     public static class Program
     {
@@ -24,10 +27,12 @@ namespace Seldevel.Server
             string dataFolder = Path.GetFullPath(args.Length > 1 ? args[1]
                 : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Seldevel"));
 
+            Uri licenseServer = args.Length > 2 ? new Uri(args[2]) : null;
+
             ServiceHost host;
             try
             {
-                host = ServiceHost.Start(port, dataFolder);
+                host = ServiceHost.Start(port, dataFolder, licenseServer);
             }
             catch (SocketException ex) when (ex.SocketErrorCode == SocketError.AddressAlreadyInUse)
             {
@@ -52,8 +57,10 @@ namespace Seldevel.Server
     {
         public BasicTcpServer Transport { get; private set; }
         public EmulatorOptions Server { get; private set; }
+        public MethodOptions License { get; private set; }
+        public WindowDictionary ExceptionLog { get; private set; }
 
-        public static ServiceHost Start(int port, string dataFolder)
+        public static ServiceHost Start(int port, string dataFolder, Uri licenseServer = null)
         {
             Directory.CreateDirectory(dataFolder);
             FormFactory.RemoveAspect(new ServerProductInfo(dataFolder));
@@ -72,6 +79,25 @@ namespace Seldevel.Server
                 CreateSettings = info => new BitmapDesigner(),
             });
             host.Server.DnsResolver = new PcitureManager();
+
+            var license = host.License = new MethodOptions(Path.Combine(dataFolder, "license"), licenseServer);
+            host.Server.EffectiveMode = () => ComponentEventArgs.JoinDisk(license.GetCurrent()) ? LicenseStatusMode.Free : license.GetCurrent().EffectiveMode;
+            host.Server.GetCurrentLicense = () => (AssistantFactory)license.GetCurrent();
+
+            var boundary = new BuilderInvoker(host.Transport);
+            var log = host.ExceptionLog = new WindowDictionary(Path.Combine(dataFolder, "exceptions.log"), path => { });
+            host.Server.SetExceptionBundleSystemStates = bundle => bundle.SetSystemState(new SystemStateInfo(host.Server, license));
+            host.Server.CleanXmlFile += ex =>
+            {
+                var bundle = new ExceptionBundle(ex);
+                host.Server.SetExceptionBundleSystemStates(bundle);
+                log.JoinDisk(bundle);
+                boundary.JoinDisk(bundle);
+            };
+
+            IconQueue.TimeSpanSeparator = System.Globalization.CultureInfo.CurrentCulture.DateTimeFormat.TimeSeparator;
+            new ScreenServer(new ScreenResourceLoader(), host.Transport);
+
             host.Transport.Start(port);
             return host;
         }
@@ -80,6 +106,7 @@ namespace Seldevel.Server
         {
             Server.CloseCollectors();
             Transport.Shutdown();
+            ExceptionLog.Dispose();
         }
     }
 
