@@ -59,6 +59,9 @@ namespace Remoting
                     subTypes[contract] = construct;
             }
 
+            // a contract interface that no class of this side constructs is never sent: leave it out
+            contracts = contracts.Where(t => !t.IsInterface || subTypes.ContainsKey(t)).ToArray();
+
             var registered = new Dictionary<string, Type>();
             foreach (var type in contracts.Concat(constructs))
                 registered[$"{api}_{type.Name}"] = type;
