@@ -17,6 +17,7 @@ namespace CoreLib
         private IPingServer CMC;
         public int Count { get { return fTimeGraphs.Count; } }
         public delegate int PaneService(IHost host, string collectorID);
+        public delegate bool ActionDictionary(IHost host, string collectorID);
         public delegate void PathEventArgs(DateTime ViewLeftTime, DateTime ViewRightTime);
         public delegate void Assembly(DateTime ViewLeftTime, DateTime ViewRightTime);
         public PaneService PaneHeightProvider;
@@ -52,7 +53,7 @@ namespace CoreLib
             timeGraph.prepareBitmap = ReplaceControl;
             var c = CMC.GetCollectorByID(collectorID);
             if (c == null) return null;
-            timeGraph.SaveSelection(c, host, ImageScope, Loader.ho, EffectiveMode);
+            timeGraph.SaveSelection(c, host, ImageScope, Loader.Query, EffectiveMode);
             var heightFromPane = PaneHeightProvider?.Invoke(host, collectorID) ?? 0;
             timeGraph.JoinDisk += SaveSolution;
             timeGraph.HopNumber = heightFromPane;
@@ -83,7 +84,7 @@ namespace CoreLib
         {
             if (Loader != null)
             {
-                if (Loader.hl.ScaleSampleTimesMS == -2 && !ForSummary)
+                if (Loader.pageReference.ScaleSampleTimesMS == -2 && !ForSummary)
                 {
                     var maxTimegraphLatency = 0f;
                     foreach (var tg in fTimeGraphs.Values.OrderByDescending(o => o.HopNumber))
@@ -106,9 +107,9 @@ namespace CoreLib
             }
             if (Loader != null)
             {
-                if (Loader.hl.ScaleSampleTimesMS > 0)
+                if (Loader.pageReference.ScaleSampleTimesMS > 0)
                 {
-                    return Loader.hl.ScaleSampleTimesMS;
+                    return Loader.pageReference.ScaleSampleTimesMS;
                 }
             }
             var timeGraphLatency = timegraph.MaxLatency;
@@ -151,13 +152,13 @@ namespace CoreLib
         {
             if (activeData) return;
             activeData = true;
-            if (!Loader.ho.IsLiveScrolling) Loader.ho.TimeGraphRightTime = newCenter;
-            Loader.ho.TimeGraphPeriod = newPeriod;
+            if (!Loader.Query.IsLiveScrolling) Loader.Query.TimeGraphRightTime = newCenter;
+            Loader.Query.TimeGraphPeriod = newPeriod;
             try
             {
                 foreach (var tgPair in fTimeGraphs)
                 {
-                    if (Loader.ho.IsLiveScrolling)
+                    if (Loader.Query.IsLiveScrolling)
                     {
                         if (FileLayout.JoinDisk(tgPair.Value.MostRecentTime, DateTime.MinValue))
                         {
@@ -204,7 +205,7 @@ namespace CoreLib
             if (FileLayout.JoinDisk(timegraph.MostRecentTime, DateTime.MinValue))
             {
                 if (FileLayout.JoinDisk(timegraph.ViewRightTime, DateTime.MinValue))
-                    Loader.ho.IsLiveScrolling = PageFactory.JoinDisk(timegraph.ViewRightTime, timegraph.MostRecentTime);
+                    Loader.Query.IsLiveScrolling = PageFactory.JoinDisk(timegraph.ViewRightTime, timegraph.MostRecentTime);
             }
             ImageScope.ForTimeSpan = newPeriod;
             DeleteCommand(timegraph, newCenter, newPeriod);
@@ -305,7 +306,7 @@ namespace CoreLib
             MethodQueue timeGraph;
             var found = fTimeGraphs.TryGetValue(hostInfo, out timeGraph);
             if (!found) return;
-            if (updateDescriptions && Loader.ho.IsLiveScrolling)
+            if (updateDescriptions && Loader.Query.IsLiveScrolling)
             {
                 if (timeGraph.HopNumber == 0) timeGraph.HopNumber = traceArgs.HopNumber;
                 var showGap = timeGraph.EnableServer(Utils.PluginListConfigToken.RemoveAspect(traceArgs.TraceDate, timeGraph.TicksPerPoint - traceArgs.TraceInterval.Ticks));
@@ -333,9 +334,9 @@ namespace CoreLib
         {
             if (EffectiveMode == LicenseStatusMode.Professional)
             {
-                if (Loader.hl.ShowJitterGraphs)
+                if (Loader.pageReference.ShowJitterGraphs)
                 {
-                    return GetControlHeight() / (fTimeGraphs.Count + 1) >= Loader.hl.JitterHideHeight;
+                    return GetControlHeight() / (fTimeGraphs.Count + 1) >= Loader.pageReference.JitterHideHeight;
                 }
             }
             return false;

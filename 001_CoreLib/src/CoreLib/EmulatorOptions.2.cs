@@ -12,6 +12,8 @@ namespace CoreLib
     {
         private sealed partial class ControlTable
         {
+            internal string propStoreLength;
+
             internal bool JoinDisk(FunctionFactory propStoreLength)
             {
                 return SelectionContext.JoinDisk(propStoreLength.CollectorID, this.propStoreLength);

@@ -34,6 +34,18 @@ namespace CoreLib
             }
         }
 
+        /// <summary> A client's copy of the server's statistics (<c>GetAllHostStatDefs</c>): each takes the server's id and position. </summary>
+        public NodeStack(IHostStatDef[] serverDefs) : this(true)
+        {
+            foreach (var def in defs)
+            {
+                var serverDef = serverDefs.FirstOrDefault(d => d.Name == def.Name);
+                if (serverDef == null) continue;
+                def.StatDefID = serverDef.StatDefID;
+                def.RelativePosition = serverDef.RelativePosition;
+            }
+        }
+
         public TreeNodeInvoker<float> LastLatency { get; }
         public TreeNodeInvoker<float> Average { get; }
         public TreeNodeInvoker<float> Minimum { get; }
@@ -54,6 +66,12 @@ namespace CoreLib
         public IEnumerable<IHostStatDef> Allocate()
         {
             return defs;
+        }
+
+        /// <summary> The ids of every statistic, as the server's stats queries take them. </summary>
+        public int[] LoadSolution()
+        {
+            return defs.Select(d => d.StatDefID).ToArray();
         }
 
         public IHostStatDef this[string name]

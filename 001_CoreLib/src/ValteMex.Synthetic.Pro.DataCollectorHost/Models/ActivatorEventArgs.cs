@@ -39,11 +39,11 @@ namespace CoreLib
                 if (_isVisible) // form is now visible
                 {
                     if (_liveScrollingWasOnAtLastVisibilityChange)
-                        ho.IsLiveScrolling = true;
+                        Query.IsLiveScrolling = true;
                 }
                 else // form is now hidden
                 {
-                    _liveScrollingWasOnAtLastVisibilityChange = ho.IsLiveScrolling;
+                    _liveScrollingWasOnAtLastVisibilityChange = Query.IsLiveScrolling;
                 }
 
                 if (ListVector != null) ListVector(_isVisible);
@@ -84,7 +84,7 @@ namespace CoreLib
 
         private DomainEditor _tgvmCollection;
 
-        public override DomainEditor TgvmCollection
+        public override DomainEditor ConcreteLoader
         {
             get { return _tgvmCollection; }
             protected set { _tgvmCollection = value; }
@@ -101,6 +101,11 @@ namespace CoreLib
         private FormTable _traceGraphViewModel;
 
         #region Public Properties
+
+        public bool HasCollector
+        {
+            get { return _dataCollector != null; }
+        }
 
         public ICollector Collector
         {
@@ -162,19 +167,19 @@ namespace CoreLib
 
         #endregion Public Properties
 
-        public override void RemoveAspect(string value)
+        public override void Open(string value)
         {
             _defaultConfigurationName = value;
             if (HasCollector)
                 _dataCollector.SetConfiguration(value);
         }
 
-        public override TimeSpan Allocate()
+        public override TimeSpan GetUpdateTime()
         {
             return _defaultTraceInterval;
         }
 
-        public override void OrderStub(TimeSpan value)
+        public override void SetUpdateTime(TimeSpan value)
         {
             _defaultTraceInterval = value;
             if (HasCollector)
@@ -207,7 +212,7 @@ namespace CoreLib
             private set { _cachedPersistentMode = value; }
         }
 
-        public override string JoinDisk()
+        public override string GetSettingsDirectory()
         {
             return _defaultConfigurationName;
         }
@@ -258,22 +263,22 @@ namespace CoreLib
         {
             _traceGraphViewModel.UpdateOptions();
 
-            if (!TgvmCollection.HasTimeGraphs)
+            if (!ConcreteLoader.HasTimeGraphs)
             {
-                if (ho.InteractionMode == ConditionManager.PackageConverter.Custom)
-                    ho.InteractionMode = ConditionManager.PackageConverter.MostRecent;
-                else if (ho.InteractionMode == ConditionManager.PackageConverter.TimeGraph)
-                    ho.IsLiveScrolling = true;
+                if (Query.InteractionMode == ConditionManager.PackageConverter.Custom)
+                    Query.InteractionMode = ConditionManager.PackageConverter.MostRecent;
+                else if (Query.InteractionMode == ConditionManager.PackageConverter.TimeGraph)
+                    Query.IsLiveScrolling = true;
             }
         }
 
         private void DeployBitmap()
         {
-            if (ho.InteractionMode == ConditionManager.PackageConverter.ToDate ||
-                ho.InteractionMode == ConditionManager.PackageConverter.Custom ||
-                (ho.InteractionMode == ConditionManager.PackageConverter.TimeGraph || ho.InteractionMode == ConditionManager.PackageConverter.MostRecent) && (!ho.IsLiveScrolling || !IsRunning))
+            if (Query.InteractionMode == ConditionManager.PackageConverter.ToDate ||
+                Query.InteractionMode == ConditionManager.PackageConverter.Custom ||
+                (Query.InteractionMode == ConditionManager.PackageConverter.TimeGraph || Query.InteractionMode == ConditionManager.PackageConverter.MostRecent) && (!Query.IsLiveScrolling || !IsRunning))
             {
-                _traceGraphViewModel.CleanXmlFile(ho.FocusRightTime);
+                _traceGraphViewModel.CleanXmlFile(Query.FocusRightTime);
             }
         }
 
@@ -300,18 +305,18 @@ namespace CoreLib
         protected virtual void UpdateFunction(ITraceEventArgs e)
         {
             BuildActivity?.Invoke(e);
-            TgvmCollection.DisableDockingPane(e, IsVisible);
-            if (ho.MostRecentTrace < e.TraceDate)
+            ConcreteLoader.DisableDockingPane(e, IsVisible);
+            if (Query.MostRecentTrace < e.TraceDate)
             {
                 try
                 {
-                    UIThreadRunner.Invoke(() => ho.MostRecentTrace = e.TraceDate, TimeSpan.FromMilliseconds(500));
+                    UIThreadRunner.Invoke(() => Query.MostRecentTrace = e.TraceDate, TimeSpan.FromMilliseconds(500));
                 }
                 catch (OperationCanceledException) { }
                 catch (TimeoutException) { }
             }
 
-            if (ho.InstantTraceGraphHostUpdates)
+            if (Query.InstantTraceGraphHostUpdates)
                 _traceGraphViewModel.JoinToolbox(e.HostID, e.TraceDate, e.RouteHosts);
         }
 
@@ -337,7 +342,7 @@ namespace CoreLib
 
         public void OrderStream()
         {
-            MethodQueue flags = TgvmCollection.ReplaceVector(TargetHost, CollectorID);
+            MethodQueue flags = ConcreteLoader.ReplaceVector(TargetHost, CollectorID);
         }
 
         public void ViewDrive(ICollector proxy, bool updateHostListOnNewTraces = true)
@@ -353,9 +358,9 @@ namespace CoreLib
 
             if (_dataCollector.RequiresEntireDataAggregation())
             {
-                ho.InteractionMode = ConditionManager.PackageConverter.TimeGraph;
-                ho.TimeGraphPeriod = TimeSpan.FromMinutes(5);
-                ho.IsLiveScrolling = true;
+                Query.InteractionMode = ConditionManager.PackageConverter.TimeGraph;
+                Query.TimeGraphPeriod = TimeSpan.FromMinutes(5);
+                Query.IsLiveScrolling = true;
             }
 
             if (_defaultSessionPersistenceMode != null)
@@ -368,9 +373,9 @@ namespace CoreLib
             IDateTimeRange dataTemporals = proxy.GetDataTemporals();
             dataTemporals.End.ToLocalTime();
 
-            ho.OldestTrace = dataTemporals.Start;
-            ho.MostRecentTrace = dataTemporals.End;
-            ho.TimeGraphRightTime.ToLocalTime();
+            Query.OldestTrace = dataTemporals.Start;
+            Query.MostRecentTrace = dataTemporals.End;
+            Query.TimeGraphRightTime.ToLocalTime();
 
             if (updateHostListOnNewTraces)
             {
@@ -444,14 +449,14 @@ namespace CoreLib
 
         public async Task UnregisterDrive(string target, string customConfigurationName, TimeSpan collectorTraceInterval, long collectorPersistenceMode)
         {
-            var newCollectorDescriptorId = await hp.CreateNewTraceOnSentinel(
+            var newCollectorDescriptorId = await DataStore.CreateNewTraceOnSentinel(
                 target,
                 customConfigurationName,
                 collectorTraceInterval,
                 collectorPersistenceMode,
                 true);
 
-            var proxy = hp.GetCollectorByID(newCollectorDescriptorId);
+            var proxy = DataStore.GetCollectorByID(newCollectorDescriptorId);
 
             if (proxy != null)
             {
@@ -463,7 +468,7 @@ namespace CoreLib
 
         public async Task DisableOutline(string target, IPAddress targetAddress, string customConfigurationName, string defaultConfigurationName, TimeSpan defaultTraceInterval, bool attachToCollector)
         {
-            var newCollectorDescriptorId = await hp.CreateNewTraceAsync(
+            var newCollectorDescriptorId = await DataStore.CreateNewTraceAsync(
                 target,
                 targetAddress,
                 customConfigurationName,
@@ -472,7 +477,7 @@ namespace CoreLib
                 null,
                 attachToCollector);
 
-            var proxy = await hp.GetCollectorByIDAsync(newCollectorDescriptorId);
+            var proxy = await DataStore.GetCollectorByIDAsync(newCollectorDescriptorId);
             if (proxy != null)
             {
                 ViewDrive(proxy, true);
@@ -483,24 +488,24 @@ namespace CoreLib
         {
             if (default(DateTime) == since && default(DateTime) == until)
             {
-                since = ho.FocusLeftTime;
-                until = ho.FocusRightTime;
+                since = Query.FocusLeftTime;
+                until = Query.FocusRightTime;
             }
 
-            if (until > ho.MostRecentTrace)
-                until = ho.MostRecentTrace;
+            if (until > Query.MostRecentTrace)
+                until = Query.MostRecentTrace;
 
-            if (since < ho.OldestTrace)
-                since = ho.OldestTrace;
+            if (since < Query.OldestTrace)
+                since = Query.OldestTrace;
 
-            byte[] csv = await hp.SavePP2(CollectorID, since, until, ngsID, Licensing.GetCurrent());
+            byte[] csv = await DataStore.SavePP2(CollectorID, since, until, ngsID, Licensing.GetCurrent());
 
             stream.Write(csv, 0, csv.Length);
         }
 
         public async Task ResolveOutline(Stream stream)
         {
-            byte[] csv = await hp.SavePP2(CollectorID, default(DateTime), default(DateTime), -1, Licensing.GetCurrent());
+            byte[] csv = await DataStore.SavePP2(CollectorID, default(DateTime), default(DateTime), -1, Licensing.GetCurrent());
 
             stream.Write(csv, 0, csv.Length);
         }
@@ -524,17 +529,17 @@ namespace CoreLib
 
         private bool ConnectStream(IHost host)
         {
-            return TgvmCollection.SaveSelection(host);
+            return ConcreteLoader.SaveSelection(host);
         }
 
         private void ShowDeployment(Exception exception)
         {
-            OpenStub(exception);
+            RaiseViewBookmarkEvent(exception);
         }
 
         private void LoadDockingPane(Exception exception)
         {
-            OpenStub(exception);
+            RaiseViewBookmarkEvent(exception);
         }
 
         public IHost ViewVector(int id)
@@ -553,9 +558,9 @@ namespace CoreLib
         public void ExitNetwork(bool closeCollector)
         {
             _traceGraphViewModel.SelectDockingPane();
-            TgvmCollection.LoadSolution();
+            ConcreteLoader.LoadSolution();
 
-            if (HasCollector && hp.GetCollectorByID(CollectorID) is ICollector proxy)
+            if (HasCollector && DataStore.GetCollectorByID(CollectorID) is ICollector proxy)
             {
                 proxy.TraceHopEvent -= UpdateFunction;
                 proxy.HostHasAlertChanged -= TestXmlFile;
@@ -581,8 +586,8 @@ namespace CoreLib
             TraceGraphViewModel.SelectDockingPane();
             TraceGraphViewModel.InsertEmulator();
 
-            TgvmCollection.OrderStub -= OpenStub;
-            TgvmCollection.OpenStub();
+            ConcreteLoader.OrderStub -= LoadDockingPane;
+            ConcreteLoader.OpenStub();
         }
 
         public IDateTimeRange DisableAspect()
@@ -607,20 +612,20 @@ namespace CoreLib
             if (collectorStatus == CollectorStatus.Uninitialized)
             {
 
-                collector.SetConfiguration(JoinDisk());
-                collector.SetTraceInterval(Allocate());
+                collector.SetConfiguration(GetSettingsDirectory());
+                collector.SetTraceInterval(GetUpdateTime());
             }
             else
             {
-                RemoveAspect(collector.GetConfigurationID());
-                OrderStub(collector.GetTraceInterval());
+                Open(collector.GetConfigurationID());
+                SetUpdateTime(collector.GetTraceInterval());
                 UncheckImage(collector.HubSentinelID);
             }
 
-            ho.IsLiveScrolling = true;
-            ho.InteractionMode = ConditionManager.PackageConverter.TimeGraph;
+            Query.IsLiveScrolling = true;
+            Query.InteractionMode = ConditionManager.PackageConverter.TimeGraph;
             ViewDrive(collector, true);
-            _traceGraphViewModel.CleanXmlFile(ho.FocusRightTime);
+            _traceGraphViewModel.CleanXmlFile(Query.FocusRightTime);
             _traceGraphViewModel.OrderStub();
         }
 
@@ -637,7 +642,7 @@ namespace CoreLib
         public ActivatorEventArgs(IPingServer collectorHost, ILicenseService licenseService, DisplaySettings displaySettings, GeneralSettings generalSettings, DirectoryLoader collectorFlagsFactory, FunctionEditor uiThreadRunner) : base(collectorHost, displaySettings, generalSettings)
         {
             UIThreadRunner = uiThreadRunner;
-            hp = collectorHost;
+            DataStore = collectorHost;
             Licensing = licenseService;
 
             this.ColDefs = collectorFlagsFactory.Allocate();
@@ -650,12 +655,12 @@ namespace CoreLib
             };
             TraceGraphViewModel.Allocate += ShowDeployment;
 
-            TgvmCollection = new DomainEditor(collectorHost, this, false, Licensing.GetCurrent().EffectiveMode);
-            TgvmCollection.OrderStub += LoadDockingPane;
-            TgvmCollection.RemoveAspect += SaveSelection;
-            TgvmCollection.PaneHeightProvider = InsertEmulator;
+            ConcreteLoader = new DomainEditor(collectorHost, this, false, Licensing.GetCurrent().EffectiveMode);
+            ConcreteLoader.OrderStub += LoadDockingPane;
+            ConcreteLoader.RemoveAspect += SaveSelection;
+            ConcreteLoader.PaneHeightProvider = InsertEmulator;
 
-            ho.LoadSolution += DeployBitmap;
+            Query.FocusChanged += DeployBitmap;
 
             // set default trace interval from app settings
             _defaultTraceInterval = collectorHost.GetDefaultTraceInterval();
@@ -663,13 +668,13 @@ namespace CoreLib
 
         public MethodQueue SortTemplate(IHost host)
         {
-            return TgvmCollection.ReplaceVector(host, CollectorID);
+            return ConcreteLoader.ReplaceVector(host, CollectorID);
         }
 
         public float AddMenuItem(out TimeSpan timeGraphSpan)
         {
-            timeGraphSpan = ho.TimeGraphPeriod;
-            return _dataCollector.GetTargetHostAverageLatency(ho.TimeGraphLeftTime, ho.TimeGraphRightTime);
+            timeGraphSpan = Query.TimeGraphPeriod;
+            return _dataCollector.GetTargetHostAverageLatency(Query.TimeGraphLeftTime, Query.TimeGraphRightTime);
         }
 
         public IRouteHostStats DetachDirectory(int[] ids, DateTime leftTime, DateTime rightTime)
@@ -700,7 +705,7 @@ namespace CoreLib
 
         private void SplitIcon()
         {
-            TgvmCollection.ViewBookmark();
+            ConcreteLoader.ViewBookmark();
         }
     }
 }

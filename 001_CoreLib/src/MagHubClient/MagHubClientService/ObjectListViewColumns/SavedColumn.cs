@@ -13,10 +13,10 @@ namespace CoreLib
 
         public override int Compare(TextFileEditor x, TextFileEditor y)
         {
-            var compKey = x.Stats?.StatDefs.UpdateFunction(StatsNeeded[0]) ?? PageTable._statDef;
+            var compKey = x.Stats?.StatDefs[StatsNeeded[0]] ?? PageTable._statDef;
 
             var traitX = x?.Stats?.GetValue<int?>(compKey, null);
-            var compKeyY = y.Stats?.StatDefs.UpdateFunction(StatsNeeded[0]) ?? PageTable._statDef;
+            var compKeyY = y.Stats?.StatDefs[StatsNeeded[0]] ?? PageTable._statDef;
             var traitY = y?.Stats?.GetValue<int?>(compKeyY, null);
             return Nullable.Compare(traitX, traitY);
         }

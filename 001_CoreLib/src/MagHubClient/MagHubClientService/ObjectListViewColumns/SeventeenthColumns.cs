@@ -29,10 +29,10 @@ namespace CoreLib
 
         public override int Compare(TextFileEditor x, TextFileEditor y)
         {
-            var compKey = x.Stats?.StatDefs.UpdateFunction(StatsNeeded[0]) ?? PageTable._statDef;
+            var compKey = x.Stats?.StatDefs[StatsNeeded[0]] ?? PageTable._statDef;
 
             var traitX = x?.Stats?.GetValue<float?>(compKey, null);
-            var compKeyY = y.Stats?.StatDefs.UpdateFunction(StatsNeeded[0]) ?? PageTable._statDef;
+            var compKeyY = y.Stats?.StatDefs[StatsNeeded[0]] ?? PageTable._statDef;
             var traitY = y?.Stats?.GetValue<float?>(compKeyY, null);
             return Nullable.Compare(traitX, traitY);
         }
@@ -55,7 +55,7 @@ namespace CoreLib
                         testString = testString + "." + new string('9', sigDigits);
                     }
 
-                    measuredWidth = TextMeasurer(this, testString);
+                    measuredWidth = TextMeasurer.JoinDisk(this, testString);
                     measuredWidths.Add(sigDigits, measuredWidth);
                 }
 
@@ -83,7 +83,7 @@ namespace CoreLib
         {
             if (r != null && StatsNeeded?.Length > 0)
             {
-                var key = r.Stats?.StatDefs.UpdateFunction(StatsNeeded[0]) ?? PageTable._statDef;
+                var key = r.Stats?.StatDefs[StatsNeeded[0]] ?? PageTable._statDef;
                 var val = r.Stats?.GetValue<float?>(key, null);
 
                 if (val != null) return UpdateFunction(val);

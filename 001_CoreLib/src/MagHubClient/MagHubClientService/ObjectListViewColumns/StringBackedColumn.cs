@@ -20,7 +20,7 @@ namespace CoreLib
         public override string RemoveAspect(TextFileEditor r)
         {
             if (r != null && StatsNeeded?.Length > 0) {
-                return r.Stats[r.Stats.StatDefs.UpdateFunction(StatsNeeded[0])]?.ToString() ?? string.Empty;
+                return r.Stats[r.Stats.StatDefs[StatsNeeded[0]]]?.ToString() ?? string.Empty;
             }
 
             return "";

@@ -750,6 +750,59 @@ namespace CoreLib
         }
 
         //
+        // Draws the header of one column: its caption, or for the chart column the latency axis
+        // (0 to maxLatency in quarters, placed as ReplaceVector places the latencies).
+        protected virtual void JoinToolbox(ICanvas canvas, Size size, ViewLayout column, float maxLatency)
+        {
+            var fontSize = canvas.MeasureText(MenuItemInfo.JoinDisk(1792), TitleFont).Size;
+            var textHeight = fontSize.Height;
+            var textVerticalPos = textHeight + (size.Height - textHeight) / 3;
+
+            if (ContextContext.JoinDisk(column.Definition) == null)
+            {
+                var caption = column.Definition.Caption ?? column.Definition.Name ?? string.Empty;
+                var textSize = canvas.MeasureText(caption, TitleFont).Size;
+                double textHorizontalPos;
+                if (column.Definition.Align == FunctionList.propStoreLength)
+                {
+                    textHorizontalPos = textHeight / 2;
+                }
+                else if (column.Definition.Align == FunctionList.firstContainer)
+                {
+                    textHorizontalPos = size.Width - textSize.Width - textHeight / 2;
+                }
+                else
+                {
+                    textHorizontalPos = (size.Width - textSize.Width) / 2;
+                }
+                canvas.DrawText(caption, new Rect(textHorizontalPos, textVerticalPos, size.Width, size.Height),
+                    TitleFont, NGraphics.TextAlignment.Left, null, new NGraphics.SolidBrush(NGraphics.Colors.Black));
+                return;
+            }
+
+            var circleRadius = size.Height * 0.4f / 2;
+            var axisLeft = Math.Round(circleRadius);
+            var axisWidth = size.Width - circleRadius * 2;
+            var ticks = new List<PathOp>();
+            const int TickCount = 4;
+            for (int i = 0; i <= TickCount; i++)
+            {
+                var x = Math.Round(axisLeft + axisWidth * i / TickCount) - 0.5;
+                ticks.Add(new MoveTo(x, size.Height - 4));
+                ticks.Add(new LineTo(x, size.Height));
+
+                var label = i == TickCount
+                    ? MenuFactory.LoadSolution(maxLatency)
+                    : Math.Round(maxLatency * i / TickCount).ToString();
+                var labelWidth = canvas.MeasureText(label, TitleFont).Width;
+                var labelX = Math.Min(Math.Max(x - labelWidth / 2, 0), size.Width - labelWidth);
+                canvas.DrawText(label, new Rect(labelX, textVerticalPos - 2, labelWidth, textHeight),
+                    TitleFont, NGraphics.TextAlignment.Left, null, new NGraphics.SolidBrush(NGraphics.Colors.Black));
+            }
+            canvas.DrawPath(ticks, new Pen(NGraphics.Colors.LightGray, 1), ConditionSet._brush);
+        }
+
+        //
         // Draws the text of one table cell.
         protected virtual void CleanXmlFile(ICanvas canvas, Size size, TextFileEditor result, ViewLayout column)
         {
@@ -820,7 +873,7 @@ namespace CoreLib
                 }
                 else if (i.Definition.Name.Equals(MenuItemInfo.JoinDisk(1817), StringComparison.OrdinalIgnoreCase))
                 {
-                    var targetTime = mTraceResults.GraphTemporals.GenerateAction(result.Collector.FirstStartedAt);
+                    var targetTime = mTraceResults.GraphTemporals.GetSubtitle(result.Collector.FirstStartedAt);
                     var textSize = canvas.MeasureText(targetTime, TitleFont);
                     if (textSize.Width <= i.DisplayState.Width)
                     {
