@@ -7,6 +7,7 @@ namespace Seldevel.Model
     /// <summary>
     /// The progress of one long operation (a load or an aggregation), reported to the client that asked for it.
     /// </summary>
+    [HasSurrogateType(typeof(ProgressInfoProxy))]
     public class ProgressInfo : RemotableService, IProgressInfo
     {
         public ProgressInfo(IServerTransport transport) : base(transport, nameof(IProgressInfo))

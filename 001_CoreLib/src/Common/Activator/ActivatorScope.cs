@@ -230,7 +230,7 @@ namespace CoreLib {
             return await base.DoRemoteFunctionAsync<string>(GetMemberName((ref ActivatorScope x) => x.LoadPP2), fileBytes, loaderID, numOfSamples, importToDB, newSessionID, targetDescription);
         }
         public System.Threading.Tasks.Task<byte[]> OpenStub ( string collectorID, int maxSampleCount, Seldevel.Licensing.ILicense license ) {
-            return base.DoRemoteFunctionAsync<byte[]> ( GetMemberName ( (ref ActivatorScope x) => x.SavePP2 ), collectorID, maxSampleCount, license );
+            return base.DoRemoteFunctionAsync<byte[]> ( GetMemberName ( (ref ActivatorScope x) => x.SavePP2 ), collectorID, default(DateTime), default(DateTime), maxSampleCount, license );
         }
         public System.Threading.Tasks.Task<byte[]> SavePP2(string collectorID, DateTime startTime, DateTime endTime, int maxSampleCount, Seldevel.Licensing.ILicense license) {
             return base.DoRemoteFunctionAsync<byte[]>(GetMemberName((ref ActivatorScope x) => x.SavePP2), collectorID, startTime, endTime, maxSampleCount, license);
@@ -343,7 +343,7 @@ namespace CoreLib {
             }
             var status = collector?.GetStatus() ?? Seldevel.Controller.CollectorStatus.Closed;
             if ( collector != null && status != Seldevel.Controller.CollectorStatus.Closed && status != Seldevel.Controller.CollectorStatus.Uninitialized ) {
-                _ = collector.Close ();
+                _ = collector.Close (false);
             }
             base.DoRemoteFunction(GetMemberName((ref ActivatorScope x) => x.CloseCollector), collectorID);
         }

@@ -7,10 +7,7 @@ using NGraphics;
 using System.Net.NetworkInformation;
 using System.Collections.Concurrent;
 using Seldevel.Model;
-using Seldevel.Model.Events;
-using Seldevel.Net;
 using Seldevel.Controller;
-using MailKit.IO;
 
 namespace Seldevel.ViewModel
 {

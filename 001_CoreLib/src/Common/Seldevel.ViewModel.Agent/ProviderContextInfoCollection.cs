@@ -3,7 +3,6 @@ using System.Net.NetworkInformation;
 using Utils;
 using Seldevel.Controller;
 using Seldevel.Model;
-using Seldevel.Model.Agent;
 
 namespace CoreLib
 {

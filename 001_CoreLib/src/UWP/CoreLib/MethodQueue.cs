@@ -936,7 +936,7 @@ namespace CoreLib
 					this.DeployBitmap(false);
 				}
 			}
-			catch (OutlineSet)
+			catch (Remoting.RemotingAccessException)
 			{
 			}
 			catch (OperationCanceledException)
