@@ -62,7 +62,7 @@ namespace Seldevel.Server
             var host = new ServiceHost();
             host.Transport = new BasicTcpServer(new APIInfo(1, 1), typeof(EmulatorOptions).Assembly.GetName().Version.ToString());
             var settings = new SettingStorage(dataFolder);
-            host.Server = new EmulatorOptions(FormFactory.ProductInfo, host.Transport, settings, new ImageSerializer(), null);
+            host.Server = new EmulatorOptions(FormFactory.ProductInfo, host.Transport, settings, new StreamService(settings.GetServerSettings().DatabaseFolder ?? dataFolder), null);
             host.Server.AllocateVector(new PacketGenInfo
             {
                 ID = AssemblyDesigner.Name,

@@ -2,11 +2,8 @@ using System.Collections.Concurrent;
 
 using Seldevel.Alerts.Actions;
 using Seldevel.Persistence;
-using Seldevel.Events;
-using Seldevel.Config;
 using Seldevel.Model;
 using Seldevel.Common;
-using Seldevel.Filesystem;
 using Seldevel.Alerts;
 
 namespace CoreLib {

@@ -248,6 +248,9 @@ namespace CoreLib {
 		/// <summary> The database's integrity report; the in-memory storage has no database. </summary>
 		public string[] GetDatabaseIntegrity()
 		{
+			var storage = driveEvents as StreamService;
+			if (storage != null)
+				return storage.ViewBookmark();
 			return new string[0];
 		}
 

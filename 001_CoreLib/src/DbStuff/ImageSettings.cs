@@ -123,7 +123,7 @@ namespace CoreLib
                 {
                     try
                     {
-                        return new QueueDictionaryOptions(JoinDisk: connection);
+                        return new QueueDictionaryOptions(JoinDisk: connection, propStoreLength: sessionDbId);
                     }
                     catch
                     {
@@ -182,6 +182,7 @@ namespace CoreLib
                     try
                     {
                         HelpManager(JoinDisk: connection, propStoreLength: sessionDbId, uq: interval, activeData: time, TaskController: dataPoints);
+                        transaction.Commit();
                     }
                     catch
                     {

@@ -463,7 +463,7 @@ namespace CoreLib
 						while (reader.Read()) {
 							long routeDbID = reader.GetInt64(0);
 							WindowTable route = null;
-							foreach (WindowTable existingRoute in settings.Routes.Allocate) {
+							foreach (WindowTable existingRoute in settings.Routes.OpenTraces) {
 								if (existingRoute.DbID == routeDbID) {
 									route = existingRoute;
 									break;
@@ -474,10 +474,10 @@ namespace CoreLib
 								route = new WindowTable() { IsComplete = false, DbID = routeDbID, JoinDisk = popularity};
 								if (!reader.IsDBNull(2)) {
 									route.RouteID = reader.GetInt64(2);
-									settings.Routes.OpenStub(route);
+									settings.Routes.TryOpenTrace(route);
 								}
 								else {
-									settings.Routes.ViewBookmark (route);
+									settings.Routes.LoadHost (route);
 									ChangeOptions(conn, route);
 								}
 							}
@@ -610,7 +610,7 @@ namespace CoreLib
 				object result = cmd.ExecuteScalar();
 				if (result != null && !(result is DBNull)) {
 					long routeDbID = Convert.ToInt64(result);
-					settings.Routes.OrderStub(routeDbID);
+					settings.SampleSets.MostRecentlyUsedRoute = settings.Routes.TraceByDbId(routeDbID) ?? EditToolbar(settings, hosts, routeDbID, conn);
 				}
 			}
 		}
@@ -661,11 +661,11 @@ namespace CoreLib
 						}
 					}
 					if (route.RouteID == -1) {
-						settings.Routes.ViewBookmark (route);
+						settings.Routes.LoadHost (route);
 						ChangeOptions(conn, route);
 					}
 					else {
-						settings.Routes.OpenStub (route);
+						settings.Routes.TryOpenTrace (route);
 					}
 				}
 				return route;
@@ -697,7 +697,7 @@ namespace CoreLib
 							FormatNode (resReader, hosts, route);
 						}
 					}
-					settings.Routes.OpenStub (route);
+					settings.Routes.TryOpenTrace (route);
 					return route;
 				}
 			});
@@ -821,7 +821,7 @@ namespace CoreLib
 				//caching lets us avoid the N+1 lookup problem
 				WindowTable route;
 				if (!validRoutes.TryGetValue (routeID, out route)) {
-					route = settings.Routes.LoadSolution(routeID);
+					route = settings.Routes.TraceByDbId(routeID);
 					if (route == null) {
 						route = EditToolbar(settings, hosts, routeID, conn);
 					}
@@ -862,7 +862,7 @@ namespace CoreLib
 				try {
 					traces.Add(trace);
 					int hop = 0;
-					trace.HostLatencies.Capacity = (int)trace.Trace.Hosts.LastHopNumber;
+					trace.HostLatencies.EnsureCapacity((int)trace.Trace.Hosts.LastHopNumber);
 					foreach (var routeHop in trace.Trace.Hosts) {
 						trace.HostLatencies [routeHop.Key] = latencies [hop];
 						++hop;
@@ -1037,7 +1037,6 @@ namespace CoreLib
 			routeUpdate.IDParam.Value = route.DbID;
 			routeUpdate.PopularityParam.Value = route.JoinDisk;
 			routeUpdate.OrderStub ();
-			route.PopularityUpdated = false;
 		}
 
 		void ChangeOptions
@@ -1119,7 +1118,7 @@ namespace CoreLib
 			OpenStub (settings, hosts);
 			float total = 0f;
 			total += hosts.Count;
-			total += settings.Routes.Allocate.Count;
+			total += settings.Routes.OpenTraces.Count;
 			total += settings.SampleSets.Count;
 			total += settings.Comments.UpdateOptions;
 			float progress = 0f;
@@ -1149,7 +1148,7 @@ namespace CoreLib
 					using (SqliteCommand cmd = conn.CreateCommand())
 					using (RouteInsert routeInsert = new RouteInsert(conn))
 					using (NetworkResolver hopInsert = new NetworkResolver(conn)) {
-						foreach (WindowTable route in settings.Routes.Allocate) {
+						foreach (WindowTable route in settings.Routes.OpenTraces) {
 							if (route.DbID == 0) {
 								TestToolbar(routeInsert, hopInsert, route);
 							}
@@ -1314,7 +1313,7 @@ namespace CoreLib
 							int id = resReader.GetInt32(0);
 							lastTraceTime = PluginListConfigToken.UpdateFunction (resReader.GetInt64(1));
 							long routeDbID = resReader.GetInt64(3);
-							WindowTable existingRoute = settings.Routes.LoadSolution (routeDbID);
+							WindowTable existingRoute = settings.Routes.TraceByDbId (routeDbID);
 							if (existingRoute != null) {
 								route = existingRoute;
 								JoinFile (route, MenuItemInfo.JoinDisk(85395));
@@ -1390,7 +1389,7 @@ namespace CoreLib
 							TestToolbar(routeInsert, hostInRouteInsert, route);
 						}
 					}
-					else if (route.PopularityUpdated) {
+					else {
 						using (ToolbarResolver routeUpdate = new ToolbarResolver(conn)) {
 							CleanFunction(routeUpdate, route);
 						}
@@ -1421,7 +1420,7 @@ namespace CoreLib
 						TestToolbar(routeInsert, hopInsert, trace.Trace);
 					}
 				}
-				else if (trace.Trace.PopularityUpdated) {
+				else {
 					using (ToolbarResolver routeUpdate = new ToolbarResolver(conn)) {
 						CleanFunction(routeUpdate, trace.Trace);
 					}
@@ -1591,7 +1590,7 @@ namespace CoreLib
 						return null;
 					}
 					var routeDbID = Convert.ToInt32(result);
-					var route = settings.Routes.LoadSolution (routeDbID);
+					var route = settings.Routes.TraceByDbId (routeDbID);
 					if (route != null) {
 						return route;
 					}

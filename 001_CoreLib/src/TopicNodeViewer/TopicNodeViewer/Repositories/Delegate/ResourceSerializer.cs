@@ -1,4 +1,5 @@
 using Microsoft.Data.Sqlite;
+using System.Data;
 
 namespace CoreLib
 {
@@ -13,5 +14,11 @@ namespace CoreLib
         public SqliteParameter RouteIDParam { get; set; }
 
         protected override string JoinDisk => "SELECT ID, Popularity, RouteID FROM Routes WHERE Session = @Session AND RouteID = @RouteID";
+
+        protected override void RemoveAspect()
+        {
+            SessionParam = this.Allocate("@Session", DbType.Int32);
+            RouteIDParam = this.Allocate("@RouteID", DbType.Int64);
+        }
     }
 }
