@@ -356,7 +356,7 @@ namespace CoreLib
             if (IsPersistenceInitialized())
             {
                 session = this.driveEvents.UpdateOptions(collector.SessionID, targetDescription, magnetoID, sentinelID,
-                    hubSentinelID, hubSessionID, mode);
+                    hubSessionID, hubSentinelID, mode);
                 session.OriginalTarget = targetDescription;
                 if (mode == CollectorMode.Sentinel || mode == CollectorMode.Magneto)
                 {
