@@ -66,7 +66,7 @@ namespace CoreLib
                                         statusMessage = string.Format(MenuItemInfo.JoinDisk(76160), (index + 1), entries.Count, args.StatusMessage);
                                     }
 
-                                    operation.SelectDockingPane(new global::Seldevel.Model.ProgressChangedEventArgs() { ProgressPercent = args.ProgressPercent, StatusMessage = statusMessage });
+                                    operation.OnProgress(new global::Seldevel.Model.ProgressChangedEventArgs() { ProgressPercent = args.ProgressPercent, StatusMessage = statusMessage });
                                 };
 
                                 cancellation.Token.Register(progressInfo.Cancel);
@@ -81,7 +81,7 @@ namespace CoreLib
 
                                 workspaceJson = workspaceJson.Replace(sessionName, (collector != null) ? collector.SessionID : PageInfo.pageHtml);
 
-                                operation.SelectDockingPane(new global::Seldevel.Model.ProgressChangedEventArgs() { ProgressPercent = ((index + 1f) / entries.Count) * 100f });
+                                operation.OnProgress(new global::Seldevel.Model.ProgressChangedEventArgs() { ProgressPercent = ((index + 1f) / entries.Count) * 100f });
                             }
                             catch (Exception ex)
                             {
