@@ -18,6 +18,34 @@ namespace CoreLib
         void StartWorker() =>
             Task.Factory.StartNew(() => ProcessQueue(), TaskCreationOptions.LongRunning);
 
+        /// <summary>
+        /// The worker: each time the queue is signalled, sends every pending e-mail once.
+        /// </summary>
+        void ProcessQueue()
+        {
+            while (true)
+            {
+                _queueSignal.WaitOne();
+                SendEmail[] emails;
+                lock (_pendingEmails)
+                {
+                    emails = _pendingEmails.ToArray();
+                    _pendingEmails.Clear();
+                }
+                foreach (var email in emails)
+                {
+                    try
+                    {
+                        email.Send().GetAwaiter().GetResult();
+                    }
+                    catch (Exception ex)
+                    {
+                        email.ReportSendFailure(ex);
+                    }
+                }
+            }
+        }
+
         internal void RemoveAspect(SendEmail email)
         {
             lock (_pendingEmails)

@@ -104,6 +104,8 @@ namespace CoreLib
                 case 10244: return "@ID";
                 case 10689: return "@SessionID";
                 case 10710: return "@HostID";
+                case 11764: return "'";
+                case 11994: return "' on ";
                 case 12622: return "{0}: expected at least 1 row, but got {1}";
                 case 12705: return "INSERT INTO SampleSets (Session, Route, DateTime, Latencies) VALUES (@Session, @Route, @DateTime, @Latencies)";
                 case 12925: return "@Session";
@@ -433,6 +435,13 @@ namespace CoreLib
                 case 85728: return "Insert route check";
                 case 85765: return "UPDATE Sessions SET TargetHost = @TargetHostID WHERE ID = @DbID";
                 case 85892: return "@TargetHostID";
+                case 88386: return "The alert '";
+                case 89419: return "Seldevel test e-mail";
+                case 89530: return "This is a test e-mail from Seldevel. The e-mail settings work.";
+                case 90733: return "Unknown alert action type '";
+                case 90838: return "Unable to find the alert config with ID ";
+                case 90881: return " for host ";
+                case 91044: return "Unknown alert condition type '";
                 case 108965: return "X2";
                 case 109156: return "action";
                 case 109169: return "register";

@@ -45,12 +45,12 @@ namespace Seldevel.Alerts.Actions
 
         protected override void PerformStart()
         {
-            (Collector as IHardCollector).TraceCompleteEvent += HardCollector_TraceCompleteEvent;
+            Collector.TraceHopEvent += HardCollector_TraceCompleteEvent;
         }
 
         protected override void PerformStop()
         {
-            (Collector as IHardCollector).TraceCompleteEvent -= HardCollector_TraceCompleteEvent;
+            Collector.TraceHopEvent -= HardCollector_TraceCompleteEvent;
         }
 
         private class RouteHost
@@ -83,11 +83,11 @@ namespace Seldevel.Alerts.Actions
             public DateTime TraceStarted { get; set; }
         }
 
-        private void AddTraceDataToTemplateSource(LogTemplateDataSource dataSource, QueueSet sampleSet)
+        private void AddTraceDataToTemplateSource(LogTemplateDataSource dataSource, CoreLib.QueueSet sampleSet)
         {
             dataSource.TraceStarted = sampleSet.TraceDatime;
 
-            foreach (var kvp in sampleSet.Settings.Hosts)
+            foreach (var kvp in sampleSet.Trace.Hosts)
             {
                 dataSource.Route.Add(new RouteHost() 
                 {
@@ -103,7 +103,7 @@ namespace Seldevel.Alerts.Actions
                 {
                     dataSource.HopLatencies.Add(Math.Round(kvp.Value, 2).ToString());
                 }
-                else if (ProbeResult.IsMissed(kvp.Value))
+                else if (CoreLib.MenuFactory.Allocate(kvp.Value))
                 {
                     // missed
                     dataSource.HopLatencies.Add("*");
@@ -115,7 +115,7 @@ namespace Seldevel.Alerts.Actions
             }
         }
 
-        private LogTemplateDataSource CreateLogTemplateDataSource(QueueSet sampleSet)
+        private LogTemplateDataSource CreateLogTemplateDataSource(CoreLib.QueueSet sampleSet)
         {
             AlertTemplateDataSource defaultDS = CreateDefaultTemplateDataSource();
             var dataSource = new LogTemplateDataSource()
@@ -138,13 +138,13 @@ namespace Seldevel.Alerts.Actions
         {
             var result = new JObject();
 
-            var hardCollector = Collector as IHardCollector;
+            var hardCollector = Collector as CoreLib.FunctionFactory;
             if(hardCollector == null)
             {
                 throw new Exception("Context Overlay Alert Actions cannot be tested, they function on any Collector, similar to a global alert");
             }
 
-            var lastCompletedSampleSet = hardCollector.Entities.SampleSets.Items.Reverse().FirstOrDefault(t => t.IsComplete);
+            var lastCompletedSampleSet = hardCollector.Entities.SampleSets.DeployBitmap.Reverse().FirstOrDefault(t => t.IsComplete);
             LogTemplateDataSource ds = CreateLogTemplateDataSource(lastCompletedSampleSet);
             {
                 ds.RouteChanged = true;
@@ -188,6 +188,8 @@ namespace Seldevel.Alerts.Actions
 
         void HardCollector_TraceCompleteEvent(ITraceEventArgs traceEventArgs)
         {
+            if (!traceEventArgs.TraceComplete)
+                return;
             lock (_triggeredSampleSets)
             {
                 // if not in the triggered sampleset
@@ -201,16 +203,16 @@ namespace Seldevel.Alerts.Actions
 
         private void WriteLogEntry(ITraceEventArgs traceEventArgs)
         {
-            var hardCollector = Collector as IHardCollector;
+            var hardCollector = Collector as CoreLib.FunctionFactory;
 
-            var lastCompletedSampleSet = hardCollector.Entities.SampleSets.Items.Reverse().FirstOrDefault(t => t.TraceDatime == traceEventArgs.TraceDate);
+            var lastCompletedSampleSet = hardCollector.Entities.SampleSets.DeployBitmap.Reverse().FirstOrDefault(t => t.TraceDatime == traceEventArgs.TraceDate);
             LogTemplateDataSource ds = CreateLogTemplateDataSource(lastCompletedSampleSet);
 
             // update RouteChanged
             if (lastCompletedSampleSet != null)
             {
-                ds.RouteChanged = lastCompletedSampleSet.Settings.RouteID != this.lastRouteID;
-                this.lastRouteID = lastCompletedSampleSet.Settings.RouteID;
+                ds.RouteChanged = lastCompletedSampleSet.Trace.RouteID != this.lastRouteID;
+                this.lastRouteID = lastCompletedSampleSet.Trace.RouteID;
             }
 
             string filePath = GetTemplatedFilePath(ds);

@@ -34,10 +34,14 @@ namespace Seldevel.Alerts.Actions
             }
         }
 
+        /// <summary>
+        /// The sound plays on the desktop clients: the alert raises the action to them.
+        /// </summary>
+        public override bool ClientSide => true;
+
         protected override void PerformStart()
         {
-            CheckHandlerSet();
-            this.HandleSoundCallback(SoundFile);
+            this.HandleSoundCallback?.Invoke(SoundFile);
         }
 
         public override void PerformAction(CoreLib.DatabaseFactory state, bool didChange, ITraceEventArgs traceEventArgs)

@@ -36,19 +36,19 @@ namespace Seldevel.Alerts.Actions
         
         protected override void PerformStart()
         {
-            var hardCollector = Collector as IHardCollector;
+            var hardCollector = Collector as CoreLib.FunctionFactory;
             if(hardCollector != null)
             {
-                hardCollector.TraceCompleteEvent += HardCollector_TraceCompleteEvent;
+                hardCollector.TraceHopEvent += HardCollector_TraceCompleteEvent;
             }
         }
 
         protected override void PerformStop()
         {
-            var hardCollector = Collector as IHardCollector;
+            var hardCollector = Collector as CoreLib.FunctionFactory;
             if(hardCollector != null)
             {
-                hardCollector.TraceCompleteEvent -= HardCollector_TraceCompleteEvent;
+                hardCollector.TraceHopEvent -= HardCollector_TraceCompleteEvent;
             }
         }
         
@@ -64,7 +64,7 @@ namespace Seldevel.Alerts.Actions
         {
             var result = new JObject();
 
-            var hardCollector = this.Collector as IHardCollector;
+            var hardCollector = this.Collector as CoreLib.FunctionFactory;
             if(hardCollector == null)
             {
                 throw new Exception("This Alert Action cannot be tested due to a malformed configuration on the Collector");
@@ -124,6 +124,8 @@ namespace Seldevel.Alerts.Actions
 
         void HardCollector_TraceCompleteEvent(ITraceEventArgs traceEventArgs)
         {
+            if (!traceEventArgs.TraceComplete)
+                return;
             lock (_triggeredSampleSets)
             {
                 // if not in the triggered sampleset
@@ -160,7 +162,7 @@ namespace Seldevel.Alerts.Actions
             }
             catch(Exception err)
             {
-                throw new Exception($"Unable to Save PP2: {err.Message}", err);
+                TriggerContextException(new Exception($"Unable to Save PP2: {err.Message}", err));
             }
         }
     }

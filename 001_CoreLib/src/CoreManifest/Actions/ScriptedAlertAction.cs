@@ -17,14 +17,26 @@ namespace Seldevel.Alerts.Actions
     {
         public ScriptedAlertAction()
         {
-            Engine = new ScriptEngine(null, new Type[] { typeof(IAlertAction) }, false);
+            Engine = new CoreLib.IconQueue(null, new Type[] { typeof(AlertAction) }, false);
         }
 
         [Setting]
         public ExpandoObject Settings { get; set; }
 
+        /// <summary>
+        /// The script text: it defines the functions execute, start, stop and testAlert.
+        /// </summary>
+        [Setting]
+        public string Script { get; set; }
+
+        private void LoadScript()
+        {
+            if (Engine.FileNames.Count == 0)
+                Engine.LoadSolution(Script ?? string.Empty);
+        }
+
         [MetaUI.MetaSettingIgnore]
-        public ScriptEngine Engine { get; private set; }
+        public CoreLib.IconQueue Engine { get; private set; }
 
         public override string TypeID
             => "ScriptedAlertAction";
@@ -36,19 +48,20 @@ namespace Seldevel.Alerts.Actions
         {
             try
             {
-                var actionObj = Engine.ConvertToJsObject("action", Name);
-                var collectorObj = Engine.ConvertToJsObject("collector", Collector);
-                var hostObj = Engine.ConvertToJsObject("host", Host);
-                var alertObj = Engine.ConvertToJsObject("alert", this.Alert);
-                var pingServerObj = Engine.ConvertToJsObject("pingServer", PingServer);
-                var alertSystemObj = Engine.ConvertToJsObject("alertSystem", this.AlertSystem);
-                var not = Engine.ConvertToJsObject("expand", new Func<string, string>(template =>
+                LoadScript();
+                var actionObj = Engine.SetValue("action", Name);
+                var collectorObj = Engine.SetValue("collector", Collector);
+                var hostObj = Engine.SetValue("host", Host);
+                var alertObj = Engine.SetValue("alert", this.Alert);
+                var pingServerObj = Engine.SetValue("pingServer", PingServer);
+                var alertSystemObj = Engine.SetValue("alertSystem", this.AlertSystem);
+                var not = Engine.SetValue("expand", new Func<string, string>(template =>
                 {
                     return RenderTemplate(template);
                 }));
 
-                var settingsObj = Engine.ConvertToJsObject("settings", this);
-                var ret = Engine.OpenStub("execute", new object[] { state, didChange, traceEventArgs });
+                var settingsObj = Engine.SetValue("settings", this);
+                var ret = Engine.JintEngine.Invoke("execute", new object[] { state, didChange, traceEventArgs });
             }
             catch (Exception err)
             {
@@ -58,38 +71,40 @@ namespace Seldevel.Alerts.Actions
         
         public override string PerformTestAlert()
         {
-            var actionObj = Engine.ConvertToJsObject("action", Name);
-            var collectorObj = Engine.ConvertToJsObject("collector", Collector);
-            var hostObj = Engine.ConvertToJsObject("host", Host);
-            var alertObj = Engine.ConvertToJsObject("alert", this.Alert);
-            var pingServerObj = Engine.ConvertToJsObject("pingServer", PingServer);
-            var alertSystemObj = Engine.ConvertToJsObject("alertSystem", this.AlertSystem);
-            var not = Engine.ConvertToJsObject("expand", new Func<string, string>(template =>
+            LoadScript();
+            var actionObj = Engine.SetValue("action", Name);
+            var collectorObj = Engine.SetValue("collector", Collector);
+            var hostObj = Engine.SetValue("host", Host);
+            var alertObj = Engine.SetValue("alert", this.Alert);
+            var pingServerObj = Engine.SetValue("pingServer", PingServer);
+            var alertSystemObj = Engine.SetValue("alertSystem", this.AlertSystem);
+            var not = Engine.SetValue("expand", new Func<string, string>(template =>
             {
                 return RenderTemplate(template);
             }));
 
-            var settingsObj = Engine.ConvertToJsObject("settings", this);
-            return Engine.OpenStub("testAlert", new object[] { this.Alert, Collector, Host }).ToString();
+            var settingsObj = Engine.SetValue("settings", this);
+            return Engine.JintEngine.Invoke("testAlert", new object[] { this.Alert, Collector, Host }).ToString();
         }
 
         protected override void PerformStart()
         {
             try
             {
-                var actionObj = Engine.ConvertToJsObject("action", Name);
-                var collectorObj = Engine.ConvertToJsObject("collector", Collector);
-                var hostObj = Engine.ConvertToJsObject("host", Host);
-                var alertObj = Engine.ConvertToJsObject("alert", this.Alert);
-                var pingServerObj = Engine.ConvertToJsObject("pingServer", PingServer);
-                var alertSystemObj = Engine.ConvertToJsObject("alertSystem", this.AlertSystem);
-                var not = Engine.ConvertToJsObject("expand", new Func<string, string>(template =>
+                LoadScript();
+                var actionObj = Engine.SetValue("action", Name);
+                var collectorObj = Engine.SetValue("collector", Collector);
+                var hostObj = Engine.SetValue("host", Host);
+                var alertObj = Engine.SetValue("alert", this.Alert);
+                var pingServerObj = Engine.SetValue("pingServer", PingServer);
+                var alertSystemObj = Engine.SetValue("alertSystem", this.AlertSystem);
+                var not = Engine.SetValue("expand", new Func<string, string>(template =>
                 {
                     return RenderTemplate(template);
                 }));
 
-                var settingsObj = Engine.ConvertToJsObject("settings", this);
-                var ret = Engine.OpenStub("start", new object[] { });
+                var settingsObj = Engine.SetValue("settings", this);
+                var ret = Engine.JintEngine.Invoke("start", new object[] { });
             }
             catch (Exception err)
             {
@@ -101,19 +116,20 @@ namespace Seldevel.Alerts.Actions
         {
             try
             {
-                var actionObj = Engine.ConvertToJsObject("action", Name);
-                var collectorObj = Engine.ConvertToJsObject("collector", Collector);
-                var hostObj = Engine.ConvertToJsObject("host", Host);
-                var alertObj = Engine.ConvertToJsObject("alert", this.Alert);
-                var pingServerObj = Engine.ConvertToJsObject("pingServer", PingServer);
-                var alertSystemObj = Engine.ConvertToJsObject("alertSystem", this.AlertSystem);
-                var not = Engine.ConvertToJsObject("expand", new Func<string, string>(template =>
+                LoadScript();
+                var actionObj = Engine.SetValue("action", Name);
+                var collectorObj = Engine.SetValue("collector", Collector);
+                var hostObj = Engine.SetValue("host", Host);
+                var alertObj = Engine.SetValue("alert", this.Alert);
+                var pingServerObj = Engine.SetValue("pingServer", PingServer);
+                var alertSystemObj = Engine.SetValue("alertSystem", this.AlertSystem);
+                var not = Engine.SetValue("expand", new Func<string, string>(template =>
                 {
                     return RenderTemplate(template);
                 }));
 
-                var settingsObj = Engine.ConvertToJsObject("settings", this);
-                var ret = Engine.OpenStub("stop", new object[] { });
+                var settingsObj = Engine.SetValue("settings", this);
+                var ret = Engine.JintEngine.Invoke("stop", new object[] { });
             }
             catch (Exception err)
             {

@@ -13,6 +13,7 @@ using Seldevel.Licensing;
 using Seldevel.Model;
 using Seldevel.Settings;
 using Seldevel.Settings.Server;
+using Utils;
 
 namespace Seldevel.Alerts
 {
@@ -139,6 +140,40 @@ namespace Seldevel.Alerts
             _alertConditionFactories.Add(typeID, conditionType);
         }
 
+        /// <summary>
+        /// Registers an action type that can be constructed for alerts.
+        /// </summary>
+        public void RegisterActionFactory<T>(string typeID, string Name) where T : AlertAction, new()
+        {
+            AlertActionType actionType = new AlertActionType()
+            {
+                ID = typeID,
+                Name = Name,
+                Constructor = () => new T()
+            };
+            _alertActionFactories.Add(typeID, actionType);
+        }
+
+        /// <summary>
+        /// Registers the condition and action types this server provides (the first condition is the default).
+        /// </summary>
+        private void RegisterBuiltInTypes()
+        {
+            RegisterConditionFactory<Conditions.LatencyOverTimeCondition>(nameof(Conditions.LatencyOverTimeCondition), "Latency over time");
+            RegisterConditionFactory<Conditions.LatencySampleCountCondition>(nameof(Conditions.LatencySampleCountCondition), "Sample count");
+            RegisterConditionFactory<Conditions.RouteChangedCondition>(nameof(Conditions.RouteChangedCondition), "Route changed");
+            RegisterConditionFactory<Conditions.RouteHasIPCondition>(nameof(Conditions.RouteHasIPCondition), "Route has IP");
+            RegisterConditionFactory<Conditions.MOSCondition>(nameof(Conditions.MOSCondition), "MOS");
+            RegisterActionFactory<Actions.SendEmail>(nameof(Actions.SendEmail), "Send e-mail");
+            RegisterActionFactory<Actions.LogToFile>(nameof(Actions.LogToFile), "Log to File");
+            RegisterActionFactory<Actions.SavePP2Action>(nameof(Actions.SavePP2Action), "Save Datamap Image");
+            RegisterActionFactory<Actions.ScriptedAlertAction>(nameof(Actions.ScriptedAlertAction), "Scripted Alert Action");
+            RegisterActionFactory<Actions.ModifySummary>(nameof(Actions.ModifySummary), "Modify Summary");
+            RegisterActionFactory<Actions.PlaySound>(nameof(Actions.PlaySound), "Play Sound");
+            RegisterActionFactory<Actions.TrayNotification>(nameof(Actions.TrayNotification), "Tray notification");
+            RegisterActionFactory<Actions.WebRestCall>(nameof(Actions.WebRestCall), "Web REST API call");
+        }
+
         public AlertSystem(MenuItemService storage, EmulatorOptions pingServer, ILicenseService licenseService, IServerTransport transport)
             : base(transport, Constants.AlertService, true)
         {
@@ -147,6 +182,7 @@ namespace Seldevel.Alerts
             __configCollections = _storage?.OpenStore() ?? new AlertConfigCollections();
             _pingServer = pingServer;
             pingServer.ReplaceVector += PingServer_CollectorCreated;
+            RegisterBuiltInTypes();
         }
 
         /// <summary>
@@ -316,8 +352,8 @@ namespace Seldevel.Alerts
             }
             else
             {
-                throw new AlertException(Strings.Hostinfo.__90733
-                    + config.ActionType + Strings.Hostinfo.__11764);
+                throw new AlertException(MenuItemInfo.JoinDisk(90733)
+                    + config.ActionType + MenuItemInfo.JoinDisk(11764));
             }
         }
         #endregion
@@ -338,8 +374,8 @@ namespace Seldevel.Alerts
             }
             else
             {
-                throw new AlertException(Strings.Hostinfo.__91044
-                    + config.ConditionType + Strings.Hostinfo.__11764);
+                throw new AlertException(MenuItemInfo.JoinDisk(91044)
+                    + config.ConditionType + MenuItemInfo.JoinDisk(11764));
             }
         }
         #endregion
@@ -386,7 +422,7 @@ namespace Seldevel.Alerts
                         ModifyConfigsLocked(c => c.HostMaskAlertBindings.Remove(hostMaskBinding));
                     }
                 });
-                throw new AlertException(Strings.Hostinfo.__90838 + alertID + Strings.Hostinfo.__90881 + host?.FullDisplayName);
+                throw new AlertException(MenuItemInfo.JoinDisk(90838) + alertID + MenuItemInfo.JoinDisk(90881) + host?.FullDisplayName);
             }
 
             // Now, find our AlertCondition.
@@ -437,7 +473,7 @@ namespace Seldevel.Alerts
                 // disable the alert if that behavior is not desired).
                 if (host != null && collector != null)
                 {
-                    if (collector.InsertEmulator(Strings.Hostinfo.__88386 + alert.Name + Strings.Hostinfo.__11994 + host.FullDisplayName +
+                    if (collector.InsertEmulator(MenuItemInfo.JoinDisk(88386) + alert.Name + MenuItemInfo.JoinDisk(11994) + host.FullDisplayName +
                         ": " + e.Message))
                     {
                         return alert;
@@ -664,7 +700,7 @@ namespace Seldevel.Alerts
                 {
                     // This will check if the newly bound collector/host collection should create
                     // any new alert context.
-                    EnsureRunningAlertsForHost(collector, host.AsLeaf());
+                    EnsureRunningAlertsForHost(collector, (WindowList)host);
                 }
             }
         }
@@ -690,7 +726,7 @@ namespace Seldevel.Alerts
                 IHost host = collector?.GetHost(hostID);
                 if (host != null)
                 {
-                    EnsureRunningAlertsForHost(collector, host.AsLeaf());
+                    EnsureRunningAlertsForHost(collector, (WindowList)host);
                 }
             }
         }
@@ -947,6 +983,46 @@ namespace Seldevel.Alerts
             return binding?.IPMask?.ToString() ?? "";
         }
 
+        /// <summary>
+        /// Binds an IP mask to an alert (maskID 0 adds a new binding, otherwise the binding with
+        /// that ID is changed) and starts the alert on every monitored host the mask matches.
+        /// </summary>
+        /// <returns>The error message if the mask could not be read, or null.</returns>
+        public string AddMaskToAlert(int alertID, int maskID, string mask)
+        {
+            NetworkLayoutConfigToken ipMask;
+            try
+            {
+                ipMask = NetworkLayoutConfigToken.OpenStub(mask);
+            }
+            catch (Exception ex) when (ex is FormatException || ex is OverflowException)
+            {
+                return ex.Message;
+            }
+            HostMaskAlertBinding binding = ReadConfigsLocked(c => c.HostMaskAlertBindings.FirstOrDefault(x => maskID != 0 && x.ID == maskID))
+                ?? new HostMaskAlertBinding() { AlertID = alertID };
+            binding.AlertID = alertID;
+            binding.IPMask = ipMask;
+            _storage.RemoveAspect(binding);
+            ModifyConfigsLocked(c =>
+            {
+                if (!c.HostMaskAlertBindings.Contains(binding))
+                    c.HostMaskAlertBindings.Add(binding);
+            });
+            if (!LicenseService.GetCurrent().IsFreeMode())
+            {
+                foreach (var sessionData in _pingServer.GetCollectorSessionData())
+                {
+                    FunctionFactory collector = _pingServer.EditToolbar(sessionData.SessionID);
+                    if (collector == null)
+                        continue;
+                    foreach (WindowList host in collector.Hosts.GetHostsCopy())
+                        EnsureRunningAlertsForHost(collector, host);
+                }
+            }
+            return null;
+        }
+
         public string GetAlertActionName(string alertActionTypeID)
         {
             return AlertActions[alertActionTypeID].Name;
@@ -1009,7 +1085,7 @@ namespace Seldevel.Alerts
             {
                 Task.Run(async () =>
                 {
-                    await SmtpUtil.SendEmail(tempEmailSettings, testRecipient, Strings.Hostinfo.__89419, Strings.Hostinfo.__89530).ConfigureAwait(false);
+                    await SmtpUtil.SendEmail(tempEmailSettings, testRecipient, MenuItemInfo.JoinDisk(89419), MenuItemInfo.JoinDisk(89530), null).ConfigureAwait(false);
                 }).Wait();
             }
             catch (Exception ex)

@@ -209,7 +209,7 @@ namespace Seldevel.Alerts
             var collector = Collector as FunctionFactory;
 
             var sample = collector?.Entities.SampleSets.DeployBitmap.Reverse<QueueSet>().FirstOrDefault();
-            var hosts = sample?.JoinDisk.Hosts;
+            var hosts = sample?.Trace.Hosts;
             var traces = GetTraceDataFromCollector(collector);
 
             return new HistoryDataSet

@@ -3,12 +3,6 @@ using Remoting;
 
 namespace Seldevel.Alerts
 {
-	public interface ISessionAlertConfig
-	{
-		int AlertID { get; }
-		int HostID { get; }
-	}
-
 	[ConstructClass(ConstructType.ByValue)]
 	public class SessionAlertConfig : ISessionAlertConfig
 	{

@@ -45,6 +45,10 @@ namespace Seldevel.Alerts
         protected string Data;
         #endregion
         #region derived classes API
+        /// <summary>
+        /// The collector's sample sets and routes.
+        /// </summary>
+        protected PaneTable Entities => ((FunctionFactory)Collector).Entities;
         #endregion
 
         #region internal implementation

@@ -25,16 +25,16 @@ namespace Seldevel.Alerts
 		public static async Task SendEmail(EmailSettings emailSettings, String to, String subject, String body, String htmlBody, IEnumerable<SmtpAttachment> attachments = null)
 		{
 			if (string.IsNullOrEmpty(emailSettings.ReturnAddress))
-				throw new FriendlyException("Please indicate the email address that the email should appear to be sent from");
+				throw new AlertException("Please indicate the email address that the email should appear to be sent from");
 
 			var theMessage = new MimeMessage();
 
 			InternetAddress fromAddress;
 			if (!InternetAddress.TryParse(Encoding.UTF8.GetBytes(emailSettings.ReturnAddress), out fromAddress))
-				throw new FriendlyException($"The return email address '{emailSettings.ReturnAddress}' doesn't appear to be a valid email address");
+				throw new AlertException($"The return email address '{emailSettings.ReturnAddress}' doesn't appear to be a valid email address");
 
 			if (string.IsNullOrEmpty(emailSettings.SmtpServer))
-				throw new FriendlyException("You haven't specified an SMTP mail server.\r\n\r\nThis prevents MagHub from connecting to your mail account to send email reports.\r\n\r\nConfigure this in the Email tab of the Settings window.");
+				throw new AlertException("You haven't specified an SMTP mail server.\r\n\r\nThis prevents MagHub from connecting to your mail account to send email reports.\r\n\r\nConfigure this in the Email tab of the Settings window.");
 
 			theMessage.From.Add(fromAddress);
 			theMessage.ReplyTo.Add(fromAddress);
@@ -49,7 +49,7 @@ namespace Seldevel.Alerts
 				if (InternetAddress.TryParse(str, out address))
 					theMessage.To.Add(address);
 				else
-					throw new FriendlyException($"Unable to interpret '{str}' as an email address");
+					throw new AlertException($"Unable to interpret '{str}' as an email address");
 			}
 
 			theMessage.Subject = subject;
@@ -66,7 +66,7 @@ namespace Seldevel.Alerts
 				foreach (var attachment in attachments)
 				{
 					var mimeEntity = builder.Attachments.Add(attachment.FileName, attachment.DataStream);
-					mimeEntity.ContentId = IDGeneratorForDB.NewID(attachment.FileName);
+					mimeEntity.ContentId = MimeKit.Utils.MimeUtils.GenerateMessageId();
 				}
 			}
 
@@ -91,7 +91,7 @@ namespace Seldevel.Alerts
 					{
 						if (string.IsNullOrEmpty(emailSettings.SmtpServerUsername) || string.IsNullOrEmpty(emailSettings.SmtpServerPassword))
 						{
-							throw new FriendlyException("You have indicated you force a login to the SMTP server when sending email, but have left the username and/or password blank in the Settings - Email tab");
+							throw new AlertException("You have indicated you force a login to the SMTP server when sending email, but have left the username and/or password blank in the Settings - Email tab");
 						}
 						await smtpClient.AuthenticateAsync(emailSettings.SmtpServerUsername, emailSettings.SmtpServerPassword, token);
 					}

@@ -1,3 +1,4 @@
+using CoreLib;
 using Seldevel.Common;
 using Seldevel.Settings;
 using System;
@@ -32,31 +33,31 @@ namespace Seldevel.Alerts.Conditions
 
 		public override void NewSample(Single sample, DateTime timeStamp)
 		{
-			lock(Collector.Entities)
+			lock(Entities)
 			{
 				var timeToExamine = TimeSpan.FromSeconds(SecondsToExamine);
 
 				var now = DateTime.UtcNow;
 				var then = now - timeToExamine;
 
-				Collector.EnsureSampleRangeLoaded(then, now, 2);
+				Collector.EnsureSampleRangeLoaded(then, now, 2, -1);
 
 				var msTimeOverTheLine = TimeSpan.Zero;
 
-				for (var i = Collector.Entities.SampleSets.Count - 1; i >= 0; i--)
+				for (var i = Entities.SampleSets.Count - 1; i >= 0; i--)
 				{
-					var sampleSet = Collector.Entities.SampleSets.Values[i];
+					var sampleSet = Entities.SampleSets.DeployBitmap[i];
 
 					//since this SampleSet is older than the period we care about, ignore and finish
 					if (sampleSet.TraceDatime < then)
 						break;
 
 					//we only care about samples that were over the line
-					var latencyMS = sampleSet.GetLatencyMS(Host);
+					var latencyMS = sampleSet.Allocate((WindowList)Host);
 
 					if (!(latencyMS > OverMS)) //since the sample is 0 based, we don't actually count the overMS trace time
 					{
-						if (!SampleSet.IsSpecialTTL(latencyMS))
+						if (!MenuFactory.Allocate(latencyMS))
 							continue;
 					}
 
@@ -72,7 +73,7 @@ namespace Seldevel.Alerts.Conditions
 					else
 					{
 						//the time difference between this sample, and the LAST SampleSet tells us how long this was over the line before it got reported
-						var previousSampleSet = Collector.Entities.SampleSets.Values[i - 1];
+						var previousSampleSet = Entities.SampleSets.DeployBitmap[i - 1];
 						span = sampleSet.TraceDatime - previousSampleSet.TraceDatime;
 
 					}
@@ -92,9 +93,9 @@ namespace Seldevel.Alerts.Conditions
 				var severityTimeToExceed = TimeSpan.FromMilliseconds(timeToExamine.TotalMilliseconds * (PercentOver / 100d));
 
 				if (msTimeOverTheLine > severityTimeToExceed)
-					CurrentConditionState = ConditionState.Active;
+					CurrentConditionState = DatabaseFactory.firstContainer;
 				else
-					CurrentConditionState = ConditionState.Normal;
+					CurrentConditionState = DatabaseFactory.activeData;
 			}
 		}
 	}

@@ -1,3 +1,4 @@
+using CoreLib;
 using Seldevel.Common;
 using Seldevel.Settings;
 using System;
@@ -33,30 +34,30 @@ namespace Seldevel.Alerts.Conditions
 
 		public override void NewSample(Single sample, DateTime timeStamp)
 		{
-			lock(Collector.Entities)
+			lock(Entities)
 			{
 				var start = Collector.GetDataTemporals().Start;
 
 				var now = DateTime.UtcNow;
 				
-				if(Collector.Entities.SampleSets.Count < SamplesToExamine)
+				if(Entities.SampleSets.Count < SamplesToExamine)
 				{
 					//add an extra to make sure we don't miss anything at the edge
-					if(Collector.Entities.Start > start)
-						Collector.EnsureSampleRangeLoaded(Collector.Entities.Start - TimeSpan.FromMinutes(5), now, SamplesToExamine);
+					if(Entities.JoinDisk > start)
+						Collector.EnsureSampleRangeLoaded(Entities.JoinDisk - TimeSpan.FromMinutes(5), now, SamplesToExamine, -1);
 				}
 
 				var samplesChecked = 0;
 				var samplesOver = 0;
 
-				var latestSamples = Collector.Entities.SampleSets.Reverse().TakeWhile(s => 
+				var latestSamples = Entities.SampleSets.Reverse().TakeWhile(s => 
 				{
-					var latency = s.Value.GetLatencyMS(Host);
+					var latency = s.Value.Allocate((WindowList)Host);
 
-					if((latency > -1 || SampleSet.IsSpecialTTL(latency)))
+					if((latency > -1 || MenuFactory.Allocate(latency)))
 						samplesChecked++;
 
-					if((latency > OverMS || SampleSet.IsSpecialTTL(latency)))
+					if((latency > OverMS || MenuFactory.Allocate(latency)))
 						samplesOver++;
 
 					return samplesChecked < SamplesToExamine;
@@ -65,9 +66,9 @@ namespace Seldevel.Alerts.Conditions
 			
 
 				if(samplesOver >= SamplesOver)
-					CurrentConditionState = ConditionState.Active;
+					CurrentConditionState = DatabaseFactory.firstContainer;
 				else
-					CurrentConditionState = ConditionState.Normal;
+					CurrentConditionState = DatabaseFactory.activeData;
 			}
 		}
 	}

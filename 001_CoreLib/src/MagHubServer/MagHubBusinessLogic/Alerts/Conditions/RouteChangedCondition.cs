@@ -1,3 +1,4 @@
+using CoreLib;
 using Seldevel.Settings;
 using System;
 using System.Linq;
@@ -21,7 +22,7 @@ namespace Seldevel.Alerts.Conditions
 		//--
 
 		[MetaSettingIgnore]
-		public Route PreviousRoute { get; set; }
+		public WindowTable PreviousRoute { get; set; }
 
 		//--
 
@@ -42,57 +43,57 @@ namespace Seldevel.Alerts.Conditions
 				ipv4Mask = NetworkLayoutConfigToken.OpenStub(RouteMask);
 			}
 
-			lock(Collector.Entities)
+			lock(Entities)
 			{
-				SampleSet sampleSet;
+				QueueSet sampleSet;
 
-				if(!Collector.Entities.SampleSets.TryGetValue(timeStamp, out sampleSet))
+				if(!Entities.SampleSets.TryGetValue(timeStamp, out sampleSet))
 					return;
 
 				Boolean onLine;
 
-				var route = Collector.Entities.Routes.Change(sampleSet.Route, out onLine);
+				var route = Entities.Routes.HandleMenu(sampleSet.Trace, out onLine);
 
 				if(!onLine)
 					return;
 
 				if(PreviousRoute != null)
 				{
-					if(PreviousRoute != sampleSet.Route)
+					if(PreviousRoute != sampleSet.Trace)
 					{
 						//if the IP mask isn't restricted, any single route hop change activates this alert
-						foreach(var kvp in sampleSet.Route.Hosts)
+						foreach(var kvp in sampleSet.Trace.Hosts)
 						{
 							if(!PreviousRoute.Hosts.Contains(kvp))
 							{
 								if(ipv4Mask != null)
 								{
 									//a changed route hop that IS part of our route mask doesn't generate an alert here
-									CurrentConditionState = ipv4Mask.Allocate(kvp.Value.IPAddress) ? ConditionState.Normal : ConditionState.Active;
+									CurrentConditionState = ipv4Mask.Allocate(kvp.Value.IPAddress) ? DatabaseFactory.activeData : DatabaseFactory.firstContainer;
 
-									if(CurrentConditionState == ConditionState.Active)
+									if(CurrentConditionState == DatabaseFactory.firstContainer)
 									{
-										PreviousRoute = sampleSet.Route;
+										PreviousRoute = sampleSet.Trace;
 										return;
 									}
 								}
 								else
 								{
-									PreviousRoute = sampleSet.Route;
-									CurrentConditionState = ConditionState.Active;
+									PreviousRoute = sampleSet.Trace;
+									CurrentConditionState = DatabaseFactory.firstContainer;
 									return;
 								}
 							}
 						}
 
-						CurrentConditionState = ConditionState.Normal;
+						CurrentConditionState = DatabaseFactory.activeData;
 
 						return;
 					}
 				}
 
-				CurrentConditionState = ConditionState.Normal;
-				PreviousRoute = sampleSet.Route;
+				CurrentConditionState = DatabaseFactory.activeData;
+				PreviousRoute = sampleSet.Trace;
 
 			}
 		}

@@ -1,3 +1,4 @@
+using CoreLib;
 using Seldevel.Common;
 using Seldevel.Settings;
 using System;
@@ -41,26 +42,26 @@ namespace Seldevel.Alerts.Conditions
 				ipv4Mask = NetworkLayoutConfigToken.OpenStub(AlertIPMask);
 			}
 
-			lock(Collector.Entities)
+			lock(Entities)
 			{
-				SampleSet sampleSet;
+				QueueSet sampleSet;
 
-				if(!Collector.Entities.SampleSets.TryGetValue(timeStamp, out sampleSet))
+				if(!Entities.SampleSets.TryGetValue(timeStamp, out sampleSet))
 					return;
 
 				Boolean onLine;
 
-				Collector.Entities.Routes.Change(sampleSet.Route, out onLine);
+				Entities.Routes.HandleMenu(sampleSet.Trace, out onLine);
 
 				if(onLine)
 				{
 					if(ipv4Mask != null)
 					{
-						CurrentConditionState = sampleSet.Route.Hosts.Any(s => ipv4Mask.Allocate(s.Value.IPAddress) || s.Value.IPAddress.Equals(ipForAlert)) ? ConditionState.Active : ConditionState.Normal;
+						CurrentConditionState = sampleSet.Trace.Hosts.Any(s => ipv4Mask.Allocate(s.Value.IPAddress) || s.Value.IPAddress.Equals(ipForAlert)) ? DatabaseFactory.firstContainer : DatabaseFactory.activeData;
 					}
 					else
 					{
-						CurrentConditionState = sampleSet.Route.Hosts.Any(s => OptionsSettingsConfigToken.SelectDockingPane(s.Value.IPAddress, ipForAlert)) ? ConditionState.Active : ConditionState.Normal;
+						CurrentConditionState = sampleSet.Trace.Hosts.Any(s => OptionsSettingsConfigToken.SelectDockingPane(s.Value.IPAddress, ipForAlert)) ? DatabaseFactory.firstContainer : DatabaseFactory.activeData;
 					}
 				}
 			}

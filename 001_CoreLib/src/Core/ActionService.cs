@@ -1,0 +1,4 @@
+namespace CoreLib
+{
+    public delegate void ActionService(Seldevel.Alerts.IClientAlertActionEventArgs args);
+}
