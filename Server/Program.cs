@@ -59,6 +59,7 @@ namespace Seldevel.Server
         public EmulatorOptions Server { get; private set; }
         public MethodOptions License { get; private set; }
         public WindowDictionary ExceptionLog { get; private set; }
+        public Seldevel.Alerts.AlertSystem Alerts { get; private set; }
 
         public static ServiceHost Start(int port, string dataFolder, Uri licenseServer = null)
         {
@@ -69,7 +70,8 @@ namespace Seldevel.Server
             var host = new ServiceHost();
             host.Transport = new BasicTcpServer(new APIInfo(1, 1), typeof(EmulatorOptions).Assembly.GetName().Version.ToString());
             var settings = new SettingStorage(dataFolder);
-            host.Server = new EmulatorOptions(FormFactory.ProductInfo, host.Transport, settings, new StreamService(settings.GetServerSettings().DatabaseFolder ?? dataFolder), null);
+            var storage = new StreamService(settings.GetServerSettings().DatabaseFolder ?? dataFolder);
+            host.Server = new EmulatorOptions(FormFactory.ProductInfo, host.Transport, settings, storage, null);
             host.Server.AllocateVector(new PacketGenInfo
             {
                 ID = AssemblyDesigner.Name,
@@ -97,6 +99,7 @@ namespace Seldevel.Server
 
             IconQueue.TimeSpanSeparator = System.Globalization.CultureInfo.CurrentCulture.DateTimeFormat.TimeSeparator;
             new ScreenServer(new ScreenResourceLoader(), host.Transport);
+            host.Alerts = new Seldevel.Alerts.AlertSystem(storage.AlertConfigStorage, host.Server, license, host.Transport);
 
             host.Transport.Start(port);
             return host;
