@@ -8,7 +8,7 @@ namespace CoreLib
 	{
 		public static string JoinDisk(this Guid guid)
 		{
-			return Wiry.Base32.Base32Encoding.ZBase32.GetString(guid.ToByteArray());
+			return SimpleBase.Base32.ZBase32.Encode(guid.ToByteArray());
 		}
 
 		public static string RemoveAspect()

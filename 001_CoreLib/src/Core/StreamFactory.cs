@@ -1,6 +1,6 @@
 namespace CoreLib
 {
     internal sealed class StreamFactory {
-        internal static MetaUI.ScriptException propStoreLength;
+        internal static Jint.Runtime.JavaScriptException propStoreLength;
     }
 }

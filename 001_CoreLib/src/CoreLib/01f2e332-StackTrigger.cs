@@ -1,4 +1,4 @@
-using MagHubShared.Messaging.Messages.MagnetoMessages;
+using MagHubShared.Messaging.Messages.ClientMessages;
 namespace CoreLib
 {
     internal sealed class DriveStack

@@ -1,4 +1,3 @@
-using Seldevel.Share;
 namespace CoreLib
 {
     internal sealed class PageStream

@@ -154,6 +154,37 @@ namespace CoreLib
 			}
 		}
 
+		public void Start()
+		{
+			isRunning = true;
+			cancellationToken = cancellationTokenSource.Token;
+			identifier = (ushort)System.Diagnostics.Process.GetCurrentProcess().Id;
+			InitializeWinsock();
+			ipv4Socket = NativeSockets.CreateIcmpSocket(SocketType.Raw);
+			SupportsIPv4 = IsSocketValid(ipv4Socket) || TryCreateIPv4DatagramSocket(ref ipv4Socket);
+			ipv6Socket = NativeSockets.CreateIcmpV6Socket(ipv6SocketType);
+			SupportsIPv6 = IsSocketValid(ipv6Socket) || TryCreateIPv6DatagramSocket(ref ipv6Socket);
+			XmlFileType.DomainSite probe = new XmlFileType.DomainSite();
+			probe.propStoreLength = XmlFileType.LineToken.activeData;
+			probe.box = new byte[1];
+			ipv4ProbePacket = probe.JoinDisk();
+			XmlFileType.FunctionOptions probeV6 = new XmlFileType.FunctionOptions();
+			probeV6.propStoreLength = XmlFileType.PcitureLoader.childUri;
+			probeV6.bou = new byte[1];
+			ipv6ProbePacket = probeV6.JoinDisk();
+			if (SupportsIPv4)
+			{
+				new Thread(RunIPv4Receiver) { IsBackground = true }.Start();
+			}
+			if (SupportsIPv6)
+			{
+				new Thread(RunIPv6Receiver) { IsBackground = true }.Start();
+			}
+			new Thread(RunSender) { IsBackground = true }.Start();
+			new Thread(MonitorTimeouts) { IsBackground = true }.Start();
+			new Thread(ProcessReplies) { IsBackground = true }.Start();
+		}
+
 		public void EnsureStarted()
 		{
 			if (!isRunning)
@@ -173,8 +204,8 @@ namespace CoreLib
 			sendQueue.CompleteAdding();
 			cancellationTokenSource.Cancel();
 			timeoutSignal.Set();
-			int num = ControlContext.SaveSelection(ipv4Socket);
-			int num2 = ControlContext.SaveSelection(ipv6Socket);
+			int num = NativeSockets.CloseSocket(ipv4Socket);
+			int num2 = NativeSockets.CloseSocket(ipv6Socket);
 		}
 
 		private void InitializeWinsock()
@@ -360,16 +391,16 @@ namespace CoreLib
 				{
 					int num = 0;
 					bool num2 = SetIPv4HopLimit(1, ref num);
-					ControlContext.HideOptions(ipv4Socket, ipv4ProbePacket, collector.TargetAddress, AddressFamily.InterNetwork);
+					NativeSockets.SendTo(ipv4Socket, ipv4ProbePacket, collector.TargetAddress, AddressFamily.InterNetwork);
 					bool flag = probeReplyEvent.Wait(30);
 				}
 
 				int value = collector.ToS;
-				ControlContext.InsertEmulator(ipv4Socket, SocketOptionLevel.IP, SocketOptionName.TypeOfService, ref value, 4);
+				NativeSockets.SetSocketOption(ipv4Socket, SocketOptionLevel.IP, SocketOptionName.TypeOfService, ref value, 4);
 				int value2 = collector.AllowFragmentation ? 0 : 1;
-				int num5 = ControlContext.InsertEmulator(ipv4Socket, SocketOptionLevel.IP, SocketOptionName.DontFragment, ref value2, 4);
+				int num5 = NativeSockets.SetSocketOption(ipv4Socket, SocketOptionLevel.IP, SocketOptionName.DontFragment, ref value2, 4);
 				collector.SetSentNow();
-				if (ControlContext.HideOptions(ipv4Socket, array, collector.TargetAddress, AddressFamily.InterNetwork) == -1)
+				if (NativeSockets.SendTo(ipv4Socket, array, collector.TargetAddress, AddressFamily.InterNetwork) == -1)
 				{
 					errorMessage = Marshal.GetLastWin32Error();
 					return false;
@@ -400,12 +431,12 @@ namespace CoreLib
 				{
 					int num = 0;
 					bool num2 = SetIPv6HopLimit(1, ref num);
-					int num3 = ControlContext.HideOptions(ipv6Socket, ipv6ProbePacket, collector.TargetAddress, AddressFamily.InterNetworkV6);
+					int num3 = NativeSockets.SendTo(ipv6Socket, ipv6ProbePacket, collector.TargetAddress, AddressFamily.InterNetworkV6);
 					bool flag = probeReplyEvent.Wait(30);
 				}
 
 				collector.SetSentNow();
-				if (ControlContext.HideOptions(ipv6Socket, array, collector.TargetAddress, AddressFamily.InterNetworkV6) == -1)
+				if (NativeSockets.SendTo(ipv6Socket, array, collector.TargetAddress, AddressFamily.InterNetworkV6) == -1)
 				{
 					errorMessage = Marshal.GetLastWin32Error();
 					return false;
@@ -423,14 +454,14 @@ namespace CoreLib
 		private bool SetIPv4HopLimit(ushort hopLimit, ref int errorCode)
 		{
 			int num = hopLimit;
-			if (ControlContext.InsertEmulator(ipv4Socket, SocketOptionLevel.IP, SocketOptionName.ReuseAddress, ref num, 4) == -1)
+			if (NativeSockets.SetSocketOption(ipv4Socket, SocketOptionLevel.IP, SocketOptionName.ReuseAddress, ref num, 4) == -1)
 			{
 				errorCode = Marshal.GetLastWin32Error();
 				if (TemplateQueue.Allocate)
 				{
 					if (errorCode == 9 || errorCode == 22)
 					{
-						ipv4Socket = ControlContext.UnregisterNetwork(SocketType.Raw);
+						ipv4Socket = NativeSockets.CreateIcmpSocket(SocketType.Raw);
 						int num2 = 0;
 						return SetIPv4HopLimit(hopLimit, ref num2);
 					}
@@ -449,14 +480,14 @@ namespace CoreLib
 		private bool SetIPv6HopLimit(ushort hopLimit, ref int errorCode)
 		{
 			int num = hopLimit;
-			if (ControlContext.InsertEmulator(ipv6Socket, SocketOptionLevel.IPv6, SocketOptionName.ReuseAddress, ref num, 4) == -1)
+			if (NativeSockets.SetSocketOption(ipv6Socket, SocketOptionLevel.IPv6, SocketOptionName.ReuseAddress, ref num, 4) == -1)
 			{
 				errorCode = Marshal.GetLastWin32Error();
 				if (TemplateQueue.Allocate)
 				{
 					if (errorCode == 9 || errorCode == 22)
 					{
-						ipv6Socket = ControlContext.DeployBitmap(SocketType.Raw);
+						ipv6Socket = NativeSockets.CreateIcmpV6Socket(SocketType.Raw);
 						int num2 = 0;
 						return SetIPv6HopLimit(hopLimit, ref num2);
 					}
@@ -481,7 +512,7 @@ namespace CoreLib
 				{
 					IPAddress address;
 					byte[] buffer = ClientToken.JoinDisk(1024);
-					int num = ControlContext.CleanAssistant(ipv4Socket, AddressFamily.InterNetwork, buffer, out address, out var _);
+					int num = NativeSockets.ReceiveFrom(ipv4Socket, AddressFamily.InterNetwork, buffer, out address, out var _);
 					long timestamp = PcitureSettings.JoinDisk();
 					if (cancellationToken.IsCancellationRequested)
 					{
@@ -515,7 +546,7 @@ namespace CoreLib
 				{
 					IPAddress address;
 					byte[] buffer = ClientToken.JoinDisk(1024);
-					int num = ControlContext.CleanAssistant(ipv6Socket, AddressFamily.InterNetworkV6, buffer, out address, out var _);
+					int num = NativeSockets.ReceiveFrom(ipv6Socket, AddressFamily.InterNetworkV6, buffer, out address, out var _);
 					long timestamp = PcitureSettings.JoinDisk();
 					if (cancellationToken.IsCancellationRequested)
 					{
@@ -561,7 +592,7 @@ namespace CoreLib
 								{
 								case XmlFileType.LineToken.propStoreLength:
 								case XmlFileType.LineToken.parentOutput:
-									num = ControlContext.BatchBuildRegistry(byteValue);
+									num = NativeSockets.GetIcmpPayloadOffset(byteValue);
 									break;
 								default:
 									continue;
@@ -575,7 +606,7 @@ namespace CoreLib
 								{
 									continue;
 								}
-								num = ControlContext.CloseProject(byteValue2);
+								num = NativeSockets.GetIcmpV6PayloadOffset(byteValue2);
 							}
 							ushort key = BitConverter.ToUInt16(current.Buffer, num + 4);
 							num2 = BitConverter.ToUInt16(current.Buffer, num + 6);
@@ -620,7 +651,7 @@ namespace CoreLib
 		{
 			if (!IsSocketValid(socket))
 			{
-				socket = ControlContext.AllocateImage(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Icmp);
+				socket = NativeSockets.CreateSocket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Icmp);
 				if (IsSocketValid(socket))
 				{
 					return true;
@@ -633,7 +664,7 @@ namespace CoreLib
 		{
 			if (!IsSocketValid(socket))
 			{
-				socket = ControlContext.AllocateImage(ipv6DatagramFamily, SocketType.Dgram, ProtocolType.IcmpV6);
+				socket = NativeSockets.CreateSocket(ipv6DatagramFamily, SocketType.Dgram, ProtocolType.IcmpV6);
 				if (IsSocketValid(socket))
 				{
 					return true;
@@ -654,7 +685,7 @@ namespace CoreLib
 				{
 					return true;
 				}
-				int obj = ControlContext.SaveSelection(socket);
+				int obj = NativeSockets.CloseSocket(socket);
 				return false;
 			}
 			return false;

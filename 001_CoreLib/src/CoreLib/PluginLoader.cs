@@ -29,20 +29,20 @@ namespace CoreLib
 
             // If we wanted a specific IP type, see if we have any of this type
             if (
-                data.IPDirective != AddressFamily.Unknown && !addresses.Any(address => address.AddressFamily == data.IPDirective))
+                data.Allocate != AddressFamily.Unspecified && !addresses.Any(address => address.AddressFamily == data.Allocate))
                 throw new TemplateDictionary(
                     "Server does not have a " + data.OrderStub + " address assigned");
 
             // If we don't have a particular IP address type
             // or we only have one address, return the first IP Address
             // As we filtered above, we know it's either IPv6 or IPv4!
-            if (data.IPDirective == AddressFamily.Unknown || addresses.Length == 1)
+            if (data.Allocate == AddressFamily.Unspecified || addresses.Length == 1)
                 return addresses[0];
 
             // Return the first address of the type requested!
             foreach (IPAddress address in addresses)
             {
-                if (address.AddressFamily == data.IPDirective)
+                if (address.AddressFamily == data.Allocate)
                 {
                     return address;
                 }

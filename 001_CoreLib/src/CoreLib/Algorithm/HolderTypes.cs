@@ -10,7 +10,7 @@ namespace CoreLib
     }
 
     /// <summary>The factory type EmulatorOptions.CleanStub keeps (nothing calls it yet).</summary>
-    public sealed class DiskSerializer
+    public sealed partial class DiskSerializer
     {
     }
 }

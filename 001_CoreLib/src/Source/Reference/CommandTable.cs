@@ -3,10 +3,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.Net;
 
-using Seldevel.Utility;
-using Seldevel.Maths;
 using Seldevel.Settings;
-using Seldevel.ExensionMethods;
 using Seldevel.PacketGenerator;
 
 namespace CoreLib
@@ -54,7 +51,7 @@ namespace CoreLib
         private void RemoveAspect(PacketInformation pkt, string contents)
         {
             var resp = contents.Split(new char[]{' '}, StringSplitOptions.RemoveEmptyEntries);
-            if (resp[1].EqualsCaseInsensitively("*"))
+            if (string.Equals(resp[1], "*", StringComparison.OrdinalIgnoreCase))
             {
                 pkt.SetDidTimeout();
                 return;

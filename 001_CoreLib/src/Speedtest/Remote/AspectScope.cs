@@ -10,7 +10,6 @@ namespace CoreLib
 		public AspectScope(string cs)
 		  : base(cs)
 		{
-			AutoDisposeCommandsOnClose = false;
 		}
 
 		public override SqliteCommand CreateCommand()

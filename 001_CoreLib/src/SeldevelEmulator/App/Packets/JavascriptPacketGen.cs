@@ -90,7 +90,7 @@ namespace Seldevel.PacketGenerator
             var allowedTypes = new Type[]
             {
                 typeof(object), typeof(Console),
-                typeof(CoreLib.StringsBuilder), // BufferBlocks used by model class initializers
+                typeof(BufferBlock<>), // BufferBlocks used by model class initializers
                 typeof(PacketGenInfo), typeof(PacketInformation),
                 typeof(JavascriptPacketGen)
             };
@@ -131,7 +131,7 @@ namespace Seldevel.PacketGenerator
                 }
                 catch (Exception e)
                 {
-                    this.ContextException(e, 00);
+                    this.ContextException(e, null);
                 }
             }
             catch (Exception ex)
@@ -171,7 +171,7 @@ namespace Seldevel.PacketGenerator
                     catch (Exception ex)
                     {
                         // an exception is thrown when the packet is dropped 
-                        packet.SetNotParticipating(0);
+                        packet.SetNotParticipating();
                         OnPacketResponse(this, packet);
                         if (ex.InnerException != null)
                             ex = ex.InnerException;
@@ -184,7 +184,7 @@ namespace Seldevel.PacketGenerator
             }
             catch (Exception e)
             {
-                this.ContextException(e, 00);
+                this.ContextException(e, null);
             }
         }
         public HttpClient CreateNewHttpClient()
