@@ -84,7 +84,7 @@ namespace Seldevel.Tests.Exceptions
             var bundle = new ExceptionBundle(new EmptySupportException());
             bundle.SetSystemState(new SystemStateInfo(null, new MethodOptions(Path.Combine(Path.GetTempPath(), "seldevel-licensing-" + Guid.NewGuid().ToString("N")), null)));
 
-            using (var report = new ZipArchive(new MemoryStream(bundle.ToZip())))
+            using (var report = new ZipArchive(new System.IO.MemoryStream(bundle.ToZip())))
             {
                 var json = new StreamReader(report.GetEntry("exception_report.json").Open()).ReadToEnd();
                 var state = JsonConvert.DeserializeObject<ExceptionBundle>(json).SystemState;
@@ -92,7 +92,7 @@ namespace Seldevel.Tests.Exceptions
                 Assert.Contains(state, line => line.StartsWith("NOTICES") && line.Contains("Entitled: Free"));
             }
 
-            using (var logs = new ZipArchive(new MemoryStream(log.Allocate().ZipData)))
+            using (var logs = new ZipArchive(new System.IO.MemoryStream(log.Allocate().ZipData)))
                 Assert.Contains("first", new StreamReader(logs.GetEntry(Path.GetFileName(logPath)).Open()).ReadToEnd());
         }
     }

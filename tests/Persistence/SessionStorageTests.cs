@@ -17,7 +17,7 @@ namespace Seldevel.Tests.Persistence
         public void Dispose()
         {
             Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-            Directory.Delete(folder, true);
+            System.IO.Directory.Delete(folder, true);
         }
 
         // A session with a target, one hop before it, one route and samples at T0 + i s (sample i starts a trace if i is in starts).

@@ -9,8 +9,4 @@ namespace CoreLib
     {
     }
 
-    /// <summary>The factory type EmulatorOptions.CleanStub keeps (nothing calls it yet).</summary>
-    public sealed partial class DiskSerializer
-    {
-    }
 }

@@ -922,6 +922,14 @@ namespace CoreLib
 			byte[] payload,
 			System.Threading.CancellationToken cancellationToken
 		);
+
+		// the subnet sweep's settings (GroupEditor)
+		bool Cancel { get; }
+		int DelayMS { get; }
+		double TimeoutMS { get; }
+		int RetryCount { get; }
+		byte TreeNodeProviderOptions { get; }
+		PaneContext Method { get; }
 	}
 
 	public delegate void PaneFactory(Seldevel.Controller.ISentinelOfflineNotificationArgs args);

@@ -57,7 +57,7 @@ namespace CoreLib
                                 i =>
                                     Task.Run(
                                         () =>
-                                            TreeNodeProvider.JoinDisk(i.Item1, i.Item2, (int)settings.TimeoutMS, settings.RetryCount, settings.TreeNodeProviderOptions, settings.Method),
+                                            Ping(i.Item1, i.Item2, (int)settings.TimeoutMS, settings.RetryCount, settings.TreeNodeProviderOptions, settings.Method),
                                         cancellationToken)
                                         .ContinueWith(t => results.Post(t.Result), cancellationToken))
                             .ToList();
@@ -74,6 +74,19 @@ namespace CoreLib
                 results.Complete();
             });
             return results;
+        }
+
+        /// <summary> Pings the target from the source address through the ping method, trying again on no reply. </summary>
+        private static TreeNodeProvider Ping(IPAddress target, IPAddress source, int timeoutMS, int retryCount, byte flags, PaneContext method)
+        {
+            TreeNodeProvider reply = null;
+            for (int attempt = 0; attempt <= retryCount; attempt++)
+            {
+                reply = method.JoinDisk(target, source, 64, flags, timeoutMS, new byte[32], CancellationToken.None).Result;
+                if (!reply.JoinDisk)
+                    break;
+            }
+            return reply;
         }
 
         private static IEnumerable<Tuple<IPAddress, IPAddress>> GetScanTargets(InterfaceInfo[] interfaces)
