@@ -63,7 +63,7 @@ namespace Seldevel.Server
 
         public static ServiceHost Start(int port, string dataFolder, Uri licenseServer = null)
         {
-            Directory.CreateDirectory(dataFolder);
+            System.IO.Directory.CreateDirectory(dataFolder);
             FormFactory.RemoveAspect(new ServerProductInfo(dataFolder));
             RemoteHelper.Init(ConstructType.Server);
 

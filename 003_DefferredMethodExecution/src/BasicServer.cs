@@ -263,8 +263,8 @@ namespace Remoting
 
         void RemoveAllClients()
         {
-            while (_clients.Count > 0)
-                RemoveClient(_clients.Values.FirstOrDefault());
+            foreach (var client in _clients.Values.ToArray()) // a client may leave meanwhile: no null to remove
+                RemoveClient(client);
         }
 
         void RemoveClient(BasicClientInfo client)

@@ -136,7 +136,12 @@ namespace Remoting
                 TraceMessage?.Invoke(message);
                 MessageReceivedEvent?.Invoke(message);
                 if (message.Contract != null && _remotables.TryGetValue(message.Contract, out var remotable))
-                    remotable.ReceivedMessage(message);
+                {
+                    if (message.Type == MessageType.Response) // the waiting caller goes on off this reader, which must stay free to read
+                        Task.Run(() => remotable.ReceivedMessage(message));
+                    else
+                        remotable.ReceivedMessage(message);
+                }
             }
             catch (Exception ex)
             {

@@ -16,7 +16,6 @@ namespace Seldevel.Tests.Exceptions
 {
     public class ExceptionsTests
     {
-        static bool serializerRegistered;
 
         static ExceptionBundle Thrown(string message)
         {
@@ -33,12 +32,7 @@ namespace Seldevel.Tests.Exceptions
         [Fact]
         public async Task An_exception_in_the_service_is_logged_and_reaches_a_subscribed_client()
         {
-            if (!serializerRegistered)
-            {
-                // as Seldevel.Common.RemoteHelper.Init registers it
-                Serializer.RegisterCustomSerializer<ExceptionBundle>(obj => Encoding.UTF8.GetBytes(((ExceptionBundle)obj).ToJson()), (t, b) => JsonConvert.DeserializeObject<ExceptionBundle>(Encoding.UTF8.GetString(b)));
-                serializerRegistered = true;
-            }
+            Seldevel.Common.RemoteHelper.Init(ConstructType.Server); // registers the ExceptionBundle serializer
             ContractHelper.Init(ConstructType.Server, new[] { typeof(ExceptionsTests).Assembly });
             ContractHelper.Init(ConstructType.Client, new[] { typeof(ExceptionsTests).Assembly });
 

@@ -14,9 +14,10 @@ namespace Seldevel.Tests.Settings
 
         public SettingStorageTests()
         {
-            // The engine settings describe the settings of their ping type, taken from the registered generators.
-            if (!ResourceEditor.aal.Exists(g => g.ID == "TestPing"))
-                ResourceEditor.aal.Add(new PacketGenInfo { ID = "TestPing", CreateSettings = info => new IconScope() });
+            // The engine settings describe the settings of their ping type, taken from the registered generators:
+            // the one the service registers at its start.
+            if (!ResourceEditor.aal.Exists(g => g.ID == AssemblyDesigner.Name))
+                ResourceEditor.aal.Add(new PacketGenInfo { ID = AssemblyDesigner.Name, GenericPacketType = Seldevel.PacketGenerator.GenericPacketType.ICMP, CreateGenerator = info => new AssemblyDesigner(), CreateSettings = info => new BitmapDesigner() });
         }
 
         public void Dispose()

@@ -123,6 +123,10 @@ namespace Remoting
                     objType = surrogateType;
                 }
 
+                // a subclass of a custom-serialized type (e.g. IPAddress.Loopback's) goes as that type
+                for (var baseType = objType.BaseType; baseType != null && !_customSerializers.ContainsKey(objType); baseType = baseType.BaseType)
+                    if (_customSerializers.ContainsKey(baseType)) objType = baseType;
+
                 // check for a subclass (interfaces always have one)
                 Type interfaceType = null;
                 if (_constructToInterfaceMap.TryGetValue(objType, out interfaceType))

@@ -41,8 +41,7 @@ namespace CoreLib
             {
                 var serverDef = serverDefs.FirstOrDefault(d => d.Name == def.Name);
                 if (serverDef == null) continue;
-                def.StatDefID = serverDef.StatDefID;
-                def.RelativePosition = serverDef.RelativePosition;
+                def.StatDefID = serverDef.StatDefID; // positions are this side's own: RelativePosition does not travel
             }
         }
 
