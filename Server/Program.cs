@@ -79,6 +79,7 @@ namespace Seldevel.Server
                 GenericPacketType = GenericPacketType.ICMP,
                 CreateGenerator = info => new AssemblyDesigner(),
                 CreateSettings = info => new BitmapDesigner(),
+                SettingMetaFactory = (info, settings) => new MetaStuff { Settings = new MetaUI.MetaSettings(settings).Serialize(false) },
             });
             host.Server.DnsResolver = new PcitureManager();
 
