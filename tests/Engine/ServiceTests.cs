@@ -60,13 +60,13 @@ namespace Seldevel.Tests.Engine
             {
                 string collectorID = server.CreateNewTrace("127.0.0.1", IPAddress.Loopback, "localhost", server.GetDefaultConfigID(), TimeSpan.FromMilliseconds(500), null, true);
                 var collector = server.GetCollectorByID(collectorID);
-                var hop = new TaskCompletionSource<ITraceEventArgs>();
-                collector.TraceHopEvent += args => hop.TrySetResult(args);
+                var hops = new System.Collections.Concurrent.BlockingCollection<ITraceEventArgs>();
+                collector.TraceHopEvent += args => hops.Add(args);
 
-                var first = await hop.Task.WaitAsync(TimeSpan.FromSeconds(10));
+                Assert.True(hops.TryTake(out var first, TimeSpan.FromSeconds(20)));
                 Assert.Equal(1, first.HopNumber);
                 Assert.Equal(CollectorStatus.Running, collector.GetStatus());
-                Thread.Sleep(1500);
+                Assert.True(hops.TryTake(out _, TimeSpan.FromSeconds(20))); // a second sample
 
                 var statDefs = new CoreLib.NodeStack(await server.GetAllHostStatDefs());
                 var stats = collector.GetTraceStats(DateTime.MinValue, DateTime.MaxValue, null);
