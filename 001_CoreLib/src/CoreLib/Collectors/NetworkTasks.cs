@@ -532,7 +532,7 @@ namespace CoreLib
             string sessionID = null;
 
             var progressInfo = this.progressInfos[loaderID];
-            var pp2Importer = new PP2FileImporter(this.driveEvents);
+            var pp2Importer = new PP2FileImporter(this.driveEvents) { ValidationKey = ComponentEventArgs.JoinDisk(this.EffectiveMode()) ? this.functionManager?.Allocate : string.Empty };
             var collectorAssociatedWithSession = importToDB;
             await pp2Importer.LoadPP2File(fileBytes, numOfSamples, importToDB, newSessionID, targetDescription,
                 (newSession, samplesToSave, emuConfigJson, targetDescriptionStr, targetIPStr, targetHostnameStr, ipHash, traceInterval, mode, hubSessionID, hubSessionCollectorID, scheduleSettings, isSessionLoadedFromPP2) =>
@@ -559,7 +559,7 @@ namespace CoreLib
                         targetHostnameStr, null, TimeSpan.FromMilliseconds(-1), newSession.SessionID, ipHash, mode, emuConfigJson, null, 0, false)
                         .SetProgressInfo(progressInfo);
 
-                        sessionID = newSession.SessionID;
+                        sessionID = collector.CollectorID;
                         collector.Status = CollectorStatus.Paused;
                         if (samplesToSave.Any())
                         {

@@ -19,6 +19,9 @@ namespace CoreLib
     {
         private readonly DriveEventArgs storage;
 
+        // In Free mode the file must carry this machine's check (EmulatorOptions.LoadPP2 passes it); else none.
+        public string ValidationKey;
+
         public PP2FileImporter(DriveEventArgs storage)
         {
             this.storage = storage;
@@ -52,7 +55,7 @@ namespace CoreLib
 
             using (var stream = new System.IO.MemoryStream(fileBytes))
             {
-                await OutlineFactory.LoadSolution(collector, stream, collector.ProgressInfo, null, numOfSamples);
+                await OutlineFactory.LoadSolution(collector, stream, collector.ProgressInfo, this.ValidationKey, numOfSamples);
             }
             collector.FirstStartedAt = collector.Entities.SampleSets.First().Key;
             collector.StoppedAt = collector.Entities.SampleSets.Last().Key;
