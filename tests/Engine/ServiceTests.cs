@@ -21,13 +21,13 @@ namespace Seldevel.Tests.Engine
         public int Port { get; }
         public string DataFolder { get; } = Path.Combine(Path.GetTempPath(), "seldevel-test-" + Guid.NewGuid().ToString("N"));
 
-        public RunningService()
+        public RunningService(Uri licenseServer = null)
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             Port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            Host = ServiceHost.Start(Port, DataFolder);
+            Host = ServiceHost.Start(Port, DataFolder, licenseServer);
         }
 
         public (BasicTcpClient, IPingServer) Connect()

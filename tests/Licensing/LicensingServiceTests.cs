@@ -1,0 +1,48 @@
+using System;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
+using Seldevel.Controller;
+using Seldevel.Licensing;
+using Seldevel.Tests.Engine;
+using Xunit;
+
+namespace Seldevel.Tests.Licensing
+{
+    public class LicensingServiceTests
+    {
+        [Fact]
+        public async Task A_client_sees_Free_its_key_refused_by_the_license_server_and_the_Free_gates_apply()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            using var licenseServer = new LicenseServerStandIn.LicenseServerStandIn(port);
+            using var service = new RunningService(licenseServer.Url);
+            var (client, server) = service.Connect();
+            using (client)
+            {
+                // the client holds the licence service beside its ServerConnection (no remote proxy of ILicenseService exists)
+                var connection = await ServerConnection.Create(client, server, service.Host.License, null, null);
+                Assert.True(connection.License.IsFreeMode());
+                Assert.Equal(EntitlementSource.None, connection.License.Source);
+
+                var refused = await connection.LicenseService.ValidateLicenseKey("PABCD-EFGH1-23456-JKLMN-PQRST", "Tester", "tester@example.org", null);
+                Assert.Equal(LicenseServerStandIn.LicenseServerStandIn.RefusalMessage, refused.MessageForUser);
+                Assert.True(connection.License.IsFreeMode());
+
+                string id = server.CreateNewTrace("127.0.0.1", IPAddress.Loopback, "localhost", server.GetDefaultConfigID(), TimeSpan.FromMilliseconds(300), null, true);
+                var collector = server.GetCollectorByID(id);
+                collector.SetDynamicDnsMode(DynamicDnsMode.Off);
+                Thread.Sleep(1000);
+                // Free: dynamic DNS stays Auto and no alert is armed on the traced hosts
+                Assert.Equal(DynamicDnsMode.Auto, service.Host.Server.EnableServer(id).FreeServer());
+                Assert.False(collector.HostHasAlert(collector.GetTargetHost().HostID));
+                collector.Close(false);
+            }
+        }
+    }
+}
