@@ -1,0 +1,32 @@
+using System.Collections.Generic;
+using System.Dynamic;
+using System.Text;
+using CoreLib;
+using ScreenService;
+using Seldevel.Tests.Engine;
+using Xunit;
+
+namespace Seldevel.Tests.Screens
+{
+    public class ScreensServiceTests
+    {
+        [Fact]
+        public void A_client_of_the_service_gets_a_page_acts_on_it_and_loads_a_resource()
+        {
+            using var service = new RunningService();
+            var (client, _) = service.Connect();
+            using (client)
+            {
+                var screens = new OutlineInfo(client.GetSingletonServiceIDByName(nameof(IScreenService)), client);
+
+                Assert.Contains("Alert: New alert", screens.GetPage(new ToolboxCollection { Page = "specialpages/alerteditor" }).HTML);
+                var save = new ExpandoObject();
+                ((IDictionary<string, object>)save)["action"] = "save";
+                ((IDictionary<string, object>)save)["name"] = "Gateway down";
+                Assert.Contains("Saved alert Gateway down.", screens.DoAction(new ToolboxCollection { Page = "specialpages/alerteditor", RequestParams = save }).HTML);
+                Assert.Equal("h1 { font-size: 16px; }\n", Encoding.UTF8.GetString(screens.GetBinaryResource("specialpages/alerteditor/style.css")));
+                Assert.Contains("This page is not available.", screens.GetPage(new ToolboxCollection { Page = "specialpages/nosuchpage" }).HTML);
+            }
+        }
+    }
+}
