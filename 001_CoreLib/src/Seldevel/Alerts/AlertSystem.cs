@@ -214,6 +214,8 @@ namespace Seldevel.Alerts
 
         private void EnsureRunningAlertsForHost(FunctionFactory collector, WindowList host)
         {
+            if (LicenseService.GetCurrent().IsFreeMode())
+                return;
             // We need to create all applicable alerts for this collector/host
             // combination.  Alerts can be duplicated, so we need to make sure we
             // add alerts even if they're also bound to other hosts or collectors,
