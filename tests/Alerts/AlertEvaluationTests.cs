@@ -99,5 +99,86 @@ namespace Seldevel.Tests.Alerts
             alert.Stop();
             Assert.NotEmpty(File.ReadAllText(log).Trim());
         }
+            [Fact]
+        public void ScriptedAction_runs_the_scripts_execute()
+        {
+            using var traced = new TracedHost();
+            var alert = traced.Build(nameof(LatencySampleCountCondition), Fail, ("ScriptedAlertAction", ConditionStateTrigger.EachTimeAlertConditionsFail,
+                new { Script = "var runs = 0; function start() {} function stop() {} function execute(state, changed, args) { runs++; }" }));
+            alert.AlertActionFired += (a, action, condition, state, changed, args) => { };
+            alert.Start();
+            traced.Hop();
+            traced.Hop();
+            alert.Stop();
+            Assert.Equal(1.0, ((Seldevel.Alerts.Actions.ScriptedAlertAction)alert.Actions[0]).Engine.JintEngine.GetValue("runs").AsNumber());
+        }
+
+        [Fact]
+        public async Task WebRestCall_requests_the_templated_address()
+        {
+            using var traced = new TracedHost();
+            var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            using var listener = new HttpListener();
+            listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            listener.Start();
+            var request = listener.GetContextAsync();
+            var alert = traced.Build(nameof(LatencySampleCountCondition), Fail, ("WebRestCall", ConditionStateTrigger.WhenAlertConditionsStart,
+                new { RestAddress = "http://127.0.0.1:" + port + "/alert?host={{Host.PreferredName}}", RestMethod = "GET", RetrySeconds = 60, DiscardDuplicateFailures = true }));
+            alert.AlertActionFired += (a, action, condition, state, changed, args) => { };
+            var tested = Task.Run(() => alert.Actions[0].TestAlert(alert, traced.Collector, traced.Host));
+            var context = await request.WaitAsync(TimeSpan.FromSeconds(10));
+            Assert.Equal("/alert", context.Request.Url.AbsolutePath);
+            Assert.Equal(traced.Host.PreferredName, context.Request.QueryString["host"]);
+            context.Response.Close();
+            await tested;
+        }
+
+        [Fact]
+        public void SendEmail_and_the_email_settings_test_reach_the_loopback_smtp_peer()
+        {
+            using var traced = new TracedHost();
+            var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            using var smtp = netDumbster.smtp.SimpleSmtpServer.Start(port);
+            var settings = new Seldevel.Settings.Server.EmailSettings { SmtpServer = "127.0.0.1", ServerPort = port, ReturnAddress = "service@example.com" };
+            Assert.Null(traced.Alerts.TestEmailSettings(new MetaUI.MetaSettings(settings), "admin@example.com"));
+            traced.Alerts.SaveEmailSettings(new MetaUI.MetaSettings(settings));
+            Assert.Equal(port, traced.Alerts.EmailSettings.ServerPort);
+
+            var alert = traced.Build(nameof(LatencySampleCountCondition), Fail, ("SendEmail", ConditionStateTrigger.WhenAlertConditionsStart, new { Recipients = "ops@example.com" }));
+            Assert.Equal("Sent an e-mail to ops@example.com", alert.Actions[0].TestAlert(alert, traced.Collector, traced.Host));
+            Assert.Equal(2, smtp.ReceivedEmailCount);
+            Assert.Contains(smtp.ReceivedEmail, mail => mail.ToAddresses[0].Address == "ops@example.com");
+        }
+
+        [Theory]
+        [InlineData("TrayNotification")]
+        [InlineData("PlaySound")]
+        public void ClientSide_actions_reach_a_subscribed_client(string actionType)
+        {
+            using var traced = new TracedHost();
+            var (client, server) = traced.Service.Connect();
+            using (client)
+            {
+                var alerts = new TemplateLoader(client.GetSingletonServiceIDByName(Constants.AlertService), client);
+                var tested = new TaskCompletionSource<IClientAlertActionEventArgs>();
+                alerts.ClientAlertActionTested += args => tested.TrySetResult(args);
+                alerts.GetAlertConfigCount(); // a round trip: the subscription has arrived
+                var alert = traced.Build(nameof(LatencySampleCountCondition), Fail, (actionType, ConditionStateTrigger.WhenAlertConditionsStart, new { }));
+                Exception error = null;
+                traced.Alerts.ContextException += ex => error = ex;
+                traced.Alerts.TestAlert(alert.Actions[0], alert, new AlertTarget { SessionID = traced.Collector.SessionID, HostID = traced.Host.HostID });
+                var args = tested.Task.Wait(TimeSpan.FromSeconds(10)) ? tested.Task.Result : null;
+                Assert.Null(error);
+                Assert.NotNull(args);
+                Assert.Equal(actionType, args.AlertActionType);
+                Assert.Equal(traced.Host.HostID, args.HostID);
+            }
+        }
     }
 }
