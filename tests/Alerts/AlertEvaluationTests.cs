@@ -1,0 +1,184 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Threading;
+using System.Threading.Tasks;
+using CoreLib;
+using Newtonsoft.Json.Linq;
+using Seldevel.Alerts;
+using Seldevel.Alerts.Conditions;
+using Seldevel.Model;
+using Seldevel.Tests.Engine;
+using Xunit;
+
+namespace Seldevel.Tests.Alerts
+{
+    /// <summary>A paused trace of 127.0.0.1 with samples, and alerts built as AlertSystem builds them.</summary>
+    public sealed class TracedHost : IDisposable
+    {
+        public RunningService Service { get; } = new RunningService();
+        public FunctionFactory Collector { get; }
+        public WindowList Host { get; }
+        public AlertSystem Alerts => Service.Host.Alerts;
+
+        public TracedHost()
+        {
+            string collectorID = Service.Host.Server.CreateNewTrace("127.0.0.1", IPAddress.Loopback, "localhost", Service.Host.Server.GetDefaultConfigID(), TimeSpan.FromMilliseconds(200), null, true);
+            Collector = Service.Host.Server.EnableServer(collectorID);
+            var hops = new CountdownEvent(3);
+            Collector.TraceHopEvent += args => { if (!hops.IsSet) hops.Signal(); };
+            Assert.True(hops.Wait(TimeSpan.FromSeconds(10)));
+            Collector.Pause();
+            Host = Collector.GenerateAction;
+        }
+
+        public Alert Build(string conditionType, object conditionData, params (string Type, ConditionStateTrigger Trigger, object Data)[] actions)
+        {
+            int id = 0;
+            var alert = new Alert(Alerts, new AlertConfig { ID = 1, Name = "test alert" }, Collector, Host,
+                Alerts.ConstructAlertCondition(null, new AlertConditionConfig { ID = 1, ConditionType = conditionType, ConfigData = JObject.FromObject(conditionData) }, Collector, Host),
+                actions.Select(a => Alerts.ConstructAlertAction(null, new AlertActionConfig { ID = ++id, ActionType = a.Type, StateTrigger = a.Trigger, ConfigData = JObject.FromObject(a.Data) }, Collector, Host)).ToList());
+            return alert;
+        }
+
+        /// <summary>A hop of the target, as the collector reports it to the host's events.</summary>
+        public void Hop(bool traceComplete = true)
+        {
+            WindowStream.JoinDisk(Collector.GetHostEvents(Host.HostID)).Allocate(new ActionStream(Collector.CollectorID, Host.HostID, DateTime.UtcNow) { Latency = 0.1f, TraceComplete = traceComplete, HopNumber = 1 });
+        }
+
+        public void Dispose()
+        {
+            Collector.Close(false);
+            Service.Dispose();
+        }
+    }
+
+    public class AlertEvaluationTests
+    {
+        private static readonly object Fail = new { SamplesToExamine = 1, SamplesOver = 1, OverMS = -2f };
+
+        [Theory]
+        [InlineData(1, 1)] // start: once, when the condition starts failing
+        [InlineData(2, 1)] // end: once, when it passes again
+        [InlineData(3, 2)] // each fail
+        [InlineData(4, 2)] // each pass
+        [InlineData(5, 4)] // always
+        public void Actions_fire_by_their_trigger(int trigger, int expected)
+        {
+            using var traced = new TracedHost();
+            string log = Path.Combine(traced.Service.DataFolder, "trigger.log");
+            var alert = traced.Build(nameof(LatencySampleCountCondition), new { SamplesToExamine = 1, SamplesOver = 1, OverMS = 1000f },
+                ("LogToFile", ConditionStateTrigger.GetFromValue(trigger), new { LogFile = log }));
+            int fired = 0;
+            alert.AlertActionFired += (a, action, condition, state, changed, args) => fired++;
+            alert.Start();
+            var condition = (LatencySampleCountCondition)alert.Condition;
+            // pass (first state: nothing fires), fail, fail, pass, pass
+            foreach (float overMS in new[] { 1000f, -2f, -2f, 1000f, 1000f })
+            {
+                condition.OverMS = overMS;
+                traced.Hop();
+            }
+            alert.Stop();
+            Assert.Equal(expected, fired);
+        }
+
+        [Fact]
+        public void LogToFile_writes_a_line_when_the_condition_fails()
+        {
+            using var traced = new TracedHost();
+            string log = Path.Combine(traced.Service.DataFolder, "alert.log");
+            var alert = traced.Build(nameof(LatencySampleCountCondition), Fail, ("LogToFile", ConditionStateTrigger.EachTimeAlertConditionsFail, new { LogFile = log }));
+            alert.AlertActionFired += (a, action, condition, state, changed, args) => { };
+            alert.Start();
+            traced.Hop();
+            traced.Hop();
+            alert.Stop();
+            Assert.NotEmpty(File.ReadAllText(log).Trim());
+        }
+            [Fact]
+        public void ScriptedAction_runs_the_scripts_execute()
+        {
+            using var traced = new TracedHost();
+            var alert = traced.Build(nameof(LatencySampleCountCondition), Fail, ("ScriptedAlertAction", ConditionStateTrigger.EachTimeAlertConditionsFail,
+                new { Script = "var runs = 0; function start() {} function stop() {} function execute(state, changed, args) { runs++; }" }));
+            alert.AlertActionFired += (a, action, condition, state, changed, args) => { };
+            alert.Start();
+            traced.Hop();
+            traced.Hop();
+            alert.Stop();
+            Assert.Equal(1.0, ((Seldevel.Alerts.Actions.ScriptedAlertAction)alert.Actions[0]).Engine.JintEngine.GetValue("runs").AsNumber());
+        }
+
+        [Fact]
+        public async Task WebRestCall_requests_the_templated_address()
+        {
+            using var traced = new TracedHost();
+            var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            using var listener = new HttpListener();
+            listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            listener.Start();
+            var request = listener.GetContextAsync();
+            var alert = traced.Build(nameof(LatencySampleCountCondition), Fail, ("WebRestCall", ConditionStateTrigger.WhenAlertConditionsStart,
+                new { RestAddress = "http://127.0.0.1:" + port + "/alert?host={{Host.PreferredName}}", RestMethod = "GET", RetrySeconds = 60, DiscardDuplicateFailures = true }));
+            alert.AlertActionFired += (a, action, condition, state, changed, args) => { };
+            var tested = Task.Run(() => alert.Actions[0].TestAlert(alert, traced.Collector, traced.Host));
+            var context = await request.WaitAsync(TimeSpan.FromSeconds(10));
+            Assert.Equal("/alert", context.Request.Url.AbsolutePath);
+            Assert.Equal(traced.Host.PreferredName, context.Request.QueryString["host"]);
+            context.Response.Close();
+            await tested;
+        }
+
+        [Fact]
+        public void SendEmail_and_the_email_settings_test_reach_the_loopback_smtp_peer()
+        {
+            using var traced = new TracedHost();
+            var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            using var smtp = netDumbster.smtp.SimpleSmtpServer.Start(port);
+            var settings = new Seldevel.Settings.Server.EmailSettings { SmtpServer = "127.0.0.1", ServerPort = port, ReturnAddress = "service@example.com" };
+            Assert.Null(traced.Alerts.TestEmailSettings(new MetaUI.MetaSettings(settings), "admin@example.com"));
+            traced.Alerts.SaveEmailSettings(new MetaUI.MetaSettings(settings));
+            Assert.Equal(port, traced.Alerts.EmailSettings.ServerPort);
+
+            var alert = traced.Build(nameof(LatencySampleCountCondition), Fail, ("SendEmail", ConditionStateTrigger.WhenAlertConditionsStart, new { Recipients = "ops@example.com" }));
+            Assert.Equal("Sent an e-mail to ops@example.com", alert.Actions[0].TestAlert(alert, traced.Collector, traced.Host));
+            Assert.Equal(2, smtp.ReceivedEmailCount);
+            Assert.Contains(smtp.ReceivedEmail, mail => mail.ToAddresses[0].Address == "ops@example.com");
+        }
+
+        [Theory]
+        [InlineData("TrayNotification")]
+        [InlineData("PlaySound")]
+        public void ClientSide_actions_reach_a_subscribed_client(string actionType)
+        {
+            using var traced = new TracedHost();
+            var (client, server) = traced.Service.Connect();
+            using (client)
+            {
+                var alerts = new TemplateLoader(client.GetSingletonServiceIDByName(Constants.AlertService), client);
+                var tested = new TaskCompletionSource<IClientAlertActionEventArgs>();
+                alerts.ClientAlertActionTested += args => tested.TrySetResult(args);
+                alerts.GetAlertConfigCount(); // a round trip: the subscription has arrived
+                var alert = traced.Build(nameof(LatencySampleCountCondition), Fail, (actionType, ConditionStateTrigger.WhenAlertConditionsStart, new { }));
+                Exception error = null;
+                traced.Alerts.ContextException += ex => error = ex;
+                traced.Alerts.TestAlert(alert.Actions[0], alert, new AlertTarget { SessionID = traced.Collector.SessionID, HostID = traced.Host.HostID });
+                var args = tested.Task.Wait(TimeSpan.FromSeconds(10)) ? tested.Task.Result : null;
+                Assert.Null(error);
+                Assert.NotNull(args);
+                Assert.Equal(actionType, args.AlertActionType);
+                Assert.Equal(traced.Host.HostID, args.HostID);
+            }
+        }
+    }
+}
