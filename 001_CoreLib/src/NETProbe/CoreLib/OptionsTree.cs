@@ -19,6 +19,7 @@ namespace CoreLib
 
         private ConcurrentDictionary<DateTime, PageProvider> _ActiveTraces = new ConcurrentDictionary<DateTime, PageProvider>();
         private bool _IsFirstTrace = true;
+        private long _TraceCount;
         private bool _IsStopped;
         private DateTime _LastRouteValidation = DateTime.UtcNow;
         private int[] _LastRouteHosts;
@@ -108,6 +109,7 @@ namespace CoreLib
 
             QueueSet trace = new QueueSet(_IsFirstTrace | forceNewTrace, traceDateTime, traceInterval, route);
             _IsFirstTrace = false;
+            trace.TraceNumber = ++_TraceCount;
 
             return trace;
         }
@@ -814,6 +816,7 @@ namespace CoreLib
 
             ActionStream satellite = new ActionStream(_CollectorId, host.HostID, newValue.TraceDatime);
             satellite.HopNumber = hop;
+            satellite.TraceNumber = newValue.TraceNumber;
             satellite.TraceInterval = newValue.TraceInterval;
             satellite.TraceComplete = newValue.IsComplete;
             satellite.Latency = newValue.HostLatencies[hop];

@@ -62,10 +62,10 @@ namespace Seldevel.Controller
 
 		public void RemoveAllHostsFromSession(string sessionID) => DoRemoteFunction(GetMemberName(), sessionID);
 
-		public void SetName(string newName)
+		void ISummary.SetName(string newName) // not a public SetName: protobuf-net would take it for the Name setter
 		{
 			Name = newName;
-			DoRemoteFunction(GetMemberName(), newName);
+			DoRemoteFunction(nameof(ISummary.SetName), newName);
 		}
 
 		public bool AnyRequireEntireDataAggregation() => DoRemoteFunction<bool>(GetMemberName());
