@@ -120,16 +120,16 @@ namespace Seldevel.Tests.Engine
             }
         }
 
-        [Fact(Skip = "GetAllTargetsSummary after StartNewSquad: NullReferenceException on the service (open)")]
+        [Fact]
         public async Task Summaries_are_created_filled_listed_found_and_deleted()
         {
             using var service = new RunningService();
             var (client, server) = service.Connect();
             using (client)
             {
+                server.StartNewSquad("squad"); // closes what ran before: the squad's traces start after it
                 var (collectorID, collector) = Trace(server, "127.0.0.1", TimeSpan.FromMilliseconds(300));
                 await NextHop(collector);
-                server.StartNewSquad("squad");
                 var all = server.GetAllTargetsSummary();
                 Assert.True(all.IsAllTargets);
                 Assert.Contains(all.Hosts, h => h.CollectorID == collectorID);

@@ -62,10 +62,11 @@ namespace Seldevel.Controller
 
 		public void RemoveAllHostsFromSession(string sessionID) => DoRemoteFunction(GetMemberName(), sessionID);
 
-		void ISummary.SetName(string newName) // not a public SetName: protobuf-net would take it for the Name setter
+		public void SetName(string newName)
 		{
 			Name = newName;
-			DoRemoteFunction(nameof(ISummary.SetName), newName);
+			if (Transport != null) // protobuf-net sets Name through SetName while it reads a summary, before it has a transport
+				DoRemoteFunction(GetMemberName(), newName);
 		}
 
 		public bool AnyRequireEntireDataAggregation() => DoRemoteFunction<bool>(GetMemberName());
