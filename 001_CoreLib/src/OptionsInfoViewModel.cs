@@ -12,7 +12,7 @@ namespace CoreLib
         {
             get
             {
-                return BucketSize == default(TimeSpan);
+                return BucketSize != default(TimeSpan);
             }
             set
             {

@@ -65,7 +65,8 @@ namespace Seldevel.Controller
 		public void SetName(string newName)
 		{
 			Name = newName;
-			DoRemoteFunction(GetMemberName(), newName);
+			if (Transport != null) // protobuf-net sets Name through SetName while the proxy is read, before it has a transport
+				DoRemoteFunction(GetMemberName(), newName);
 		}
 
 		public bool AnyRequireEntireDataAggregation() => DoRemoteFunction<bool>(GetMemberName());

@@ -69,6 +69,12 @@ namespace CoreLib
                     a = cmd.ExecuteNonQuery();
                     cmd.CommandText = "delete FROM squadSession where squadDBID = @dbId";
                     a = cmd.ExecuteNonQuery();
+                    cmd.CommandText = "delete FROM squadSummaryEntry where squadDBID = @dbId";
+                    a = cmd.ExecuteNonQuery();
+                    cmd.CommandText = "delete FROM squadSummary where squadDBID = @dbId";
+                    a = cmd.ExecuteNonQuery();
+                    cmd.CommandText = "delete FROM squad where id = @dbId";
+                    a = cmd.ExecuteNonQuery();
                 }
             });
         }
