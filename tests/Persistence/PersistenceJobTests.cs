@@ -211,16 +211,18 @@ namespace Seldevel.Tests.Persistence
                 var start = DateTime.UtcNow.AddMinutes(-1);
                 var (id, collector) = Trace(server);
                 collector.SetPersistenceMode(SessionPersistenceMode.PersistLocally).GetAwaiter().GetResult();
-                WaitFor(() => server.GetSampleCountForSession(collector.SessionID) >= 3);
+                WaitFor(() => server.GetSampleCountForSession(collector.SessionID) >= 12); // over two seconds
                 collector.Pause();
                 double sent = TargetPackets(server, collector);
                 int target = collector.GetTargetHost().HostID;
                 Func<int> bucketed = () => collector.GetDataPointBuckets(target, start, DateTime.UtcNow.AddMinutes(1), TimeSpan.FromDays(1).Ticks, false).Points.Sum(p => p.LatencyCount);
                 Assert.Equal(sent, bucketed());
 
+                service.Host.Server.EnableServer(id).RemoveAspect.AggregationBucketSize = TimeSpan.FromSeconds(1); // whole buckets now, not after 5 minutes
                 collector.PersistEntities(server.CreateProgressInfo().LoaderID); // aggregates the samples
                 Assert.Null(server.GetAggregationProcessInfo());
-                Assert.Equal(sent, bucketed());
+                Assert.Equal(new long[] { TimeSpan.TicksPerSecond }, collector.GetDataPointBuckets(target, start, DateTime.UtcNow.AddMinutes(1), TimeSpan.FromDays(1).Ticks, false).Points.Select(p => p.Period).Distinct());
+                Assert.InRange(bucketed(), 1, (int)sent); // the whole seconds before the last sample
                 collector.Close(false);
             }
         }
