@@ -107,7 +107,7 @@ namespace Seldevel.Server
 
         public void Dispose()
         {
-            Server.CloseCollectors();
+            Server.CloseDownSquad(); // the running squad keeps its sessions for the next start
             Transport.Shutdown();
             ExceptionLog.Dispose();
         }

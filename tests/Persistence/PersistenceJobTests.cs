@@ -174,21 +174,26 @@ namespace Seldevel.Tests.Persistence
         }
 
         [Fact]
-        public void Summaries_are_kept_with_the_squad_and_all_deleted()
+        public void A_squad_restarts_its_targets_and_summaries_after_a_restart_and_its_summaries_are_all_deleted()
         {
-            using var service = new RunningService();
+            var service = new RunningService();
             var (client, server) = service.Connect();
+            var squad = server.StartNewSquad("with summaries");
+            var (id, collector) = Trace(server);
+            collector.SetPersistenceMode(SessionPersistenceMode.PersistLocally).GetAwaiter().GetResult();
+            string sessionID = collector.SessionID;
+            var summary = server.CreateNewSummary("mine");
+            WaitFor(() => collector.GetTargetHost() != null);
+            server.AddHostToSummary(summary.UniqueID, id, collector.GetTargetHost().HostID);
+            client.Dispose();
+            service.Host.Dispose();
+
+            using var restarted = ServiceHost.Start(service.Port, service.DataFolder);
+            (client, server) = service.Connect();
             using (client)
             {
-                var squad = server.StartNewSquad("with summaries");
-                var (id, collector) = Trace(server);
-                collector.SetPersistenceMode(SessionPersistenceMode.PersistLocally).GetAwaiter().GetResult();
-                var summary = server.CreateNewSummary("mine");
-                WaitFor(() => collector.GetTargetHost() != null);
-                server.AddHostToSummary(summary.UniqueID, id, collector.GetTargetHost().HostID);
-
-                server.CloseDownSquad();
-                server.OpenSquad(squad.Guid.ToString());
+                Assert.Equal(OpenSquadResultStatus.Success, server.OpenSquad(squad.Guid.ToString()).Status);
+                Assert.Equal(CollectorStatus.Running, server.GetCollectorByID(server.GetCollectorIDBySessionID(sessionID)).GetStatus());
                 Assert.Single(server.GetAllSummaryDetails().Single(d => d.Name == "mine").Hosts);
 
                 server.DeleteAllSummaries();
