@@ -60,7 +60,7 @@ namespace Seldevel.Tests.Engine
             }
         }
 
-        [Fact(Skip = "GetDataPointBuckets returns no points (open)")]
+        [Fact]
         public async Task A_client_reads_hosts_stats_buckets_temporals_latency_and_host_events()
         {
             using var service = new RunningService();

@@ -31,6 +31,7 @@ namespace Seldevel.Tests.Pp2
                 var traced = server.GetCollectorByID(server.CreateNewTrace("127.0.0.1", IPAddress.Loopback, "localhost", server.GetDefaultConfigID(), TimeSpan.FromMilliseconds(300), null, true));
                 Thread.Sleep(1500);
                 traced.Pause();
+                Thread.Sleep(1000); // a trace under way when paused still completes
                 int samples = TotalSamples(server, traced, out int hostID);
                 Assert.True(samples >= 2);
 
