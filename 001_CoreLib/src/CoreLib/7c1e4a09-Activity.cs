@@ -1,0 +1,7 @@
+namespace CoreLib
+{
+    internal sealed class Activity
+    {
+        internal static string[] propStoreLength = new string[0];
+    }
+}
