@@ -85,9 +85,9 @@ namespace CoreLib
                 case 4067: return "Collector ID is not set";
                 case 4114: return "Cannot read the time range: no collector is set";
                 case 4209: return "Loading target {0} of {1} ({2}): {3}";
-                case 4282: return "Import complete.";
+                case 4282: return "Import canceled.";
                 case 4315: return "Could not import {0}.";
-                case 4358: return "Import canceled";
+                case 4358: return "Import complete";
                 case 4389: return "{0} {1}";
                 case 4404: return "{0}/{1}";
                 case 4419: return ".pws";
