@@ -69,7 +69,7 @@ namespace SsdpRadar
             try
             {
                 using (CancellationTokenSource stop = CancellationTokenSource.CreateLinkedTokenSource(token))
-                using (UdpClient client = new UdpClient(target.AddressFamily))
+                using (UdpClient client = new UdpClient(new IPEndPoint(target.AddressFamily == AddressFamily.InterNetworkV6 ? IPAddress.IPv6Any : IPAddress.Any, 0)))
                 {
                     stop.CancelAfter(timeout);
                     byte[] request = Encoding.ASCII.GetBytes(

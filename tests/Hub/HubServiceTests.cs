@@ -1,0 +1,72 @@
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+using MagHubClient;
+using Seldevel.Tests.Engine;
+using Xunit;
+
+namespace Seldevel.Tests.Hub
+{
+    public class HubServiceTests
+    {
+        [Fact]
+        public async Task A_client_configures_the_hub_and_manages_sentinels_through_the_service()
+        {
+            using var service = new RunningService();
+            var (client, server) = service.Connect();
+            using (client)
+            {
+                string hubUrl = "maghub://127.0.0.1:43101/?mode=magneto";
+                Assert.Equal("The hub knows no Magneto controller .", await server.TestMagnetoConfiguration(hubUrl)); // no controller registered yet
+                Assert.Equal("InvalidConfiguration", await server.TestSentinelConfiguration(hubUrl));
+                server.UseMagHubConfigUrl(hubUrl, true);
+                Assert.False(await server.IsMagnetoEnabledAsync());
+                Assert.Empty(await server.GetSentinels());
+                await Assert.ThrowsAnyAsync<Exception>(() => server.DeleteSentinel("x")); // no controller
+                await Assert.ThrowsAnyAsync<Exception>(() => server.GetSentinelConfigLink("x"));
+
+                // Free mode: the licence check refuses the controller
+                Assert.Equal("NotLicensed", await server.EnableMagnetoFromLicense("controller"));
+                Assert.False(await server.IsMagnetoEnabledAsync());
+
+                // the hub side registers the controller with a licence key (the stand-in licence server grants none)
+                Assert.Equal("Success", await service.Host.Server.ReplaceControl.UpdateMagnetoLicense("LICENSE-KEY", "controller", "machine-1"));
+                service.Host.Server.ReplaceControl.UpdateMagHubClients();
+                Assert.True(await server.IsMagnetoEnabledAsync());
+                Assert.Equal(MagHubClientConnectionState.Connected, (await server.GetMagnetoConnectionInfo()).ConnectionState);
+                Assert.Equal("Success", await server.TestMagnetoConfiguration(service.Host.Server.SettingStorage.GetCloudSettings().ConfigUrl));
+
+                var created = await server.CreateSentinel("branch office");
+                Assert.Equal("branch office", Assert.Single(await server.GetSentinels()).Name);
+                var info = await server.GetSentinelInfo(created.ID);
+                Assert.Equal(created.UniqueID, info.Info.UniqueID);
+                string link = await server.GetSentinelConfigLink(created.UniqueID);
+                Assert.Equal("Success", await server.TestSentinelConfiguration(link));
+                Assert.Contains("user@example.org", await server.SendSentinelMagicLink(created.UniqueID, "user@example.org"));
+                string autoLink = await server.GetAutoSentinelConfigLink();
+                Assert.Contains("user@example.org", await server.SendSentinelAutoConfigLink("user@example.org"));
+
+                // unknown sentinel
+                await Assert.ThrowsAnyAsync<Exception>(() => server.GetSentinelConfigLink("no-such-sentinel"));
+                await Assert.ThrowsAnyAsync<Exception>(() => server.DeleteSentinel("no-such-sentinel"));
+                await Assert.ThrowsAnyAsync<Exception>(() => server.GetSentinelInfo(987654));
+
+                await server.DeleteSentinel(created.UniqueID);
+                Assert.Empty(await server.GetSentinels());
+
+                server.DisableController();
+                Assert.False(await server.IsMagnetoEnabledAsync());
+                Assert.Null(service.Host.Server.ReplaceControl.MagnetoClient);
+
+                // the agent role from the auto link (the first sentinel is deleted), then off
+                Assert.False(await server.IsSentinelEnabled());
+                server.UseMagHubConfigUrl(autoLink, false);
+                Assert.True(await server.IsSentinelEnabled());
+                Assert.Equal(MagHubClientConnectionState.Connected, (await server.GetSentinelConnectionInfo()).ConnectionState);
+                await server.DisableLocalAgent();
+                Assert.False(await server.IsSentinelEnabled());
+                Assert.Null(service.Host.Server.ReplaceControl.SentinelClient);
+            }
+        }
+    }
+}
