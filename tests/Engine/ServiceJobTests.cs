@@ -25,14 +25,14 @@ namespace Seldevel.Tests.Engine
 
         static async Task<ITraceEventArgs> NextHop(ICollector collector, Func<ITraceEventArgs, bool> which = null)
         {
-            var hop = new TaskCompletionSource<ITraceEventArgs>();
+            var hop = new TaskCompletionSource<ITraceEventArgs>(TaskCreationOptions.RunContinuationsAsynchronously); // the test goes on off the client's event dispatch thread
             CoreLib.EmulatorLoader handler = args => { if (which == null || which(args)) hop.TrySetResult(args); };
             collector.TraceHopEvent += handler;
             try { return await hop.Task.WaitAsync(Wait); }
             finally { collector.TraceHopEvent -= handler; }
         }
 
-        [Fact(Skip = "later traces raise no TraceHopEvent with a higher TraceNumber (open)")]
+        [Fact]
         public async Task A_name_resolved_by_the_client_is_traced_every_interval_and_paused_started_and_closed()
         {
             using var service = new RunningService();
@@ -44,9 +44,9 @@ namespace Seldevel.Tests.Engine
                 collector.StatusChanged += args => statuses.Enqueue(args.NewStatus);
 
                 var first = await NextHop(collector);
-                var later = await NextHop(collector, args => args.TraceNumber > first.TraceNumber);
+                var later = await NextHop(collector, args => args.TraceDate > first.TraceDate); // TraceNumber is no contract member: it stays in the service
                 Assert.Equal(collectorID, later.CollectorID);
-                Assert.True(later.TraceNumber > 0);
+                Assert.Equal(TimeSpan.FromMilliseconds(300), later.TraceInterval);
                 Assert.Equal("localhost", collector.GetTargetHost().HostName);
 
                 Assert.Equal(CollectorStatus.Paused, collector.Pause());
