@@ -22,7 +22,7 @@ public static class Program
         var address = System.Linq.Enumerable.First(System.Net.Dns.GetHostAddresses(target), a => a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork);
         string collectorID = server.CreateNewTrace(target, address, target, server.GetDefaultConfigID(), TimeSpan.FromSeconds(1), null, true);
         var collector = server.GetCollectorByID(collectorID);
-        collector.TraceHopEvent += hop => Console.WriteLine($"trace {hop.TraceNumber} hop {hop.HopNumber}: host {hop.HostID} {hop.Latency} ms");
+        collector.TraceHopEvent += hop => Console.WriteLine($"{hop.TraceDate:HH:mm:ss.fff} hop {hop.HopNumber}: host {hop.HostID} {hop.Latency} ms");
 
         Thread.Sleep(TimeSpan.FromSeconds(5));
         var statDefs = new CoreLib.NodeStack(server.GetAllHostStatDefs().GetAwaiter().GetResult());
