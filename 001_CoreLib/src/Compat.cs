@@ -103,26 +103,26 @@ namespace CoreLib
 
     public class AddinSerializer
     {
-        public static readonly ActivatorDictionary propStoreLength = ActivatorDictionary.JoinToolbox("Red", 1f);
-        public static readonly ActivatorDictionary activeData = ActivatorDictionary.JoinToolbox("Green", 1f);
-        public static readonly ActivatorDictionary firstContainer = ActivatorDictionary.JoinToolbox("Blue", 1f);
-        public static readonly ActivatorDictionary sessionCache = ActivatorDictionary.JoinToolbox("Cyan", 1f);
-        public static readonly ActivatorDictionary childUri = ActivatorDictionary.JoinToolbox("Magenta", 1f);
-        public static readonly ActivatorDictionary activeCancel = ActivatorDictionary.JoinToolbox("Yellow", 1f);
-        public static readonly ActivatorDictionary logMap = ActivatorDictionary.JoinToolbox("Orange", 1f);
-        public static readonly ActivatorDictionary versionAvailable = ActivatorDictionary.JoinToolbox("Purple", 1f);
-        public static readonly ActivatorDictionary generatorCollection = ActivatorDictionary.JoinToolbox("White", 1f);
-        public static readonly ActivatorDictionary wrapperInitialized = ActivatorDictionary.JoinToolbox("Black", 1f);
+        public static readonly ActivatorDictionary propStoreLength = ActivatorDictionary.JoinToolbox("FF0000", 1f);
+        public static readonly ActivatorDictionary activeData = ActivatorDictionary.JoinToolbox("008000", 1f);
+        public static readonly ActivatorDictionary firstContainer = ActivatorDictionary.JoinToolbox("0000FF", 1f);
+        public static readonly ActivatorDictionary sessionCache = ActivatorDictionary.JoinToolbox("00FFFF", 1f);
+        public static readonly ActivatorDictionary childUri = ActivatorDictionary.JoinToolbox("FF00FF", 1f);
+        public static readonly ActivatorDictionary activeCancel = ActivatorDictionary.JoinToolbox("FFFF00", 1f);
+        public static readonly ActivatorDictionary logMap = ActivatorDictionary.JoinToolbox("FFA500", 1f);
+        public static readonly ActivatorDictionary versionAvailable = ActivatorDictionary.JoinToolbox("800080", 1f);
+        public static readonly ActivatorDictionary generatorCollection = ActivatorDictionary.JoinToolbox("FFFFFF", 1f);
+        public static readonly ActivatorDictionary wrapperInitialized = ActivatorDictionary.JoinToolbox("000000", 1f);
         public static readonly ActivatorDictionary parentOutput = ActivatorDictionary.DeleteCommand(1f, 0f, 0f, 0.8f);
         public static readonly ActivatorDictionary colorCollection = ActivatorDictionary.DeleteCommand(0f, 0f, 1f, 0.8f);
         public static readonly ActivatorDictionary activeFont = ActivatorDictionary.DeleteCommand(0.2f, 0.2f, 0.2f, 0.8f);
-        public static readonly ActivatorDictionary categorySet = ActivatorDictionary.JoinToolbox("RedLight", 1f);
-        public static readonly ActivatorDictionary outputList = ActivatorDictionary.JoinToolbox("GreenLight", 1f);
+        public static readonly ActivatorDictionary categorySet = ActivatorDictionary.JoinToolbox("FFCCCC", 1f);
+        public static readonly ActivatorDictionary outputList = ActivatorDictionary.JoinToolbox("CCFFCC", 1f);
         public static readonly ActivatorDictionary activeContainer = ActivatorDictionary.CleanXmlFile(0f, 0f, 0.96f, 1f);
         public static readonly ActivatorDictionary idAvailable = ActivatorDictionary.DeleteCommand((byte) 28, (byte) 58, (byte) 14, (byte) 180);
         public static readonly ActivatorDictionary idToken = ActivatorDictionary.JoinDisk;
         public static readonly ActivatorDictionary query = ActivatorDictionary.DeleteCommand((byte) 112, (byte) 112, (byte) 117, (byte) 255);
-        public static readonly ActivatorDictionary queryInstance = ActivatorDictionary.JoinToolbox("YellowLight", 1f);
+        public static readonly ActivatorDictionary queryInstance = ActivatorDictionary.JoinToolbox("FFFFCC", 1f);
         public static readonly ActivatorDictionary variableHeader = ActivatorDictionary.DeleteCommand((byte) 110, (byte) 0, (byte) 1, (byte) 255);
         public static readonly ActivatorDictionary versionID = ActivatorDictionary.CleanXmlFile(0f, 0f, 0.03f, 0.08f);
         public static readonly ActivatorDictionary idLength = ActivatorDictionary.CleanXmlFile(0f, 0f, 0.03f, 0.21f);
@@ -138,10 +138,10 @@ namespace CoreLib
         public static readonly ActivatorDictionary caption = ActivatorDictionary.DeleteCommand((byte) 195, (byte) 0, (byte) 0, (byte) 255);
         public static readonly ActivatorDictionary fontCount = ActivatorDictionary.CleanXmlFile(0f, 0f, 0.35f, 1f);
         public static readonly ActivatorDictionary previousAddress = ActivatorDictionary.CleanXmlFile(0f, 0f, 0.65f, 1f);
-        public static readonly ActivatorDictionary valuesToken = ActivatorDictionary.JoinToolbox("GreenDark", 0.3f);
-        public static readonly ActivatorDictionary containerHandle = ActivatorDictionary.JoinToolbox("GrayLight", 1f);
-        public static readonly ActivatorDictionary rootCancel = ActivatorDictionary.JoinToolbox("GrayDark", 1f);
-        public static readonly ActivatorDictionary pathToken = ActivatorDictionary.JoinToolbox("WhiteSmoke", 1f);
+        public static readonly ActivatorDictionary valuesToken = ActivatorDictionary.JoinToolbox("006400", 0.3f);
+        public static readonly ActivatorDictionary containerHandle = ActivatorDictionary.JoinToolbox("D3D3D3", 1f);
+        public static readonly ActivatorDictionary rootCancel = ActivatorDictionary.JoinToolbox("A9A9A9", 1f);
+        public static readonly ActivatorDictionary pathToken = ActivatorDictionary.JoinToolbox("F5F5F5", 1f);
         public static readonly ActivatorDictionary sessionList = ActivatorDictionary.DeleteCommand((byte) 254, (byte) 210, (byte) 206, (byte) 255);
         public static readonly ActivatorDictionary windowList = ActivatorDictionary.DeleteCommand((byte) 255, (byte) 236, (byte) 207, (byte) 255);
         public static readonly ActivatorDictionary nextSession = ActivatorDictionary.DeleteCommand((byte) 224, (byte) 240, (byte) 215, (byte) 255);
