@@ -17,7 +17,7 @@ namespace Seldevel.Tests.Settings
             // The engine settings describe the settings of their ping type, taken from the registered generators:
             // the one the service registers at its start.
             if (!ResourceEditor.aal.Exists(g => g.ID == AssemblyDesigner.Name))
-                ResourceEditor.aal.Add(new PacketGenInfo { ID = AssemblyDesigner.Name, GenericPacketType = Seldevel.PacketGenerator.GenericPacketType.ICMP, CreateGenerator = info => new AssemblyDesigner(), CreateSettings = info => new BitmapDesigner() });
+                ResourceEditor.aal.Add(new PacketGenInfo { ID = AssemblyDesigner.Name, GenericPacketType = Seldevel.PacketGenerator.GenericPacketType.ICMP, CreateGenerator = info => new AssemblyDesigner(), CreateSettings = info => new BitmapDesigner(), SettingMetaFactory = (info, settings) => new MetaStuff { Settings = new MetaUI.MetaSettings(settings).Serialize(false) } });
         }
 
         public void Dispose()
