@@ -13,7 +13,7 @@ namespace CoreLib
 		public IPAddress[] RemoveAspect(string hostNameOrAddress, AddressFamily family)
 		{
 			return Dns.GetHostAddresses(hostNameOrAddress)
-				.Where(entry => entry.AddressFamily == family)
+				.Where(entry => family == AddressFamily.Unspecified || entry.AddressFamily == family)
 				.ToArray();
 		}
 
