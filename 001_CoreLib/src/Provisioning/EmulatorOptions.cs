@@ -55,7 +55,7 @@ namespace CoreLib
 
             public int loadOptions;
 
-            private System.IO.MemoryStream stream;
+            private MemoryStream stream;
 
             public string target;
 
@@ -113,7 +113,7 @@ namespace CoreLib
                                 this.site.ckk = this.progressScope;
                                 this.site.propStoreLength = emulatorOptions.UnregisterNetwork(CollectorMode.Local, this.sourceName, 0L, null, null, 0L);
                                 int length = (int)AddinHelper.JoinDisk(this.data);
-                                this.stream = new System.IO.MemoryStream(this.data, 0, length);
+                                this.stream = new MemoryStream(this.data, 0, length);
                                 break;
                         }
                         try
@@ -145,7 +145,7 @@ namespace CoreLib
                                 this.stream.Dispose();
                             }
                         }
-                        this.stream = CommandQueue._stream;
+                        this.stream = CommandQueue.propStoreLength;
                         if (string.IsNullOrEmpty(this.target))
                         {
                             if (!string.IsNullOrWhiteSpace(this.site.propStoreLength.GenerateAction.HostName) && EditorHelper.JoinDisk(this.site.propStoreLength.GenerateAction.HostName, MenuItemInfo.JoinDisk(3397)))
@@ -206,7 +206,7 @@ namespace CoreLib
                             {
                                 emulatorOptions.DeleteSession(this.imageContext.site.propStoreLength.SessionID);
                             }
-                            text = PageInfo.pageHtml;
+                            text = PageInfo.propStoreLength;
                             goto Done;
                         }
                         this.imageContext.propStoreLength = this.imageContext.site.propStoreLength.SessionID;
@@ -231,11 +231,11 @@ namespace CoreLib
                             {
                                 emulatorOptions.DeleteSession(this.imageContext.site.propStoreLength.SessionID);
                             }
-                            text = PageInfo.pageHtml;
+                            text = PageInfo.propStoreLength;
                             goto Done;
                         }
                         this.imageContext.site.propStoreLength.Close(false);
-                        this.imageContext.site.propStoreLength = SelectionScope._functionFactory;
+                        this.imageContext.site.propStoreLength = SelectionScope.propStoreLength;
                         this.pendingSite = this.imageContext.site;
                         factoryTaskAwaiter = Task.Run(new Func<FunctionFactory>(this.imageContext.JoinDisk)).GetAwaiter();
                         if (!factoryTaskAwaiter.IsCompleted)
@@ -258,14 +258,14 @@ namespace CoreLib
                         this.site.propStoreLength.Status = CollectorStatus.Paused;
                         emulatorOptions.awl?.OrderStub(this.site.propStoreLength, this.site.propStoreLength.GenerateAction, 0);
                         emulatorOptions.CloseProject(this.site.propStoreLength);
-                        this.site.ckk.propStoreLength.UpdateProgress(1f, PageInfo.pageHtml);
+                        this.site.ckk.propStoreLength.UpdateProgress(1f, PageInfo.propStoreLength);
                         text = this.site.propStoreLength.CollectorID;
                     }
                     finally
                     {
                         if (num < 0)
                         {
-                            FormContextConfigToken.Allocate(Task.Run(new Func<Task>(this.progressScope.JoinDisk)), new Action<Exception>(emulatorOptions.axb.Invoke));
+                            FormContextConfigToken.RemoveAspect(Task.Run(new Func<Task>(this.progressScope.JoinDisk)), new Action<Exception>(emulatorOptions.axb.Invoke));
                         }
                     }
                 }
@@ -405,7 +405,7 @@ namespace CoreLib
                     if (num != 0)
                     {
                         Func<AssistantFactory> getCurrentLicense = emulatorOptions.GetCurrentLicense;
-                        AssistantFactory license = (getCurrentLicense == null) ? ServerCollection._factory : getCurrentLicense.Invoke();
+                        AssistantFactory license = (getCurrentLicense == null) ? ServerCollection.propStoreLength : getCurrentLicense.Invoke();
                         if (license != null && license.Entitled && license.IsOK)
                         {
                             taskAwaiter = emulatorOptions.awi.EnableMagnetoFromLicense(license.LicenseKeyCode, this.licenseTarget, emulatorOptions.aws.Allocate).GetAwaiter();
@@ -492,7 +492,7 @@ namespace CoreLib
                     {
                         Seldevel.Controller.MagHubService hub = emulatorOptions.awi;
                         MagHubClient.SentinelClient sentinelClient = (hub == null) ? null : hub.SentinelClient;
-                        string text = (sentinelClient == null) ? PageInfo.pageHtml : sentinelClient.SentinelUniqueID;
+                        string text = (sentinelClient == null) ? PageInfo.propStoreLength : sentinelClient.SentinelUniqueID;
                         if (!string.IsNullOrEmpty(text))
                         {
                             foreach (FunctionFactory functionFactory in emulatorOptions.axw.Values.ToList())
@@ -563,14 +563,14 @@ namespace CoreLib
                     {
                         if (emulatorOptions.DisableDockingPane())
                         {
-                            result = EmulatorSet._sentinels;
+                            result = EmulatorSet.propStoreLength;
                             goto Done;
                         }
                         Seldevel.Controller.MagHubService hub = emulatorOptions.awi;
                         MagHubClient.MagnetoClient magnetoClient = (hub == null) ? WindowStack.propStoreLength : hub.MagnetoClient;
                         if (magnetoClient == null)
                         {
-                            result = EmulatorSet._sentinels;
+                            result = EmulatorSet.propStoreLength;
                             goto Done;
                         }
                         taskAwaiter = magnetoClient.GetClusterSentinels().GetAwaiter();
