@@ -29,6 +29,7 @@ namespace Seldevel.Tests.Client
                 window.Query.TimeGraphPeriod = TimeSpan.FromMinutes(1); // the period picked in the window
                 var graph = window.SortTemplate(window.TargetHost);
                 Assert.False(graph.IsJitterEnabled()); // Free: no jitter graph even when the settings ask for it
+                graph.UpdateOptions(); // the time graph's "go to newest": live scrolling, the focus follows the newest trace
 
                 ImageCanvas canvas = null;
                 new DomainLoader(window.TraceGraphViewModel, window.ConcreteLoader, display)
@@ -38,6 +39,7 @@ namespace Seldevel.Tests.Client
                 var text = System.Text.Encoding.UTF8.GetString(svg.ToArray());
                 Assert.StartsWith("<svg", text.TrimStart());
                 Assert.True(text.Split(">127.0.0.1<").Length >= 3); // in the header and on the hop's row
+                Assert.DoesNotContain(DateTime.MinValue.ToLocalTime().ToString("g"), text); // the header's focus period is set
                 window.ExitNetwork(true);
             }
         }

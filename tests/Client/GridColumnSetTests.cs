@@ -1,0 +1,33 @@
+using System.Linq;
+using System.Threading.Tasks;
+using CoreLib;
+using Seldevel.Controller;
+using Seldevel.Tests.Engine;
+using Xunit;
+
+namespace Seldevel.Tests.Client
+{
+    public class GridColumnSetTests
+    {
+        [Fact]
+        public async Task The_target_and_summary_column_sets_are_built_at_connection_with_the_service_stat_defs()
+        {
+            using var service = new RunningService();
+            var (client, server) = service.Connect();
+            using (client)
+            {
+                var connection = await ServerConnection.Create(client, server, service.Host.License, null, null);
+
+                var target = connection.TargetColumnDefs.Select(c => c.Name).ToList();
+                var summary = connection.SummaryColumnDefs.Select(c => c.Name).ToList();
+                Assert.Equal("Hop", target.First());
+                Assert.Equal("Graph", target.Last());
+                Assert.Contains("Source", target); // target-grid only
+                Assert.DoesNotContain("Source", summary);
+                Assert.DoesNotContain(connection.TargetColumnDefs, c => c is ControlQueue); // the Pro jitter column: not in Free
+                Assert.Same(connection.AllStatDefs, connection.TargetColumnDefs.StatDefs);
+                Assert.NotNull(connection.SummaryColumnDefs.StatDefs.TotalPacketCount);
+            }
+        }
+    }
+}
