@@ -55,5 +55,29 @@ namespace Seldevel.Tests.Pp2
                 Assert.Equal(narrow.Split('\n').Length, loaded.GetCsvString(false, "u", DateTime.MinValue.Ticks, 0).Split('\n').Length);
             }
         }
+
+        [Fact]
+        public async Task In_Free_mode_a_pp2_saved_on_another_machine_is_refused_on_load()
+        {
+            using var service = new RunningService();
+            var (client, server) = service.Connect();
+            using (client)
+            {
+                var traced = server.GetCollectorByID(server.CreateNewTrace("127.0.0.1", IPAddress.Loopback, "localhost", server.GetDefaultConfigID(), TimeSpan.FromMilliseconds(300), null, true));
+                Thread.Sleep(1000);
+                traced.Pause();
+                Thread.Sleep(1000);
+                // the Free licence a client holds names its machine; the file's licence CRC follows from it
+                Seldevel.Licensing.RemoteLicense free = (CoreLib.AssistantFactory)service.Host.License.GetCurrent();
+                Assert.True(free.IsFreeMode());
+                byte[] here = await server.SavePP2(traced.CollectorID, default, default, -1, free);
+                free.MachineID = "another-machine";
+                byte[] elsewhere = await server.SavePP2(traced.CollectorID, default, default, -1, free);
+
+                Assert.NotNull(await server.LoadPP2(here, server.CreateProgressInfo().LoaderID, -1, false, null, null));
+                var refused = await Assert.ThrowsAnyAsync<Exception>(() => server.LoadPP2(elsewhere, server.CreateProgressInfo().LoaderID, -1, false, null, null));
+                Assert.Contains(Seldevel.ImportExport.CrcValidationFailedException.ToCrcExceptionMessage(true), refused.Message);
+            }
+        }
     }
 }
