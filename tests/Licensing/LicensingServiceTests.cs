@@ -44,5 +44,28 @@ namespace Seldevel.Tests.Licensing
                 collector.Close(false);
             }
         }
+
+        [Fact]
+        public void In_Free_mode_the_memory_custodian_keeps_only_the_last_1000_traces_of_a_running_trace()
+        {
+            using var service = new RunningService();
+            var server = service.Host.Server;
+            var collector = server.EnableServer(server.CreateNewTrace("127.0.0.1", IPAddress.Loopback, "localhost", server.GetDefaultConfigID(), TimeSpan.FromMilliseconds(1), null, true));
+            Assert.True(SpinWait.SpinUntil(() => { lock (collector.Entities) return collector.Entities.SampleSets.Count() > 1100; }, TimeSpan.FromSeconds(30)));
+
+            // the custodian as the service makes it, asking the service's effective mode (Free: there is no key)
+            using var stop = new CancellationTokenSource();
+            using var wake = new AutoResetEvent(false);
+            var custodian = new CoreLib.AspectAttribute(stop, wake, ex => throw ex, () => server.EffectiveMode(), () => new CoreLib.FunctionFactory[0]);
+            lock (collector.Entities)
+            {
+                custodian.RemoveAspect(collector);
+                Assert.Equal(1000, collector.Entities.SampleSets.Count());
+                Assert.True(collector.Entities.SampleSets.DeployBitmap[0].IsStartTrace);
+            }
+            stop.Cancel();
+            wake.Set();
+            collector.Close(false);
+        }
     }
 }
