@@ -4,6 +4,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Threading.Tasks;
 using CoreLib;
+using Newtonsoft.Json;
 using Seldevel.ExceptionManagement;
 using Seldevel.Tests.Engine;
 using Xunit;
@@ -32,6 +33,14 @@ namespace Seldevel.Tests.Exceptions
                 Assert.Equal(notice.StackTraceHash, logged.StackTraceHash);
                 using (var logs = new ZipArchive(new System.IO.MemoryStream(service.Host.ExceptionLog.Allocate().ZipData)))
                     Assert.Contains(MenuItemInfo.JoinDisk(67710), new StreamReader(logs.Entries.Single().Open()).ReadToEnd());
+
+                // the support bundle a client asks for carries the service's system state
+                using (var report = new ZipArchive(new System.IO.MemoryStream(server.CreateSupportTicketExceptionBundle().ToZip())))
+                {
+                    var state = JsonConvert.DeserializeObject<ExceptionBundle>(new StreamReader(report.GetEntry("exception_report.json").Open()).ReadToEnd()).SystemState;
+                    Assert.Contains(state, line => line.StartsWith("VERSION"));
+                    Assert.Contains(state, line => line.StartsWith("NOTICES") && line.Contains("Entitled: Free"));
+                }
             }
         }
     }

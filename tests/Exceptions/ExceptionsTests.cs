@@ -1,13 +1,11 @@
 using System;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
 using CoreLib;
-using Newtonsoft.Json;
 using Remoting;
 using Seldevel.ExceptionManagement;
 using Xunit;
@@ -67,27 +65,6 @@ namespace Seldevel.Tests.Exceptions
             Assert.Equal(new[] { "[System.TimeoutException] no reply in time", "[System.InvalidOperationException] outer" }, notice.ExceptionMessages);
             var logged = log.LoadSolution(-1).Single();
             Assert.Equal(thrown.StackTraceHash, logged.StackTraceHash);
-        }
-
-        [Fact]
-        public void A_support_bundle_holds_the_exception_log_and_the_system_state()
-        {
-            var logPath = Path.Combine(Path.GetTempPath(), "seldevel-exceptions-" + Guid.NewGuid().ToString("N") + ".json");
-            using var log = new WindowDictionary(logPath, path => { });
-            log.RemoveAspect(Thrown("first"));
-            var bundle = new ExceptionBundle(new EmptySupportException());
-            bundle.SetSystemState(new SystemStateInfo(null, new MethodOptions(Path.Combine(Path.GetTempPath(), "seldevel-licensing-" + Guid.NewGuid().ToString("N")), null)));
-
-            using (var report = new ZipArchive(new System.IO.MemoryStream(bundle.ToZip())))
-            {
-                var json = new StreamReader(report.GetEntry("exception_report.json").Open()).ReadToEnd();
-                var state = JsonConvert.DeserializeObject<ExceptionBundle>(json).SystemState;
-                Assert.Contains(state, line => line.StartsWith("VERSION"));
-                Assert.Contains(state, line => line.StartsWith("NOTICES") && line.Contains("Entitled: Free"));
-            }
-
-            using (var logs = new ZipArchive(new System.IO.MemoryStream(log.Allocate().ZipData)))
-                Assert.Contains("first", new StreamReader(logs.GetEntry(Path.GetFileName(logPath)).Open()).ReadToEnd());
         }
     }
 }

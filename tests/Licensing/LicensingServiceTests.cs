@@ -38,9 +38,8 @@ namespace Seldevel.Tests.Licensing
                 var collector = server.GetCollectorByID(id);
                 collector.SetDynamicDnsMode(DynamicDnsMode.Off);
                 Thread.Sleep(1000);
-                // Free: dynamic DNS stays Auto and no alert is armed on the traced hosts
+                // Free: dynamic DNS stays Auto (the alert gate with a bound alert: tests/Alerts/AlertClientTests; the trace cap: below)
                 Assert.Equal(DynamicDnsMode.Auto, service.Host.Server.EnableServer(id).FreeServer());
-                Assert.False(collector.HostHasAlert(collector.GetTargetHost().HostID));
                 collector.Close(false);
             }
         }

@@ -42,6 +42,7 @@ namespace Seldevel.Tests.Pp2
                 Assert.Contains("127.0.0.1", narrow);
                 Assert.NotEqual(wide, narrow);
 
+                traced.UpdateComment(new CoreLib.SelectionHelper(DateTime.UtcNow.AddSeconds(-2), "saved with the file"), Seldevel.Model.CommentAction.Create);
                 byte[] pp2 = await server.SavePP2(traced.CollectorID, default, default, -1, null);
                 Assert.NotEmpty(pp2);
 
@@ -51,6 +52,7 @@ namespace Seldevel.Tests.Pp2
                 Assert.NotEqual(traced.SessionID, loaded.SessionID);
                 Assert.Equal(IPAddress.Loopback, loaded.GetTargetHost().IPAddress);
                 Assert.Equal(samples, TotalSamples(server, loaded, out _));
+                Assert.Equal("saved with the file", Assert.Single(loaded.GetComments()).Contents);
                 // the file keeps latencies in whole milliseconds: the same rows, rounded
                 Assert.Equal(narrow.Split('\n').Length, loaded.GetCsvString(false, "u", DateTime.MinValue.Ticks, 0).Split('\n').Length);
             }

@@ -19,7 +19,10 @@ namespace Seldevel.Tests.Screens
             {
                 var screens = new OutlineInfo(client.GetSingletonServiceIDByName(nameof(IScreenService)), client);
 
-                Assert.Contains("Alert: New alert", screens.GetPage(new ToolboxCollection { Page = "specialpages/alerteditor" }).HTML);
+                var page = screens.GetPage(new ToolboxCollection { Page = "specialpages/alerteditor" }).HTML;
+                Assert.Contains("Alert: New alert", page);
+                Assert.Contains("Editing alert New alert.", page);
+                Assert.Contains("h1 { font-size: 16px; }", page);
                 var save = new ExpandoObject();
                 ((IDictionary<string, object>)save)["action"] = "save";
                 ((IDictionary<string, object>)save)["name"] = "Gateway down";
