@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using MagHubClient;
+using Seldevel.Controller;
 using Seldevel.Tests.Engine;
 using Xunit;
 
@@ -9,6 +10,48 @@ namespace Seldevel.Tests.Hub
 {
     public class HubServiceTests
     {
+        // A Magneto controller service and a Sentinel agent service joined at the hub stand-in; gives the sentinel's hub ID.
+        private static async Task<long> JoinSentinel(RunningService magneto, IPingServer toMagneto, IPingServer toSentinel, string hubUrl)
+        {
+            toMagneto.UseMagHubConfigUrl(hubUrl, true);
+            Assert.Equal("Success", await magneto.Host.Server.ReplaceControl.UpdateMagnetoLicense("LICENSE-KEY", "controller", "machine-1"));
+            magneto.Host.Server.ReplaceControl.UpdateMagHubClients();
+            var created = await toMagneto.CreateSentinel("agent");
+            toSentinel.UseMagHubConfigUrl(await toMagneto.GetSentinelConfigLink(created.UniqueID), false);
+            Assert.True((await toMagneto.GetSentinelInfo(created.ID)).Info.IsOnline);
+            return created.ID;
+        }
+
+        [Fact]
+        public async Task A_client_runs_local_network_discovery_on_a_sentinel_service_and_stops_it()
+        {
+            using var responder = Seldevel.Tests.Net.LndBatchingTests.SsdpResponder();
+            SsdpRadar.FinderService.SearchEndPoint = (System.Net.IPEndPoint)responder.Client.LocalEndPoint;
+            using var magneto = new RunningService();
+            using var sentinel = new RunningService();
+            var (client, toMagneto) = magneto.Connect();
+            var (sentinelClient, toSentinel) = sentinel.Connect();
+            using (client)
+            using (sentinelClient)
+            {
+                long sentinelID = await JoinSentinel(magneto, toMagneto, toSentinel, "maghub://127.0.0.1:43102/?mode=magneto");
+                var found = new TaskCompletionSource<ISentinelLndDeviceDataArgs>(TaskCreationOptions.RunContinuationsAsynchronously);
+                toMagneto.SentinelLndDeviceDataReceived += args => found.TrySetResult(args);
+
+                string guid = Guid.NewGuid().ToString();
+                Assert.True(await toMagneto.StartLndOnSentinel(sentinelID, guid, false, true, false, false));
+                var device = await found.Task.WaitAsync(TimeSpan.FromSeconds(15));
+                Assert.Equal(sentinelID, device.SentinelID);
+                Assert.Equal("127.0.0.1", device.IP);
+                Assert.Contains("SSDP", device.DiscoveryProtocols);
+                Assert.True(await toMagneto.StopLndOnSentinel(sentinelID, guid));
+
+                // no controller: refused
+                toMagneto.DisableController();
+                await Assert.ThrowsAnyAsync<Exception>(() => toMagneto.StartLndOnSentinel(sentinelID, guid, true, false, false, false));
+            }
+        }
+
         [Fact]
         public async Task A_client_configures_the_hub_and_manages_sentinels_through_the_service()
         {

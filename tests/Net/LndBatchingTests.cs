@@ -23,7 +23,7 @@ namespace Seldevel.Tests.Net
         }
 
         // A loopback "device" answering every SSDP search, twice (the same device).
-        private static UdpClient SsdpResponder()
+        internal static UdpClient SsdpResponder()
         {
             var responder = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
             Task.Run(async () =>

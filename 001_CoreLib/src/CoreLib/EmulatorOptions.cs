@@ -52,6 +52,8 @@ namespace CoreLib {
 			SaveSolution = new ResourceEditor(childUri, activeCancel);
 			SaveSolution.JoinDisk += AllocateImage;
 			ReplaceControl = new Seldevel.Controller.MagHubService(SettingStorage.GetCloudSettings(), () => SettingStorage.SaveServerSettings(SettingStorage.GetServerSettings()), functionManager.Allocate);
+			ReplaceControl.LndRequestReceived += OnLndRequest;
+			ReplaceControl.LndStopReceived += stop => StopLnd(stop.RequestGuid);
 			ReplaceControl.UpdateMagHubClients(false);
 
 			Collectors = new ConcurrentDictionary<string, FunctionFactory>();
@@ -165,6 +167,30 @@ namespace CoreLib {
 
 		public void CleanStub(Func<DiskSerializer> propStoreLength) {
 			diskSerializerFactory = propStoreLength;
+		}
+
+		/// <summary> Sentinel side: a controller's LND request runs a discovery here; the same request again keeps it from going idle. </summary>
+		private void OnLndRequest(MagHubShared.Messaging.Messages.MagnetoMessages.LndRequestMessage request) {
+			lock (imageSets) {
+				ImageSet imageSet;
+				if (imageSets.TryGetValue(request.RequestGuid, out imageSet)) {
+					imageSet.OrderStub();
+					return;
+				}
+				imageSet = imageSets[request.RequestGuid] = new ImageSet(request, ReplaceControl.SentinelClient, diskSerializerFactory());
+				imageSet.JoinDisk += () => StopLnd(request.RequestGuid);
+			}
+		}
+
+		/// <summary> Sentinel side: stops a discovery (the controller's LND stop, or 20 s idle). </summary>
+		private void StopLnd(string requestGuid) {
+			ImageSet imageSet;
+			lock (imageSets) {
+				if (!imageSets.TryGetValue(requestGuid, out imageSet))
+					return;
+				imageSets.Remove(requestGuid);
+			}
+			imageSet.Dispose();
 		}
 
 		public ICollection<FunctionFactory> DisconnectComponent() { return uri.Values; }
