@@ -42,6 +42,7 @@ namespace MagHubClient
         private readonly List<MagnetoClient> magnetoClients = new List<MagnetoClient>();
         private readonly Dictionary<long, SentinelClient> sentinelClients = new Dictionary<long, SentinelClient>();
         private long nextSentinelID;
+        private long nextSessionID;
 
         private Hub(string address)
         {
@@ -282,6 +283,9 @@ namespace MagHubClient
                 var lnd = message as LndRequestMessage;
                 if (lnd != null)
                     lndRequests[lnd.RequestGuid] = lnd;
+                var create = message as CreateNewSessionMessage;
+                if (create != null)
+                    create.SessionID = ++nextSessionID;
                 var forSession = message as IMagnetoMessageForSession;
                 if (forSession != null)
                 {

@@ -53,6 +53,38 @@ namespace Seldevel.Tests.Hub
         }
 
         [Fact]
+        public async Task A_client_runs_a_trace_on_a_sentinel_service_and_closes_it()
+        {
+            using var magneto = new RunningService();
+            using var sentinel = new RunningService();
+            var (client, toMagneto) = magneto.Connect();
+            var (sentinelClient, toSentinel) = sentinel.Connect();
+            using (client)
+            using (sentinelClient)
+            {
+                long sentinelID = await JoinSentinel(magneto, toMagneto, toSentinel, "maghub://127.0.0.1:43103/?mode=magneto");
+                string collectorID = await toMagneto.CreateNewTraceOnSentinel("127.0.0.1", toMagneto.GetDefaultConfigID(), TimeSpan.FromMilliseconds(500), sentinelID, false);
+                var collector = toMagneto.GetCollectorByID(collectorID);
+                Assert.Equal(CollectorStatus.Running, collector.GetStatus());
+                Assert.Equal(1, (await toMagneto.GetSentinelInfo(sentinelID)).AssociatedSessions);
+                Assert.Equal(1, (await toSentinel.GetSentinelConnectionInfo()).OpenSentinelSessions);
+
+                // the session runs on the sentinel under the hub's session ID, started by the controller
+                var onSentinel = Assert.Single(sentinel.Host.Server.DisconnectComponent());
+                Assert.NotEqual(0, onSentinel.ViewBookmark);
+                var traced = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+                onSentinel.TraceHopEvent += args => { if (args.TraceComplete) traced.TrySetResult(true); };
+                await traced.Task.WaitAsync(TimeSpan.FromSeconds(20));
+                Assert.Equal(CollectorStatus.Running, onSentinel.GetStatus());
+
+                collector.Close(false);
+                for (int i = 0; i < 50 && (await toSentinel.GetSentinelConnectionInfo()).OpenSentinelSessions > 0; i++)
+                    await Task.Delay(100);
+                Assert.Equal(0, (await toSentinel.GetSentinelConnectionInfo()).OpenSentinelSessions);
+            }
+        }
+
+        [Fact]
         public async Task A_client_configures_the_hub_and_manages_sentinels_through_the_service()
         {
             using var service = new RunningService();

@@ -54,6 +54,7 @@ namespace CoreLib {
 			ReplaceControl = new Seldevel.Controller.MagHubService(SettingStorage.GetCloudSettings(), () => SettingStorage.SaveServerSettings(SettingStorage.GetServerSettings()), functionManager.Allocate);
 			ReplaceControl.LndRequestReceived += OnLndRequest;
 			ReplaceControl.LndStopReceived += stop => StopLnd(stop.RequestGuid);
+			ReplaceControl.SessionRequested += OnSessionRequested;
 			ReplaceControl.UpdateMagHubClients(false);
 
 			Collectors = new ConcurrentDictionary<string, FunctionFactory>();

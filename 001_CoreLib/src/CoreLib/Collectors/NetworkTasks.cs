@@ -5,7 +5,11 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
+using System.Threading;
 using System.Threading.Tasks;
+using MagHubShared.Messaging.Messages.MagnetoMessages;
+using MagHubShared.Messaging.Messages.SentinelMessages;
 using Seldevel;
 using Seldevel.ExceptionManagement;
 using Seldevel.Controller;
@@ -298,8 +302,40 @@ namespace CoreLib
         {
             var client = ReplaceControl?.MagnetoClient ?? throw new Exception(MenuItemInfo.JoinDisk(113001));
             var sentinel = (await client.GetSentinelInfo(sentinelID)).Item3;
-            return this.CreateNewTrace(targetDescription, null, null, configID,
-                traceInterval, null, 0, CollectorMode.Magneto, client.MagnetoUniqueID, sentinel.UniqueID, sentinelID, true).CollectorID;
+            var requestGuid = Guid.NewGuid().ToString();
+            var created = await client.SendMessageWithExpectedResponse<CreateNewSessionResultMessage>(new CancellationTokenSource(TimeSpan.FromSeconds(10)).Token, new CreateNewSessionMessage
+            {
+                SentinelID = sentinelID,
+                MagnetoUniqueID = client.MagnetoUniqueID,
+                RequestGuid = requestGuid,
+                TargetDescription = targetDescription,
+                ConfigID = configID,
+                TraceInterval = (uint)traceInterval.TotalMilliseconds
+            }, m => m.RequestGuid == requestGuid);
+            return this.CreateNewTrace(targetDescription, IPAddress.Parse(created.TargetIP), null, configID,
+                traceInterval, null, created.SessionID, CollectorMode.Magneto, client.MagnetoUniqueID, sentinel.UniqueID, sentinelID, true).CollectorID;
+        }
+
+        /// <summary> Sentinel side: a controller's new session runs here, kept in this agent's squad; the answer carries the hub's session ID back. </summary>
+        private void OnSessionRequested(CreateNewSessionMessage request)
+        {
+            try
+            {
+                var client = ReplaceControl.SentinelClient;
+                if (this.otherSquad == null)
+                {
+                    this.otherSquad = new Squad { Guid = Guid.NewGuid(), CreatedTimestamp = DateTime.UtcNow, Description = client.SentinelUniqueID, IsCurrentlyRunning = true };
+                    this.driveEvents.SquadStorage.Allocate(this.otherSquad);
+                }
+                var targetIP = DnsResolver.RemoveAspect(request.TargetDescription, AddressFamily.Unspecified).First();
+                this.CreateNewTrace(request.TargetDescription, targetIP, null, request.ConfigID,
+                    TimeSpan.FromMilliseconds(request.TraceInterval), null, request.SessionID, CollectorMode.Sentinel, request.MagnetoUniqueID, client.SentinelUniqueID, client.SentinelID, false);
+                client.PostOutboundMessage(new CreateNewSessionResultMessage { SentinelID = client.SentinelID, MagnetoUniqueID = request.MagnetoUniqueID, RequestGuid = request.RequestGuid, SessionID = request.SessionID, TargetIP = targetIP.ToString() });
+            }
+            catch (Exception ex)
+            {
+                CleanXmlFile?.Invoke(ex);
+            }
         }
 
         public string CreateNewTrace(string targetDescription, IPAddress targetIP, string targetHostname,

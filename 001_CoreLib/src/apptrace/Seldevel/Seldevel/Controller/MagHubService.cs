@@ -42,6 +42,9 @@ namespace Seldevel.Controller
         /// <summary> Sentinel side: a controller stops a discovery. </summary>
         public event Action<LndStopMessage> LndStopReceived;
 
+        /// <summary> Sentinel side: a controller asks for a new trace session (EmulatorOptions runs it and answers). </summary>
+        public event Action<CreateNewSessionMessage> SessionRequested;
+
         /// <summary> Controller side: devices a sentinel found. </summary>
         public event Action<LndDataMessage> LndDataReceived;
 
@@ -212,6 +215,12 @@ namespace Seldevel.Controller
             if (stop != null)
             {
                 LndStopReceived?.Invoke(stop);
+                return;
+            }
+            var create = message as CreateNewSessionMessage;
+            if (create != null)
+            {
+                SessionRequested?.Invoke(create);
                 return;
             }
             var forSession = message as IMagnetoMessageForSession;
