@@ -1,4 +1,6 @@
 using System;
+using System.Linq;
+using System.Net.NetworkInformation;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -77,6 +79,26 @@ namespace Seldevel.Tests.Net
             Assert.Equal("127.0.0.1", device.IP);
             Assert.Contains("SSDP", device.DiscoveryProtocols);
             Assert.Contains("test/1.0 UPnP/1.0", device.Descriptions);
+        }
+
+        [Fact]
+        public async Task SubnetPing_FindsThisMachinesOwnAddress()
+        {
+            // the addresses of the networks the sweep covers (up, not loopback, with an IPv4 gateway)
+            var own = NetworkInterface.GetAllNetworkInterfaces()
+                .Where(n => n.OperationalStatus == OperationalStatus.Up && n.NetworkInterfaceType != NetworkInterfaceType.Loopback
+                    && n.GetIPProperties().GatewayAddresses.Any(g => g.Address.AddressFamily == AddressFamily.InterNetwork))
+                .SelectMany(n => n.GetIPProperties().UnicastAddresses)
+                .Where(a => a.Address.AddressFamily == AddressFamily.InterNetwork).Select(a => a.Address.ToString()).ToList();
+            if (own.Count == 0)
+                return; // no such network here: the sweep has nothing to ping
+
+            var found = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+            using var scan = new DiskSerializer(new BuilderScope(() => new SubnetPing(), null, () => new NoNames()));
+            scan.propStoreLength.JoinDisk = true;
+            scan.OrderStub += change => { if (own.Contains(change.Item.IPString)) found.TrySetResult(change.Item.IPString); };
+            scan.GenerateAction();
+            Assert.Contains(await found.Task.WaitAsync(TimeSpan.FromSeconds(30)), own);
         }
     }
 }
