@@ -99,8 +99,9 @@ namespace Seldevel.Server
             };
 
             IconQueue.TimeSpanSeparator = System.Globalization.CultureInfo.CurrentCulture.DateTimeFormat.TimeSeparator;
-            new ScreenServer(new ScreenResourceLoader(), host.Transport);
+            var screens = new ScreenServer(new ScreenResourceLoader(), host.Transport);
             host.Alerts = new Seldevel.Alerts.AlertSystem(storage.AlertConfigStorage, host.Server, license, host.Transport);
+            screens.ScriptAddins["alertSystem"] = host.Alerts; // the alert editor's pages (specialpages) call it
 
             host.Transport.Start(port);
             return host;
