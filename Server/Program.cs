@@ -90,18 +90,20 @@ namespace Seldevel.Server
             var boundary = new BuilderInvoker(host.Transport);
             var log = host.ExceptionLog = new WindowDictionary(Path.Combine(dataFolder, "exceptions.log"), path => { });
             host.Server.SetExceptionBundleSystemStates = bundle => bundle.SetSystemState(new SystemStateInfo(host.Server, license));
-            host.Server.CleanXmlFile += ex =>
+            Action<Exception> serverException = ex =>
             {
                 var bundle = new ExceptionBundle(ex);
                 host.Server.SetExceptionBundleSystemStates(bundle);
                 log.JoinDisk(bundle);
                 boundary.JoinDisk(bundle);
             };
+            host.Server.CleanXmlFile += serverException;
 
             IconQueue.TimeSpanSeparator = System.Globalization.CultureInfo.CurrentCulture.DateTimeFormat.TimeSeparator;
             var screens = new ScreenServer(new ScreenResourceLoader(), host.Transport);
             host.Alerts = new Seldevel.Alerts.AlertSystem(storage.AlertConfigStorage, host.Server, license, host.Transport);
             screens.ScriptAddins["alertSystem"] = host.Alerts; // the alert editor's pages (specialpages) call it
+            host.Alerts.ContextException += serverException; // errors of alerts and their actions outside an alert's own run
 
             host.Transport.Start(port);
             return host;

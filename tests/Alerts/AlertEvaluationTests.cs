@@ -23,8 +23,10 @@ namespace Seldevel.Tests.Alerts
         public WindowList Host { get; }
         public AlertSystem Alerts => Service.Host.Alerts;
 
-        public TracedHost()
+        public TracedHost(bool inSquad = false)
         {
+            if (inSquad)
+                Service.Host.Server.StartNewSquad("squad"); // summaries are kept in a squad
             string collectorID = Service.Host.Server.CreateNewTrace("127.0.0.1", IPAddress.Loopback, "localhost", Service.Host.Server.GetDefaultConfigID(), TimeSpan.FromMilliseconds(200), null, true);
             Collector = Service.Host.Server.EnableServer(collectorID);
             var hops = new CountdownEvent(3);
@@ -43,10 +45,10 @@ namespace Seldevel.Tests.Alerts
             return alert;
         }
 
-        /// <summary>A hop of the target, as the collector reports it to the host's events.</summary>
+        /// <summary>A hop of the target in its last sample set, as the collector reports it to the host's events.</summary>
         public void Hop(bool traceComplete = true)
         {
-            WindowStream.JoinDisk(Collector.GetHostEvents(Host.HostID)).Allocate(new ActionStream(Collector.CollectorID, Host.HostID, DateTime.UtcNow) { Latency = 0.1f, TraceComplete = traceComplete, HopNumber = 1 });
+            WindowStream.JoinDisk(Collector.GetHostEvents(Host.HostID)).Allocate(new ActionStream(Collector.CollectorID, Host.HostID, Collector.Entities.RemoveAspect) { Latency = 0.1f, TraceComplete = traceComplete, HopNumber = 1 });
         }
 
         public void Dispose()
@@ -86,6 +88,87 @@ namespace Seldevel.Tests.Alerts
             Assert.Equal(expected, fired);
         }
 
+        [Theory]
+        [InlineData(nameof(LatencyOverTimeCondition), "{SecondsToExamine: 600, PercentOver: 0, OverMS: 1000}", "{SecondsToExamine: 600, PercentOver: 0, OverMS: -2}")]
+        [InlineData(nameof(RouteHasIPCondition), "{UserEnteredIP: '203.0.113.10'}", "{UserEnteredIP: '127.0.0.1'}")]
+        [InlineData(nameof(MOSCondition), "{MOS: 1}", "{MOS: 5}")]
+        public void A_condition_passes_or_fails_on_the_hosts_samples(string conditionType, string passing, string failing)
+        {
+            using var traced = new TracedHost();
+            var states = new[] { passing, failing }.Select(settings =>
+            {
+                var alert = traced.Build(conditionType, JObject.Parse(settings));
+                alert.Start();
+                traced.Hop();
+                alert.Stop();
+                return alert.Condition.CurrentConditionState;
+            });
+            Assert.Equal(new[] { DatabaseFactory.activeData, DatabaseFactory.firstContainer }, states);
+        }
+
+        [Fact]
+        public void RouteChanged_fails_on_a_new_hop_outside_its_route_mask()
+        {
+            using var traced = new TracedHost();
+            var states = new[] { "", "127.0.0.0/8" }.Select(mask =>
+            {
+                var alert = traced.Build(nameof(RouteChangedCondition), new { RouteMask = mask });
+                ((RouteChangedCondition)alert.Condition).PreviousRoute = new WindowTable(); // the route before had none of its hops
+                alert.Start();
+                traced.Hop();
+                alert.Stop();
+                return alert.Condition.CurrentConditionState;
+            });
+            Assert.Equal(new[] { DatabaseFactory.firstContainer, DatabaseFactory.activeData }, states);
+        }
+
+        [Fact]
+        public void ModifySummary_adds_the_host_to_the_summary()
+        {
+            using var traced = new TracedHost(inSquad: true);
+            var summary = traced.Service.Host.Server.CreateNewSummary("alerted");
+            var alert = traced.Build(nameof(LatencySampleCountCondition), Fail, ("ModifySummary", ConditionStateTrigger.EachTimeAlertConditionsFail, new { SummaryID = summary.UniqueID, AddToSummary = true }));
+            alert.AlertActionFired += (a, action, condition, state, changed, args) => { };
+            alert.Start();
+            traced.Hop();
+            traced.Hop();
+            alert.Stop();
+            Assert.Equal(traced.Host.HostID, Assert.Single(traced.Service.Host.Server.FindSummaryByUniqueID(summary.UniqueID).Hosts).HostID);
+        }
+
+        [Fact]
+        public void An_error_of_a_tested_action_goes_to_the_services_exception_log()
+        {
+            using var traced = new TracedHost();
+            var alert = traced.Build(nameof(LatencySampleCountCondition), Fail, ("ModifySummary", ConditionStateTrigger.WhenAlertConditionsStart, new { }));
+            Assert.Equal(string.Empty, traced.Alerts.TestAlert(alert.Actions[0], alert, new AlertTarget { SessionID = traced.Collector.SessionID, HostID = traced.Host.HostID }));
+            var logged = Enumerable.Range(0, 50).Select(_ => { Thread.Sleep(100); return traced.Service.Host.ExceptionLog.LoadSolution(-1); }).First(l => l.Any()); // written by the log's queue
+            Assert.Contains("Summary must be selected.", logged.Single().ExceptionMessages.First());
+        }
+
+        [Fact]
+        public async Task SavePP2Action_writes_the_session_to_a_pp2_file()
+        {
+            using var traced = new TracedHost();
+            string file = Path.Combine(traced.Service.DataFolder, "alerts", "localhost.pp2");
+            var alert = traced.Build(nameof(LatencySampleCountCondition), Fail, ("SavePP2Action", ConditionStateTrigger.EachTimeAlertConditionsFail,
+                new { PP2Path = Path.Combine(traced.Service.DataFolder, "alerts", "{{Host.PreferredName}}.pp2"), SecondsToSave = 600 }));
+            alert.AlertActionFired += (a, action, condition, state, changed, args) => { };
+            alert.Start();
+            traced.Hop();
+            traced.Hop();
+            alert.Stop();
+            byte[] pp2 = null;
+            for (int i = 0; i < 100 && !(pp2?.Length > 0); i++) // written by the action's own task
+            {
+                await Task.Delay(100);
+                try { pp2 = File.ReadAllBytes(file); } catch (IOException) { }
+            }
+            var progress = traced.Service.Host.Server.CreateProgressInfo();
+            string loadedID = await traced.Service.Host.Server.LoadPP2(pp2, progress.LoaderID, -1, false, null, null);
+            Assert.Equal(IPAddress.Loopback, traced.Service.Host.Server.GetCollectorByID(loadedID).GetTargetHost().IPAddress);
+        }
+
         [Fact]
         public void LogToFile_writes_a_line_when_the_condition_fails()
         {
@@ -114,7 +197,7 @@ namespace Seldevel.Tests.Alerts
         }
 
         [Fact]
-        public async Task WebRestCall_requests_the_templated_address()
+        public async Task WebRestCall_requests_the_templated_address_when_fired_and_when_tested()
         {
             using var traced = new TracedHost();
             var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
@@ -124,14 +207,23 @@ namespace Seldevel.Tests.Alerts
             using var listener = new HttpListener();
             listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
             listener.Start();
-            var request = listener.GetContextAsync();
-            var alert = traced.Build(nameof(LatencySampleCountCondition), Fail, ("WebRestCall", ConditionStateTrigger.WhenAlertConditionsStart,
+            var alert = traced.Build(nameof(LatencySampleCountCondition), new { SamplesToExamine = 1, SamplesOver = 1, OverMS = 1000f }, ("WebRestCall", ConditionStateTrigger.WhenAlertConditionsStart,
                 new { RestAddress = "http://127.0.0.1:" + port + "/alert?host={{Host.PreferredName}}", RestMethod = "GET", RetrySeconds = 60, DiscardDuplicateFailures = true }));
             alert.AlertActionFired += (a, action, condition, state, changed, args) => { };
+            alert.Start();
+            traced.Hop(); // passes
+            ((LatencySampleCountCondition)alert.Condition).OverMS = -2f;
+            traced.Hop(); // starts failing: the call is queued and sent by the action's worker
+            var fired = await listener.GetContextAsync().WaitAsync(TimeSpan.FromSeconds(10));
+            fired.Response.Close();
+            alert.Stop();
             var tested = Task.Run(() => alert.Actions[0].TestAlert(alert, traced.Collector, traced.Host));
-            var context = await request.WaitAsync(TimeSpan.FromSeconds(10));
-            Assert.Equal("/alert", context.Request.Url.AbsolutePath);
-            Assert.Equal(traced.Host.PreferredName, context.Request.QueryString["host"]);
+            var context = await listener.GetContextAsync().WaitAsync(TimeSpan.FromSeconds(10));
+            foreach (var request in new[] { fired.Request, context.Request })
+            {
+                Assert.Equal("/alert", request.Url.AbsolutePath);
+                Assert.Equal(traced.Host.PreferredName, request.QueryString["host"]);
+            }
             context.Response.Close();
             await tested;
         }
