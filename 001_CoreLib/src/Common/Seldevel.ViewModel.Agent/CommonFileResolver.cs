@@ -54,7 +54,7 @@ namespace CoreLib
 				typeof(Thread),
 				typeof(Microsoft.Win32.RegistryKey),
 			}, false);
-			form.JSEngine.JoinDisk
+			form.JSEngine.SetValue
 			(
 				"openLicense",
 				new Action<string, IHtmlElement, IHtmlElement>((href, activeElement, contentElement) =>
