@@ -183,7 +183,7 @@ namespace Seldevel.Tests.Persistence
             collector.SetPersistenceMode(SessionPersistenceMode.PersistLocally).GetAwaiter().GetResult();
             string sessionID = collector.SessionID;
             var summary = server.CreateNewSummary("mine");
-            WaitFor(() => collector.GetTargetHost() != null);
+            WaitFor(() => server.GetSampleCountForSession(sessionID) >= 1); // a session with no samples is not stored
             server.AddHostToSummary(summary.UniqueID, id, collector.GetTargetHost().HostID);
             client.Dispose();
             service.Host.Dispose();
