@@ -1,4 +1,7 @@
 using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net.NetworkInformation;
 using System.Net;
@@ -13,6 +16,7 @@ using MagHubShared.Messaging.Messages.SentinelMessages;
 using Seldevel.Controller;
 using Seldevel.Settings.Server;
 using Xunit;
+using Zeroconf;
 
 namespace Seldevel.Tests.Net
 {
@@ -45,6 +49,41 @@ namespace Seldevel.Tests.Net
             });
             return responder;
         }
+
+        // A loopback mDNS "device": the service enumeration gives _test._tcp; the _test._tcp query gives the
+        // instance box._test._tcp (PTR), its SRV (box.local) and box.local's A record 192.0.2.77.
+        internal static UdpClient MdnsResponder()
+        {
+            var responder = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+            Task.Run(async () =>
+            {
+                try
+                {
+                    while (true)
+                    {
+                        var query = await responder.ReceiveAsync();
+                        byte[] answer = Encoding.ASCII.GetString(query.Buffer).Contains("_services")
+                            ? Dns(Record("_services._dns-sd._udp.local", 12, Name("_test._tcp.local")))
+                            : Dns(Record("_test._tcp.local", 12, Name("box._test._tcp.local")),
+                                Record("box._test._tcp.local", 33, new byte[] { 0, 0, 0, 0, 0, 80 }.Concat(Name("box.local")).ToArray()),
+                                Record("box.local", 1, new byte[] { 192, 0, 2, 77 }));
+                        await responder.SendAsync(answer, answer.Length, query.RemoteEndPoint);
+                    }
+                }
+                catch (ObjectDisposedException) { }
+                catch (SocketException) { }
+            });
+            return responder;
+        }
+
+        private static byte[] Name(string name) =>
+            name.Split('.').SelectMany(label => new[] { (byte)label.Length }.Concat(Encoding.ASCII.GetBytes(label))).Append((byte)0).ToArray();
+
+        private static byte[] Record(string name, byte type, byte[] data) =>
+            Name(name).Concat(new byte[] { 0, type, 0, 1, 0, 0, 0, 120, 0, (byte)data.Length }).Concat(data).ToArray();
+
+        private static byte[] Dns(params byte[][] answers) =>
+            new byte[] { 0, 0, 0x84, 0, 0, 0, 0, (byte)answers.Length, 0, 0, 0, 0 }.Concat(answers.SelectMany(a => a)).ToArray();
 
         [Fact]
         public async Task SsdpDevices_AreBatchedIntoOneLndDataMessage_PerDeviceOnce()
@@ -99,6 +138,62 @@ namespace Seldevel.Tests.Net
             scan.OrderStub += change => { if (own.Contains(change.Item.IPString)) found.TrySetResult(change.Item.IPString); };
             scan.GenerateAction();
             Assert.Contains(await found.Task.WaitAsync(TimeSpan.FromSeconds(30)), own);
+        }
+
+        [Fact]
+        public async Task Mdns_ReportsTheAnsweringDevice_WithItsInstanceName()
+        {
+            using var responder = MdnsResponder();
+            var multicast = ZeroconfResolver.MulticastEndPoint;
+            ZeroconfResolver.MulticastEndPoint = (IPEndPoint)responder.Client.LocalEndPoint;
+            try
+            {
+                var found = new TaskCompletionSource<EmulatorSettings>(TaskCreationOptions.RunContinuationsAsynchronously);
+                using var scan = new DiskSerializer(new BuilderScope(null, null, () => new NoNames()));
+                scan.activeData.JoinDisk = true;
+                scan.OrderStub += change => found.TrySetResult(change.Item);
+                scan.GenerateAction();
+                var device = await found.Task.WaitAsync(TimeSpan.FromSeconds(10));
+                Assert.Equal("192.0.2.77", device.IPString);
+                Assert.Equal(new[] { "mDNS" }, device.OpenStub);
+                Assert.Equal(new[] { "box" }, device.GenerateAction);
+            }
+            finally
+            {
+                ZeroconfResolver.MulticastEndPoint = multicast;
+            }
+        }
+
+        // The complete entries (flags not 0x0) of this machine's ARP table now: IP -> MAC.
+        private static Dictionary<string, string> ArpEntries() =>
+            File.ReadAllLines("/proc/net/arp").Skip(1).Select(l => l.Split(' ', StringSplitOptions.RemoveEmptyEntries))
+                .Where(f => f[2] != "0x0").GroupBy(f => f[0]).ToDictionary(g => g.Key, g => g.Last()[3].ToUpperInvariant());
+
+        [Fact]
+        public async Task Arp_ReportsTheCompleteEntriesOfThisMachinesTable_WithMacAndVendor()
+        {
+            var expected = ArpEntries(); // may be empty: then there is nothing to report
+            var engine = new BuilderScope(null, () => new ArpTable(), () => new NoNames());
+            engine.RemoveAspect(); // loads the vendor table, as ImageSet does
+            var vendors = await engine.JoinDisk;
+            var reported = new ConcurrentDictionary<string, EmulatorSettings>();
+            var all = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+            using var scan = new DiskSerializer(engine);
+            scan.sessionCache.JoinDisk = true;
+            scan.OrderStub += change => { reported[change.Item.IPString] = change.Item; if (expected.Keys.All(reported.ContainsKey)) all.TrySetResult(); };
+            if (expected.Count == 0)
+                all.TrySetResult();
+            scan.GenerateAction();
+            await all.Task.WaitAsync(TimeSpan.FromSeconds(10));
+
+            foreach (var (ip, mac) in expected)
+            {
+                Assert.Equal(new[] { "ARP" }, reported[ip].OpenStub);
+                Assert.Equal(mac, reported[ip].MacAddressString);
+                Assert.Equal(vendors.FindInfo(reported[ip].RemoveAspect)?.Organization ?? "", reported[ip].OrderStub);
+            }
+            var now = ArpEntries(); // incomplete entries are not reported
+            Assert.All(reported.Keys, ip => Assert.True(expected.ContainsKey(ip) || now.ContainsKey(ip), ip));
         }
     }
 }
