@@ -32,6 +32,7 @@ namespace Seldevel.ExceptionManagement
         
         private string _exceptionType = null;
 
+        [ThreadStatic] // one per thread: a hash object serves one computation at a time
         private static SHA256 _shaProvider = null;
 
         private string _stackTraceHash = null;
