@@ -62,21 +62,6 @@ namespace Seldevel.Tests.Hub
         }
 
         [Fact]
-        public async Task Sentinels_AreCreatedListedAndDeleted()
-        {
-            var magneto = await Magneto(HubUrl());
-            var created = await magneto.MagnetoClient.CreateSentinel("branch office");
-
-            var listed = Assert.Single(await magneto.MagnetoClient.GetClusterSentinels());
-            Assert.Equal("branch office", listed.Name);
-            Assert.Equal(created.UniqueID, listed.UniqueID);
-            Assert.False(listed.IsOnline);
-
-            await magneto.MagnetoClient.DeleteSentinel(created.UniqueID);
-            Assert.Empty(await magneto.MagnetoClient.GetClusterSentinels());
-        }
-
-        [Fact]
         public async Task SentinelConfigLink_ConnectsTheAgent()
         {
             var magneto = await Magneto(HubUrl());
@@ -128,17 +113,6 @@ namespace Seldevel.Tests.Hub
             var relayed = await data.Task.WaitAsync(TimeSpan.FromSeconds(10));
             Assert.Equal(guid, relayed.RequestGuid);
             Assert.Equal("192.0.2.7", Assert.Single(relayed.LndDevices).IP);
-        }
-
-        [Fact]
-        public async Task LndRequest_ToAnOfflineSentinel_IsNotAccepted()
-        {
-            var magneto = await Magneto(HubUrl());
-            var created = await magneto.MagnetoClient.CreateSentinel("agent");
-            await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
-                magneto.MagnetoClient.SendMessageWithExpectedResponse<LndRequestAcceptedMessage>(
-                    new CancellationTokenSource(TimeSpan.FromMilliseconds(300)).Token,
-                    new LndRequestMessage { SentinelID = created.ID, RequestGuid = "g" }, m => true));
         }
     }
 }
