@@ -82,7 +82,7 @@ namespace Seldevel.Server
                 SettingMetaFactory = (info, settings) => new MetaStuff { Settings = new MetaUI.MetaSettings(settings).Serialize(false) },
             });
             host.Server.DnsResolver = new PcitureManager();
-            host.Server.CleanStub(() => new DiskSerializer(new BuilderScope(() => new SubnetPing(), () => new ArpTable(), () => new FileScope())));
+            host.Server.CleanStub(() => new DiskSerializer(new BuilderScope(() => new SubnetPing(), () => new ArpTable(), () => new PcitureManager())));
 
             var license = host.License = new MethodOptions(Path.Combine(dataFolder, "license"), licenseServer);
             host.Server.EffectiveMode = () => ComponentEventArgs.JoinDisk(license.GetCurrent()) ? LicenseStatusMode.Free : license.GetCurrent().EffectiveMode;

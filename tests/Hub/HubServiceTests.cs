@@ -43,6 +43,7 @@ namespace Seldevel.Tests.Hub
                 var device = await found.Task.WaitAsync(TimeSpan.FromSeconds(15));
                 Assert.Equal(sentinelID, device.SentinelID);
                 Assert.Equal("127.0.0.1", device.IP);
+                Assert.Equal("localhost", device.Hostname); // the name lookup Main gives the discovery
                 Assert.Contains("SSDP", device.DiscoveryProtocols);
                 Assert.True(await toMagneto.StopLndOnSentinel(sentinelID, guid));
 

@@ -4,7 +4,7 @@ using System.Net.Sockets;
 
 namespace CoreLib
 {
-    public class PcitureManager : PartitionConverter
+    public class PcitureManager : PartitionConverter, MemoryEditor
 	{
 		public PcitureManager(){ }
 
@@ -31,5 +31,7 @@ namespace CoreLib
 				return new string[0];
 			}
 		}
+
+		public void Dispose() { }
 	} // class
 } // ns
