@@ -112,7 +112,7 @@ namespace Seldevel.Server
 
         public void Dispose()
         {
-            Server.CloseDownSquad(); // the running squad keeps its sessions for the next start
+            Server.Dispose(); // closes the squad down (it keeps its sessions for the next start), stops the scheduler, closes the database
             Transport.Shutdown();
             ExceptionLog.Dispose();
         }
