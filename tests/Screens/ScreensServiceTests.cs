@@ -23,10 +23,9 @@ namespace Seldevel.Tests.Screens
                 Assert.Contains("Alert: New alert", page);
                 Assert.Contains("Editing alert New alert.", page);
                 Assert.Contains("h1 { font-size: 16px; }", page);
-                var save = new ExpandoObject();
-                ((IDictionary<string, object>)save)["action"] = "save";
-                ((IDictionary<string, object>)save)["name"] = "Gateway down";
-                Assert.Contains("Saved alert Gateway down.", screens.DoAction(new ToolboxCollection { Page = "specialpages/alerteditor", RequestParams = save }).HTML);
+                var named = new ExpandoObject();
+                ((IDictionary<string, object>)named)["name"] = "Gateway down";
+                Assert.Contains("Editing alert Gateway down.", screens.DoAction(new ToolboxCollection { Page = "specialpages/alerteditor", RequestParams = named }).HTML);
                 Assert.Equal("h1 { font-size: 16px; }\n", Encoding.UTF8.GetString(screens.GetBinaryResource("specialpages/alerteditor/style.css")));
                 Assert.Contains("This page is not available.", screens.GetPage(new ToolboxCollection { Page = "specialpages/nosuchpage" }).HTML);
             }
