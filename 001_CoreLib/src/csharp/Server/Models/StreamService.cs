@@ -335,7 +335,7 @@ namespace CoreLib
 
         public void Dispose()
         {
-            connection.Dispose();
+            database.Allocate(conn => conn.Dispose()); // after the reads and writes under way
         }
     }
 }
