@@ -11,6 +11,16 @@ namespace Seldevel.Tests.Pp2
 {
     public class Pp2ServiceTests
     {
+        // a loopback trace of a few samples, paused (a trace under way when paused still completes)
+        internal static ICollector TracedAndPaused(IPingServer server)
+        {
+            var traced = server.GetCollectorByID(server.CreateNewTrace("127.0.0.1", IPAddress.Loopback, "localhost", server.GetDefaultConfigID(), TimeSpan.FromMilliseconds(300), null, true));
+            Thread.Sleep(1500);
+            traced.Pause();
+            Thread.Sleep(1000);
+            return traced;
+        }
+
         static int TotalSamples(IPingServer server, ICollector collector, out int hostID)
         {
             var statDefs = new CoreLib.NodeStack(server.GetAllHostStatDefs().GetAwaiter().GetResult());
@@ -28,10 +38,7 @@ namespace Seldevel.Tests.Pp2
             var (client, server) = service.Connect();
             using (client)
             {
-                var traced = server.GetCollectorByID(server.CreateNewTrace("127.0.0.1", IPAddress.Loopback, "localhost", server.GetDefaultConfigID(), TimeSpan.FromMilliseconds(300), null, true));
-                Thread.Sleep(1500);
-                traced.Pause();
-                Thread.Sleep(1000); // a trace under way when paused still completes
+                var traced = TracedAndPaused(server);
                 int samples = TotalSamples(server, traced, out int hostID);
                 Assert.True(samples >= 2);
 
@@ -65,10 +72,7 @@ namespace Seldevel.Tests.Pp2
             var (client, server) = service.Connect();
             using (client)
             {
-                var traced = server.GetCollectorByID(server.CreateNewTrace("127.0.0.1", IPAddress.Loopback, "localhost", server.GetDefaultConfigID(), TimeSpan.FromMilliseconds(300), null, true));
-                Thread.Sleep(1000);
-                traced.Pause();
-                Thread.Sleep(1000);
+                var traced = TracedAndPaused(server);
                 // the Free licence a client holds names its machine; the file's licence CRC follows from it
                 Seldevel.Licensing.RemoteLicense free = (CoreLib.AssistantFactory)service.Host.License.GetCurrent();
                 Assert.True(free.IsFreeMode());

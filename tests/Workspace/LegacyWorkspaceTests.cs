@@ -19,10 +19,7 @@ namespace Seldevel.Tests.Workspace
             var (client, server) = service.Connect();
             using (client)
             {
-                var traced = server.GetCollectorByID(server.CreateNewTrace("127.0.0.1", IPAddress.Loopback, "localhost", server.GetDefaultConfigID(), TimeSpan.FromMilliseconds(300), null, true));
-                Thread.Sleep(1500);
-                traced.Pause();
-                Thread.Sleep(1000); // a trace under way when paused still completes
+                var traced = Pp2.Pp2ServiceTests.TracedAndPaused(server);
                 int rows = traced.GetCsvString(false, "u", DateTime.MinValue.Ticks, 0).Split('\n').Length;
                 // a legacy workspace is an XML file beside a folder of the same name holding its targets' data files
                 string file = Path.Combine(service.DataFolder, "office.pws");

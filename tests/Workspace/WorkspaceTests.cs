@@ -20,10 +20,7 @@ namespace Seldevel.Tests.Workspace
             using (client)
             {
                 var squad = server.StartNewSquad("exported");
-                var traced = server.GetCollectorByID(server.CreateNewTrace("127.0.0.1", IPAddress.Loopback, "localhost", server.GetDefaultConfigID(), TimeSpan.FromMilliseconds(300), null, true));
-                Thread.Sleep(1500);
-                traced.Pause();
-                Thread.Sleep(1000); // a trace under way when paused still completes
+                var traced = Pp2.Pp2ServiceTests.TracedAndPaused(server);
                 string oldSessionID = traced.SessionID;
 
                 string file = Path.Combine(service.DataFolder, "export.zip");
