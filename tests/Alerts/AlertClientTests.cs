@@ -76,5 +76,19 @@ namespace Seldevel.Tests.Alerts
                 collector.Close(false);
             }
         }
+
+        [Fact]
+        public void The_alert_log_keeps_its_newest_entries()
+        {
+            using var service = new RunningService();
+            var (client, server) = service.Connect();
+            using (client)
+            {
+                var alerts = new TemplateLoader(client.GetSingletonServiceIDByName(Constants.AlertService), client);
+                foreach (string fired in new[] { "first", "second", "third" })
+                    service.Host.Alerts.ConfigStorage.SaveSolution(new AlertLogEntry { AlertID = 1, AlertActionType = "LogToFile", SessionID = "session", ActionDesc = fired, Timestamp = DateTime.UtcNow }, 2); // as AlertSystem logs a fired action, keeping 2
+                Assert.Equal(new[] { "second", "third" }, alerts.GetAlertLogEntries().Select(entry => entry.ActionDesc).OrderBy(desc => desc));
+            }
+        }
     }
 }

@@ -486,7 +486,7 @@ namespace CoreLib
 		            aspect.Parameters.AddWithValue("@ActionDesc", (object)propStoreLength.ActionDesc ?? ((object)string.Empty));
                     aspect.ExecuteNonQuery();
                     aspect.Parameters.Clear();
-		            aspect.CommandText = "DELETE FROM AlertLog WHERE `ID` <= @MaxID";
+		            aspect.CommandText = "DELETE FROM AlertLog WHERE `ID` <= (SELECT MAX(`ID`) FROM AlertLog) - @MaxID";
                     aspect.Parameters.AddWithValue("@MaxID", activeData);
                     aspect.ExecuteNonQuery();
                 }

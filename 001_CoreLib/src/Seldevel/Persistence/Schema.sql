@@ -176,7 +176,7 @@ CREATE TABLE IF NOT EXISTS AlertBindingSessionHost (
 
 -- ActionIDs: AlertActions.ID values separated by ",".
 CREATE TABLE IF NOT EXISTS Alerts (
-	ID INTEGER PRIMARY KEY,
+	ID INTEGER PRIMARY KEY AUTOINCREMENT,
 	Name TEXT,
 	ConditionID INTEGER,
 	ActionIDs TEXT
