@@ -6,6 +6,8 @@ using System.Threading.Tasks;
 using CoreLib;
 using Newtonsoft.Json;
 using Seldevel.Licensing;
+using Seldevel.Controller;
+using Seldevel.Tests.Engine;
 using Xunit;
 
 namespace Seldevel.Tests.Licensing
@@ -24,19 +26,22 @@ namespace Seldevel.Tests.Licensing
         }
 
         [Fact]
-        public void With_no_key_the_service_reports_Free_and_the_Free_gates_apply()
+        public async Task An_unentitled_licence_shows_Free_whatever_mode_is_asked_for_or_stored()
         {
-            var service = new MethodOptions(NewDataFolder(), null);
+            var folder = NewDataFolder();
+            System.IO.Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "license.json"), JsonConvert.SerializeObject(new { EffectiveMode = LicenseStatusMode.Professional }));
+            var licence = new MethodOptions(folder, null);
+            Assert.Equal(LicenseStatusMode.Free, licence.GetCurrent().EffectiveMode);
+            Assert.Equal(LicenseStatusMode.Free, licence.ChangeEffectiveMode(LicenseStatusMode.Professional).EffectiveMode);
 
-            var license = service.GetCurrent();
-
-            Assert.Equal(EntitlementSource.None, license.Source);
-            Assert.Equal(LicenseStatusMode.Free, license.EffectiveMode);
-            Assert.True(license.IsOK);
-            Assert.True(license.IsFreeMode());
-            // what the alert system (no alerts started), the trace cap and the DNS mode ask
-            Assert.True(ComponentEventArgs.JoinDisk(license));
-            Assert.True(ComponentEventArgs.JoinDisk(license.EffectiveMode));
+            using var service = new RunningService();
+            var (client, server) = service.Connect();
+            using (client)
+            {
+                var connection = await ServerConnection.Create(client, server, licence, null, null);
+                Assert.DoesNotContain(connection.TargetColumnDefs, c => c is ControlQueue); // the Pro jitter column
+            }
         }
 
         [Fact]
@@ -51,7 +56,7 @@ namespace Seldevel.Tests.Licensing
             Assert.Equal(InvalidReason.InvalidSignature, license.InvalidReason);
             Assert.Equal(LicenseServerStandIn.LicenseServerStandIn.RefusalMessage, license.MessageForUser);
             Assert.Equal(LicenseStatusMode.Free, license.EntitledMode);
-            Assert.False(license.Entitled);
+            Assert.Equal(LicenseStatusMode.Free, license.EffectiveMode); // asked for Professional, not entitled
             Assert.True(service.GetCurrent().IsFreeMode());
         }
 

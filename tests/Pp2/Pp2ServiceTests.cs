@@ -65,20 +65,29 @@ namespace Seldevel.Tests.Pp2
             }
         }
 
+        /// <summary>The product info of another machine: its machine ID differs.</summary>
+        private class AnotherMachine : CoreLib.PageLoader, CoreLib.FunctionManager
+        {
+            string CoreLib.FunctionManager.Allocate => "another-machine";
+        }
+
         [Fact]
-        public async Task In_Free_mode_a_pp2_saved_on_another_machine_is_refused_on_load()
+        public async Task In_Free_mode_a_pp2_is_bound_to_the_services_machine_whatever_licence_the_client_holds()
         {
             using var service = new RunningService();
             var (client, server) = service.Connect();
             using (client)
             {
                 var traced = TracedAndPaused(server);
-                // the Free licence a client holds names its machine; the file's licence CRC follows from it
-                Seldevel.Licensing.RemoteLicense free = (CoreLib.AssistantFactory)service.Host.License.GetCurrent();
-                Assert.True(free.IsFreeMode());
-                byte[] here = await server.SavePP2(traced.CollectorID, default, default, -1, free);
-                free.MachineID = "another-machine";
-                byte[] elsewhere = await server.SavePP2(traced.CollectorID, default, default, -1, free);
+                Seldevel.Licensing.RemoteLicense clients = (CoreLib.AssistantFactory)service.Host.License.GetCurrent();
+                clients.EffectiveMode = Seldevel.Licensing.LicenseStatusMode.Professional;
+                clients.MachineID = "the-clients-machine";
+                byte[] here = await server.SavePP2(traced.CollectorID, default, default, -1, clients);
+                var thisMachine = CoreLib.FormFactory.ProductInfo;
+                CoreLib.FormFactory.RemoveAspect(new AnotherMachine()); // the file is written on another machine
+                byte[] elsewhere;
+                try { elsewhere = await server.SavePP2(traced.CollectorID, default, default, -1, clients); }
+                finally { CoreLib.FormFactory.RemoveAspect(thisMachine); }
 
                 Assert.NotNull(await server.LoadPP2(here, server.CreateProgressInfo().LoaderID, -1, false, null, null));
                 var refused = await Assert.ThrowsAnyAsync<Exception>(() => server.LoadPP2(elsewhere, server.CreateProgressInfo().LoaderID, -1, false, null, null));

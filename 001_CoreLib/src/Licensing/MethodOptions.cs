@@ -133,6 +133,13 @@ namespace CoreLib
             lock (currentLock)
             {
                 license.DisconnectComponent(effectiveMode);
+                if (!license.Entitled)
+                {
+                    // an unentitled licence is Free to its callers, whatever mode was asked for or stored
+                    license.SaveSelection(LicenseStatusMode.Free);
+                    license.EffectiveMode = LicenseStatusMode.Free;
+                    license.LockLicense();
+                }
                 current = license;
                 SaveStore();
             }

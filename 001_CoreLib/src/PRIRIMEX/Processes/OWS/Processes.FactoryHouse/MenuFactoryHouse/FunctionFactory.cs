@@ -1512,7 +1512,8 @@ namespace CoreLib
         public async Task<byte[]> WaitForPP2Async(PP2DateObfuscationMode mode, DateTime startTime, DateTime endTime, int maxSampleCount, Seldevel.Licensing.ILicense license)
         {
             ActionResolver range = startTime == default(DateTime) && endTime == default(DateTime) ? null : new ActionResolver { Start = startTime.Ticks, End = endTime.Ticks };
-            string checkText = license != null && license.EffectiveMode == Seldevel.Licensing.LicenseStatusMode.Free ? license.MachineID : null;
+            // bound to this machine while the service runs Free, the rule LoadPP2 applies (whatever licence the caller holds)
+            string checkText = ComponentEventArgs.JoinDisk(context.EffectiveMode()) ? FormFactory.ProductInfo.Allocate : null;
             using (var stream = new System.IO.MemoryStream())
             {
                 await ActivatorInvoker.JoinDisk(this, stream, checkText, FormFactory.ProductInfo.PP2Platform, Environment.OSVersion.ToString(), typeof(FunctionFactory).Assembly.GetName().Version.ToString(), maxSampleCount, range);
