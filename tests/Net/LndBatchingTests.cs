@@ -50,41 +50,6 @@ namespace Seldevel.Tests.Net
             return responder;
         }
 
-        // A loopback mDNS "device": the service enumeration gives _test._tcp; the _test._tcp query gives the
-        // instance box._test._tcp (PTR), its SRV (box.local) and box.local's A record 192.0.2.77.
-        internal static UdpClient MdnsResponder()
-        {
-            var responder = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
-            Task.Run(async () =>
-            {
-                try
-                {
-                    while (true)
-                    {
-                        var query = await responder.ReceiveAsync();
-                        byte[] answer = Encoding.ASCII.GetString(query.Buffer).Contains("_services")
-                            ? Dns(Record("_services._dns-sd._udp.local", 12, Name("_test._tcp.local")))
-                            : Dns(Record("_test._tcp.local", 12, Name("box._test._tcp.local")),
-                                Record("box._test._tcp.local", 33, new byte[] { 0, 0, 0, 0, 0, 80 }.Concat(Name("box.local")).ToArray()),
-                                Record("box.local", 1, new byte[] { 192, 0, 2, 77 }));
-                        await responder.SendAsync(answer, answer.Length, query.RemoteEndPoint);
-                    }
-                }
-                catch (ObjectDisposedException) { }
-                catch (SocketException) { }
-            });
-            return responder;
-        }
-
-        private static byte[] Name(string name) =>
-            name.Split('.').SelectMany(label => new[] { (byte)label.Length }.Concat(Encoding.ASCII.GetBytes(label))).Append((byte)0).ToArray();
-
-        private static byte[] Record(string name, byte type, byte[] data) =>
-            Name(name).Concat(new byte[] { 0, type, 0, 1, 0, 0, 0, 120, 0, (byte)data.Length }).Concat(data).ToArray();
-
-        private static byte[] Dns(params byte[][] answers) =>
-            new byte[] { 0, 0, 0x84, 0, 0, 0, 0, (byte)answers.Length, 0, 0, 0, 0 }.Concat(answers.SelectMany(a => a)).ToArray();
-
         [Fact]
         public async Task SsdpDevices_AreBatchedIntoOneLndDataMessage_PerDeviceOnce()
         {
@@ -143,9 +108,12 @@ namespace Seldevel.Tests.Net
         [Fact]
         public async Task Mdns_ReportsTheAnsweringDevice_WithItsInstanceName()
         {
-            using var responder = MdnsResponder();
-            var multicast = ZeroconfResolver.MulticastEndPoint;
-            ZeroconfResolver.MulticastEndPoint = (IPEndPoint)responder.Client.LocalEndPoint;
+            // a loopback "device" announcing the instance box._test._tcp of box.local, 192.0.2.77
+            var interfaces = ZeroconfResolver.NetworkInterfaces;
+            ZeroconfResolver.NetworkInterfaces = nics => NetworkInterface.GetAllNetworkInterfaces().Where(n => n.NetworkInterfaceType == NetworkInterfaceType.Loopback);
+            using var announcer = new Makaretu.Dns.ServiceDiscovery(new Makaretu.Dns.MulticastService(ZeroconfResolver.NetworkInterfaces));
+            announcer.Advertise(new Makaretu.Dns.ServiceProfile("box", "_test._tcp", 80, new[] { IPAddress.Parse("192.0.2.77") }));
+            announcer.Mdns.Start();
             try
             {
                 var found = new TaskCompletionSource<EmulatorSettings>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -160,7 +128,7 @@ namespace Seldevel.Tests.Net
             }
             finally
             {
-                ZeroconfResolver.MulticastEndPoint = multicast;
+                ZeroconfResolver.NetworkInterfaces = interfaces;
             }
         }
 
