@@ -200,10 +200,7 @@ namespace Seldevel.Tests.Alerts
         public async Task WebRestCall_requests_the_templated_address_when_fired_and_when_tested()
         {
             using var traced = new TracedHost();
-            var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port = RunningService.FreePort();
             using var listener = new HttpListener();
             listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
             listener.Start();
@@ -232,10 +229,7 @@ namespace Seldevel.Tests.Alerts
         public void SendEmail_and_the_email_settings_test_reach_the_loopback_smtp_peer()
         {
             using var traced = new TracedHost();
-            var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port = RunningService.FreePort();
             using var smtp = netDumbster.smtp.SimpleSmtpServer.Start(port);
             var settings = new Seldevel.Settings.Server.EmailSettings { SmtpServer = "127.0.0.1", ServerPort = port, ReturnAddress = "service@example.com" };
             Assert.Null(traced.Alerts.TestEmailSettings(new MetaUI.MetaSettings(settings), "admin@example.com"));

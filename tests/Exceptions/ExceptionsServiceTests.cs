@@ -28,6 +28,7 @@ namespace Seldevel.Tests.Exceptions
                 server.ThrowTextException();
 
                 var notice = await received.Task.WaitAsync(TimeSpan.FromSeconds(5));
+                Assert.True(notice.WasServiceBoundaryException);
                 Assert.Contains(notice.ExceptionMessages, line => line.Contains(MenuItemInfo.JoinDisk(67710)));
                 var logged = service.Host.ExceptionLog.LoadSolution(-1).Single();
                 Assert.Equal(notice.StackTraceHash, logged.StackTraceHash);

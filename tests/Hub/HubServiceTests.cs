@@ -26,6 +26,8 @@ namespace Seldevel.Tests.Hub
         public async Task A_client_runs_local_network_discovery_on_a_sentinel_service_and_stops_it()
         {
             using var responder = Seldevel.Tests.Net.LndBatchingTests.SsdpResponder();
+            var searched = SsdpRadar.FinderService.SearchEndPoint;
+            using var restore = System.Reactive.Disposables.Disposable.Create(() => SsdpRadar.FinderService.SearchEndPoint = searched);
             SsdpRadar.FinderService.SearchEndPoint = (System.Net.IPEndPoint)responder.Client.LocalEndPoint;
             using var magneto = new RunningService();
             using var sentinel = new RunningService();

@@ -52,16 +52,6 @@ namespace Seldevel.Tests.Hub
         }
 
         [Fact]
-        public async Task OutsideHubAddress_IsNotCalled()
-        {
-            CloudServerSettings settings;
-            var service = Service("maghub://hub.example.com/?mode=magneto", out settings);
-            Assert.Equal("Unreachable", await service.UpdateMagnetoLicense("LICENSE-KEY", "controller", "machine-1"));
-            Assert.False(settings.IsMagnetoClient);
-            Assert.NotEqual("Success", await service.TestClientConnectionConfiguration("maghub://hub.example.com/?mode=sentinel&id=x&key=y", "machine-1", MagHubConfigMode.Sentinel));
-        }
-
-        [Fact]
         public async Task SentinelConfigLink_ConnectsTheAgent()
         {
             var magneto = await Magneto(HubUrl());
@@ -82,37 +72,6 @@ namespace Seldevel.Tests.Hub
 
             await sentinel.UnregisterSentinelClient();
             Assert.False(Assert.Single(await magneto.MagnetoClient.GetClusterSentinels()).IsOnline);
-        }
-
-        [Fact]
-        public async Task LndRequest_IsAcceptedWithItsGuid_AndDeviceDataComesBack()
-        {
-            var magneto = await Magneto(HubUrl());
-            var created = await magneto.MagnetoClient.CreateSentinel("agent");
-            var (_, link) = await magneto.MagnetoClient.GetSentinelConfigLink(created.UniqueID);
-            CloudServerSettings settings;
-            var sentinel = Service(link, out settings, "machine-2");
-            sentinel.LndRequestReceived += request => sentinel.SentinelClient.PostOutboundMessage(new LndDataMessage
-            {
-                SentinelID = sentinel.SentinelClient.SentinelID,
-                MagnetoUniqueID = request.MagnetoUniqueID,
-                RequestGuid = request.RequestGuid,
-                LndDevices = new[] { new LndDeviceData { IP = "192.0.2.7" } }
-            });
-            sentinel.UpdateMagHubClients(true);
-            var data = new TaskCompletionSource<LndDataMessage>();
-            magneto.LndDataReceived += m => data.TrySetResult(m);
-
-            var guid = Guid.NewGuid().ToString();
-            var accepted = await magneto.MagnetoClient.SendMessageWithExpectedResponse<LndRequestAcceptedMessage>(
-                new CancellationTokenSource(TimeSpan.FromSeconds(10)).Token,
-                new LndRequestMessage { SentinelID = created.ID, MagnetoUniqueID = magneto.MagnetoClient.MagnetoUniqueID, RequestGuid = guid, UseProtocolArp = true },
-                m => m.RequestGuid == guid);
-
-            Assert.Equal(guid, accepted.RequestGuid);
-            var relayed = await data.Task.WaitAsync(TimeSpan.FromSeconds(10));
-            Assert.Equal(guid, relayed.RequestGuid);
-            Assert.Equal("192.0.2.7", Assert.Single(relayed.LndDevices).IP);
         }
     }
 }

@@ -16,11 +16,7 @@ namespace Seldevel.Tests.Licensing
         [Fact]
         public async Task A_client_sees_Free_its_key_refused_by_the_license_server_and_the_Free_gates_apply()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            using var licenseServer = new LicenseServerStandIn.LicenseServerStandIn(port);
+            using var licenseServer = new LicenseServerStandIn.LicenseServerStandIn(RunningService.FreePort());
             using var service = new RunningService(licenseServer.Url);
             var (client, server) = service.Connect();
             using (client)
@@ -32,6 +28,8 @@ namespace Seldevel.Tests.Licensing
 
                 var refused = await connection.LicenseService.ValidateLicenseKey("PABCD-EFGH1-23456-JKLMN-PQRST", "Tester", "tester@example.org", null);
                 Assert.Equal(LicenseServerStandIn.LicenseServerStandIn.RefusalMessage, refused.MessageForUser);
+                Assert.Equal(InvalidReason.InvalidSignature, refused.InvalidReason);
+                Assert.False(refused.Entitled);
                 Assert.True(connection.License.IsFreeMode());
 
                 string id = server.CreateNewTrace("127.0.0.1", IPAddress.Loopback, "localhost", server.GetDefaultConfigID(), TimeSpan.FromMilliseconds(300), null, true);

@@ -14,15 +14,6 @@ namespace Seldevel.Tests.Licensing
     {
         static string NewDataFolder() => Path.Combine(Path.GetTempPath(), "seldevel-licensing-" + Guid.NewGuid().ToString("N"));
 
-        static int FreePort()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            return port;
-        }
-
         [Fact]
         public void With_no_key_the_service_reports_Free_and_the_Free_gates_apply()
         {
@@ -37,22 +28,6 @@ namespace Seldevel.Tests.Licensing
             // what the alert system (no alerts started), the trace cap and the DNS mode ask
             Assert.True(ComponentEventArgs.JoinDisk(license));
             Assert.True(ComponentEventArgs.JoinDisk(license.EffectiveMode));
-        }
-
-        [Fact]
-        public async Task An_entered_key_goes_to_the_license_server_and_is_refused_with_its_message()
-        {
-            using var server = new LicenseServerStandIn.LicenseServerStandIn(FreePort());
-            var service = new MethodOptions(NewDataFolder(), server.Url);
-
-            var license = await service.ValidateLicenseKey("PABCD-EFGH1-23456-JKLMN-PQRST", "Tester", "tester@example.org", null);
-            service.ApplyLicense(license.ID, LicenseStatusMode.Professional);
-
-            Assert.Equal(InvalidReason.InvalidSignature, license.InvalidReason);
-            Assert.Equal(LicenseServerStandIn.LicenseServerStandIn.RefusalMessage, license.MessageForUser);
-            Assert.Equal(LicenseStatusMode.Free, license.EntitledMode);
-            Assert.False(license.Entitled);
-            Assert.True(service.GetCurrent().IsFreeMode());
         }
 
         [Fact]

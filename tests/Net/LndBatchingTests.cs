@@ -94,15 +94,16 @@ namespace Seldevel.Tests.Net
                     && n.GetIPProperties().GatewayAddresses.Any(g => g.Address.AddressFamily == AddressFamily.InterNetwork))
                 .SelectMany(n => n.GetIPProperties().UnicastAddresses)
                 .Where(a => a.Address.AddressFamily == AddressFamily.InterNetwork).Select(a => a.Address.ToString()).ToList();
-            if (own.Count == 0)
-                return; // no such network here: the sweep has nothing to ping
 
             var found = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
             using var scan = new DiskSerializer(new BuilderScope(() => new SubnetPing(), null, () => new NoNames()));
             scan.propStoreLength.JoinDisk = true;
-            scan.OrderStub += change => { if (own.Contains(change.Item.IPString)) found.TrySetResult(change.Item.IPString); };
+            scan.OrderStub += change => { if (own.Count == 0 || own.Contains(change.Item.IPString)) found.TrySetResult(change.Item.IPString); };
             scan.GenerateAction();
-            Assert.Contains(await found.Task.WaitAsync(TimeSpan.FromSeconds(30)), own);
+            if (own.Count == 0) // no such network here: the sweep has nothing to ping and reports nothing
+                Assert.False(found.Task.Wait(TimeSpan.FromSeconds(5)));
+            else
+                Assert.Contains(await found.Task.WaitAsync(TimeSpan.FromSeconds(30)), own);
         }
 
         [Fact]

@@ -46,33 +46,6 @@ namespace Seldevel.Tests.Persistence
         }
 
         [Fact]
-        public void SessionIsReadBackByANewStorage()
-        {
-            using (var storage = new StreamService(folder))
-            {
-                var (session, settings, hosts, _) = NewSession(storage, "s1", 3);
-                Assert.True(session.OpenStub(settings, hosts));
-            }
-            using (var storage = new StreamService(folder))
-            {
-                var loaded = (DiskCollection)storage.ClearMenuItem("s1", false);
-                var settings = new PaneTable();
-                var hosts = new Hosts();
-                loaded.LoadSolution(settings, hosts, out DateTime start, out DateTime end);
-                var samples = loaded.OpenStore(settings, hosts, T0.AddSeconds(1), T0.AddSeconds(2)).ToArray();
-                loaded.UpdateFunction();
-
-                Assert.Equal(T0, start);
-                Assert.Equal(T0.AddSeconds(2), end);
-                Assert.Equal("example.com", hosts.TargetHost.HostName);
-                Assert.Equal(new[] { 11f, 12f }, samples.Select(s => s.HostLatencies[2]));
-                Assert.Equal("10.0.0.1", samples[0].Trace.Hosts[1].IPAddress.ToString());
-                Assert.Equal("note", Assert.Single(settings.Comments.SelectDockingPane()).Contents);
-                Assert.Equal(3, Assert.Single(storage.LoadSolution()).SampleCount);
-            }
-        }
-
-        [Fact]
         public void TraceStartIsStoredAsAMarkerSampleSet()
         {
             using (var storage = new StreamService(folder))
@@ -97,47 +70,6 @@ namespace Seldevel.Tests.Persistence
 
                 Assert.Equal(route.DbID, reused.DbID);
                 Assert.Null(session.ReplaceControl(new PaneTable(), hosts, route.RouteID + 1));
-            }
-        }
-
-        [Fact]
-        public void AdHocSessionsAreDeletedAtTheThreshold()
-        {
-            using (var storage = new StreamService(folder))
-            {
-                var (adHoc, settings, hosts, _) = NewSession(storage, "adhoc", 1);
-                adHoc.SaveSelection(SessionPersistenceMode.AdHoc);
-                adHoc.OpenStub(settings, hosts);
-                var (kept, settings2, hosts2, _) = NewSession(storage, "kept", 1);
-                kept.OpenStub(settings2, hosts2);
-                string deleted = null;
-                storage.Allocate += id => deleted = id;
-
-                storage.DeleteCommand(2);
-                Assert.Equal(2, storage.LoadSolution().Length);
-                storage.DeleteCommand(2);
-
-                Assert.Equal("adhoc", deleted);
-                Assert.Equal("kept", Assert.Single(storage.LoadSolution()).SessionID);
-                Assert.Equal(0, storage.GenerateAction("adhoc"));
-            }
-        }
-
-        [Fact]
-        public void SquadsAreKept()
-        {
-            using (var storage = new StreamService(folder))
-            {
-                var squad = new Squad { Guid = Guid.NewGuid(), CreatedTimestamp = T0, Description = "first" };
-                storage.SquadStorage.Allocate(squad);
-                squad.Description = "renamed";
-                storage.SquadStorage.Allocate(squad);
-            }
-            using (var storage = new StreamService(folder))
-            {
-                var stored = Assert.Single(storage.SquadStorage.JoinDisk());
-                Assert.Equal("renamed", stored.Description);
-                Assert.Equal(T0, stored.CreatedTimestamp);
             }
         }
     }

@@ -74,10 +74,7 @@ namespace Seldevel.Tests.Remoting
         {
             ContractHelper.Init(ConstructType.Server, new[] { typeof(LoopbackServer).Assembly });
             ContractHelper.Init(ConstructType.Client, new[] { typeof(LoopbackServer).Assembly });
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            Port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            Port = Engine.RunningService.FreePort();
             Server = new BasicTcpServer(api, "1.2.3");
             Server.Start(Port);
         }

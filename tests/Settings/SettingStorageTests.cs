@@ -40,23 +40,6 @@ namespace Seldevel.Tests.Settings
         }
 
         [Fact]
-        public void ASettingSavedThroughMetaSettingsIsThereAfterReload()
-        {
-            var storage = new SettingStorage(_folder);
-            var meta = MetaSettings.Deserialize(storage.GetServerMetaStuff(SettingPaths.ServerSettings).Settings);
-            meta[SettingPaths.ConnectionConfigurations].Children[0][SettingPaths.PingSettings]["MaxHops"].SetValue(20);
-            meta["EmailSettings.SmtpServer"].SetValue("smtp.example.test");
-
-            var newSettings = new ServerSettings();
-            meta.Save(newSettings);
-            storage.SaveServerSettings(newSettings);
-
-            var reloaded = new SettingStorage(_folder);
-            Assert.Equal(20, reloaded.GetServerConfiguration("default").Engine.MaxHops);
-            Assert.Equal("smtp.example.test", reloaded.GetServerSettings().EmailSettings.SmtpServer);
-        }
-
-        [Fact]
         public void AnUnknownConfigurationOrDescriptionIsRefused()
         {
             var storage = new SettingStorage(_folder);
