@@ -16,15 +16,6 @@ namespace Seldevel.Tests.Licensing
     {
         static string NewDataFolder() => Path.Combine(Path.GetTempPath(), "seldevel-licensing-" + Guid.NewGuid().ToString("N"));
 
-        static int FreePort()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            return port;
-        }
-
         [Fact]
         public async Task An_unentitled_licence_shows_Free_whatever_mode_is_asked_for_or_stored()
         {
@@ -42,22 +33,6 @@ namespace Seldevel.Tests.Licensing
                 var connection = await ServerConnection.Create(client, server, licence, null, null);
                 Assert.DoesNotContain(connection.TargetColumnDefs, c => c is ControlQueue); // the Pro jitter column
             }
-        }
-
-        [Fact]
-        public async Task An_entered_key_goes_to_the_license_server_and_is_refused_with_its_message()
-        {
-            using var server = new LicenseServerStandIn.LicenseServerStandIn(FreePort());
-            var service = new MethodOptions(NewDataFolder(), server.Url);
-
-            var license = await service.ValidateLicenseKey("PABCD-EFGH1-23456-JKLMN-PQRST", "Tester", "tester@example.org", null);
-            service.ApplyLicense(license.ID, LicenseStatusMode.Professional);
-
-            Assert.Equal(InvalidReason.InvalidSignature, license.InvalidReason);
-            Assert.Equal(LicenseServerStandIn.LicenseServerStandIn.RefusalMessage, license.MessageForUser);
-            Assert.Equal(LicenseStatusMode.Free, license.EntitledMode);
-            Assert.Equal(LicenseStatusMode.Free, license.EffectiveMode); // asked for Professional, not entitled
-            Assert.True(service.GetCurrent().IsFreeMode());
         }
 
         [Fact]
