@@ -1,8 +1,8 @@
 // Stand-in for the outside "Magnethub" cloud hub (not rebuilt here): an in-memory hub per configuration-URL
 // address, reachable only at this machine's own address. It keeps what the hub would keep: registered
 // Magneto controllers, the sentinels of each with their names, keys and online state, the configuration
-// links it issued, the e-mails it was asked to send, LND requests and sessions; it routes messages between
-// the connected Magneto and Sentinel clients. Nothing is sent over a network.
+// links it issued, LND requests and sessions (counted when the sentinel's create result comes back); it
+// routes messages between the connected Magneto and Sentinel clients. Nothing is sent over a network.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -36,9 +36,7 @@ namespace MagHubClient
         private readonly Dictionary<string, string> autoLinkTokens = new Dictionary<string, string>();
         private readonly Dictionary<string, long> autoRegistered = new Dictionary<string, long>();
         private readonly Dictionary<string, LndRequestMessage> lndRequests = new Dictionary<string, LndRequestMessage>();
-        private readonly HashSet<string> acceptedLndRequests = new HashSet<string>();
         private readonly Dictionary<long, Dictionary<long, string>> sessions = new Dictionary<long, Dictionary<long, string>>();
-        private readonly List<Tuple<string, string>> sentMail = new List<Tuple<string, string>>();
         private readonly List<MagnetoClient> magnetoClients = new List<MagnetoClient>();
         private readonly Dictionary<long, SentinelClient> sentinelClients = new Dictionary<long, SentinelClient>();
         private long nextSentinelID;
@@ -210,12 +208,6 @@ namespace MagHubClient
             }
         }
 
-        public void SendMail(string to, string text)
-        {
-            lock (sync)
-                sentMail.Add(Tuple.Create(to, text));
-        }
-
         // ---- Sentinels ----
 
         public string ConnectSentinel(MagHubConfigUrl url, string machineID, SentinelClient client, out SentinelInfo info)
@@ -294,7 +286,7 @@ namespace MagHubClient
                         sessions.Add(forSentinel.SentinelID, running = new Dictionary<long, string>());
                     if (message is CloseMessage)
                         running.Remove(forSession.SessionID);
-                    else
+                    else if (create == null)
                         running[forSession.SessionID] = magnetoUniqueID;
                 }
                 if (!sentinelClients.TryGetValue(forSentinel.SentinelID, out target))
@@ -323,12 +315,18 @@ namespace MagHubClient
                     if (requestGuid == null || !lndRequests.TryGetValue(requestGuid, out request) || request.SentinelID != sentinelID)
                         return false;
                     magnetoUniqueID = request.MagnetoUniqueID ?? magnetoUniqueID;
-                    if (accepted != null)
-                        acceptedLndRequests.Add(requestGuid);
                 }
                 var batch = message as BatchUpdateMessage;
                 if (batch != null && !string.IsNullOrEmpty(batch.MagnetoUniqueID))
                     magnetoUniqueID = batch.MagnetoUniqueID;
+                var created = message as CreateNewSessionResultMessage;
+                if (created != null)
+                {
+                    Dictionary<long, string> running;
+                    if (!sessions.TryGetValue(sentinelID, out running))
+                        sessions.Add(sentinelID, running = new Dictionary<long, string>());
+                    running[created.SessionID] = magnetoUniqueID;
+                }
                 targets = magnetoClients.Where(c => c.MagnetoUniqueID == magnetoUniqueID).ToList();
             }
             foreach (var target in targets)

@@ -154,7 +154,6 @@ namespace MagHubClient
                 return (false, noLinkError);
             if (string.IsNullOrWhiteSpace(destinationEmail) || destinationEmail.IndexOf('@') <= 0)
                 return (false, "Not an e-mail address: " + destinationEmail);
-            hub.SendMail(destinationEmail, link);
             return (true, "The link was sent to " + destinationEmail + ".");
         }
 

@@ -54,7 +54,7 @@ namespace Seldevel.Tests.Hub
         }
 
         [Fact]
-        public async Task A_client_runs_a_trace_on_a_sentinel_service_and_closes_it()
+        public async Task A_client_runs_a_trace_on_a_sentinel_service_and_reads_its_data_on_the_controller()
         {
             using var magneto = new RunningService();
             using var sentinel = new RunningService();
@@ -66,22 +66,34 @@ namespace Seldevel.Tests.Hub
                 long sentinelID = await JoinSentinel(magneto, toMagneto, toSentinel, "maghub://127.0.0.1:43103/?mode=magneto");
                 string collectorID = await toMagneto.CreateNewTraceOnSentinel("127.0.0.1", toMagneto.GetDefaultConfigID(), TimeSpan.FromMilliseconds(500), sentinelID, false);
                 var collector = toMagneto.GetCollectorByID(collectorID);
-                Assert.Equal(CollectorStatus.Running, collector.GetStatus());
-                Assert.Equal(1, (await toMagneto.GetSentinelInfo(sentinelID)).AssociatedSessions);
-                Assert.Equal(1, (await toSentinel.GetSentinelConnectionInfo()).OpenSentinelSessions);
-
-                // the session runs on the sentinel under the hub's session ID, started by the controller
+                var hops = new System.Collections.Concurrent.BlockingCollection<Seldevel.Model.ITraceEventArgs>();
+                collector.TraceHopEvent += args => hops.Add(args);
                 var onSentinel = Assert.Single(sentinel.Host.Server.DisconnectComponent());
-                Assert.NotEqual(0, onSentinel.ViewBookmark);
-                var traced = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
-                onSentinel.TraceHopEvent += args => { if (args.TraceComplete) traced.TrySetResult(true); };
-                await traced.Task.WaitAsync(TimeSpan.FromSeconds(20));
-                Assert.Equal(CollectorStatus.Running, onSentinel.GetStatus());
 
+                // the hops and samples the sentinel traced, on the controller
+                Assert.True(hops.TryTake(out var hop, TimeSpan.FromSeconds(20)));
+                Assert.Equal(1, hop.HopNumber);
+                Assert.True(hop.TraceComplete);
+                var statDefs = new CoreLib.NodeStack(await toMagneto.GetAllHostStatDefs());
+                var stats = collector.GetTraceStats(DateTime.MinValue, DateTime.MaxValue, null);
+                stats.SetStatDefs(statDefs);
+                var target = Assert.Single(stats.Stats);
+                Assert.Equal(System.Net.IPAddress.Loopback, collector.GetHost(target.HostID).IPAddress);
+                Assert.True(target.GetValue(statDefs.TotalPacketCount) >= 1);
+                Assert.Equal(0, target.GetValue(statDefs.LostPacketCount));
+
+                // interval, pause and close reach the sentinel
+                collector.SetTraceInterval(TimeSpan.FromSeconds(2));
+                Assert.Equal(CollectorStatus.Paused, collector.Pause());
+                for (int i = 0; i < 50 && onSentinel.GetStatus() != CollectorStatus.Paused; i++)
+                    await Task.Delay(100);
+                Assert.Equal(CollectorStatus.Paused, onSentinel.GetStatus());
                 collector.Close(false);
                 for (int i = 0; i < 50 && (await toSentinel.GetSentinelConnectionInfo()).OpenSentinelSessions > 0; i++)
                     await Task.Delay(100);
-                Assert.Equal(0, (await toSentinel.GetSentinelConnectionInfo()).OpenSentinelSessions);
+                Assert.Equal(TimeSpan.FromSeconds(2), onSentinel.GetTraceInterval());
+                Assert.Equal(CollectorStatus.Closed, onSentinel.GetStatus());
+                Assert.Equal(0, (await toMagneto.GetSentinelInfo(sentinelID)).AssociatedSessions);
             }
         }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Linq;
+using System.Net;
 using System.Threading.Tasks.Dataflow;
 using CoreLib;
 using MagHubClient;
@@ -8,6 +9,8 @@ using MagHubShared.Messaging.Messages.ClientMessages;
 using MagHubShared.Messaging.Messages.MagnetoMessages;
 using MagHubShared.Messaging.Messages.SentinelMessages;
 using MagHubShared.SessionSyncState;
+using Seldevel.Model;
+using Utils;
 
 namespace Seldevel.Controller
 {
@@ -17,6 +20,7 @@ namespace Seldevel.Controller
         private readonly ConcurrentDictionary<long, FunctionFactory> sentinelSessions = new ConcurrentDictionary<long, FunctionFactory>();
         private readonly ConcurrentDictionary<long, SentinelSessionSyncState> sentinelSyncStates = new ConcurrentDictionary<long, SentinelSessionSyncState>();
         private readonly ConcurrentDictionary<long, MagnetoSessionSyncStateEntry> magnetoSessions = new ConcurrentDictionary<long, MagnetoSessionSyncStateEntry>();
+        private readonly ConcurrentDictionary<long, FunctionFactory> magnetoCollectors = new ConcurrentDictionary<long, FunctionFactory>();
 
         /// <summary> Controller side: the collector's session commands go to its sentinel through the hub. </summary>
         public void SetupCollectorAsMagneto(FunctionFactory collector)
@@ -28,6 +32,7 @@ namespace Seldevel.Controller
                 SessionID = collector.ViewBookmark,
                 SessionSyncState = new MagnetoSessionSyncState()
             };
+            magnetoCollectors[collector.ViewBookmark] = collector;
             collector.ExtractAssembly().Subscribe(message => MagnetoClient?.MagnetoMessageOutboxQueue.Post(message));
         }
 
@@ -98,11 +103,44 @@ namespace Seldevel.Controller
         partial void OnBatchUpdate(BatchUpdateMessage message)
         {
             MagnetoSessionSyncStateEntry entry;
-            if (!magnetoSessions.TryGetValue(message.SessionID, out entry) || entry.SentinelID != message.SentinelID)
+            FunctionFactory collector;
+            if (!magnetoSessions.TryGetValue(message.SessionID, out entry) || entry.SentinelID != message.SentinelID || !magnetoCollectors.TryGetValue(message.SessionID, out collector))
                 return;
             var state = entry.SessionSyncState;
             lock (state)
             {
+                // the sentinel's hosts, routes and sample sets under its IDs, raising the collector's events as its own trace would
+                foreach (var h in message.Hosts)
+                {
+                    var host = collector.Hosts.GetHostByHostID(h.HostID);
+                    if (host == null)
+                        collector.Hosts.AddHostWithKnownID(new WindowList(h.HostID, h.Hostname, IPAddress.Parse(h.IPAddress), h.Alias));
+                    else
+                    {
+                        host.HostName = h.Hostname;
+                        collector.Hosts.SetAliasName(host, h.Alias);
+                    }
+                }
+                foreach (var r in message.Routes)
+                {
+                    var hosts = new RouteHosts();
+                    for (int i = 0; i < r.HostIDs.Length; i++)
+                        hosts.Set((ushort)(i + 1), collector.Hosts.GetHostByHostID(r.HostIDs[i]));
+                    collector.Entities.Routes.TryOpenTrace(new WindowTable(hosts) { RouteID = r.ObjectID, IsComplete = true });
+                }
+                foreach (var s in message.SampleSets)
+                {
+                    var set = new QueueSet(collector.Entities.Routes.GetOpenTraceById(s.RouteID)) { TraceDatime = PluginListConfigToken.UpdateFunction(s.SampleSetDateTime), TraceInterval = TimeSpan.FromMilliseconds(s.TraceInterval), IsStartTrace = s.IsStartTrace, IsComplete = true };
+                    var latencies = new float[s.Latencies.Length / sizeof(float)];
+                    Buffer.BlockCopy(s.Latencies, 0, latencies, 0, latencies.Length * sizeof(float));
+                    foreach (var hop in set.Trace.Hosts.Zip(latencies, (host, latency) => new { host.Key, latency }))
+                        set.HostLatencies[hop.Key] = hop.latency;
+                    lock (collector.Entities)
+                        collector.Entities.SampleSets.SaveSelection(set);
+                    collector.DeployBitmap(this, set, s.ObjectID);
+                    foreach (var hop in set.Trace.Hosts)
+                        collector.DisableDockingPane(new ActionStream(collector.CollectorID, hop.Value.HostID, set.TraceDatime) { HopNumber = hop.Key, TraceInterval = set.TraceInterval, TraceComplete = hop.Key == set.Trace.Hosts.LastHopNumber, Latency = set.HostLatencies[hop.Key], RouteHosts = set.Trace.Hosts.GetHostIDs() });
+                }
                 state.LastHostUpdateID = Math.Max(state.LastHostUpdateID, Last(message.Hosts));
                 state.LastRouteID = Math.Max(state.LastRouteID, Last(message.Routes));
                 state.LastSampleSetID = Math.Max(state.LastSampleSetID, Last(message.SampleSets));
