@@ -99,6 +99,8 @@ namespace Seldevel.Server
                 boundary.JoinDisk(bundle);
             };
             host.Server.CleanXmlFile += serverException;
+            host.Server.JoinToolbox += serverException.Invoke; // engine and custodian errors
+            host.Server.IncreaseConfig += serverException;
 
             IconQueue.TimeSpanSeparator = System.Globalization.CultureInfo.CurrentCulture.DateTimeFormat.TimeSeparator;
             var screens = new ScreenServer(new ScreenResourceLoader(), host.Transport);

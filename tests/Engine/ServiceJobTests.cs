@@ -197,6 +197,49 @@ namespace Seldevel.Tests.Engine
         }
 
         [Fact]
+        public async Task A_target_that_does_not_answer_counts_its_probes_as_lost_live_and_through_a_pp2()
+        {
+            using var service = new RunningService();
+            var (client, server) = service.Connect();
+            using (client)
+            {
+                var (collectorID, collector) = Trace(server, "10.9.8.7", TimeSpan.FromMilliseconds(300)); // the hops after the gateway time out
+                int target = collector.GetTargetHost().HostID;
+                await NextHop(collector, args => args.HostID == target); // a trace completes when its probes time out
+                var statDefs = new CoreLib.NodeStack(await server.GetAllHostStatDefs());
+                string loaded = await server.LoadPP2(await server.SavePP2(collectorID, default, default, -1, null), server.CreateProgressInfo().LoaderID, -1, false, null, null);
+                foreach (var traced in new[] { collector, server.GetCollectorByID(loaded) })
+                {
+                    var stats = traced.GetTraceStatsByHostIDs(new[] { traced.GetTargetHost().HostID }, DateTime.MinValue, DateTime.MaxValue, null);
+                    stats.SetStatDefs(statDefs);
+                    var stat = Assert.Single(stats.Stats);
+                    Assert.True(stat.GetValue(statDefs.LostPacketCount) > 0);
+                    Assert.Equal(stat.GetValue(statDefs.TotalPacketCount), stat.GetValue(statDefs.LostPacketCount));
+                }
+                collector.Close(false);
+            }
+        }
+
+        [Fact]
+        public async Task Changing_the_interval_of_a_running_trace_keeps_one_trace_per_interval()
+        {
+            using var service = new RunningService();
+            var (client, server) = service.Connect();
+            using (client)
+            {
+                var (_, collector) = Trace(server, "127.0.0.1", TimeSpan.FromMilliseconds(400));
+                await NextHop(collector);
+                collector.SetTraceInterval(TimeSpan.FromMilliseconds(300));
+                collector.SetTraceInterval(TimeSpan.FromMilliseconds(400));
+                var traces = new System.Collections.Concurrent.ConcurrentDictionary<DateTime, bool>();
+                collector.TraceHopEvent += args => traces.TryAdd(args.TraceDate, true);
+                Thread.Sleep(2000);
+                Assert.InRange(traces.Count, 2, 7); // one chain: 5 traces in 2 s; a chain added per change: 15
+                collector.Close(false);
+            }
+        }
+
+        [Fact]
         public async Task A_client_that_loses_the_service_is_told_so()
         {
             var service = new RunningService();

@@ -318,7 +318,7 @@ namespace CoreLib
                 case 60139: return "DeletedSampleSetIDList";
                 case 60184: return "DeletedSampleSetCount";
                 case 60227: return "LastCompleteSetID";
-                case 60262: return "The collector must be paused; the status is now {0}";
+                case 60262: return "The collector is not running; the status is now {0}";
                 case 60365: return "utc";
                 case 60372: return "local";
                 case 60383: return "Sample times";

@@ -72,8 +72,8 @@ namespace CoreLib {
                     var proxy = base.DoRemoteFunction<Seldevel.Controller.CollectorProxy> ( GetMemberName ( (ref ActivatorScope x) => x.GetCollectorByID ), collectorID );
                     if ( proxy == null )
                         return null;
-                    proxy.SubscribeEventFirstCalled ( "Update", new Action<Seldevel.Controller.ICollectorStatusEventArgs>( x => proxy.BuildNode ( x.NewStatus ) ) );
-                    proxy.SubscribeEventFirstCalled ( "Closed", new Action ( () => proxy.Dispose () ) );
+                    proxy.StatusChanged += Proxy_CollectorStatus;
+                    proxy.SubscribeEventFirstCalled ( "StatusChanged", new Action<Seldevel.Controller.ICollectorStatusEventArgs>( x => proxy.BuildNode ( x.NewStatus ) ) );
                     t.SetResult ( proxy );
                 } catch ( Exception e ) {
                     t.SetException ( e );

@@ -478,7 +478,7 @@ namespace CoreLib
                 }
 
                 QueueDictionary collectorSample = this.driveEvents.AggregateSampleRequests.Allocate(collector.OrderStub.DbID);
-                if (collectorSample != null)
+                if (collectorSample.JoinDisk)
                 {
                     collector.HideOptions(collectorSample);
                 }

@@ -55,6 +55,7 @@ namespace CoreLib
 
             lock (schedule)
             {
+                schedule.RemoveAll(s => s.CollectorID == state.CollectorID); // one chain per collector: the new trace takes the pending one's place
                 schedule.Add(state);
                 if (scheduler == null)
                 {

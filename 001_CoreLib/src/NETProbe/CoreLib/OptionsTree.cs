@@ -172,12 +172,12 @@ namespace CoreLib
                         // No complete hosts so far?
                         if (mostRecentHopCount == 0)
                         {
-                            mostRecentHopCount = PageProvider.PageSize + 1;
+                            mostRecentHopCount = settings.MaxHops + 1;
                         }
                     }
 
-                    mostRecentHopCount = Math.Min(mostRecentHopCount, PageProvider.PageSize + 1);
-                    srcHopsCreatedNew = (mostRecentHopCount == PageProvider.PageSize + 1);
+                    mostRecentHopCount = Math.Min(mostRecentHopCount, settings.MaxHops + 1);
+                    srcHopsCreatedNew = (mostRecentHopCount == settings.MaxHops + 1);
                     if (mostRecentCompleteSettings == null && _Model.SampleSets.Count > 0)
                     {
                         mostRecentCompleteSettings =
@@ -304,6 +304,7 @@ namespace CoreLib
                 List<GroupSettings> addedHops = null;
 
                 ushort hopNum = packetInfo.Hop;
+                float latency = packetInfo.IsTimeout ? MenuFactory.NotSet : packetInfo.Latency; // a timeout is the samples' "not set" (lost)
                 bool traceComplete = true;
 
                 QueueSet completeTrace = null;
@@ -330,9 +331,9 @@ namespace CoreLib
                     tracePackets.PacketsWereRefused |= packetInfo.IsNotParticipating;
 
                     if (packetInfo.IsTargetProbe)
-                        tracePackets.Results[0] = new PageProvider.SolutionConverter { Addr = packetInfo.ReplyAddress, LossRatio = packetInfo.Latency };
+                        tracePackets.Results[0] = new PageProvider.SolutionConverter { Addr = packetInfo.ReplyAddress, LossRatio = latency };
                     else if ((int)MemoryLayout.JoinDisk(tracePackets.Results) > packetInfo.Hop)
-                        tracePackets.Results[packetInfo.Hop] = new PageProvider.SolutionConverter { Addr = packetInfo.ReplyAddress, LossRatio = packetInfo.Latency };
+                        tracePackets.Results[packetInfo.Hop] = new PageProvider.SolutionConverter { Addr = packetInfo.ReplyAddress, LossRatio = latency };
                     else
                     {
                         // we've got just those beyond the max-hops set (destination IP was reached beforehand)
@@ -350,7 +351,7 @@ namespace CoreLib
                         else
                         {
                             // RTT is unknown, and the packet is known to be blocked.
-                            tracePackets.TargetProbeResult = MenuFactory.activeData;
+                            tracePackets.TargetProbeResult = packetInfo.IsTimeout ? latency : MenuFactory.activeData;
                         }
 
                         if (tracePackets.SelectDockingPane)
@@ -376,7 +377,7 @@ namespace CoreLib
                                 tracePackets.ReplaceControl();
                             }
 
-                            tracePackets.ViewBookmark[packetInfo.Hop] = packetInfo.Latency;
+                            tracePackets.ViewBookmark[packetInfo.Hop] = latency;
                         }
                         else
                         {
@@ -544,7 +545,7 @@ namespace CoreLib
                         if (tracePackets.PacketsWereRefused)
                             validateRoute = false;
 
-                        if (validateRoute && (int)MemoryLayout.JoinDisk(tracePackets.Results) < PageProvider.PageSize)
+                        if (validateRoute && (int)MemoryLayout.JoinDisk(tracePackets.Results) < _CollectorSettings().MaxHops)
                         {
                             // we didn't traverse the whole route, send packets for the next hops
                             if (tracePackets.OpenStub.Hosts.LastHost == _HostProvider.TargetHost)
@@ -552,7 +553,7 @@ namespace CoreLib
                                 tracePackets.OpenStub.Hosts.Remove(tracePackets.OpenStub.Hosts.LastHopNumber); // remove the last host if we repeat
                             }
 
-                            int hopsRemaining = Math.Min(5, PageProvider.PageSize - (int)MemoryLayout.JoinDisk(tracePackets.Results) + 1);
+                            int hopsRemaining = Math.Min(5, _CollectorSettings().MaxHops - (int)MemoryLayout.JoinDisk(tracePackets.Results) + 1);
                             PacketInformation[] nextHops = PaneSite.JoinDisk(hopsRemaining);
                             var settings = _CollectorSettings();
                             for (ushort h = 0; h < hopsRemaining; h++)
