@@ -18,7 +18,7 @@ namespace Remoting
         private TcpClient _tcpClient;
         private NetworkStream _stream;
         private readonly object _writeLock = new object();
-        private readonly ConcurrentDictionary<string, Remotable> _remotables = new ConcurrentDictionary<string, Remotable>();
+        private readonly ConcurrentDictionary<string, Remotable[]> _remotables = new ConcurrentDictionary<string, Remotable[]>(); // every proxy of a contract, the newest last
         private readonly BlockingCollection<Action> _dispatchQueue = new BlockingCollection<Action>();
         private TaskCompletionSource<HandshakeResponse> _handshake;
         private Dictionary<string, string> _serviceSingletons = new Dictionary<string, string>();
@@ -135,10 +135,11 @@ namespace Remoting
                     return;
                 TraceMessage?.Invoke(message);
                 MessageReceivedEvent?.Invoke(message);
-                if (message.Contract != null && _remotables.TryGetValue(message.Contract, out var remotable))
+                if (message.Contract != null && _remotables.TryGetValue(message.Contract, out var held) && held.Length > 0)
                 {
-                    if (message.Type == MessageType.Response) // the waiting caller goes on off this reader, which must stay free to read
-                        Task.Run(() => remotable.ReceivedMessage(message));
+                    var remotable = held[held.Length - 1];
+                    if (message.Type == MessageType.Response) // to the proxy that called; the waiting caller goes on off this reader, which must stay free to read
+                        Task.Run(() => (Array.Find(held, r => r.IsWaitingFor(message.MessageID)) ?? remotable).ReceivedMessage(message));
                     else
                         remotable.ReceivedMessage(message);
                 }
@@ -184,12 +185,12 @@ namespace Remoting
 
         public void RegisterRemotable(Remotable service)
         {
-            _remotables[service.ContractID] = service;
+            _remotables.AddOrUpdate(service.ContractID, _ => new[] { service }, (_, held) => Array.IndexOf(held, service) < 0 ? [.. held, service] : held);
         }
 
         public void UnregisterRemotable(Remotable service)
         {
-            ((ICollection<KeyValuePair<string, Remotable>>)_remotables).Remove(new KeyValuePair<string, Remotable>(service.ContractID, service));
+            _remotables.AddOrUpdate(service.ContractID, _ => [], (_, held) => Array.FindAll(held, r => r != service));
         }
 
         public void DispatchAction(Action action)

@@ -149,6 +149,22 @@ namespace Seldevel.Tests.Engine
         }
 
         [Fact]
+        public void A_summary_fetched_again_answers_on_both_proxies()
+        {
+            using var service = new RunningService();
+            var (client, server) = service.Connect();
+            using (client)
+            {
+                server.StartNewSquad("squad"); // summaries belong to the running squad
+                var created = server.CreateNewSummary("mine");
+                var found = server.FindSummaryByUniqueID(created.UniqueID);
+                Assert.True(Task.Run(() => created.SetName("first")).Wait(Wait));
+                Assert.True(Task.Run(() => found.SetName("second")).Wait(Wait));
+                Assert.Equal("second", server.GetAllSummaryDetails().Single(d => d.UniqueID == created.UniqueID).Name);
+            }
+        }
+
+        [Fact]
         public async Task The_server_tells_its_version_and_its_memory_custodian_keeps_recent_samples()
         {
             using var service = new RunningService();

@@ -205,6 +205,32 @@ namespace Seldevel.Tests.Persistence
         }
 
         [Fact]
+        public void A_squad_of_three_running_targets_reopens_whole_after_a_restart()
+        {
+            var service = new RunningService();
+            var (client, server) = service.Connect();
+            var squad = server.StartNewSquad("three");
+            var sessions = new[] { "127.0.0.1", "192.0.2.1", "192.0.2.7" }.Select(target =>
+            {
+                var collector = server.GetCollectorByID(server.CreateNewTrace(target, IPAddress.Parse(target), target, server.GetDefaultConfigID(), TimeSpan.FromMilliseconds(200), null, true));
+                collector.SetPersistenceMode(SessionPersistenceMode.PersistLocally).GetAwaiter().GetResult();
+                return collector.SessionID;
+            }).ToArray();
+            WaitFor(() => sessions.All(s => server.GetSampleCountForSession(s) >= 1)); // a session with no samples is not stored
+            client.Dispose();
+            service.Host.Dispose(); // closes the squad down
+
+            using var restarted = ServiceHost.Start(service.Port, service.DataFolder);
+            (client, server) = service.Connect();
+            using (client)
+            {
+                Assert.Equal(OpenSquadResultStatus.Success, server.OpenSquad(squad.Guid.ToString()).Status);
+                Assert.All(sessions, s => Assert.Equal(CollectorStatus.Running, server.GetCollectorByID(server.GetCollectorIDBySessionID(s)).GetStatus()));
+                server.CloseDownSquad();
+            }
+        }
+
+        [Fact]
         public void The_database_is_initialized_sound_and_serves_aggregate_statistics()
         {
             using var service = new RunningService();

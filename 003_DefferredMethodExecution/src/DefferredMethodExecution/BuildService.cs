@@ -293,6 +293,8 @@ namespace Remoting
 
         public bool IsDisposed { get; private set; }
 
+        internal bool IsWaitingFor(int messageID) => _waitableMessages.ContainsKey(messageID);
+
         public string GetMemberName([CallerMemberName] string memberName = null)
         {
             return memberName;

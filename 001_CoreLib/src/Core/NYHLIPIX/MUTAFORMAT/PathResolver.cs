@@ -148,7 +148,7 @@ namespace CoreLib
             {
                 using (var cmd = con.CreateCommand())
                 {
-                    cmd.CommandText = "Update squadSession set configId=@configId, traceInterval=@traceInterval, sessionId=@sessionId where squadDbID=@squadDbID and runningState=@runningState";
+                    cmd.CommandText = "Update squadSession set configId=@configId, traceInterval=@traceInterval, runningState=@runningState where squadDbID=@squadDbID and sessionId=@sessionId";
                     var p1 = cmd.Parameters.AddWithValue("@configId", squadSession.ConfigID);
                     var p2 = cmd.Parameters.AddWithValue("@traceInterval", squadSession.TraceInterval); 
                     var p3 = cmd.Parameters.AddWithValue("@sessionId", squadSession.SessionID); 
