@@ -53,12 +53,20 @@ namespace CoreLib
             FunctionFactory collector = sessionLoaded(newSession, new List<QueueSet>(), null, description, metadata.TargetIP, metadata.TargetName,
                 0, TimeSpan.Zero, CollectorMode.Local, 0, 0, new QueueDictionary(), true);
 
-            using (var stream = new System.IO.MemoryStream(fileBytes))
+            try
             {
-                await OutlineFactory.LoadSolution(collector, stream, collector.ProgressInfo, this.ValidationKey, numOfSamples);
+                using (var stream = new System.IO.MemoryStream(fileBytes))
+                {
+                    await OutlineFactory.LoadSolution(collector, stream, collector.ProgressInfo, this.ValidationKey, numOfSamples);
+                }
+                collector.FirstStartedAt = collector.Entities.SampleSets.First().Key;
+                collector.StoppedAt = collector.Entities.SampleSets.Last().Key;
             }
-            collector.FirstStartedAt = collector.Entities.SampleSets.First().Key;
-            collector.StoppedAt = collector.Entities.SampleSets.Last().Key;
+            catch
+            {
+                collector.Close(false); // a file that cannot be read leaves no session open
+                throw;
+            }
 
             if (importToDB && this.storage != null && this.storage.OpenStub())
             {

@@ -1372,7 +1372,7 @@ namespace CoreLib
 
             ChangeOptions(stream, wideFormat, dateFormat, activeRange);
 
-            return System.Text.Encoding.UTF8.GetString(stream.ToArray());
+            return System.Text.Encoding.UTF8.GetString(stream.ToArray()).TrimStart('\uFEFF'); // the text without the byte-order mark ServerTree writes
         }
 
         private const double cacheBucketToTimePointMinimumMultiplier = 2d;
@@ -1386,7 +1386,7 @@ namespace CoreLib
                 {
                     var dsf = new ServerTree();
                     var targetHost = queriedSampleSets.Last().Trace;
-                    Func<DateTime, string> benchmarkCacheBucketSizeFunc = OutlineOptions._formatter;
+                    Func<DateTime, string> benchmarkCacheBucketSizeFunc = (DateTime date) => date.ToString(dateFormat);
                     if (SelectionContext.JoinDisk(dateFormat, MenuItemInfo.JoinDisk(60365)))
                         benchmarkCacheBucketSizeFunc = (DateTime date) => date.ToString(MenuItemInfo.JoinDisk(111155));
                     else if (SelectionContext.JoinDisk(dateFormat, MenuItemInfo.JoinDisk(60372)))
