@@ -54,5 +54,26 @@ namespace Seldevel.Tests.Client
                 window.ExitNetwork(true);
             }
         }
+
+        [Fact]
+        public async Task The_trace_graph_row_follows_the_samples_of_the_running_trace()
+        {
+            using var service = new RunningService();
+            var (client, server) = service.Connect();
+            using (client)
+            {
+                var connection = await ServerConnection.Create(client, server, service.Host.License, null, null);
+                var window = new ActivatorEventArgs(server, connection.LicenseService, new DisplaySettings(), new GeneralSettings(), connection.TargetColumnDefs, (a, t) => a());
+                window.Query.TimeGraphPeriod = TimeSpan.FromMinutes(1); // the period picked in the window
+                window.UnregisterTextFile(server.GetCollectorByID(server.CreateNewTrace("127.0.0.1", IPAddress.Loopback, "localhost", server.GetDefaultConfigID(), TimeSpan.FromMilliseconds(300), null, true)));
+                Thread.Sleep(2000);
+                window.EditToolbar();
+                Thread.Sleep(500);
+                var samples = Assert.Single(window.DetachDirectory(null, DateTime.MinValue, DateTime.MaxValue).Stats).GetValue(window.ColDefs.StatDefs.TotalPacketCount);
+                Assert.True(samples >= 4);
+                Assert.Equal(samples, Assert.Single(window.TraceGraphViewModel.ViewBookmark()).TotalPacketCount);
+                window.ExitNetwork(true);
+            }
+        }
     }
 }

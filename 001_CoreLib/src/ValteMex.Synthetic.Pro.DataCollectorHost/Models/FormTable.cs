@@ -24,6 +24,7 @@ namespace CoreLib
         private readonly List<TextFileEditor> _rows = new List<TextFileEditor>();
         private readonly Dictionary<int, IHost> _hosts = new Dictionary<int, IHost>();
         private ICollector _collector;
+        private int[] _route;
 
         public FormTable(ActivatorEventArgs window, DirectoryLoader columns)
         {
@@ -90,6 +91,7 @@ namespace CoreLib
         /// <summary> A sample arrived: when it completes the route, the rows are reloaded up to its time. </summary>
         public void JoinToolbox(int hostID, DateTime traceDate, int[] routeHosts)
         {
+            routeHosts = _route = routeHosts ?? _route;
             if (routeHosts == null || routeHosts.Length == 0 || routeHosts[routeHosts.Length - 1] != hostID)
                 return;
             CleanXmlFile(traceDate);
@@ -155,7 +157,7 @@ namespace CoreLib
         /// <summary> Fills the rows from the statistics of the route's hosts. </summary>
         internal void Load(IRouteHostStats stats)
         {
-            int[] route = stats != null && stats.RouteHosts != null ? stats.RouteHosts : new int[0];
+            int[] route = _route = stats != null && stats.RouteHosts != null ? stats.RouteHosts : new int[0];
             IHost target = GetTargetHost != null ? GetTargetHost() : null;
 
             while (_rows.Count > route.Length) _rows.RemoveAt(_rows.Count - 1);
