@@ -73,9 +73,10 @@ namespace CoreLib
             return defs.Select(d => d.StatDefID).ToArray();
         }
 
+        /// <summary> A statistic by its name or by the three-letter name the grid's columns use (Min, Max, Jit). </summary>
         public IHostStatDef this[string name]
         {
-            get { return defs.FirstOrDefault(d => d.Name == name); }
+            get { return defs.FirstOrDefault(d => d.Name == name || d.Name.Substring(0, 3) == name); }
         }
 
         private TreeNodeInvoker<T> Add<T>(string name, T defaultValue)
