@@ -820,7 +820,7 @@ namespace CoreLib
 
         public void SaveMetaSettings(MetaUI.MetaSettings settings)
         {
-            var newSettings = new ServerSettings();
+            var newSettings = SettingStorage.GetServerSettings();
             settings.Save(newSettings);
             SettingStorage.SaveServerSettings(newSettings);
             OnSettingsUpdated();
