@@ -98,7 +98,7 @@ namespace CoreLib
 				return Messages.MILLISECOND_FORMAT_INVALID;
 			if (ViewBookmark(value) || float.IsNaN(value) || value < 0)
 				return Messages.MILLISECOND_FORMAT_NONE;
-			return string.Format (Messages.MILLISECOND_FORMAT_SIMPLE, Math.Round(value));
+			return string.Format (Messages.MILLISECOND_FORMAT_SIMPLE, Math.Round(value, 3));
 		}
 
 		/// <summary>

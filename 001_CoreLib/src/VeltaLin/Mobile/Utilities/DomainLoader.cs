@@ -793,7 +793,7 @@ namespace CoreLib
 
                 var label = i == TickCount
                     ? MenuFactory.LoadSolution(maxLatency)
-                    : Math.Round(maxLatency * i / TickCount).ToString();
+                    : Math.Round(maxLatency * i / TickCount, 3).ToString();
                 var labelWidth = canvas.MeasureText(label, TitleFont).Width;
                 var labelX = Math.Min(Math.Max(x - labelWidth / 2, 0), size.Width - labelWidth);
                 canvas.DrawText(label, new Rect(labelX, textVerticalPos - 2, labelWidth, textHeight),
