@@ -23,6 +23,17 @@ namespace Seldevel.Tests.Engine
             return (collectorID, server.GetCollectorByID(collectorID));
         }
 
+        /// <summary>A test host of this machine that never answers: 198.18.0.2 in the network namespace seldevel-silent
+        /// (ICMP echo ignored there), on-link over a veth pair; nothing leaves the machine. Made once; runs as root.</summary>
+        static string SilentHost()
+        {
+            foreach (var args in new[] { "netns add seldevel-silent", "link add seldevel-s0 type veth peer name seldevel-s1 netns seldevel-silent",
+                "addr add 198.18.0.1/30 dev seldevel-s0", "link set seldevel-s0 up", "-n seldevel-silent addr add 198.18.0.2/30 dev seldevel-s1",
+                "-n seldevel-silent link set seldevel-s1 up", "netns exec seldevel-silent sh -c \"echo 1 >/proc/sys/net/ipv4/icmp_echo_ignore_all\"" })
+                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("ip", args) { RedirectStandardError = true }).WaitForExit(); // made already: ip says so, nothing changes
+            return "198.18.0.2";
+        }
+
         static async Task<ITraceEventArgs> NextHop(ICollector collector, Func<ITraceEventArgs, bool> which = null)
         {
             var hop = new TaskCompletionSource<ITraceEventArgs>(TaskCreationOptions.RunContinuationsAsynchronously); // the test goes on off the client's event dispatch thread
@@ -219,7 +230,7 @@ namespace Seldevel.Tests.Engine
             var (client, server) = service.Connect();
             using (client)
             {
-                var (collectorID, collector) = Trace(server, "10.9.8.7", TimeSpan.FromMilliseconds(300)); // the hops after the gateway time out
+                var (collectorID, collector) = Trace(server, SilentHost(), TimeSpan.FromMilliseconds(300)); // every probe times out
                 int target = collector.GetTargetHost().HostID;
                 await NextHop(collector, args => args.HostID == target); // a trace completes when its probes time out
                 var statDefs = new CoreLib.NodeStack(await server.GetAllHostStatDefs());

@@ -210,7 +210,7 @@ namespace Seldevel.Tests.Persistence
             var service = new RunningService();
             var (client, server) = service.Connect();
             var squad = server.StartNewSquad("three");
-            var sessions = new[] { "127.0.0.1", "192.0.2.1", "192.0.2.7" }.Select(target =>
+            var sessions = new[] { "127.0.0.1", "127.0.0.2", "127.0.0.3" }.Select(target =>
             {
                 var collector = server.GetCollectorByID(server.CreateNewTrace(target, IPAddress.Parse(target), target, server.GetDefaultConfigID(), TimeSpan.FromMilliseconds(200), null, true));
                 collector.SetPersistenceMode(SessionPersistenceMode.PersistLocally).GetAwaiter().GetResult();
