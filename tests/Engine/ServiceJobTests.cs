@@ -27,10 +27,9 @@ namespace Seldevel.Tests.Engine
         /// (ICMP echo ignored there), on-link over a veth pair; nothing leaves the machine. Made once; runs as root.</summary>
         static string SilentHost()
         {
-            foreach (var args in new[] { "netns add seldevel-silent", "link add seldevel-s0 type veth peer name seldevel-s1 netns seldevel-silent",
+            RunningService.Ip("netns add seldevel-silent", "link add seldevel-s0 type veth peer name seldevel-s1 netns seldevel-silent",
                 "addr add 198.18.0.1/30 dev seldevel-s0", "link set seldevel-s0 up", "-n seldevel-silent addr add 198.18.0.2/30 dev seldevel-s1",
-                "-n seldevel-silent link set seldevel-s1 up", "netns exec seldevel-silent sh -c \"echo 1 >/proc/sys/net/ipv4/icmp_echo_ignore_all\"" })
-                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("ip", args) { RedirectStandardError = true }).WaitForExit(); // made already: ip says so, nothing changes
+                "-n seldevel-silent link set seldevel-s1 up", "netns exec seldevel-silent sh -c \"echo 1 >/proc/sys/net/ipv4/icmp_echo_ignore_all\"");
             return "198.18.0.2";
         }
 

@@ -37,6 +37,13 @@ namespace Seldevel.Tests.Engine
             return port;
         }
 
+        /// <summary>Runs `ip` with each argument line (as root); what is made already stays as it is.</summary>
+        public static void Ip(params string[] commands)
+        {
+            foreach (var args in commands)
+                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("ip", args) { RedirectStandardError = true }).WaitForExit();
+        }
+
         public (BasicTcpClient, IPingServer) Connect()
         {
             RemoteHelper.Init(ConstructType.Client);

@@ -85,6 +85,13 @@ namespace Seldevel.Tests.Net
             Assert.Contains("test/1.0 UPnP/1.0", device.Descriptions);
         }
 
+        /// <summary>The sweep's system ping, sent only to this machine's own address; the others time out unsent (a test pings no other host).</summary>
+        private sealed class OwnAddressOnly : SubnetPing, PaneContext
+        {
+            Task<TreeNodeProvider> PaneContext.JoinDisk(IPAddress dstAddr, IPAddress srcAddr, byte maxTTL, byte flags, int timeout, byte[] payload, CancellationToken cancellationToken)
+                => dstAddr.Equals(srcAddr) ? JoinDisk(dstAddr, srcAddr, maxTTL, flags, timeout, payload, cancellationToken) : Task.FromResult(new TreeNodeProvider(dstAddr, "TimedOut"));
+        }
+
         [Fact]
         public async Task SubnetPing_FindsThisMachinesOwnAddress()
         {
@@ -96,7 +103,7 @@ namespace Seldevel.Tests.Net
                 .Where(a => a.Address.AddressFamily == AddressFamily.InterNetwork).Select(a => a.Address.ToString()).ToList();
 
             var found = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
-            using var scan = new DiskSerializer(new BuilderScope(() => new SubnetPing(), null, () => new NoNames()));
+            using var scan = new DiskSerializer(new BuilderScope(() => new OwnAddressOnly(), null, () => new NoNames()));
             scan.propStoreLength.JoinDisk = true;
             scan.OrderStub += change => { if (own.Count == 0 || own.Contains(change.Item.IPString)) found.TrySetResult(change.Item.IPString); };
             scan.GenerateAction();
@@ -110,6 +117,7 @@ namespace Seldevel.Tests.Net
         public async Task Mdns_ReportsTheAnsweringDevice_WithItsInstanceName()
         {
             // a loopback "device" announcing the instance box._test._tcp of box.local, 192.0.2.77
+            Seldevel.Tests.Engine.RunningService.Ip("route add 224.0.0.251/32 dev lo table local"); // the mDNS group joins on loopback: nothing goes out of the machine
             var interfaces = ZeroconfResolver.NetworkInterfaces;
             ZeroconfResolver.NetworkInterfaces = nics => NetworkInterface.GetAllNetworkInterfaces().Where(n => n.NetworkInterfaceType == NetworkInterfaceType.Loopback);
             using var announcer = new Makaretu.Dns.ServiceDiscovery(new Makaretu.Dns.MulticastService(ZeroconfResolver.NetworkInterfaces));
