@@ -43,6 +43,7 @@ namespace CoreLib
             foreach (var tg in fTimeGraphs)
                 tg.Value.Dispose();
             fTimeGraphs.Clear();
+            LIC.Clear();
         }
         public Func<int> GetControlHeight { get; set; } = () => 0;
         public Func<int> GetHeightFromSettings { get; set; } = () => 0;
