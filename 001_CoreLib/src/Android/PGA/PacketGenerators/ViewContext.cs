@@ -66,19 +66,20 @@ namespace CoreLib
 		{
 			if (output.Contains("bytes from"))
 			{
-				string[] array = output.Split(new string[2] { "bytes from ", "(" }, 3, StringSplitOptions.RemoveEmptyEntries);
-				IPAddress replyAddress = IPAddress.Parse(array[1]);
+				string[] array = output.Split(new string[1] { "bytes from " }, 2, StringSplitOptions.None);
+				string replyText = array[1].Split(' ')[0];
+				IPAddress replyAddress = IPAddress.Parse(replyText.EndsWith(":") ? replyText.Substring(0, replyText.Length - 1) : replyText);
 				packetInformation.SetDidReplyNow();
 				packetInformation.SetReplyAddress(replyAddress);
 			}
-			else if (output.Contains("time="))
+			if (output.Contains("time="))
 			{
 				string[] array2 = output.Split(new string[2] { "time=", "ms" }, 3, StringSplitOptions.RemoveEmptyEntries);
 				float latency = float.Parse(array2[1]);
 				packetInformation.SetLatency(latency);
 				packetInformation.SetReplyAddress(packetInformation.TargetAddress);
 			}
-			else
+			else if (!output.Contains("bytes from"))
 			{
 				packetInformation.SetDidTimeout();
 			}
@@ -115,7 +116,8 @@ namespace CoreLib
 				}
 				catch (Exception ex)
 				{
-					this.ContextException(ex, null);
+					if (this.ContextException != null)
+						this.ContextException(ex, null);
 					continue;
 				}
 			}
