@@ -215,6 +215,7 @@ namespace Seldevel.Tests.Engine
                 Assert.Equal(1, (await NextHop(seen)).HopNumber);
 
                 Assert.Null(server.GetCollectorByID("no-such-collector"));
+                Assert.Null(await Task.Run(() => server.GetCollectorByID("no-such-collector")).WaitAsync(Wait)); // asked again
                 collector.Close(false);
                 var gone = Task.Run(() => seen.GetStatus());
                 var error = await Assert.ThrowsAnyAsync<Exception>(() => gone.WaitAsync(Wait));

@@ -70,12 +70,20 @@ namespace CoreLib {
             if ( created ) {
                 try {
                     var proxy = base.DoRemoteFunction<Seldevel.Controller.CollectorProxy> ( GetMemberName ( (ref ActivatorScope x) => x.GetCollectorByID ), collectorID );
-                    if ( proxy == null )
+                    if ( proxy == null ) {
+                        lock ( collectors ) {
+                            collectors.Remove ( collectorID );
+                        }
+                        t.SetResult ( null );
                         return null;
+                    }
                     proxy.StatusChanged += Proxy_CollectorStatus;
                     proxy.SubscribeEventFirstCalled ( "StatusChanged", new Action<Seldevel.Controller.ICollectorStatusEventArgs>( x => proxy.BuildNode ( x.NewStatus ) ) );
                     t.SetResult ( proxy );
                 } catch ( Exception e ) {
+                    lock ( collectors ) {
+                        collectors.Remove ( collectorID );
+                    }
                     t.SetException ( e );
                     throw;
                 }
