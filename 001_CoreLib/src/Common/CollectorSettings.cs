@@ -185,6 +185,7 @@ namespace Seldevel.Controller
         {
             CollectorSettings cfg = (CollectorSettings)copyFrom;
             this._packetGenSettings = null; // Protect when we do reference the _packet
+            cfg.OnSerializing();
 
             if (cfg.PacketGenSettingsJSON != null)
             {
