@@ -91,7 +91,7 @@ namespace Seldevel.Common
 					DateTimeKind.Utc);
 			}},
 			{ typeof(List<string>), (i) => {
-				return new List<string>(i.Split(','));
+				return new List<string>(i.Split('*'));
 			}}
 		};
 		static string settingObjectToString(object obj)
