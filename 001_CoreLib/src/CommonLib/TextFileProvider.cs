@@ -13,7 +13,12 @@ namespace CoreLib
 		{
 			var bytes = new byte[entry.Size];
 			using(var zipData = zipFile.GetInputStream(entry))
-				zipData.Read(bytes, 0, bytes.Length);
+			{
+				var offset = 0;
+				int read;
+				while(offset < bytes.Length && (read = zipData.Read(bytes, offset, bytes.Length - offset)) > 0)
+					offset += read;
+			}
 			return bytes;
 		}
 
