@@ -16,7 +16,7 @@ namespace CoreLib
 			data = data.Split ('?').Last ();
 			var dataDictString = data.Split ('&');
 			for (int i = 0; i < dataDictString.Length; i++) {
-				var vals = dataDictString [i].Split ('=');
+				var vals = dataDictString [i].Split (new[] { '=' }, 2);
 				if (vals.Length > 1) {
 					var key = WebUtility.UrlDecode(vals [0]);
 					var value = WebUtility.UrlDecode(vals [1]);
