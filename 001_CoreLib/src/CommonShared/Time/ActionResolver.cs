@@ -135,8 +135,8 @@ namespace CoreLib
 		public override string ToString ()
 		{
 			return string.Format (Messages.ACTION_RESOLVER_TOSTRING,  
-				new DateTime(Start),
-				new DateTime (End));
+				new DateTime(Math.Max (0, Start)),
+				new DateTime (Math.Max (0, End)));
 		}
 
 		/// <summary>
@@ -146,8 +146,8 @@ namespace CoreLib
 		/// <returns></returns>
 		public string UpdateFunction()
 		{
-			var start = DateTime.SpecifyKind (new DateTime(Start), DateTimeKind.Utc).ToLocalTime();
-			var end = DateTime.SpecifyKind (new DateTime(End), DateTimeKind.Utc).ToLocalTime ();
+			var start = DateTime.SpecifyKind (new DateTime(Math.Max (0, Start)), DateTimeKind.Utc).ToLocalTime();
+			var end = DateTime.SpecifyKind (new DateTime(Math.Max (0, End)), DateTimeKind.Utc).ToLocalTime ();
 			var culture = CultureInfo.CurrentUICulture;
 			if (start.Date == end.Date && start.TimeOfDay == end.TimeOfDay)
 				return string.Format (Messages.ACTION_RESOLVER_TOLONGLOCALSTRING, 
