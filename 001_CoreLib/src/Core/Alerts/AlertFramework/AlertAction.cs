@@ -225,7 +225,7 @@ namespace Seldevel.Alerts
             {
                 filename = String.Format("Ping trace captured from {0} at {1}",
                     collector.TargetHost.PreferredName,
-                    DateTime.Now.ToString(@"yyyy-MM-dd-HH:mm:ss"));
+                    DateTime.Now.ToString(@"yyyy-MM-dd-HH-mm-ss"));
             }
             else if (attachmentType == "PerformanceSampleDataCollectorAttachment" || 
                 attachmentType == "TelnetDataCollectorAttachment" ||
@@ -234,7 +234,7 @@ namespace Seldevel.Alerts
                 filename = String.Format("{0}-data-captured-from-{1}-at-{2}",
                     attachmentType,
                     collector.TargetHost.PreferredName,
-                    DateTime.Now.ToString(@"yyyy-MM-dd-HH:mm:ss"));
+                    DateTime.Now.ToString(@"yyyy-MM-dd-HH-mm-ss"));
             }
             return filename;
         }
