@@ -126,6 +126,7 @@ namespace CoreLib
                             {
                                 SquadSession session = new SquadSession();
                                 session.DbID = reader.GetInt32(reader.GetOrdinal("id"));
+                                session.SquadDbID = squadDbId;
                                 session.SessionID = reader.GetString(reader.GetOrdinal("sessionId"));
                                 session.ConfigID = reader.GetString(reader.GetOrdinal("configId"));
                                 session.TraceInterval = reader.GetInt32(reader.GetOrdinal("traceInterval"));
