@@ -178,12 +178,12 @@ namespace Seldevel.Alerts
                             if (action.ClientSide)
                             {
                                 action.StubPerformAction(state, stateChanged, traceEventArgs);
-                                clientAlertActionFired(this, action, Condition, state, stateChanged, traceEventArgs);
+                                clientAlertActionFired?.Invoke(this, action, Condition, state, stateChanged, traceEventArgs);
                             }
                             else
                                 action.PerformAction(state, stateChanged, traceEventArgs);
 
-                            alertActionFired(this, action, Condition, state, stateChanged, traceEventArgs);
+                            alertActionFired?.Invoke(this, action, Condition, state, stateChanged, traceEventArgs);
                         }
                     }
             }
