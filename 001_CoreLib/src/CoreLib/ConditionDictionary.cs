@@ -31,7 +31,7 @@ namespace CoreLib
 				}
 				if(line.Contains("="))
 				{
-					string[] vals = line.Split('=');
+					string[] vals = line.Split(new char[] { '=' }, 2);
 
 					var key = vals [0];
 					var value = vals [1];
