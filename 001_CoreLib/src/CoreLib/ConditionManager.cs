@@ -34,7 +34,7 @@ namespace CoreLib
             {
                 return PackageConverter.ToDate;
             }
-            if (dataStore.IndexOf(monthView[PackageConverter.TimeGraph], StringComparison.OrdinalIgnoreCase) >= 0)
+            if (dataStore.IndexOf(string.Format(monthView[PackageConverter.TimeGraph], string.Empty), StringComparison.OrdinalIgnoreCase) >= 0)
             {
                 return PackageConverter.TimeGraph;
             }
