@@ -17,7 +17,7 @@ namespace CoreLib
 		private BlockingCollection<ReceivedPacket> receiveQueue = new BlockingCollection<ReceivedPacket>();
 		private ConcurrentDictionary<ushort, PacketInformation> pendingPackets = new ConcurrentDictionary<ushort, PacketInformation>();
 
-		private readonly CancellationTokenSource cancellationTokenSource = new CancellationTokenSource();
+		private CancellationTokenSource cancellationTokenSource = new CancellationTokenSource();
 		private readonly AutoResetEvent timeoutSignal = new AutoResetEvent(false);
 
 		private nint ipv4Socket = System.IntPtr.Zero;
@@ -157,6 +157,12 @@ namespace CoreLib
 		public void Start()
 		{
 			isRunning = true;
+			if (cancellationTokenSource.IsCancellationRequested)
+			{
+				cancellationTokenSource = new CancellationTokenSource();
+				sendQueue = new BlockingCollection<PacketInformation>();
+				receiveQueue = new BlockingCollection<ReceivedPacket>();
+			}
 			cancellationToken = cancellationTokenSource.Token;
 			identifier = (ushort)System.Diagnostics.Process.GetCurrentProcess().Id;
 			InitializeWinsock();
@@ -393,6 +399,7 @@ namespace CoreLib
 					bool num2 = SetIPv4HopLimit(1, ref num);
 					NativeSockets.SendTo(ipv4Socket, ipv4ProbePacket, collector.TargetAddress, AddressFamily.InterNetwork);
 					bool flag = probeReplyEvent.Wait(30);
+					SetIPv4HopLimit(collector.Hop, ref num);
 				}
 
 				int value = collector.ToS;
@@ -433,6 +440,7 @@ namespace CoreLib
 					bool num2 = SetIPv6HopLimit(1, ref num);
 					int num3 = NativeSockets.SendTo(ipv6Socket, ipv6ProbePacket, collector.TargetAddress, AddressFamily.InterNetworkV6);
 					bool flag = probeReplyEvent.Wait(30);
+					SetIPv6HopLimit(collector.Hop, ref num);
 				}
 
 				collector.SetSentNow();
@@ -461,9 +469,15 @@ namespace CoreLib
 				{
 					if (errorCode == 9 || errorCode == 22)
 					{
+						if (errorCode == 22)
+						{
+							NativeSockets.CloseSocket(ipv4Socket);
+						}
 						ipv4Socket = NativeSockets.CreateIcmpSocket(SocketType.Raw);
-						int num2 = 0;
-						return SetIPv4HopLimit(hopLimit, ref num2);
+						if (IsSocketValid(ipv4Socket))
+						{
+							return NativeSockets.SetSocketOption(ipv4Socket, SocketOptionLevel.IP, SocketOptionName.ReuseAddress, ref num, 4) != -1;
+						}
 					}
 					if (TryCreateIPv4DatagramSocket(ref ipv4Socket))
 					{
@@ -487,9 +501,15 @@ namespace CoreLib
 				{
 					if (errorCode == 9 || errorCode == 22)
 					{
+						if (errorCode == 22)
+						{
+							NativeSockets.CloseSocket(ipv6Socket);
+						}
 						ipv6Socket = NativeSockets.CreateIcmpV6Socket(SocketType.Raw);
-						int num2 = 0;
-						return SetIPv6HopLimit(hopLimit, ref num2);
+						if (IsSocketValid(ipv6Socket))
+						{
+							return NativeSockets.SetSocketOption(ipv6Socket, SocketOptionLevel.IPv6, SocketOptionName.ReuseAddress, ref num, 4) != -1;
+						}
 					}
 					if (TryCreateIPv6DatagramSocket(ref ipv6Socket))
 					{
