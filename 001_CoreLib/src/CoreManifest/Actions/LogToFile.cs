@@ -205,7 +205,7 @@ namespace Seldevel.Alerts.Actions
         {
             var hardCollector = Collector as CoreLib.FunctionFactory;
 
-            var lastCompletedSampleSet = hardCollector.Entities.SampleSets.DeployBitmap.Reverse().FirstOrDefault(t => t.TraceDatime == traceEventArgs.TraceDate);
+            var lastCompletedSampleSet = hardCollector?.Entities.SampleSets.DeployBitmap.Reverse().FirstOrDefault(t => t.TraceDatime == traceEventArgs.TraceDate);
             LogTemplateDataSource ds = CreateLogTemplateDataSource(lastCompletedSampleSet);
 
             // update RouteChanged
