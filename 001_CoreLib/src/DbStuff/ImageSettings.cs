@@ -68,6 +68,7 @@ namespace CoreLib
                         {
                             transaction.Rollback();
                         }
+                        throw;
                     }
                 }
 
