@@ -27,8 +27,8 @@ namespace Seldevel.Model {
            IPAddress == null || IPAddress.Equals(IPAddress.None) ? HostName :
            IPAddress.ToString();
 
-        public string FullDisplayName => !string.IsNullOrEmpty(AliasName) ? $"{AliasName} ({IPAddress.ToString()})" :
-            !string.IsNullOrEmpty(HostName) && !HostName.Equals(UnknownHostName) ? $"{HostName} ({IPAddress.ToString()})" : IPAddress.ToString();
+        public string FullDisplayName => !string.IsNullOrEmpty(AliasName) ? $"{AliasName} ({IPAddress?.ToString()})" :
+            !string.IsNullOrEmpty(HostName) && !HostName.Equals(UnknownHostName) ? $"{HostName} ({IPAddress?.ToString()})" : IPAddress?.ToString() ?? HostName;
 
         public override string ToString() => PreferredName;
 
