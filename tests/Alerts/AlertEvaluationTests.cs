@@ -232,6 +232,8 @@ namespace Seldevel.Tests.Alerts
             int port = RunningService.FreePort();
             using var smtp = netDumbster.smtp.SimpleSmtpServer.Start(port);
             var settings = new Seldevel.Settings.Server.EmailSettings { SmtpServer = "127.0.0.1", ServerPort = port, ReturnAddress = "service@example.com" };
+            Assert.NotNull(traced.Alerts.TestEmailSettings(new MetaUI.MetaSettings(settings), "admin@example.com")); // STARTTLS is on, the peer has none: nothing goes in plain text
+            settings.UseStartTls = false;
             Assert.Null(traced.Alerts.TestEmailSettings(new MetaUI.MetaSettings(settings), "admin@example.com"));
             traced.Alerts.SaveEmailSettings(new MetaUI.MetaSettings(settings));
             Assert.Equal(port, traced.Alerts.EmailSettings.ServerPort);

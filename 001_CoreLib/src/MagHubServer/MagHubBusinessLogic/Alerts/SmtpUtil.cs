@@ -83,7 +83,7 @@ namespace Seldevel.Alerts
 
 					var token = cancelSource.Token;
 
-					await smtpClient.ConnectAsync(emailSettings.SmtpServer, emailSettings.ServerPort, emailSettings.UseStartTls ? SecureSocketOptions.Auto : SecureSocketOptions.None, token);
+					await smtpClient.ConnectAsync(emailSettings.SmtpServer, emailSettings.ServerPort, emailSettings.UseStartTls ? (emailSettings.ServerPort == 465 ? SecureSocketOptions.SslOnConnect : SecureSocketOptions.StartTls) : SecureSocketOptions.None, token);
 
 					smtpClient.AuthenticationMechanisms.Remove("XOAUTH2");
 
