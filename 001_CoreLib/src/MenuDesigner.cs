@@ -57,6 +57,9 @@ namespace CoreLib
         {
             if (_globalInstance == null) return;
             _globalInstance.Allocate(alsoUIstop: true);
+            GC.SuppressFinalize(_globalInstance);
+            _globalInstance = null;
+            _disabled = false;
         }
 
         ~MenuDesigner()
