@@ -154,6 +154,8 @@ namespace MetaUI
                     prop.SetValue(target, value);
                 }
                 Save(value);
+                if (value != null && prop.CanWrite && prop.PropertyType.IsValueType)
+                    prop.SetValue(target, value);
             }
             else if (prop.CanWrite)
             {
@@ -251,9 +253,12 @@ namespace MetaUI
                     ValueStr = from.ValueStr;
                 return;
             }
+            var index = 0;
             foreach (var child in Children)
             {
-                var match = from.Children?.FirstOrDefault(c => c.Name == child.Name);
+                var match = MetaType == MetaSettingType.List
+                    ? from.Children?.Where(c => c.Name == child.Name).ElementAtOrDefault(index++)
+                    : from.Children?.FirstOrDefault(c => c.Name == child.Name);
                 if (match != null)
                     child.TakeValues(match);
             }
