@@ -130,7 +130,7 @@ namespace MetaUI
             {
                 if (String.Equals(SettingPath, path) ||
                     String.Equals(SettingName, path) ||
-                    SettingPath.EndsWith(path))
+                    SettingPath.EndsWith("." + path))
                 {
                     return this;
                 }
@@ -208,7 +208,7 @@ namespace MetaUI
 
         public virtual void SetAttribute(string name, object value)
         {
-            _attrMap[name] = value;
+            _attrMap[name.ToUpper()] = value;
         }
 
         public virtual object GetAttribute(string name)
