@@ -8,7 +8,7 @@ namespace Seldevel.Model
         [Member(order: 1)]
         string CollectionID { get; set; }
 
-        [Member(order: 1)]
+        [Member(order: 2)]
         int[] HostIDs { get; set; }
     }
 }
