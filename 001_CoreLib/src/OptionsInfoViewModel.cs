@@ -16,6 +16,11 @@ namespace CoreLib
             }
             set
             {
+                if (value)
+                {
+                    return;
+                }
+
                 BucketSize = default(TimeSpan);
                 AggregationStart = default(DateTime);
                 AggregationEnd = default(DateTime);
