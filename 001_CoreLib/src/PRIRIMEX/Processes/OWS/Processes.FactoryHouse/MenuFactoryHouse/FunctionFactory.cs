@@ -1093,8 +1093,9 @@ namespace CoreLib
                 {
                     fromDB = this.OrderStub.OpenStore(this.Entities, this.Hosts, replayID, toSampleSetID, arv).ToArray();
                 }
-                if (fromDB.Length > 0)
-                    replayID = fromDB.Last().DbID + 1;
+                if (fromDB.Length == 0)
+                    yield break;
+                replayID = fromDB.Last().DbID + 1;
 
                 foreach (var sampleSet in fromDB)
                 {
@@ -1116,7 +1117,7 @@ namespace CoreLib
                 {
                     return new SentinelSessionSyncState
                     {
-                        LastSampleSetID = Entities.SampleSets.Max(p => p.Value.DbID),
+                        LastSampleSetID = Entities.SampleSets.Select(p => p.Value.DbID).DefaultIfEmpty().Max(),
                         LastRouteID = Entities.Routes.ID,
                         LastHostUpdateID = Hosts.LastUpdateNumber,
                         LastCommentUpdateID = Entities.Comments.JoinDisk
