@@ -47,6 +47,7 @@ namespace ScreenService
 			{
 				if( Traits == null )
 				{
+					traitStr = traitStr.Trim( new char[]{ '\uFEFF', '\u200B' } );
 					Traits = JsonConvert.DeserializeObject<TraitTree>( traitStr );
 					Traits.Settings = Result.EditableSettings;
 				}
