@@ -123,13 +123,18 @@ namespace Seldevel.Tests.Net
             using var announcer = new Makaretu.Dns.ServiceDiscovery(new Makaretu.Dns.MulticastService(ZeroconfResolver.NetworkInterfaces));
             announcer.Advertise(new Makaretu.Dns.ServiceProfile("box", "_test._tcp", 80, new[] { IPAddress.Parse("192.0.2.77") }));
             announcer.Mdns.Start();
+            using var other = new Makaretu.Dns.ServiceDiscovery(new Makaretu.Dns.MulticastService(ZeroconfResolver.NetworkInterfaces)); // a device of a second service type
+            other.Advertise(new Makaretu.Dns.ServiceProfile("lamp", "_other._tcp", 80, new[] { IPAddress.Parse("192.0.2.78") }));
+            other.Mdns.Start();
             try
             {
                 var found = new TaskCompletionSource<EmulatorSettings>(TaskCreationOptions.RunContinuationsAsynchronously);
+                var second = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
                 using var scan = new DiskSerializer(new BuilderScope(null, null, () => new NoNames()));
                 scan.activeData.JoinDisk = true;
-                scan.OrderStub += change => found.TrySetResult(change.Item);
+                scan.OrderStub += change => { if (change.Item.IPString == "192.0.2.78") second.TrySetResult(); else found.TrySetResult(change.Item); };
                 scan.GenerateAction();
+                await second.Task.WaitAsync(TimeSpan.FromSeconds(20));
                 var device = await found.Task.WaitAsync(TimeSpan.FromSeconds(10));
                 Assert.Equal("192.0.2.77", device.IPString);
                 Assert.Equal(new[] { "mDNS" }, device.OpenStub);

@@ -481,6 +481,9 @@ namespace CoreLib
                         }
                         catch { }
 
+                        receiver = new MdnsReceiver();
+                        receiver.Buffer = new BufferBlock<IZeroconfHost>();
+
                         _ = Utils.FormContextConfigToken.Allocate(Utils.FormContextConfigToken.Allocate(ZeroconfResolver.ResolveAsync(domainNames, TimeSpan.FromSeconds(2), 1, 2000, receiver.PostHandler ?? (receiver.PostHandler = receiver.Post), token), BuilderScope.IgnoreErrors.Handler ?? (BuilderScope.IgnoreErrors.Handler = BuilderScope.IgnoreErrors.Instance.Ignore)).ContinueWith(receiver.CompleteHandler ?? (receiver.CompleteHandler = receiver.Complete)), new Action<Exception>(this.ReportError));
 
                         while (!token.IsCancellationRequested)
