@@ -294,18 +294,22 @@ namespace Seldevel.Alerts.Actions {
 		/// the rest action, and if there is an exception waits for a time and tries again.
 		/// </summary>
 		private void RestCallServicer() {
+			var cancelToken = _cancelToken;
 			while (true) {
 				//wait
 				var waitResult = _waitEvent.WaitOne();
 
 				//are we done running?
-				if (_cancelToken.IsCancellationRequested) {
+				if (cancelToken.IsCancellationRequested) {
 					break;
 				}
 
 				RestRequestIem restRequestItem;
 				if (!_restRequestQueue.TryPeek(out restRequestItem)) {
 					_waitEvent.Reset();
+					if (!_restRequestQueue.IsEmpty) {
+						_waitEvent.Set();
+					}
 				} else {
 					try {
 						this.PerformRestRequest(restRequestItem).Wait();
@@ -336,6 +340,7 @@ namespace Seldevel.Alerts.Actions {
 
 		protected override void PerformStart() {
 			_restRequestQueue = new ConcurrentQueue<RestRequestIem>();
+			_cancelToken = new CancellationTokenSource();
 			Task t = Task.Factory.StartNew(RestCallServicer, TaskCreationOptions.LongRunning);
 		}
 
