@@ -111,9 +111,12 @@ namespace Seldevel.PacketGenerator
             if (AboutToExecuteJSEngine != null)
                 AboutToExecuteJSEngine();
 
-            _engine.Execute(this._engineJsCode); // execute to load all functions
+            lock (_engine)
+            {
+                _engine.Execute(this._engineJsCode); // execute to load all functions
 
-            var result = _engine.Invoke("generatePackets");
+                var result = _engine.Invoke("generatePackets");
+            }
         }
         public async void JsAwait(System.Threading.Tasks.Task task, Func<JsValue, JsValue[], JsValue> callback)
         {
@@ -123,7 +126,7 @@ namespace Seldevel.PacketGenerator
             try
             {
                 await task;
-                var result = task.GetType().GetProperty("Result").GetValue(task);
+                var result = task.GetType().GetProperty("Result")?.GetValue(task);
                 var result_ = JsValue.FromObject(_engine, result);
                 try
                 {
@@ -166,7 +169,10 @@ namespace Seldevel.PacketGenerator
                     var packet = await _packetRequests.ReceiveAsync();
                     try
                     {
-                        this._engine.Invoke("generatePacket", packet);
+                        lock (this._engine)
+                        {
+                            this._engine.Invoke("generatePacket", packet);
+                        }
                     }
                     catch (Exception ex)
                     {
