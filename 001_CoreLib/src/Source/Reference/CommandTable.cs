@@ -94,7 +94,7 @@ namespace CoreLib
                 }
                 catch(Exception ex)
                 {
-                    ContextException(ex, pkt.CollectorID);
+                    if(ContextException != null) ContextException(ex, pkt.CollectorID);
                 }
             }
         }
