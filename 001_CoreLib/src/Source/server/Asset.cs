@@ -193,7 +193,8 @@ namespace Seldevel.Controller
 				if (targetHost == null)
 				{
 					targetHost = GetTargetHost();
-					targetHost = GetHost(targetHost.HostID);
+					if (targetHost != null)
+						targetHost = GetHost(targetHost.HostID);
 				}
 				return targetHost;
 			}
