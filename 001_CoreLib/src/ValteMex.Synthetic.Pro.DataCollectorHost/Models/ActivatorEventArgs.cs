@@ -136,7 +136,7 @@ namespace CoreLib
 
         public Task<string> ProcessMethod()
         {
-            if (_dataCollector == null) return null;
+            if (_dataCollector == null) return Task.FromResult<string>(null);
             return _dataCollector.GetConfigurationNameAsync();
         }
 
