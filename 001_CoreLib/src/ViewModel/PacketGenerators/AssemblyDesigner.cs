@@ -23,7 +23,7 @@ namespace CoreLib
 
 		public Action ThreadPrioritySetter { get; set; }
 
-		private readonly BlockingCollection<PacketInformation> _ingress = new BlockingCollection<PacketInformation>();
+		private BlockingCollection<PacketInformation> _ingress = new BlockingCollection<PacketInformation>();
 
 		private readonly ConcurrentDictionary<ushort, PacketInformation> _completions = new ConcurrentDictionary<ushort, PacketInformation>();
 
@@ -31,7 +31,7 @@ namespace CoreLib
 
 		private ushort _id;
 
-		private readonly CancellationTokenSource _cancellationTokenSource = new CancellationTokenSource();
+		private CancellationTokenSource _cancellationTokenSource = new CancellationTokenSource();
 
 		private CancellationToken _token;
 
@@ -62,6 +62,14 @@ namespace CoreLib
 		public void Start()
 		{
 			this._running = true;
+			if (this._cancellationTokenSource.IsCancellationRequested)
+			{
+				this._cancellationTokenSource = new CancellationTokenSource();
+			}
+			if (this._ingress.IsAddingCompleted)
+			{
+				this._ingress = new BlockingCollection<PacketInformation>();
+			}
 			this._token = this._cancellationTokenSource.Token;
 			this._id = (ushort)System.Diagnostics.Process.GetCurrentProcess().Id;
 			XmlFileType.DomainSite probePacket = new XmlFileType.DomainSite();
@@ -121,7 +129,8 @@ namespace CoreLib
 		{
 			Utils.MenuInfoConfigToken.JoinDisk(string.Format("Starting {0}", "Timeouts"));
 			ManualResetEventSlim always = new ManualResetEventSlim();
-			while (!this._token.IsCancellationRequested)
+			CancellationToken token = this._token;
+			while (!token.IsCancellationRequested)
 			{
 				List<ushort> list = new List<ushort>();
 				long num = PcitureSettings.JoinDisk();
@@ -258,7 +267,8 @@ namespace CoreLib
 			socket.Bind(new IPEndPoint(IPAddress.Any, 0));
 			EndPoint endPoint = new IPEndPoint(IPAddress.None, 0);
 			byte[] buffer = new byte[1024];
-			while (!this._token.IsCancellationRequested)
+			CancellationToken token = this._token;
+			while (!token.IsCancellationRequested)
 			{
 				int bytesReceived = socket.ReceiveFrom(buffer, ref endPoint);
 				OnResponsePacketReceived(buffer, bytesReceived, ((IPEndPoint)endPoint).Address);
@@ -271,7 +281,8 @@ namespace CoreLib
 			socket.Bind(new IPEndPoint(IPAddress.IPv6Any, 0));
 			EndPoint endPoint = new IPEndPoint(IPAddress.IPv6Any, 0);
 			byte[] buffer = new byte[1024];
-			while (!this._token.IsCancellationRequested)
+			CancellationToken token = this._token;
+			while (!token.IsCancellationRequested)
 			{
 				int bytesReceived = socket.ReceiveFrom(buffer, ref endPoint);
 				OnResponsePacketReceived(buffer, bytesReceived, ((IPEndPoint)endPoint).Address);
