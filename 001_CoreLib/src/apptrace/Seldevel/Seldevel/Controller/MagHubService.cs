@@ -90,14 +90,16 @@ namespace Seldevel.Controller
                     MagnetoClient = new MagnetoClient(wantedMagneto);
                     MagnetoClient.MessageReceived += OnMagnetoMessage;
                     MagnetoClient.Connect();
+                    magnetoUrl = wantedMagneto;
                 }
-                magnetoUrl = wantedMagneto;
 
                 var wantedSentinel = cloudSettings.IsSentinelClient && url != null && url.Mode == MagHubConfigUrl.SentinelMode ? url : null;
                 if (wantedSentinel == null)
                 {
                     SentinelClient?.Dispose();
                     SentinelClient = null;
+                    if (reconnect)
+                        sentinelUrl = url != null && url.Mode == MagHubConfigUrl.SentinelMode ? url : null;
                 }
                 else if (SentinelClient == null || (reconnect && (wantedSentinel != sentinelUrl || SentinelClient.ConnectionState != MagHubClientConnectionState.Connected)))
                 {
@@ -105,8 +107,8 @@ namespace Seldevel.Controller
                     SentinelClient = new SentinelClient(wantedSentinel, machineID);
                     SentinelClient.MessageReceived += OnSentinelMessage;
                     SentinelClient.Connect();
+                    sentinelUrl = wantedSentinel;
                 }
-                sentinelUrl = wantedSentinel ?? (url != null && url.Mode == MagHubConfigUrl.SentinelMode ? url : null);
             }
         }
 
