@@ -25,7 +25,7 @@ namespace CoreLib
         private ProcessOptions contextException;
         private SortedList<long, PacketInformation> pendingResponses = new SortedList<long, PacketInformation>();
         private AutoResetEvent responseSignal = new AutoResetEvent(false);
-        private readonly CancellationTokenSource cancellationSource = new CancellationTokenSource();
+        private CancellationTokenSource cancellationSource = new CancellationTokenSource();
         private HttpClient httpClient;
         private CancellationToken cancellationToken;
         private const float TimeoutLatency = -32768f;
@@ -63,6 +63,8 @@ namespace CoreLib
 
             isStarted = true;
 
+            if (cancellationSource.IsCancellationRequested)
+                cancellationSource = new CancellationTokenSource();
             cancellationToken = cancellationSource.Token;
 
             Task.Factory.StartNew(DeliverResponses, TaskCreationOptions.LongRunning);
@@ -87,8 +89,9 @@ namespace CoreLib
 
         private void DeliverResponses()
         {
+            var token = cancellationToken;
 
-            while (!cancellationToken.IsCancellationRequested)
+            while (!token.IsCancellationRequested)
             {
                 TimeSpan nextTimeout;
                 var now = PcitureSettings.JoinDisk();
@@ -171,7 +174,11 @@ namespace CoreLib
                     var sendTimeTicks = PcitureSettings.JoinDisk() + timeoutAdd.Ticks;
 
                     lock (pendingResponses)
+                    {
+                        while (pendingResponses.ContainsKey(sendTimeTicks))
+                            sendTimeTicks++;
                         pendingResponses.Add(sendTimeTicks, packet);
+                    }
                 }
 
                 responseSignal.Set();
