@@ -30,6 +30,8 @@ namespace CoreLib
             var stopSignal = new ManualResetEventSlim();
             Task.Run(async () =>
             {
+                try
+                {
                 PaneContext settings;
                 while ((settings = getSettings()) != null)
                 {
@@ -72,6 +74,11 @@ namespace CoreLib
                     }
                 }
                 results.Complete();
+                }
+                catch (Exception ex)
+                {
+                    ((IDataflowBlock)results).Fault(ex);
+                }
             });
             return results;
         }
