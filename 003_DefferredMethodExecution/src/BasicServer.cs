@@ -73,7 +73,7 @@ namespace Remoting
                     }
                     catch (Exception ex)
                     {
-                        ContextExceptionEvent(this, ex);
+                        ContextExceptionEvent?.Invoke(this, ex);
                     }
                     
                 }
@@ -102,7 +102,7 @@ namespace Remoting
             catch (Exception ex)
             {
                 if (!_cancelToken.IsCancellationRequested)
-                    ContextExceptionEvent(this, ex);
+                    ContextExceptionEvent?.Invoke(this, ex);
             }
             finally
             {
@@ -120,7 +120,7 @@ namespace Remoting
 
             if (!_clients.TryAdd(clientInfo.ID, clientInfo))
             {
-                ContextExceptionEvent(this, new Exception("Could not add new client to server client dictionary"));
+                ContextExceptionEvent?.Invoke(this, new Exception("Could not add new client to server client dictionary"));
                 return;
             }
 
@@ -206,7 +206,7 @@ namespace Remoting
                 catch (Exception ex)
                 {
                     if (!_cancelToken.IsCancellationRequested)
-                        ContextExceptionEvent(this, ex);
+                        ContextExceptionEvent?.Invoke(this, ex);
                     break;
                 }
             }
@@ -401,6 +401,7 @@ namespace Remoting
         public void StopListeningForClients()
         {            
             _cancelToken.Cancel();
+            tcpListener?.Stop();
         }
 
         public IReadOnlyDictionary<string, string> GetServiceSingletons()
