@@ -107,7 +107,12 @@ namespace Remoting
                         if (size == 0) // the server asks for our handshake again
                             SendHandshakeRequest();
                         else
-                            _handshake?.TrySetResult(HandshakeResponse.Deserialize(bytes));
+                        {
+                            var response = HandshakeResponse.Deserialize(bytes);
+                            if (response != null && response.NegotiatedAPI > 0)
+                                NegotiatedAPI = response.NegotiatedAPI;
+                            _handshake?.TrySetResult(response);
+                        }
                     }
                     else if (directive == TransportDirective.Message && NegotiatedAPI > 0)
                     {
