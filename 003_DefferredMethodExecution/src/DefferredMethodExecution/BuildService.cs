@@ -62,6 +62,8 @@ namespace Remoting
             }
             catch (Exception ex)
             {
+                if (message.Type == MessageType.InvokeFunction)
+                    _transport.SendMessageAsync(Message.CreateResponse(message, new RemoteError(ex)));
                 if (ContextExceptionEvent != null)
                     ContextExceptionEvent(this, ex);
             }
@@ -246,7 +248,7 @@ namespace Remoting
 
         public void UnsubscribeEvent(Delegate callback, [CallerMemberName] string eventName = null)
         {
-            if (!CheckUsable(false))
+            if (IsDisposed)
             {
                 return;
             }
@@ -256,7 +258,7 @@ namespace Remoting
                 // remove the callback from the handler list
                 _eventHandlers.Remove(eventName, callback);
                 // if this was the last callback removed then unsubscribe on the remote service
-                if (_eventHandlers.GetCount(eventName) == 0)
+                if (_eventHandlers.GetCount(eventName) == 0 && CheckUsable(false))
                 {
                     Message message = new Message(MessageType.EventUnscubscribe, ContractID, eventName);
                     _transport.SendMessageAsync(message);
@@ -269,6 +271,8 @@ namespace Remoting
             if (!IsDisposed)
             {
                 _transport?.UnregisterRemotable(this);
+                if (_transport != null)
+                    _transport.ConnectionChangedEvent -= OnConnectionChanged;
             }
             base.Dispose();
         }
