@@ -103,7 +103,7 @@ namespace Remoting
         {
             foreach(Type contract in objType.GetTypeInfo().GetInterfaces().Where(t => t.GetTypeInfo().IsDefined(typeof(Contract), false)))
             {
-                _constructToInterfaceMap.Add(objType, contract);
+                _constructToInterfaceMap[objType] = contract;
                 return contract;
             }
             return null;
