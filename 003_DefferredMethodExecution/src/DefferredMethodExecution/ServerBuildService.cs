@@ -13,12 +13,14 @@ namespace Remoting
     {
         public IServerTransport Transport { get { return _transport; } }
         private IServerTransport _transport;
+        private readonly string _serviceContractTypeName;
 
         private ConcurrentDictionary<string, ClientSubscriptions> _eventSubscriptions = new ConcurrentDictionary<string, ClientSubscriptions>();
 
         public RemotableService(IServerTransport transport, string serviceContractTypeName, bool isSingletonService = false)
         {
             ContractID =  $"{serviceContractTypeName}-{Guid.NewGuid().ToBase62()}";
+            _serviceContractTypeName = serviceContractTypeName;
             _transport = transport;
             if(transport != null)
             {
@@ -94,6 +96,10 @@ namespace Remoting
                 {
                     // define at try-catch function scope for message creation
                     var mi = t.GetTypeInfo().GetMethod(message.FunctionName);
+                    if (mi != null && !IsContractMethod(mi))
+                    {
+                        mi = null;
+                    }
                     if (mi != null)
                     {
                         _lastInvoker = client;
@@ -148,6 +154,18 @@ namespace Remoting
             {
                 UnsubscribeEvent(message.FunctionName, client.ID);
             }
+        }
+
+        private bool IsContractMethod(MethodInfo mi)
+        {
+            var contract = GetType().GetTypeInfo().ImplementedInterfaces
+                .FirstOrDefault(i => i.FullName == _serviceContractTypeName || i.Name == _serviceContractTypeName);
+            if (contract == null)
+            {
+                return false;
+            }
+            var contracts = new[] { contract }.Concat(contract.GetTypeInfo().ImplementedInterfaces);
+            return contracts.Any(c => c.GetTypeInfo().DeclaredMethods.Any(m => m.Name == mi.Name));
         }
 
         private void UnsubscribeEvent(string eventName, int clientID)
