@@ -8,7 +8,7 @@ namespace Remoting
     public static class TaskExtensions
     {
         delegate object GetResultFromTaskDelegate(Task task);
-        static Dictionary<Type, GetResultFromTaskDelegate> GetTaskDelegates = new Dictionary<Type, GetResultFromTaskDelegate>();
+        static ConcurrentDictionary<Type, GetResultFromTaskDelegate> GetTaskDelegates = new ConcurrentDictionary<Type, GetResultFromTaskDelegate>();
 
         public static object GetResult(this Task task)
         {
