@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Net.Sockets;
+using System.Runtime.InteropServices;
 using System.Threading;
 using CoreLib;
 using Remoting;
@@ -42,6 +43,7 @@ namespace Seldevel.Server
 
             Console.WriteLine($"Seldevel service {host.Server.GetServerVersion()} listening on 127.0.0.1:{port}, data in {dataFolder}");
             using (var stopped = new ManualResetEventSlim())
+            using (PosixSignalRegistration.Create(PosixSignal.SIGTERM, context => { context.Cancel = true; stopped.Set(); })) // .NET raises no ProcessExit on SIGTERM
             {
                 Console.CancelKeyPress += (s, e) => { e.Cancel = true; stopped.Set(); };
                 AppDomain.CurrentDomain.ProcessExit += (s, e) => stopped.Set();
