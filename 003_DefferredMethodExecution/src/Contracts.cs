@@ -13,7 +13,7 @@ namespace Remoting
         Server,
         All,
 
-        // The names the first commit's classes were given for the sides above.
+        // The names the classes use for the sides above.
         Always = Client,
         Pointer = Server,
         Serialized = All,

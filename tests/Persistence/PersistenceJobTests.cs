@@ -13,7 +13,7 @@ using Xunit;
 
 namespace Seldevel.Tests.Persistence
 {
-    /// <summary>The jobs of Step 6 driven from a client through the proxies.</summary>
+    /// <summary>The stored-session jobs driven from a client through the proxies.</summary>
     public class PersistenceJobTests
     {
         static (string, ICollector) Trace(IPingServer server)
