@@ -49,7 +49,7 @@ namespace Remoting
             tcpListener.Start(); // here, so that a port already in use fails the caller's Start
 
             Task.Factory.StartNew(ListenForClients, TaskCreationOptions.LongRunning);
-            var _sendingTask = Task.Factory.StartNew(MessageOutboxSender, TaskCreationOptions.LongRunning);
+            Task.Factory.StartNew(MessageOutboxSender, TaskCreationOptions.LongRunning);
             for (int i = 0; i < Math.Min(4, Environment.ProcessorCount); i++)
             {
                 int threadNum = i + 1;

@@ -210,8 +210,8 @@ namespace CoreLib
 			sendQueue.CompleteAdding();
 			cancellationTokenSource.Cancel();
 			timeoutSignal.Set();
-			int num = NativeSockets.CloseSocket(ipv4Socket);
-			int num2 = NativeSockets.CloseSocket(ipv6Socket);
+			NativeSockets.CloseSocket(ipv4Socket);
+			NativeSockets.CloseSocket(ipv6Socket);
 		}
 
 		private void InitializeWinsock()
@@ -319,12 +319,12 @@ namespace CoreLib
 				long num3 = num2 - num;
 				if (num3 < 500000)
 				{
-					bool flag = manualResetEventSlim.Wait(TimeSpan.FromTicks(500000L));
+					manualResetEventSlim.Wait(TimeSpan.FromTicks(500000L));
 				}
 				else
 				{
 					TimeSpan timeout = TimeSpan.FromTicks(num3);
-					bool flag2 = timeoutSignal.WaitOne(timeout);
+					timeoutSignal.WaitOne(timeout);
 				}
 			}
 		}
@@ -396,16 +396,16 @@ namespace CoreLib
 				if (TemplateQueue.Allocate && collector.IsTargetProbe)
 				{
 					int num = 0;
-					bool num2 = SetIPv4HopLimit(1, ref num);
+					SetIPv4HopLimit(1, ref num);
 					NativeSockets.SendTo(ipv4Socket, ipv4ProbePacket, collector.TargetAddress, AddressFamily.InterNetwork);
-					bool flag = probeReplyEvent.Wait(30);
+					probeReplyEvent.Wait(30);
 					SetIPv4HopLimit(collector.Hop, ref num);
 				}
 
 				int value = collector.ToS;
 				NativeSockets.SetSocketOption(ipv4Socket, SocketOptionLevel.IP, SocketOptionName.TypeOfService, ref value, 4);
 				int value2 = collector.AllowFragmentation ? 0 : 1;
-				int num5 = NativeSockets.SetSocketOption(ipv4Socket, SocketOptionLevel.IP, SocketOptionName.DontFragment, ref value2, 4);
+				NativeSockets.SetSocketOption(ipv4Socket, SocketOptionLevel.IP, SocketOptionName.DontFragment, ref value2, 4);
 				collector.SetSentNow();
 				if (NativeSockets.SendTo(ipv4Socket, array, collector.TargetAddress, AddressFamily.InterNetwork) == -1)
 				{
@@ -437,9 +437,9 @@ namespace CoreLib
 				if (TemplateQueue.Allocate && collector.IsTargetProbe)
 				{
 					int num = 0;
-					bool num2 = SetIPv6HopLimit(1, ref num);
-					int num3 = NativeSockets.SendTo(ipv6Socket, ipv6ProbePacket, collector.TargetAddress, AddressFamily.InterNetworkV6);
-					bool flag = probeReplyEvent.Wait(30);
+					SetIPv6HopLimit(1, ref num);
+					NativeSockets.SendTo(ipv6Socket, ipv6ProbePacket, collector.TargetAddress, AddressFamily.InterNetworkV6);
+					probeReplyEvent.Wait(30);
 					SetIPv6HopLimit(collector.Hop, ref num);
 				}
 

@@ -76,7 +76,7 @@ namespace CoreLib
             }
             if (fTimeGraphs.TryAdd(host, timeGraph))
             {
-                var r = LIC.TryAdd(MethodQueue.AllocateImage(collectorID, host.HostID), host);
+                LIC.TryAdd(MethodQueue.AllocateImage(collectorID, host.HostID), host);
             }
             RemoveAspect?.Invoke(new TemplateScope() { NewTimeGraphVM = timeGraph, CollectorID = collectorID, HostID = host.HostID, TimegraphAdded = true });
             return timeGraph;
@@ -221,7 +221,7 @@ namespace CoreLib
         public void IncreaseConfig(IHost host, string collectorID)
         {
             if (fTimeGraphs.ContainsKey(host)) { PrintOutline(host); return; }
-            var tg = ReplaceVector(host, collectorID);
+            ReplaceVector(host, collectorID);
         }
         public MethodQueue ReplaceVector(IHost host, string collectorID)
         {
@@ -272,8 +272,8 @@ namespace CoreLib
             if (fTimeGraphs.ContainsKey(host))
             {
                 fTimeGraphs[host].Dispose();
-                var removed = fTimeGraphs.TryRemove(host, out MethodQueue tg);
-                var removedID = LIC.TryRemove(tg.Key, out IHost h);
+                fTimeGraphs.TryRemove(host, out MethodQueue tg);
+                LIC.TryRemove(tg.Key, out IHost h);
                 RemoveAspect?.Invoke(new TemplateScope() { TimegraphAdded = false, HostID = host.HostID, CollectorID = tg.Collector.CollectorID });
             }
         }

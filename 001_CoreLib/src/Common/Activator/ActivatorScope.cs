@@ -104,7 +104,7 @@ namespace CoreLib {
         private void Proxy_CollectorStatus(Seldevel.Controller.ICollectorStatusEventArgs x) {
             if ( x.NewStatus == Seldevel.Controller.CollectorStatus.Closed ) {
                 lock ( collectors ) {
-                    var x2 = collectors.Remove ( x.CollectorID );
+                    collectors.Remove ( x.CollectorID );
                 }
             }
         }

@@ -297,7 +297,7 @@ namespace Seldevel.Alerts.Actions {
 			var cancelToken = _cancelToken;
 			while (true) {
 				//wait
-				var waitResult = _waitEvent.WaitOne();
+				_waitEvent.WaitOne();
 
 				//are we done running?
 				if (cancelToken.IsCancellationRequested) {
@@ -316,7 +316,7 @@ namespace Seldevel.Alerts.Actions {
 						_restRequestQueue.TryDequeue(out restRequestItem);
 					} catch (Exception exc) {
 						//there was a problem, wait up to retryseconds (or until stopped) before retrying
-						var retryWaitResult = _retryEvent.WaitOne(TimeSpan.FromSeconds(this.RetrySeconds));
+						_retryEvent.WaitOne(TimeSpan.FromSeconds(this.RetrySeconds));
 					}
 				}
 			}
@@ -335,19 +335,19 @@ namespace Seldevel.Alerts.Actions {
 
 			var restItem = CreateRestRequestItem();
 			_restRequestQueue.Enqueue(restItem);
-			var wasSignaled = _waitEvent.Set();
+			_waitEvent.Set();
 		}
 
 		protected override void PerformStart() {
 			_restRequestQueue = new ConcurrentQueue<RestRequestIem>();
 			_cancelToken = new CancellationTokenSource();
-			Task t = Task.Factory.StartNew(RestCallServicer, TaskCreationOptions.LongRunning);
+			Task.Factory.StartNew(RestCallServicer, TaskCreationOptions.LongRunning);
 		}
 
 		protected override void PerformStop() {
 			_cancelToken.Cancel();
-			var wasSignaled = _waitEvent.Set();
-			var wasSignaledRetry = _retryEvent.Set();
+			_waitEvent.Set();
+			_retryEvent.Set();
 		}
 
 	}

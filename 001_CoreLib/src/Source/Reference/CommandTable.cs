@@ -86,7 +86,7 @@ namespace CoreLib
                             UseShellExecute = false
                         }
                     };
-                    var x = process.Start();
+                    process.Start();
                     var contents = await process.StandardOutput.ReadLineAsync();
                     RemoveAspect(pkt, contents);
                     

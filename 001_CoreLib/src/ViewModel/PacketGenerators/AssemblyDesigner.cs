@@ -364,8 +364,8 @@ namespace CoreLib
 				if (TemplateQueue.Allocate && packetInformation.IsTargetProbe)
 				{
 					this._v4RawSocket.Ttl = 1;
-					int num = this._v4RawSocket.SendTo(this._v4ProbePacket, new IPEndPoint(packetInformation.TargetAddress, 0));
-					bool flag = this._intelligence.WaitOne(30);
+					this._v4RawSocket.SendTo(this._v4ProbePacket, new IPEndPoint(packetInformation.TargetAddress, 0));
+					this._intelligence.WaitOne(30);
 				}
 				this._v4RawSocket.Ttl = (short)packetInformation.Hop;
 				packetInformation.SetSentNow();
