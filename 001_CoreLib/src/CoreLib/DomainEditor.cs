@@ -10,7 +10,7 @@ namespace CoreLib
 {
     public class DomainEditor
     {
-        private ConcurrentDictionary<string, IHost> LIC = new ConcurrentDictionary<string, IHost>();
+        private ConcurrentDictionary<string, IHost> timeGraphHosts = new ConcurrentDictionary<string, IHost>();
         private ConcurrentDictionary<IHost, MethodQueue> fTimeGraphs = new ConcurrentDictionary<IHost, MethodQueue>();
         private ImageScope ImageScope = new ImageScope();
         private TemplateScope TemplateScope = new TemplateScope();
@@ -43,7 +43,7 @@ namespace CoreLib
             foreach (var tg in fTimeGraphs)
                 tg.Value.Dispose();
             fTimeGraphs.Clear();
-            LIC.Clear();
+            timeGraphHosts.Clear();
         }
         public Func<int> GetControlHeight { get; set; } = () => 0;
         public Func<int> GetHeightFromSettings { get; set; } = () => 0;
@@ -76,7 +76,7 @@ namespace CoreLib
             }
             if (fTimeGraphs.TryAdd(host, timeGraph))
             {
-                LIC.TryAdd(MethodQueue.AllocateImage(collectorID, host.HostID), host);
+                timeGraphHosts.TryAdd(MethodQueue.AllocateImage(collectorID, host.HostID), host);
             }
             RemoveAspect?.Invoke(new TemplateScope() { NewTimeGraphVM = timeGraph, CollectorID = collectorID, HostID = host.HostID, TimegraphAdded = true });
             return timeGraph;
@@ -215,7 +215,7 @@ namespace CoreLib
         {
             var id = MethodQueue.AllocateImage(collectorID, hostID);
             IHost hostInfo = null;
-            LIC.TryGetValue(id, out hostInfo);
+            timeGraphHosts.TryGetValue(id, out hostInfo);
             return hostInfo;
         }
         public void IncreaseConfig(IHost host, string collectorID)
@@ -273,7 +273,7 @@ namespace CoreLib
             {
                 fTimeGraphs[host].Dispose();
                 fTimeGraphs.TryRemove(host, out MethodQueue tg);
-                LIC.TryRemove(tg.Key, out IHost h);
+                timeGraphHosts.TryRemove(tg.Key, out IHost h);
                 RemoveAspect?.Invoke(new TemplateScope() { TimegraphAdded = false, HostID = host.HostID, CollectorID = tg.Collector.CollectorID });
             }
         }
