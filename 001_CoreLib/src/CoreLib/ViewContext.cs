@@ -92,7 +92,7 @@ namespace CoreLib
 			{
 				try
 				{
-					string[] array2 = FormatArguments("ping -n -c 1 -t {hop} -W {timeout} {target}", packetInformation.TargetAddress, packetInformation.Timeout, packetInformation.Hop, packetInformation.PacketSize).Split(new char[1] { ' ' }, 2);
+					string[] array2 = FormatArguments(PingFormat, packetInformation.TargetAddress, packetInformation.Timeout, packetInformation.Hop, packetInformation.PacketSize).Split(new char[1] { ' ' }, 2);
 					string fileName = array2[0];
 					string arguments = array2[1];
 					System.Diagnostics.Process process = new System.Diagnostics.Process

@@ -352,7 +352,7 @@ namespace CoreLib
 			echoPacket.bov = 0;
 			echoPacket.bow = this._id;
 			echoPacket.activeData = itemId;
-			echoPacket.box = Enumerable.ToArray<byte>(Enumerable.Repeat<byte>(32, packetInformation.PacketSize - 28));
+			echoPacket.box = Enumerable.ToArray<byte>(Enumerable.Repeat<byte>(32, packetInformation.PacketSize - MinPacketSize));
 			byte[] data = echoPacket.JoinDisk();
 			if (!this._completions.TryAdd(itemId, packetInformation))
 			{
