@@ -98,6 +98,10 @@ namespace Seldevel.Tests.Engine
                 Assert.NotEmpty(buckets.Points);
                 Assert.True(collector.GetTargetHostAverageLatency(range.Start, range.End.AddSeconds(1)) >= 0);
                 collector.Close(false);
+
+                var v6 = server.GetCollectorByID(server.CreateNewTrace("::1", IPAddress.IPv6Loopback, "::1", server.GetDefaultConfigID(), TimeSpan.FromMilliseconds(300), null, true));
+                Assert.True((await NextHop(v6)).Latency >= 0); // the IPv6 echo reply is matched, not timed out
+                v6.Close(false);
             }
         }
 

@@ -193,7 +193,16 @@ namespace CoreLib
 				XmlFileType.LineToken icmpType = (XmlFileType.LineToken)receiveBuffer[20];
 				byte code = receiveBuffer[21];
 				short offset;
-				if (icmpType == 0)
+				if (addressFamily == AddressFamily.InterNetworkV6)
+				{
+					XmlFileType.PcitureLoader icmpV6Type = (XmlFileType.PcitureLoader)receiveBuffer[0];
+					if (icmpV6Type != XmlFileType.PcitureLoader.activeCancel && icmpV6Type != XmlFileType.PcitureLoader.firstContainer)
+					{
+						return;
+					}
+					offset = NativeSockets.GetIcmpV6PayloadOffset(icmpV6Type);
+				}
+				else if (icmpType == 0)
 				{
 					offset = 20;
 				}
