@@ -167,6 +167,17 @@ namespace Seldevel.Tests.Alerts
             var progress = traced.Service.Host.Server.CreateProgressInfo();
             string loadedID = await traced.Service.Host.Server.LoadPP2(pp2, progress.LoaderID, -1, false, null, null);
             Assert.Equal(IPAddress.Loopback, traced.Service.Host.Server.GetCollectorByID(loadedID).GetTargetHost().IPAddress);
+
+            File.WriteAllText(Path.Combine(traced.Service.DataFolder, "taken"), ""); // a path whose folder cannot be made: the error is logged
+            alert = traced.Build(nameof(LatencySampleCountCondition), Fail, ("SavePP2Action", ConditionStateTrigger.EachTimeAlertConditionsFail,
+                new { PP2Path = Path.Combine(traced.Service.DataFolder, "taken", "{{Host.PreferredName}}.pp2"), SecondsToSave = 600 }));
+            alert.AlertActionFired += (a, action, condition, state, changed, args) => { };
+            alert.Start();
+            traced.Hop();
+            traced.Hop();
+            alert.Stop();
+            Assert.Contains(Enumerable.Range(0, 50).Select(_ => { Thread.Sleep(100); return traced.Service.Host.ExceptionLog.LoadSolution(-1); }).First(l => l.Any()),
+                e => e.ExceptionMessages.Any(m => m.Contains("Unable to Save PP2")));
         }
 
         [Fact]

@@ -138,11 +138,11 @@ namespace Seldevel.Alerts.Actions
         }
 
         async void SavePP2Entry(ITraceEventArgs traceEventArgs) {
-            AlertTemplateDataSource ds = this.CreateDefaultTemplateDataSource();
-            string filePath = this.GetTemplatedFilePath(ds);
-
             try
             {
+                AlertTemplateDataSource ds = this.CreateDefaultTemplateDataSource();
+                string filePath = this.GetTemplatedFilePath(ds);
+
                 var alertSystem = this.AlertSystem as AlertSystem;
                 if (alertSystem != null)
                 {
