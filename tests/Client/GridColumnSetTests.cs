@@ -51,6 +51,8 @@ namespace Seldevel.Tests.Client
                     var column = (ImageService)window.ColDefs.First(c => c.Name == name);
                     Assert.Equal(column.UpdateFunction(stat.GetValue(def)), column.RemoveAspect(row));
                 }
+                var loss = (ImageService)window.ColDefs.First(c => c.Name == "Packet Loss");
+                Assert.Equal(loss.UpdateFunction(0f), loss.RemoveAspect(row)); // sent packets, none lost
             }
         }
     }

@@ -25,7 +25,7 @@ namespace CoreLib
         {
             if (r != null)
             {
-                var sent = r.Stats?.StatDefs.LostPacketCount[r.Stats, 0] ?? 0;
+                var sent = r.Stats?.StatDefs.TotalPacketCount[r.Stats, 0] ?? 0;
                 if (sent > 0)
                 {
                     return this.UpdateFunction(r.PacketLoss);
