@@ -97,9 +97,9 @@ namespace CoreLib {
 			}
 			return null;
 		}
-		public async void AddHost(string collectorID, int hostID) {
+		public void AddHost(string collectorID, int hostID) {
 			try {
-				var collector = await this.controller.GetCollectorByIDAsync(collectorID);
+				var collector = this.controller.GetCollectorByIDAsync(collectorID).GetAwaiter().GetResult();
 				var host = collector != null ? collector.GetHost(hostID) : null;
 				if (host != null)
 					OrderStub(collector, host);
@@ -116,13 +116,13 @@ namespace CoreLib {
 				if (existing != null)
 					return;
 				collectorHost = new ProjectLayout();
+				collectorHost.HostEvents = collector.GetHostEvents(host.HostID);
+				collectorHost.Collector = collector;
+				collectorHost.CollectorID = collector.CollectorID;
+				collectorHost.HostID = host.HostID;
+				collectorHost.DbID = dbID;
 				hosts.Add(collectorHost);
 			}
-			collectorHost.HostEvents = collector.GetHostEvents(host.HostID);
-			collectorHost.Collector = collector;
-			collectorHost.CollectorID = collector.CollectorID;
-			collectorHost.HostID = host.HostID;
-			collectorHost.DbID = dbID;
 			collector.StatusChanged += OnCollectorStatus;
 			collector.TargetHostChanged += OnTargetHostChanged;
 			collector.ConfigurationChanged += OnConfigurationChanged;
