@@ -482,6 +482,10 @@ namespace Seldevel.ViewModel
                 newServerSettings.Root = serverConfigs;
                 _pingServer.SaveMetaSettings(newServerSettings);
             }
+            else
+            {
+                _storage.SaveClientSettings(_clientSettings);
+            }
         }
     }
 }
