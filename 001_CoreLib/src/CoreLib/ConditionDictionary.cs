@@ -36,7 +36,7 @@ namespace CoreLib
 					var key = vals [0];
 					var value = vals [1];
 
-					cfg[currSect].Add(key, value);
+					cfg[currSect][key] = value;
 				}
 			}
 			return cfg;
